@@ -61,7 +61,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
             }
         }
 
-        public override bool IsDarkModeEnabled => Users.UserConfig.DarkMode;
+        public override bool IsDarkModeEnabled => BuildMaster.Users.UserConfig.DarkMode;
 
         protected override string PageLanguage => "en";
 

@@ -230,7 +230,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             if (DB.Users_GetUser("Admin").Users.FirstOrDefault() == null)
             {
                 Console.WriteLine("No existing Admin account was found. Creating...");
-                DB.Users_CreateOrUpdateUser("Admin", "Admin", "<groups><group>Administrators</group></groups>", null, false);
+                DB.Users_CreateOrUpdateUser("Admin", "Admin", null, "<groups><group>Administrators</group></groups>", false);
             }
 
             Console.WriteLine("Setting \"Admin\" password to \"Admin\"...");

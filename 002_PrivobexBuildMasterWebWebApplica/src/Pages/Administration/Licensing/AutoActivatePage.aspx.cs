@@ -3,7 +3,6 @@ using System.Web;
 using System.Web.UI;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.PrivobexLib.Util;
 using Privobex.Licensing;
 using Privobex.Security;
 using Privobex.Web.ClientResources;

@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Threading.Tasks;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Data.Tables;
+using Privobex.Diagnostics;
+
+namespace Privobex.BuildMaster.Windows.ServiceApplication
+{
+    /// <summary>
+    /// Checks the active repository monitors (or the one whose id is passed) for new commits and
+    /// records each check. Stand-in: source control servers can't be reached,
+    /// so no branch changes are found and no build is triggered.
+    /// </summary>
+    [DisplayName("Repository Monitor")]
+    [Description("Checks monitored source repositories for new commits and triggers builds.")]
+    internal sealed class RepositoryMonitorRunner : Privobex.TaskRunnerWithLoupe
+    {
+        public override TimeSpan? TimedInterval => TimeSpan.FromMinutes(2);
+
+        public override TimeSpan StartupDelay => TimeSpan.FromSeconds(60);
+
+        protected override async Task RunAsync(System.Threading.CancellationToken cancellationToken, object arguments)
+        {
+            List<RepositoryMonitors_Extended> monitors;
+            if (arguments is int id)
+                monitors = (await DB.RepositoryMonitors_GetRepositoryMonitorAsync(id)).RepositoryMonitors_Extended;
+            else
+                monitors = await DB.RepositoryMonitors_GetRepositoryMonitorsAsync(true);
+
+            foreach (var monitor in monitors)
+            {
+                cancellationToken.ThrowIfCancellationRequested();
+
+                var result = "No source control server can be reached; no new commits found.";
+                await DB.RepositoryMonitors_RecordCheckAsync(monitor.RepositoryMonitor_Id, result);
+                this.LogDebug($"Repository monitor \"{monitor.RepositoryMonitor_Name}\": {result}");
+            }
+        }
+    }
+}

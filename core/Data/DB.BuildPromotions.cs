@@ -1,0 +1,68 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Privobex.BuildMaster.Data.Tables;
+
+namespace Privobex.BuildMaster.Data
+{
+    partial class DB
+    {
+        public static Builds_Slim Builds_GetBuildSlimById(int? buildId) => Context.Default.Builds_GetBuildSlimById(buildId);
+        public static Task<Builds_Slim> Builds_GetBuildSlimByIdAsync(int? buildId) => Context.Default.Builds_GetBuildSlimByIdAsync(buildId);
+
+        partial class Context
+        {
+            /// <summary>A build with its release and application; the pipeline is the build's, else its release's.</summary>
+            private const string BuildSlimSql =
+                "SELECT b.Build_Id, b.Build_Number, b.Release_Id, r.Release_Number, r.Release_Name, r.Application_Id, a.Application_Name,"
+                + " COALESCE(b.Pipeline_Name, r.Pipeline_Name) AS Pipeline_Name, b.BuildStatus_Code,"
+                + " CASE b.BuildStatus_Code WHEN 'A' THEN 'Active' WHEN 'R' THEN 'Rejected' WHEN 'D' THEN 'Deployed' ELSE b.BuildStatus_Code END AS BuildStatus_Name,"
+                + " b.CreatedOn_Date, b.CreatedBy_User_Name, b.Latest_PipelineStage_Name, b.Furthest_PipelineStage_Name"
+                + " FROM Builds b JOIN Releases r ON r.Release_Id = b.Release_Id JOIN Applications a ON a.Application_Id = r.Application_Id"
+                + " WHERE b.Build_Id = @buildId";
+
+            public Builds_Slim Builds_GetBuildSlimById(int? buildId) => this.QueryFirst<Builds_Slim>(BuildSlimSql, new { buildId });
+            public Task<Builds_Slim> Builds_GetBuildSlimByIdAsync(int? buildId) => this.QueryFirstAsync<Builds_Slim>(BuildSlimSql, new { buildId });
+
+            /// <summary>
+            /// Records the promotion of the build to the stage, which becomes the build's latest
+            /// stage (and its furthest as given), and returns the promotion's id.
+            /// </summary>
+            public Task<int> Builds_PromoteBuildAsync(int build_Id, string pipelineStage_Name, string comments_Text, bool forced_Indicator, string promotedBy_User_Name, string furthest_PipelineStage_Name) => this.ScalarAsync<int>(
+                "WITH b AS (UPDATE Builds SET Latest_PipelineStage_Name = @pipelineStage_Name, Furthest_PipelineStage_Name = @furthest_PipelineStage_Name WHERE Build_Id = @build_Id RETURNING Build_Id)"
+                + " INSERT INTO Promotions (Build_Id, PipelineStage_Name, PromotedBy_User_Name, Comments_Text, Forced_Indicator, PromotionStatus_Name)"
+                + " SELECT Build_Id, @pipelineStage_Name, @promotedBy_User_Name, @comments_Text, @forced_Indicator, 'AwaitingExecution' FROM b"
+                + " RETURNING Promotion_Id",
+                new { build_Id, pipelineStage_Name, comments_Text, forced_Indicator, promotedBy_User_Name, furthest_PipelineStage_Name });
+
+            /// <summary>
+            /// Creates a pending pipeline stage deployment (mode S) that carries out the build's
+            /// promotion, starting at <paramref name="start_Date"/> (now when null), with the given
+            /// variable values; the promotion is then executing. Returns the execution's id, or null
+            /// when the build has no such promotion.
+            /// </summary>
+            public Task<int?> Builds_CreatePipelineStageDeploymentExecutionAsync(int build_Id, int promotion_Id, DateTime? start_Date, string createdBy_User_Name, IEnumerable<KeyValuePair<string, string>> variables)
+            {
+                var list = (variables ?? Enumerable.Empty<KeyValuePair<string, string>>()).ToList();
+                return this.ScalarAsync<int?>(
+                    "WITH p AS (UPDATE Promotions SET PromotionStatus_Name = 'Executing' WHERE Promotion_Id = @promotion_Id AND Build_Id = @build_Id RETURNING Promotion_Id, Build_Id, PipelineStage_Name),"
+                    + " e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Start_Date, Application_Id, Release_Id, Build_Id, CreatedBy_User_Name)"
+                    + " SELECT 'S', 'P', COALESCE(@start_Date, now()), r.Application_Id, r.Release_Id, b.Build_Id, @createdBy_User_Name"
+                    + " FROM p JOIN Builds b ON b.Build_Id = p.Build_Id JOIN Releases r ON r.Release_Id = b.Release_Id RETURNING Execution_Id),"
+                    + " d AS (INSERT INTO PipelineStageDeploymentExecutions (Execution_Id, PipelineStage_Name, Promotion_Id) SELECT e.Execution_Id, p.PipelineStage_Name, p.Promotion_Id FROM e, p RETURNING Execution_Id),"
+                    + " v AS (INSERT INTO ExecutionVariables (Execution_Id, Variable_Name, Variable_Value) SELECT d.Execution_Id, n.Name, n.Value FROM d, unnest(@names::text[], @values::text[]) AS n (Name, Value))"
+                    + " SELECT Execution_Id FROM d",
+                    new
+                    {
+                        build_Id,
+                        promotion_Id,
+                        start_Date = start_Date == null ? (DateTimeOffset?)null : new DateTimeOffset(AsUtcDate(start_Date.Value)),
+                        createdBy_User_Name,
+                        names = list.Select(v => v.Key).ToArray(),
+                        values = list.Select(v => v.Value).ToArray()
+                    });
+            }
+        }
+    }
+}

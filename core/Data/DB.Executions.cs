@@ -1,0 +1,140 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using Privobex.BuildMaster.Data.Tables;
+
+namespace Privobex.BuildMaster.Data
+{
+    partial class DB
+    {
+        public static Executions_Extended Executions_GetExecution(int executionId) => Context.Default.Executions_GetExecution(executionId);
+        public static Task<Executions_Extended> Executions_GetExecutionAsync(int executionId) => Context.Default.Executions_GetExecutionAsync(executionId);
+        public static List<Executions_Extended> Executions_GetExecutions(int? count = null, string runStateCode = null, string statusCode = null) => Context.Default.Executions_GetExecutions(count, runStateCode, statusCode);
+        public static ManualExecutions_Extended Executions_GetManualExecution(int executionId) => Context.Default.Executions_GetManualExecution(executionId);
+        public static Task<BuildTriggerExecutions_Extended> Executions_GetBuildTriggerExecutionAsync(int executionId) => Context.Default.Executions_GetBuildTriggerExecutionAsync(executionId);
+        public static Task<EventListenerExecutions_Extended> Executions_GetEventListenerExecutionAsync(int executionId) => Context.Default.Executions_GetEventListenerExecutionAsync(executionId);
+        public static PipelineStageDeploymentExecutions_Extended Executions_GetPipelineStageDeploymentExecution(int executionId) => Context.Default.Executions_GetPipelineStageDeploymentExecution(executionId);
+        public static Task<PipelineStageDeploymentExecutions_Extended> Executions_GetPipelineStageDeploymentExecutionAsync(int executionId) => Context.Default.Executions_GetPipelineStageDeploymentExecutionAsync(executionId);
+        public static List<ScopedExecutionLogs> Executions_GetExecutionLogScopes(int executionId) => Context.Default.Executions_GetExecutionLogScopes(executionId);
+        public static List<ScopedExecutionLogEntries> Executions_GetLogEntries(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => Context.Default.Executions_GetLogEntries(executionId, scopeSequence, viewDebugLogs);
+        public static Task<List<ScopedExecutionLogEntries>> Executions_GetLogEntriesAsync(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => Context.Default.Executions_GetLogEntriesAsync(executionId, scopeSequence, viewDebugLogs);
+        public static Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes) => Context.Default.Executions_CreateEventListenerExecutionAsync(eventListenerId, eventOccurenceId, planTextBytes);
+        public static Task<bool> Executions_BeginExecutionAsync(int executionId) => Context.Default.Executions_BeginExecutionAsync(executionId);
+        public static Task Executions_CompleteExecutionAsync(int executionId, string statusCode) => Context.Default.Executions_CompleteExecutionAsync(executionId, statusCode);
+        public static Task Executions_PurgeSystemExecutionsAsync(int keepCount) => Context.Default.Executions_PurgeSystemExecutionsAsync(keepCount);
+
+        partial class Context
+        {
+            private const string ExtendedSql = "SELECT * FROM Executions_Extended";
+
+            /// <summary>The columns of Executions_Extended joined with a mode's detail table <c>d</c>.</summary>
+            private static string DetailSql(string detailColumns, string detailTable) =>
+                $"SELECT x.*, {detailColumns} FROM Executions_Extended x JOIN {detailTable} d ON d.Execution_Id = x.Execution_Id WHERE x.Execution_Id = @executionId";
+
+            public Executions_Extended Executions_GetExecution(int executionId) => this.QueryFirst<Executions_Extended>(ExtendedSql + " WHERE Execution_Id = @executionId", new { executionId });
+            public Task<Executions_Extended> Executions_GetExecutionAsync(int executionId) => this.QueryFirstAsync<Executions_Extended>(ExtendedSql + " WHERE Execution_Id = @executionId", new { executionId });
+
+            /// <summary>The newest executions first, filtered by run state and status when given.</summary>
+            public List<Executions_Extended> Executions_GetExecutions(int? count, string runStateCode, string statusCode) => this.Query<Executions_Extended>(
+                ExtendedSql + " WHERE (@runStateCode::text IS NULL OR ExecutionRunState_Code = @runStateCode) AND (@statusCode::text IS NULL OR ExecutionStatus_Code = @statusCode)"
+                + " ORDER BY Execution_Id DESC LIMIT COALESCE(@count, 25)",
+                new { count, runStateCode, statusCode });
+
+            public ManualExecutions_Extended Executions_GetManualExecution(int executionId) =>
+                this.QueryFirst<ManualExecutions_Extended>(DetailSql("d.ExecutionType_Name, d.ManualExecution_Configuration", "ManualExecutions"), new { executionId });
+
+            public Task<BuildTriggerExecutions_Extended> Executions_GetBuildTriggerExecutionAsync(int executionId) =>
+                this.QueryFirstAsync<BuildTriggerExecutions_Extended>(DetailSql("d.Plan_Name, d.RepositoryMonitor_Id, d.RepositoryMonitor_Name, d.Webhook_Name, d.ReleaseNumberFilter_Text", "BuildTriggerExecutions"), new { executionId });
+
+            public Task<EventListenerExecutions_Extended> Executions_GetEventListenerExecutionAsync(int executionId) =>
+                this.QueryFirstAsync<EventListenerExecutions_Extended>(DetailSql("d.EventListener_Id, d.EventOccurence_Id, d.PlanText_Bytes", "EventListenerExecutions"), new { executionId });
+
+            public Task<RetentionPolicyExecutions> Executions_GetRetentionPolicyExecutionAsync(int executionId) =>
+                this.QueryFirstAsync<RetentionPolicyExecutions>("SELECT Execution_Id, RetentionPolicy_Id FROM RetentionPolicyExecutions WHERE Execution_Id = @executionId", new { executionId });
+
+            private const string StageDeploymentSql =
+                "SELECT x.*, COALESCE(b.Pipeline_Name, r.Pipeline_Name) AS Pipeline_Name, d.PipelineStage_Name FROM Executions_Extended x"
+                + " JOIN PipelineStageDeploymentExecutions d ON d.Execution_Id = x.Execution_Id LEFT JOIN Builds b ON b.Build_Id = x.Build_Id LEFT JOIN Releases r ON r.Release_Id = x.Release_Id"
+                + " WHERE x.Execution_Id = @executionId";
+
+            public PipelineStageDeploymentExecutions_Extended Executions_GetPipelineStageDeploymentExecution(int executionId) => this.QueryFirst<PipelineStageDeploymentExecutions_Extended>(StageDeploymentSql, new { executionId });
+            public Task<PipelineStageDeploymentExecutions_Extended> Executions_GetPipelineStageDeploymentExecutionAsync(int executionId) => this.QueryFirstAsync<PipelineStageDeploymentExecutions_Extended>(StageDeploymentSql, new { executionId });
+
+            private const string LogScopesSql =
+                "SELECT s.Execution_Id, s.Scope_Sequence, s.Parent_Scope_Sequence, s.Scope_Name, s.Start_Date, s.End_Date,"
+                + " (SELECT MAX(l.LogEntry_Level) FROM ExecutionLogEntries l WHERE l.Execution_Id = s.Execution_Id AND l.Scope_Sequence = s.Scope_Sequence) AS HighestLogEntry_Level"
+                + " FROM ExecutionLogScopes s WHERE s.Execution_Id = @executionId ORDER BY s.Scope_Sequence";
+            public List<ScopedExecutionLogs> Executions_GetExecutionLogScopes(int executionId) => this.Query<ScopedExecutionLogs>(LogScopesSql, new { executionId });
+
+            /// <summary>The entries of an execution (of one scope when given) in order; debug entries only when <paramref name="viewDebugLogs"/>.</summary>
+            private const string LogEntriesSql =
+                "SELECT Execution_Id, Scope_Sequence, LogEntry_Sequence, LogEntry_Level, LogEntry_Text, LogEntry_Date FROM ExecutionLogEntries"
+                + " WHERE Execution_Id = @executionId AND (@scopeSequence::int IS NULL OR Scope_Sequence = @scopeSequence) AND (@viewDebugLogs OR LogEntry_Level > 0)"
+                + " ORDER BY LogEntry_Sequence";
+            public List<ScopedExecutionLogEntries> Executions_GetLogEntries(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => this.Query<ScopedExecutionLogEntries>(LogEntriesSql, new { executionId, scopeSequence, viewDebugLogs });
+            public Task<List<ScopedExecutionLogEntries>> Executions_GetLogEntriesAsync(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => this.QueryAsync<ScopedExecutionLogEntries>(LogEntriesSql, new { executionId, scopeSequence, viewDebugLogs });
+
+            /// <summary>
+            /// Adds a log scope to the execution, numbered after its last one, and returns its sequence.
+            /// </summary>
+            public Task<int?> Executions_CreateLogScopeAsync(int executionId, byte[] scopeName, int? parentScopeSequence, DateTime startDate, DateTime? endDate) => this.ScalarAsync<int?>(
+                "INSERT INTO ExecutionLogScopes (Execution_Id, Scope_Sequence, Parent_Scope_Sequence, Scope_Name, Start_Date, End_Date)"
+                + " SELECT @executionId, COALESCE(MAX(Scope_Sequence), 0) + 1, @parentScopeSequence, @scopeName, @startDate, @endDate FROM ExecutionLogScopes WHERE Execution_Id = @executionId"
+                + " RETURNING Scope_Sequence",
+                new { executionId, scopeName = scopeName ?? new byte[0], parentScopeSequence, startDate = AsUtcDate(startDate), endDate = AsUtcDate(endDate) });
+
+            /// <summary>
+            /// Appends one entry to a scope of the execution, numbered after the execution's last entry.
+            /// </summary>
+            public void Executions_AddLogEntry(int executionId, int scopeSequence, int level, byte[] text, DateTime date) => this.Execute(
+                "INSERT INTO ExecutionLogEntries (Execution_Id, Scope_Sequence, LogEntry_Sequence, LogEntry_Level, LogEntry_Text, LogEntry_Date)"
+                + " SELECT @executionId, @scopeSequence, COALESCE(MAX(LogEntry_Sequence), 0) + 1, @level, @text, @date FROM ExecutionLogEntries WHERE Execution_Id = @executionId",
+                new { executionId, scopeSequence, level, text, date = AsUtcDate(date) });
+
+            public Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes) => this.ScalarAsync<int>(
+                "WITH e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Application_Id)"
+                + " SELECT 'E', 'P', (SELECT Application_Id FROM EventOccurences WHERE EventOccurence_Id = @eventOccurenceId) RETURNING Execution_Id)"
+                + " INSERT INTO EventListenerExecutions (Execution_Id, EventListener_Id, EventOccurence_Id, PlanText_Bytes)"
+                + " SELECT Execution_Id, @eventListenerId, @eventOccurenceId, @planTextBytes FROM e RETURNING Execution_Id",
+                new { eventListenerId, eventOccurenceId, planTextBytes });
+
+            /// <summary>
+            /// Creates a pending deployment (mode B) of a pipeline stage deployment's build to one
+            /// target of the stage (environment by name, null when none has it) and returns its id.
+            /// </summary>
+            public Task<int> Executions_CreatePipelineStageTargetExecutionAsync(int pipelineStageDeploymentExecutionId, string environmentName, string planName, int pipelineStageTargetIndex) => this.ScalarAsync<int>(
+                "WITH e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Application_Id, Release_Id, Build_Id, Environment_Id, CreatedBy_User_Name)"
+                + " SELECT 'B', 'P', x.Application_Id, x.Release_Id, x.Build_Id, (SELECT Environment_Id FROM Environments WHERE lower(Environment_Name) = lower(@environmentName)), x.CreatedBy_User_Name"
+                + " FROM Executions x WHERE x.Execution_Id = @pipelineStageDeploymentExecutionId RETURNING Execution_Id)"
+                + " INSERT INTO PipelineStageTargetExecutions (Execution_Id, PipelineStageDeploymentExecution_Id, PipelineStage_Name, Plan_Name, PipelineStageTarget_Index)"
+                + " SELECT e.Execution_Id, d.Execution_Id, d.PipelineStage_Name, @planName, @pipelineStageTargetIndex FROM e, PipelineStageDeploymentExecutions d WHERE d.Execution_Id = @pipelineStageDeploymentExecutionId"
+                + " RETURNING Execution_Id",
+                new { pipelineStageDeploymentExecutionId, environmentName, planName, pipelineStageTargetIndex });
+
+            /// <summary>
+            /// Marks a pending execution as executing; false when it was no longer pending.
+            /// </summary>
+            public async Task<bool> Executions_BeginExecutionAsync(int executionId) =>
+                await this.ExecuteAsync("UPDATE Executions SET ExecutionRunState_Code = 'X', Start_Date = now() WHERE Execution_Id = @executionId AND ExecutionRunState_Code = 'P'", new { executionId }).ConfigureAwait(false) > 0;
+
+            /// <summary>
+            /// Ends the execution with its status, and its log scopes still open.
+            /// </summary>
+            public Task Executions_CompleteExecutionAsync(int executionId, string statusCode) => this.ExecuteAsync(
+                "UPDATE ExecutionLogScopes SET End_Date = now() WHERE Execution_Id = @executionId AND End_Date IS NULL;"
+                + " UPDATE Executions SET ExecutionRunState_Code = 'C', ExecutionStatus_Code = @statusCode, End_Date = now() WHERE Execution_Id = @executionId",
+                new { executionId, statusCode });
+
+            /// <summary>
+            /// Deletes completed system executions (retention policy, build trigger, manual) but the newest <paramref name="keepCount"/>.
+            /// </summary>
+            public Task Executions_PurgeSystemExecutionsAsync(int keepCount) => this.ExecuteAsync(
+                "DELETE FROM Executions WHERE Execution_Id IN (SELECT Execution_Id FROM Executions WHERE ExecutionMode_Code IN ('R', 'T', 'M') AND ExecutionRunState_Code = 'C'"
+                + " ORDER BY Execution_Id DESC OFFSET @keepCount)",
+                new { keepCount });
+
+            private static DateTime AsUtcDate(DateTime date) => date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(date, DateTimeKind.Utc) : date.ToUniversalTime();
+            private static DateTime? AsUtcDate(DateTime? date) => date == null ? (DateTime?)null : AsUtcDate(date.Value);
+        }
+    }
+}

@@ -1,0 +1,7 @@
+namespace Privobex.BuildMaster.Data.Tables
+{
+    public sealed class LogMessageCategories
+    {
+        public string Category_Name { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using System;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    public sealed class RetentionPolicyExecutions
+    {
+        public int Execution_Id { get; set; }
+        public int? RetentionPolicy_Id { get; set; }
+    }
+}

@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Data.Tables;
+using Privobex.Extensibility.UserDirectories;
+using Privobex.Security;
+
+namespace Privobex.BuildMaster.Web.Security
+{
+    /// <summary>
+    /// Where <see cref="UserContext"/> gets BuildMaster's user directory and privileges: the directory
+    /// that BuildMasterConfig.Web.UserDirectoryId names, and the Privileges table. A privilege applies to
+    /// a user named by it (principal type U) or to a member of a group named by it (G, "Everyone" meaning
+    /// all users); it covers a request when each of its scope values (application group, application,
+    /// environment) is empty or equal to the requested one. A task is allowed when a grant covers it and
+    /// no deny does. Both are cached for a minute or until <see cref="InvalidateCache"/>.
+    /// </summary>
+    internal sealed class BuildMasterUserContextProvider : IUserContextProvider
+    {
+        private static readonly TimeSpan CacheTime = TimeSpan.FromMinutes(1);
+        private static readonly BuildMasterUserContextProvider Instance = new BuildMasterUserContextProvider();
+
+        private volatile Cached cached;
+
+        private BuildMasterUserContextProvider()
+        {
+        }
+
+        public static void Register()
+        {
+            if (UserContext.Provider == null)
+                UserContext.Provider = Instance;
+        }
+
+        public UserDirectory GetUserDirectory() => this.GetCached().Directory.Value;
+
+        public bool CanPerformTask(IUserDirectoryUser user, int taskId, int? applicationGroupId, int? applicationId, int? environmentId, int? serverId)
+        {
+            var applicable = this.GetCached().Privileges.Value
+                .Where(p => p.Task_Id == taskId && AppliesTo(p, user) && Covers(p.ApplicationGroup_Id, applicationGroupId) && Covers(p.Application_Id, applicationId) && Covers(p.Environment_Id, environmentId))
+                .ToList();
+
+            return applicable.Any(p => p.PrivilegeType_Code == "G") && !applicable.Any(p => p.PrivilegeType_Code == "D");
+        }
+
+        public bool CanPerformAnyTask(IUserDirectoryUser user) => this.GetCached().Privileges.Value.Any(p => p.PrivilegeType_Code == "G" && AppliesTo(p, user));
+
+        public void InvalidateCache() => this.cached = null;
+
+        private static bool Covers(int? privilegeScope, int? requested) => privilegeScope == null || privilegeScope == requested;
+
+        private static bool AppliesTo(PrivilegeTasks p, IUserDirectoryUser user)
+        {
+            if (p.PrincipalType_Code == "U")
+                return string.Equals(p.Principal_Name, user.Name, StringComparison.OrdinalIgnoreCase);
+
+            return string.Equals(p.Principal_Name, UserDirectory.EveryoneGroup.Name, StringComparison.OrdinalIgnoreCase)
+                || (string.Equals(p.Principal_Name, UserDirectory.AuthenticatedGroup.Name, StringComparison.OrdinalIgnoreCase) && !ReferenceEquals(user, UserDirectory.AnonymousUser))
+                || user.IsMemberOfGroup(p.Principal_Name);
+        }
+
+        private Cached GetCached()
+        {
+            var c = this.cached;
+            if (c == null || DateTime.UtcNow - c.Created > CacheTime)
+                this.cached = c = new Cached();
+            return c;
+        }
+
+        private sealed class Cached
+        {
+            public Cached()
+            {
+                int directoryId = BuildMasterConfig.Web.UserDirectoryId ?? 1;
+                this.Directory = new Lazy<UserDirectory>(() => Factory.CreateUserDirectory(directoryId), System.Threading.LazyThreadSafetyMode.PublicationOnly);
+                this.Privileges = new Lazy<List<PrivilegeTasks>>(() => DB.Security_GetPrivilegeTasks(directoryId), System.Threading.LazyThreadSafetyMode.PublicationOnly);
+            }
+
+            public DateTime Created { get; } = DateTime.UtcNow;
+            public Lazy<UserDirectory> Directory { get; }
+            public Lazy<List<PrivilegeTasks>> Privileges { get; }
+        }
+    }
+}

@@ -1,0 +1,29 @@
+// Stand-in: a sign-in service that is not rebuilt here. It would look users and groups up in
+// an LDAP server or Active Directory domain; this one reaches no server and finds no users or groups.
+using System;
+using System.ComponentModel;
+using Privobex.Diagnostics;
+using Privobex.Extensibility.UserDirectories;
+
+namespace Privobex.BuildMaster.Web.Security.UserDirectories
+{
+    [DisplayName("LDAP / Active Directory")]
+    public sealed class LdapDirectory : UserDirectory
+    {
+        public event EventHandler<LogMessageEventArgs> MessageLogged;
+
+        public override IUserDirectoryUser TryGetUser(string userName) => this.NotFound(userName);
+        public override IUserDirectoryGroup TryGetGroup(string groupName)
+        {
+            this.NotFound(groupName);
+            return null;
+        }
+        public override IUserDirectoryUser TryGetAndValidateUser(string userName, string password) => this.NotFound(userName);
+
+        private IUserDirectoryUser NotFound(string name)
+        {
+            this.MessageLogged?.Invoke(this, new LogMessageEventArgs(MessageLevel.Debug, "No directory server is available; \"" + name + "\" was not found."));
+            return null;
+        }
+    }
+}

@@ -1,0 +1,27 @@
+// Stand-in: issue trackers are servers this program can't reach, so pulling
+// issues from an issue source finds nothing; the attempt is logged.
+using System.Threading.Tasks;
+using Privobex.Diagnostics;
+
+namespace Privobex.BuildMaster.Windows.ServiceApplication.Issues
+{
+    /// <summary>
+    /// Pulls the issues of an issue source, for an application and release when given.
+    /// </summary>
+    public class IssueSourceExecution
+    {
+        public int? IssueSourceId { get; set; }
+        public int? ApplicationId { get; set; }
+        public int? ReleaseId { get; set; }
+
+        public Task ExecuteAsync()
+        {
+            Logger.Log(
+                MessageLevel.Warning,
+                $"Issue source {this.IssueSourceId?.ToString() ?? "(none)"} (application {this.ApplicationId?.ToString() ?? "any"}, release {this.ReleaseId?.ToString() ?? "any"}): no issue tracker server can be reached; no issues found.",
+                "Issues"
+            );
+            return Task.CompletedTask;
+        }
+    }
+}

@@ -1,0 +1,268 @@
+// Replacement for the outside Privobex.Web library: the control tree that pages build and that
+// is written out as plain HTML.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web;
+using Privobex.Web.ClientResources;
+using Privobex.Web.PageFree;
+
+namespace Privobex.Web.Controls
+{
+    /// <summary>Anything that writes HTML.</summary>
+    public interface ISimpleControl
+    {
+        void WriteHtml(SlimHtmlTextWriter writer);
+    }
+
+    /// <summary>A control that always needs an id (or never, when false).</summary>
+    public interface IMandatoryClientIdPolicyContainer
+    {
+        bool? IsIdRequired { get; }
+    }
+
+    /// <summary>Marks a control written in code (no markup); informational only.</summary>
+    [AttributeUsage(AttributeTargets.Class, Inherited = false)]
+    public sealed class CodeDefinedControlAttribute : Attribute
+    {
+    }
+
+    /// <summary>
+    /// The children of a control. Content given as objects becomes controls: strings are
+    /// HTML-encoded text, sequences are flattened, nulls are dropped.
+    /// </summary>
+    public sealed class ControlCollection : List<ISimpleControl>
+    {
+        public new void Add(ISimpleControl control)
+        {
+            if (control != null)
+                base.Add(control);
+        }
+        public void Add(params object[] content) => this.AddRange(content);
+        public void AddRange(params object[] content)
+        {
+            foreach (var c in Flatten(content))
+                base.Add(c);
+        }
+        public void AddLiteral(string html) => base.Add(new LiteralHtml(html, false));
+
+        internal static IEnumerable<ISimpleControl> Flatten(object content)
+        {
+            switch (content)
+            {
+                case null:
+                    yield break;
+                case ISimpleControl c:
+                    yield return c;
+                    break;
+                case string s:
+                    yield return new LiteralHtml(s, true);
+                    break;
+                case IEnumerable e:
+                    foreach (var item in e)
+                    {
+                        foreach (var c in Flatten(item))
+                            yield return c;
+                    }
+                    break;
+                default:
+                    yield return new LiteralHtml(content.ToString(), true);
+                    break;
+            }
+        }
+    }
+
+    /// <summary>Raw HTML, or text that is HTML-encoded when written.</summary>
+    public sealed class LiteralHtml : ISimpleControl
+    {
+        public LiteralHtml() : this(null, false)
+        {
+        }
+        public LiteralHtml(string text, bool htmlEncode = false)
+        {
+            this.Text = text;
+            this.HtmlEncode = htmlEncode;
+        }
+
+        public string Text { get; set; }
+        public bool HtmlEncode { get; set; }
+
+        public void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            if (this.Text != null)
+                writer.Write(this.HtmlEncode ? HttpUtility.HtmlEncode(this.Text) : this.Text);
+        }
+
+        public override string ToString() => this.HtmlEncode ? HttpUtility.HtmlEncode(this.Text) : this.Text;
+    }
+
+    /// <summary>
+    /// An HTML element with attributes and children. A null tag name writes only the children.
+    /// </summary>
+    public class Element : ISimpleControl
+    {
+        private string id;
+
+        public Element(string tagName, params object[] content)
+        {
+            this.TagName = tagName;
+            this.Controls.AddRange(content);
+        }
+
+        public string TagName { get; protected set; }
+        public ControlCollection Controls { get; } = new ControlCollection();
+        public IDictionary<string, string> Attributes { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public ICollection<string> Classes { get; } = new List<string>();
+        public bool Visible { get; set; } = true;
+        public string Style { get; set; }
+        /// <summary>When true an id is always written; otherwise only when set or used.</summary>
+        public bool IsIdRequired { get; set; }
+
+        /// <summary>The element id; an id is made up on first read when none was set.</summary>
+        public string ID
+        {
+            get => this.id ??= SimplePageBase.NextAutoId();
+            set => this.id = value;
+        }
+        internal bool HasId => this.id != null;
+
+        public string Class
+        {
+            get => this.Classes.Count == 0 ? null : string.Join(" ", this.Classes);
+            set
+            {
+                this.Classes.Clear();
+                if (!string.IsNullOrWhiteSpace(value))
+                {
+                    foreach (var c in value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                        this.Classes.Add(c);
+                }
+            }
+        }
+
+        /// <summary>Replaces the children with the HTML-encoded text.</summary>
+        public string InnerText
+        {
+            get => string.Concat(this.Controls.OfType<LiteralHtml>().Select(l => l.HtmlEncode ? l.Text : HttpUtility.HtmlDecode(l.Text)));
+            set
+            {
+                this.Controls.Clear();
+                this.Controls.Add(new LiteralHtml(value, true));
+            }
+        }
+
+        /// <summary>The page being processed in this request.</summary>
+        public SimplePageBase Page => SimplePageBase.Current;
+
+        /// <summary>Client resources (scripts, stylesheets) this control needs.</summary>
+        protected virtual IEnumerable<ClientResource> GetClientResources() => Enumerable.Empty<ClientResource>();
+        internal IEnumerable<ClientResource> GetClientResourcesInternal() => this.GetClientResources();
+
+        void ISimpleControl.WriteHtml(SlimHtmlTextWriter writer) => this.WriteHtml(writer);
+
+        protected virtual void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            if (!this.Visible)
+                return;
+            if (this.TagName == null)
+            {
+                this.WriteInnerHtml(writer);
+                return;
+            }
+
+            writer.WriteStartTag(this.TagName);
+            this.WriteAttributes(writer);
+            if (IsVoidTag(this.TagName))
+            {
+                writer.WriteSelfClosingEnd();
+                return;
+            }
+            this.WriteInnerHtml(writer);
+            writer.WriteEndTag();
+        }
+
+        /// <summary>Writes id, class, style and the other attributes.</summary>
+        protected virtual void WriteAttributes(SlimHtmlTextWriter writer)
+        {
+            if (this.id != null || this.IsIdRequired || (this as IMandatoryClientIdPolicyContainer)?.IsIdRequired == true)
+                writer.WriteAttribute("id", this.ID);
+            writer.WriteAttribute("class", this.Class);
+            writer.WriteAttribute("style", this.Style);
+            foreach (var a in this.Attributes)
+                writer.WriteAttribute(a.Key, a.Value);
+        }
+
+        protected void WriteInnerHtml(SlimHtmlTextWriter writer)
+        {
+            foreach (var c in this.Controls)
+                c.WriteHtml(writer);
+        }
+
+        private static bool IsVoidTag(string tag) => tag == "img" || tag == "input" || tag == "br" || tag == "hr" || tag == "meta" || tag == "link";
+
+        public override string ToString() => AhControls.RenderToString(this);
+    }
+
+    /// <summary>A container that writes only its children.</summary>
+    public class SimplePageControl : Element
+    {
+        public SimplePageControl(params object[] content) : base(null, content)
+        {
+        }
+    }
+
+    public static class AhControls
+    {
+        public static void AddLiteral(ControlCollection controls, string html) => controls.AddLiteral(html);
+
+        /// <summary>Yields the items with a separator made by <paramref name="separator"/> between each two.</summary>
+        public static IEnumerable<ISimpleControl> Interleave<T>(IEnumerable<T> items, Func<ISimpleControl> separator) where T : ISimpleControl
+        {
+            bool first = true;
+            foreach (var item in items)
+            {
+                if (!first)
+                    yield return separator();
+                first = false;
+                yield return item;
+            }
+        }
+
+        public static string RenderToString(ISimpleControl control)
+        {
+            using (var sw = new StringWriter())
+            {
+                control.WriteHtml(new SlimHtmlTextWriter(sw));
+                return sw.ToString();
+            }
+        }
+
+        /// <summary>Every control below (and including) the given one, depth first.</summary>
+        internal static IEnumerable<ISimpleControl> Descendants(ISimpleControl control)
+        {
+            yield return control;
+            if (control is Element e)
+            {
+                foreach (var child in e.Controls.ToList())
+                {
+                    foreach (var d in Descendants(child))
+                        yield return d;
+                }
+            }
+        }
+    }
+
+    public static class SimpleControlExtensions
+    {
+        /// <summary>Writes any control's HTML (also those whose WriteHtml is protected).</summary>
+        public static void WriteHtml(this ISimpleControl control, SlimHtmlTextWriter writer) => control.WriteHtml(writer);
+
+        public static T WithVisibility<T>(this T element, bool visible) where T : Element
+        {
+            element.Visible = visible;
+            return element;
+        }
+    }
+}

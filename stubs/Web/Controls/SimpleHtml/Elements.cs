@@ -1,0 +1,98 @@
+// Replacement for the outside Privobex.Web library: plain HTML elements. Content given as
+// objects becomes children (strings are HTML-encoded).
+using System.Collections.Generic;
+using System.Linq;
+using Privobex.Web.Controls;
+
+namespace Privobex.Web.Controls.SimpleHtml
+{
+    public class Div : Element { public Div(params object[] content) : base("div", content) { } }
+    public class P : Element { public P(params object[] content) : base("p", content) { } }
+    public class Span : Element { public Span(params object[] content) : base("span", content) { } }
+    public class Ul : Element { public Ul(params object[] content) : base("ul", content) { } }
+    public class Li : Element { public Li(params object[] content) : base("li", content) { } }
+    public class H1 : Element { public H1(params object[] content) : base("h1", content) { } }
+    public class H2 : Element { public H2(params object[] content) : base("h2", content) { } }
+    public class H3 : Element { public H3(params object[] content) : base("h3", content) { } }
+    public class H4 : Element { public H4(params object[] content) : base("h4", content) { } }
+    public class B : Element { public B(params object[] content) : base("b", content) { } }
+    public class I : Element { public I(params object[] content) : base("i", content) { } }
+    public class Table : Element { public Table(params object[] content) : base("table", content) { } }
+    public class Tr : Element { public Tr(params object[] content) : base("tr", content) { } }
+    public class Th : Element { public Th(params object[] content) : base("th", content) { } }
+    public class Td : Element { public Td(params object[] content) : base("td", content) { } }
+
+    public class A : Element
+    {
+        public A() : base("a") { }
+        /// <summary>A link whose content is the given text.</summary>
+        public A(string text) : base("a", text) { }
+        public A(string href, params object[] content) : base("a", content) { this.Href = href; }
+        public A(params object[] content) : base("a", content) { }
+
+        public string Href { get => this.Get("href"); set => this.Attributes["href"] = value; }
+        public string Target { get => this.Get("target"); set => this.Attributes["target"] = value; }
+
+        private string Get(string name) => this.Attributes.TryGetValue(name, out var v) ? v : null;
+    }
+
+    public class Img : Element
+    {
+        public Img() : base("img") { }
+        public string Src { get => this.Attributes.TryGetValue("src", out var v) ? v : null; set => this.Attributes["src"] = value; }
+        public string Alt { get => this.Attributes.TryGetValue("alt", out var v) ? v : null; set => this.Attributes["alt"] = value; }
+    }
+
+    public class Option : Element
+    {
+        public Option(string text, string value, bool selected = false) : base("option", text)
+        {
+            this.Value = value;
+            this.Selected = selected;
+        }
+        public string Value { get; set; }
+        public bool Selected { get; set; }
+
+        protected override void WriteAttributes(SlimHtmlTextWriter writer)
+        {
+            base.WriteAttributes(writer);
+            writer.WriteAttribute("value", this.Value);
+            if (this.Selected)
+                writer.WriteAttribute("selected", "selected");
+        }
+    }
+
+    /// <summary>A drop-down list; posted back by its id.</summary>
+    public class Select : Element, IPostBackDataHandler
+    {
+        public Select(params Option[] options) : base("select", options)
+        {
+        }
+
+        public IEnumerable<Option> Options => this.Controls.OfType<Option>();
+
+        public string SelectedValue
+        {
+            get => (this.Options.FirstOrDefault(o => o.Selected) ?? this.Options.FirstOrDefault())?.Value;
+            set
+            {
+                foreach (var o in this.Options)
+                    o.Selected = o.Value == value;
+            }
+        }
+
+        protected override void WriteAttributes(SlimHtmlTextWriter writer)
+        {
+            writer.WriteAttribute("name", this.ID);
+            base.WriteAttributes(writer);
+        }
+
+        void IPostBackDataHandler.LoadPostData(System.Collections.Specialized.NameValueCollection form)
+        {
+            var v = form[this.ID];
+            if (v != null)
+                this.SelectedValue = v;
+        }
+        ValidationResults IPostBackDataHandler.Validate() => new ValidationResults(true);
+    }
+}

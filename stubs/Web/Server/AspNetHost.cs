@@ -1,0 +1,53 @@
+// Part of the replacement for the outside Privobex.Web.Server library (see IntegratedServer.cs).
+using System;
+using System.IO;
+using System.Web;
+using System.Web.Hosting;
+
+namespace Privobex.Web.Server
+{
+    /// <summary>
+    /// Lives in the ASP.NET application domain that <see cref="ApplicationHost.CreateApplicationHost"/>
+    /// makes over the web folder, and hands each relayed request to <see cref="HttpRuntime.ProcessRequest"/>.
+    /// </summary>
+    internal sealed class AspNetHost : MarshalByRefObject, IRegisteredObject
+    {
+        private static readonly string[] DefaultPages = { "default.aspx", "Default.aspx", "index.html", "default.htm", "index.htm" };
+
+        public AspNetHost()
+        {
+            HostingEnvironment.RegisterObject(this);
+        }
+
+        public bool UseDefaultPages { get; set; }
+        public AppDomain Domain => AppDomain.CurrentDomain;
+
+        public override object InitializeLifetimeService() => null;
+
+        public void ProcessRequest(ListenerConnection connection)
+        {
+            var path = connection.Request.UriPath;
+            if (this.UseDefaultPages && path.EndsWith("/", StringComparison.Ordinal))
+                path = FindDefaultPage(path);
+
+            HttpRuntime.ProcessRequest(new ListenerWorkerRequest(connection, path));
+        }
+
+        private static string FindDefaultPage(string folderPath)
+        {
+            var folder = ListenerWorkerRequest.MapVirtualPath(folderPath);
+            if (folder != null)
+            {
+                foreach (var page in DefaultPages)
+                {
+                    if (File.Exists(Path.Combine(folder, page)))
+                        return folderPath + page;
+                }
+            }
+
+            return folderPath;
+        }
+
+        void IRegisteredObject.Stop(bool immediate) => HostingEnvironment.UnregisterObject(this);
+    }
+}
