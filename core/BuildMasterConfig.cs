@@ -70,7 +70,7 @@ namespace Privobex.BuildMaster
         public static class Web
         {
             private const string S = nameof(Web);
-            public static int? UserDirectoryId { get => Get<int?>(S); set => Set(S, value); }
+            public static int UserDirectoryId { get => Get(S, 1); set => Set(S, value); }
             public static bool IntegratedAuthenticationEnabled { get => Get<bool>(S); set => Set(S, value); }
             public static bool LoadBalancingMode { get => Get<bool>(S); set => Set(S, value); }
             public static bool RestartRequested { get => Get<bool>(S); set => Set(S, value); }
@@ -150,6 +150,17 @@ namespace Privobex.BuildMaster
             }
         }
 
+        public static class Smtp
+        {
+            private const string S = nameof(Smtp);
+            public static string Host { get => Get<string>(S); set => Set(S, value); }
+            public static int Port { get => Get(S, 25); set => Set(S, value); }
+            public static string FromAddress { get => Get<string>(S); set => Set(S, value); }
+            public static string UserName { get => Get<string>(S); set => Set(S, value); }
+            public static string Password { get => Get<string>(S); set => Set(S, value); }
+            public static bool SslEnabled { get => Get<bool>(S); set => Set(S, value); }
+        }
+
         public static class Licensing
         {
             private const string S = nameof(Licensing);
@@ -181,10 +192,34 @@ namespace Privobex.BuildMaster
             public static bool DryRun { get => Get<bool>(S); set => Set(S, value); }
         }
 
+        public static class Artifacts
+        {
+            private const string S = nameof(Artifacts);
+            /// <summary>Where build artifacts are stored (an application's setting may override it).</summary>
+            public static Privobex.BuildMaster.Applications.ArtifactStorageMode Mode { get => Get(S, Privobex.BuildMaster.Applications.ArtifactStorageMode.FileSystem); set => Set(S, value); }
+            /// <summary>The folder of artifacts stored on disk.</summary>
+            public static string BasePath { get => Get(S, global::System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Privobex", "BuildMaster", "Artifacts")); set => Set(S, value); }
+            /// <summary>The secure resource (an asset directory) of artifacts stored in an asset directory.</summary>
+            public static string SecureResourceName { get => Get<string>(S); set => Set(S, value); }
+        }
+
+        public static class Legacy
+        {
+            private const string S = nameof(Legacy);
+            /// <summary>Whether the legacy deployables feature is shown.</summary>
+            public static bool Deployables { get => Get<bool>(S); set => Set(S, value); }
+        }
+
         public static class Agents
         {
             private const string S = nameof(Agents);
             public static string InstanceId { get => Get<string>(S); set => Set(S, value); }
+            /// <summary>Whether the service listens for incoming (pull) agent connections.</summary>
+            public static bool ListenerEnabled { get => Get<bool>(S); set => Set(S, value); }
+            public static int ListenerPort { get => Get(S, 46336); set => Set(S, value); }
+            public static string ListenerCertificateThumbprint { get => Get<string>(S); set => Set(S, value); }
+            /// <summary>Whether the file browser keeps to the folders a server's settings allow.</summary>
+            public static bool EnforceServerRestrictions { get => Get<bool>(S); set => Set(S, value); }
         }
     }
 }

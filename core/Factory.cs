@@ -23,8 +23,18 @@ namespace Privobex.BuildMaster
             if (row == null)
                 throw new UserDirectoryLoadException(id, null);
 
+            return CreateUserDirectory(row);
+        }
+
+        /// <summary>The user directory of a stored row; a hybrid directory gets the directories it names.</summary>
+        /// <exception cref="UserDirectoryLoadException">The directory can't be loaded.</exception>
+        public static UserDirectory CreateUserDirectory(Data.Tables.UserDirectories row)
+        {
             if (!Persistence.TryDeserializeFromPersistedObjectXml<UserDirectory>(row.UserDirectory_Configuration, out var directory, true))
-                throw new UserDirectoryLoadException(id, row.UserDirectory_Name);
+                throw new UserDirectoryLoadException(row.UserDirectory_Id, row.UserDirectory_Name);
+
+            if (directory is Privobex.Extensions.UserDirectories.HybridUserDirectory hybrid)
+                hybrid.SetDirectories((hybrid.DirectoryIDs ?? new int[0]).Where(i => i != row.UserDirectory_Id).Select(i => CreateUserDirectory(i)));
 
             return directory;
         }

@@ -29,18 +29,15 @@ using Privobex.BuildMaster.Web.WebApplication.Resources;
 using Privobex.BuildMaster.Web.WebApplication.Security;
 using Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api;
 using Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Wrappers;
-using Privobex.ComponentModel;
 using Privobex.Data;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Licensing;
 using Privobex.Security;
-using Privobex.Utility;
 using Privobex.Web;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Security;
 
 namespace Privobex.BuildMaster.Web.WebApplication
 {

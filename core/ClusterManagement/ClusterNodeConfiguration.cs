@@ -61,6 +61,21 @@ namespace Privobex.BuildMaster.ClusterManagement
             return nodes.FirstOrDefault(n => string.Equals(n.Node_Name, NodeName, StringComparison.OrdinalIgnoreCase))?.ClusterNode_Id;
         }
 
+        /// <summary>
+        /// This node's id among the web nodes ("W") of ClusterNodes, registered or refreshed with
+        /// <paramref name="update"/>, as <see cref="GetOrUpdateServiceId"/> does for the service.
+        /// </summary>
+        public static async Task<int?> GetOrUpdateWebId(bool update)
+        {
+            if (update)
+                return await DB.ClusterNodes_CreateOrUpdateAsync(NodeName, WebNodeType, Current.SerializeToPersistedObjectXml()).ConfigureAwait(false);
+
+            var nodes = await DB.ClusterNodes_GetNodesAsync(WebNodeType).ConfigureAwait(false);
+            return nodes.FirstOrDefault(n => string.Equals(n.Node_Name, NodeName, StringComparison.OrdinalIgnoreCase))?.ClusterNode_Id;
+        }
+
+        private const string WebNodeType = "W";
+
         private static string[] GetIpAddresses()
         {
             try

@@ -14,13 +14,17 @@ namespace Privobex.BuildMaster.Data
         partial class Context
         {
             /// <summary>A build with its release and application; the pipeline is the build's, else its release's.</summary>
-            private const string BuildSlimSql =
-                "SELECT b.Build_Id, b.Build_Number, b.Release_Id, r.Release_Number, r.Release_Name, r.Application_Id, a.Application_Name,"
-                + " COALESCE(b.Pipeline_Name, r.Pipeline_Name) AS Pipeline_Name, b.BuildStatus_Code,"
+            private const string BuildSlimSql = "SELECT " + BuildSlimColumns + BuildSlimFrom + " WHERE b.Build_Id = @buildId";
+
+            /// <summary>Builds_Slim columns of b (Builds) with r (its release, if any) and a (its application).</summary>
+            private const string BuildSlimColumns =
+                "b.Build_Id, b.Build_Number, COALESCE(b.Build_Sequence, b.Build_Id) AS Build_Sequence, b.Release_Id, r.Release_Number, COALESCE(r.Release_Name, r.Release_Number) AS Release_Name,"
+                + " CASE r.ReleaseStatus_Code WHEN 'A' THEN 'Active' WHEN 'C' THEN 'Cancelled' WHEN 'D' THEN 'Deployed' ELSE r.ReleaseStatus_Code END AS ReleaseStatus_Name,"
+                + " a.Application_Id, a.Application_Name, COALESCE(b.Pipeline_Name, r.Pipeline_Name) AS Pipeline_Name, b.BuildStatus_Code,"
                 + " CASE b.BuildStatus_Code WHEN 'A' THEN 'Active' WHEN 'R' THEN 'Rejected' WHEN 'D' THEN 'Deployed' ELSE b.BuildStatus_Code END AS BuildStatus_Name,"
-                + " b.CreatedOn_Date, b.CreatedBy_User_Name, b.Latest_PipelineStage_Name, b.Furthest_PipelineStage_Name"
-                + " FROM Builds b JOIN Releases r ON r.Release_Id = b.Release_Id JOIN Applications a ON a.Application_Id = r.Application_Id"
-                + " WHERE b.Build_Id = @buildId";
+                + " b.CreatedOn_Date, b.CreatedBy_User_Name, b.Latest_PipelineStage_Name, b.Furthest_PipelineStage_Name, b.Rejected_Date, b.RejectedBy_User_Name, b.Rejection_Notes";
+            private const string BuildSlimFrom =
+                " FROM Builds b LEFT JOIN Releases r ON r.Release_Id = b.Release_Id LEFT JOIN Applications a ON a.Application_Id = COALESCE(b.Application_Id, r.Application_Id)";
 
             public Builds_Slim Builds_GetBuildSlimById(int? buildId) => this.QueryFirst<Builds_Slim>(BuildSlimSql, new { buildId });
             public Task<Builds_Slim> Builds_GetBuildSlimByIdAsync(int? buildId) => this.QueryFirstAsync<Builds_Slim>(BuildSlimSql, new { buildId });
@@ -48,8 +52,8 @@ namespace Privobex.BuildMaster.Data
                 return this.ScalarAsync<int?>(
                     "WITH p AS (UPDATE Promotions SET PromotionStatus_Name = 'Executing' WHERE Promotion_Id = @promotion_Id AND Build_Id = @build_Id RETURNING Promotion_Id, Build_Id, PipelineStage_Name),"
                     + " e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Start_Date, Application_Id, Release_Id, Build_Id, CreatedBy_User_Name)"
-                    + " SELECT 'S', 'P', COALESCE(@start_Date, now()), r.Application_Id, r.Release_Id, b.Build_Id, @createdBy_User_Name"
-                    + " FROM p JOIN Builds b ON b.Build_Id = p.Build_Id JOIN Releases r ON r.Release_Id = b.Release_Id RETURNING Execution_Id),"
+                    + " SELECT 'S', 'P', COALESCE(@start_Date, now()), COALESCE(b.Application_Id, r.Application_Id), b.Release_Id, b.Build_Id, @createdBy_User_Name"
+                    + " FROM p JOIN Builds b ON b.Build_Id = p.Build_Id LEFT JOIN Releases r ON r.Release_Id = b.Release_Id RETURNING Execution_Id),"
                     + " d AS (INSERT INTO PipelineStageDeploymentExecutions (Execution_Id, PipelineStage_Name, Promotion_Id) SELECT e.Execution_Id, p.PipelineStage_Name, p.Promotion_Id FROM e, p RETURNING Execution_Id),"
                     + " v AS (INSERT INTO ExecutionVariables (Execution_Id, Variable_Name, Variable_Value) SELECT d.Execution_Id, n.Name, n.Value FROM d, unnest(@names::text[], @values::text[]) AS n (Name, Value))"
                     + " SELECT Execution_Id FROM d",

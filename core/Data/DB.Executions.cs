@@ -8,7 +8,7 @@ namespace Privobex.BuildMaster.Data
     partial class DB
     {
         public static Executions_Extended Executions_GetExecution(int executionId) => Context.Default.Executions_GetExecution(executionId);
-        public static Task<Executions_Extended> Executions_GetExecutionAsync(int executionId) => Context.Default.Executions_GetExecutionAsync(executionId);
+        public static Task<Executions_Extended> Executions_GetExecutionAsync(int? executionId) => Context.Default.Executions_GetExecutionAsync(executionId);
         public static List<Executions_Extended> Executions_GetExecutions(int? count = null, string runStateCode = null, string statusCode = null) => Context.Default.Executions_GetExecutions(count, runStateCode, statusCode);
         public static ManualExecutions_Extended Executions_GetManualExecution(int executionId) => Context.Default.Executions_GetManualExecution(executionId);
         public static Task<BuildTriggerExecutions_Extended> Executions_GetBuildTriggerExecutionAsync(int executionId) => Context.Default.Executions_GetBuildTriggerExecutionAsync(executionId);
@@ -16,12 +16,25 @@ namespace Privobex.BuildMaster.Data
         public static PipelineStageDeploymentExecutions_Extended Executions_GetPipelineStageDeploymentExecution(int executionId) => Context.Default.Executions_GetPipelineStageDeploymentExecution(executionId);
         public static Task<PipelineStageDeploymentExecutions_Extended> Executions_GetPipelineStageDeploymentExecutionAsync(int executionId) => Context.Default.Executions_GetPipelineStageDeploymentExecutionAsync(executionId);
         public static List<ScopedExecutionLogs> Executions_GetExecutionLogScopes(int executionId) => Context.Default.Executions_GetExecutionLogScopes(executionId);
-        public static List<ScopedExecutionLogEntries> Executions_GetLogEntries(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => Context.Default.Executions_GetLogEntries(executionId, scopeSequence, viewDebugLogs);
+        public static List<ScopedExecutionLogEntries> Executions_GetLogEntries(int executionId, int? scopeSequence = null, bool viewDebugLogs = true, int? level = null) => Context.Default.Executions_GetLogEntries(executionId, scopeSequence, viewDebugLogs, level);
         public static Task<List<ScopedExecutionLogEntries>> Executions_GetLogEntriesAsync(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => Context.Default.Executions_GetLogEntriesAsync(executionId, scopeSequence, viewDebugLogs);
         public static Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes) => Context.Default.Executions_CreateEventListenerExecutionAsync(eventListenerId, eventOccurenceId, planTextBytes);
         public static Task<bool> Executions_BeginExecutionAsync(int executionId) => Context.Default.Executions_BeginExecutionAsync(executionId);
         public static Task Executions_CompleteExecutionAsync(int executionId, string statusCode) => Context.Default.Executions_CompleteExecutionAsync(executionId, statusCode);
         public static Task Executions_PurgeSystemExecutionsAsync(int keepCount) => Context.Default.Executions_PurgeSystemExecutionsAsync(keepCount);
+
+        public static int? Executions_CreateManualExecution(string context, string pipelineXml, bool? highAvailabilityActive, int? batchOperationId = null) => Context.Default.Executions_CreateManualExecution(context, pipelineXml, highAvailabilityActive, batchOperationId);
+        public static Task<int?> Executions_CreateManualExecutionAsync(string ManualExecutionName, string ManualExecutionData, bool? AlwaysCreatePendingExecution, int? BatchOperation_Id = null) => Context.Default.Executions_CreateManualExecutionAsync(ManualExecutionName, ManualExecutionData, AlwaysCreatePendingExecution, BatchOperation_Id);
+
+        public static List<Executions_Related> Executions_GetExecutionAndRelated(int executionId) => Context.Default.Executions_GetExecutionAndRelated(executionId);
+        public static Task<List<Executions_Related>> Executions_GetExecutionAndRelatedAsync(int executionId) => Context.Default.Executions_GetExecutionAndRelatedAsync(executionId);
+        public static Task Executions_CancelExecutionAsync(int executionId) => Context.Default.Executions_CancelExecutionAsync(executionId);
+
+        public static List<ManualActionsInProgress_Extended> Executions_GetManualActionsInProgress(int? Execution_Id, int? Application_Id) => Context.Default.Executions_GetManualActionsInProgress(Execution_Id, Application_Id);
+        public static int Executions_CreateOrUpdateManualAction(int Execution_Id, string Complete_UserName, string Comment_Text, string ExternalLink_Text, string ExternalLink_Url, int? ManualAction_Sequence = null, string Task_Name = null, string Task_Description = null, string AssignedTo_Principal_Name = null)
+            => Context.Default.Executions_CreateOrUpdateManualAction(Execution_Id, Complete_UserName, Comment_Text, ExternalLink_Text, ExternalLink_Url, ManualAction_Sequence, Task_Name, Task_Description, AssignedTo_Principal_Name);
+
+        public static Task<int?> Executions_CreateRetentionPolicyExecutionAsync(int retentionPolicyId, bool simulation, bool highAvailabilityActive) => Context.Default.Executions_CreateRetentionPolicyExecutionAsync(retentionPolicyId, simulation, highAvailabilityActive);
 
         partial class Context
         {
@@ -32,7 +45,7 @@ namespace Privobex.BuildMaster.Data
                 $"SELECT x.*, {detailColumns} FROM Executions_Extended x JOIN {detailTable} d ON d.Execution_Id = x.Execution_Id WHERE x.Execution_Id = @executionId";
 
             public Executions_Extended Executions_GetExecution(int executionId) => this.QueryFirst<Executions_Extended>(ExtendedSql + " WHERE Execution_Id = @executionId", new { executionId });
-            public Task<Executions_Extended> Executions_GetExecutionAsync(int executionId) => this.QueryFirstAsync<Executions_Extended>(ExtendedSql + " WHERE Execution_Id = @executionId", new { executionId });
+            public Task<Executions_Extended> Executions_GetExecutionAsync(int? executionId) => this.QueryFirstAsync<Executions_Extended>(ExtendedSql + " WHERE Execution_Id = @executionId", new { executionId });
 
             /// <summary>The newest executions first, filtered by run state and status when given.</summary>
             public List<Executions_Extended> Executions_GetExecutions(int? count, string runStateCode, string statusCode) => this.Query<Executions_Extended>(
@@ -69,10 +82,16 @@ namespace Privobex.BuildMaster.Data
             /// <summary>The entries of an execution (of one scope when given) in order; debug entries only when <paramref name="viewDebugLogs"/>.</summary>
             private const string LogEntriesSql =
                 "SELECT Execution_Id, Scope_Sequence, LogEntry_Sequence, LogEntry_Level, LogEntry_Text, LogEntry_Date FROM ExecutionLogEntries"
-                + " WHERE Execution_Id = @executionId AND (@scopeSequence::int IS NULL OR Scope_Sequence = @scopeSequence) AND (@viewDebugLogs OR LogEntry_Level > 0)"
+                + " WHERE Execution_Id = @executionId AND (@scopeSequence::int IS NULL OR Scope_Sequence = @scopeSequence) AND (@viewDebugLogs OR LogEntry_Level > 0) AND (@level::int IS NULL OR LogEntry_Level >= @level)"
                 + " ORDER BY LogEntry_Sequence";
-            public List<ScopedExecutionLogEntries> Executions_GetLogEntries(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => this.Query<ScopedExecutionLogEntries>(LogEntriesSql, new { executionId, scopeSequence, viewDebugLogs });
-            public Task<List<ScopedExecutionLogEntries>> Executions_GetLogEntriesAsync(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => this.QueryAsync<ScopedExecutionLogEntries>(LogEntriesSql, new { executionId, scopeSequence, viewDebugLogs });
+            public List<ScopedExecutionLogEntries> Executions_GetLogEntries(int executionId, int? scopeSequence = null, bool viewDebugLogs = true, int? level = null) => this.Query<ScopedExecutionLogEntries>(LogEntriesSql, new { executionId, scopeSequence, viewDebugLogs, level });
+
+            /// <summary>
+            /// Every entry of the execution in order, for the log download. Entries are stored as
+            /// written (nothing is kept in a redacted form), so <paramref name="isRedacted"/> selects the same rows.
+            /// </summary>
+            public List<ScopedExecutionLogEntries> Executions_GetLogEntries(int execution_Id, Privobex.Data.YNIndicator isRedacted) => this.Executions_GetLogEntries(execution_Id, null, true);
+            public Task<List<ScopedExecutionLogEntries>> Executions_GetLogEntriesAsync(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => this.QueryAsync<ScopedExecutionLogEntries>(LogEntriesSql, new { executionId, scopeSequence, viewDebugLogs, level = (int?)null });
 
             /// <summary>
             /// Adds a log scope to the execution, numbered after its last one, and returns its sequence.
@@ -90,6 +109,88 @@ namespace Privobex.BuildMaster.Data
                 "INSERT INTO ExecutionLogEntries (Execution_Id, Scope_Sequence, LogEntry_Sequence, LogEntry_Level, LogEntry_Text, LogEntry_Date)"
                 + " SELECT @executionId, @scopeSequence, COALESCE(MAX(LogEntry_Sequence), 0) + 1, @level, @text, @date FROM ExecutionLogEntries WHERE Execution_Id = @executionId",
                 new { executionId, scopeSequence, level, text, date = AsUtcDate(date) });
+
+            /// <summary>
+            /// The execution and those related to it: for a pipeline stage deployment or one of its target
+            /// deployments, the stage deployment and every target deployment of it.
+            /// </summary>
+            private const string RelatedSql =
+                "WITH root AS (SELECT COALESCE(t.PipelineStageDeploymentExecution_Id, e.Execution_Id) AS Execution_Id FROM Executions e"
+                + " LEFT JOIN PipelineStageTargetExecutions t ON t.Execution_Id = e.Execution_Id WHERE e.Execution_Id = @executionId)"
+                + " SELECT x.*, e.CreatedOn_Date, COALESCE(b.Pipeline_Name, r.Pipeline_Name) AS Pipeline_Name, COALESCE(t.PipelineStage_Name, s.PipelineStage_Name) AS PipelineStage_Name,"
+                + " t.PipelineStageTarget_Index, COALESCE(t.Plan_Name, bt.Plan_Name) AS Plan_Name, m.ExecutionType_Name, m.ManualExecution_Configuration, bt.RepositoryMonitor_Name, bt.Webhook_Name"
+                + " FROM Executions_Extended x JOIN Executions e ON e.Execution_Id = x.Execution_Id"
+                + " LEFT JOIN Builds b ON b.Build_Id = x.Build_Id LEFT JOIN Releases r ON r.Release_Id = x.Release_Id"
+                + " LEFT JOIN PipelineStageTargetExecutions t ON t.Execution_Id = x.Execution_Id LEFT JOIN PipelineStageDeploymentExecutions s ON s.Execution_Id = x.Execution_Id"
+                + " LEFT JOIN ManualExecutions m ON m.Execution_Id = x.Execution_Id LEFT JOIN BuildTriggerExecutions bt ON bt.Execution_Id = x.Execution_Id"
+                + " WHERE x.Execution_Id = @executionId OR x.Execution_Id = (SELECT Execution_Id FROM root) OR t.PipelineStageDeploymentExecution_Id = (SELECT Execution_Id FROM root)"
+                + " ORDER BY x.Execution_Id";
+            public List<Executions_Related> Executions_GetExecutionAndRelated(int executionId) => this.Query<Executions_Related>(RelatedSql, new { executionId });
+            public Task<List<Executions_Related>> Executions_GetExecutionAndRelatedAsync(int executionId) => this.QueryAsync<Executions_Related>(RelatedSql, new { executionId });
+
+            /// <summary>
+            /// Records that the signed-in user canceled the execution (and the target deployments of a stage
+            /// deployment); those still pending end at once with status E, running ones are stopped by the service.
+            /// </summary>
+            public Task Executions_CancelExecutionAsync(int executionId) => this.ExecuteAsync(
+                "WITH c AS (SELECT Execution_Id FROM Executions WHERE Execution_Id = @executionId"
+                + " UNION SELECT Execution_Id FROM PipelineStageTargetExecutions WHERE PipelineStageDeploymentExecution_Id = @executionId)"
+                + " UPDATE Executions e SET CanceledOn_Date = now(), CanceledBy_User_Name = @userName,"
+                + " ExecutionRunState_Code = CASE WHEN e.ExecutionRunState_Code = 'P' THEN 'C' ELSE e.ExecutionRunState_Code END,"
+                + " ExecutionStatus_Code = CASE WHEN e.ExecutionRunState_Code = 'P' THEN 'E' ELSE e.ExecutionStatus_Code END,"
+                + " End_Date = CASE WHEN e.ExecutionRunState_Code = 'P' THEN now() ELSE e.End_Date END"
+                + " FROM c WHERE e.Execution_Id = c.Execution_Id AND e.CanceledOn_Date IS NULL AND e.ExecutionRunState_Code <> 'C'",
+                new { executionId, userName = CurrentUserName });
+
+            /// <summary>
+            /// The manual actions of the executions not completed yet (of one execution or application when given).
+            /// </summary>
+            public List<ManualActionsInProgress_Extended> Executions_GetManualActionsInProgress(int? Execution_Id, int? Application_Id) => this.Query<ManualActionsInProgress_Extended>(
+                "SELECT a.*, x.Application_Id, x.Application_Name, x.Release_Id, x.Release_Name, x.Build_Id, x.Build_Number"
+                + " FROM ManualActions a JOIN Executions_Extended x ON x.Execution_Id = a.Execution_Id"
+                + " WHERE x.ExecutionRunState_Code <> 'C' AND (@Execution_Id::int IS NULL OR a.Execution_Id = @Execution_Id) AND (@Application_Id::int IS NULL OR x.Application_Id = @Application_Id)"
+                + " ORDER BY a.ActionStarted_Date, a.Execution_Id, a.ManualAction_Sequence",
+                new { Execution_Id, Application_Id });
+
+            /// <summary>
+            /// Adds a manual action to the execution (no sequence given: it needs <paramref name="Task_Name"/>), or
+            /// updates one; a <paramref name="Complete_UserName"/> marks it completed by that user. Returns its sequence.
+            /// </summary>
+            public int Executions_CreateOrUpdateManualAction(int Execution_Id, string Complete_UserName, string Comment_Text, string ExternalLink_Text, string ExternalLink_Url, int? ManualAction_Sequence = null, string Task_Name = null, string Task_Description = null, string AssignedTo_Principal_Name = null) => this.Scalar<int>(
+                ManualAction_Sequence == null
+                    ? "INSERT INTO ManualActions (Execution_Id, ManualAction_Sequence, Task_Name, Task_Description, AssignedTo_Principal_Name, ActionComplete_Indicator, Complete_User_Name, ActionCompleted_Date, Comment_Text, ExternalLink_Text, ExternalLink_Url)"
+                      + " SELECT @Execution_Id, COALESCE(MAX(ManualAction_Sequence), 0) + 1, @Task_Name, @Task_Description, @AssignedTo_Principal_Name, @Complete_UserName IS NOT NULL, @Complete_UserName,"
+                      + " CASE WHEN @Complete_UserName IS NOT NULL THEN now() END, @Comment_Text, @ExternalLink_Text, @ExternalLink_Url FROM ManualActions WHERE Execution_Id = @Execution_Id RETURNING ManualAction_Sequence"
+                    : "UPDATE ManualActions SET Task_Name = COALESCE(@Task_Name, Task_Name), Task_Description = COALESCE(@Task_Description, Task_Description), AssignedTo_Principal_Name = COALESCE(@AssignedTo_Principal_Name, AssignedTo_Principal_Name),"
+                      + " ActionComplete_Indicator = ActionComplete_Indicator OR @Complete_UserName IS NOT NULL, Complete_User_Name = COALESCE(@Complete_UserName, Complete_User_Name),"
+                      + " ActionCompleted_Date = CASE WHEN ActionCompleted_Date IS NULL AND @Complete_UserName IS NOT NULL THEN now() ELSE ActionCompleted_Date END,"
+                      + " Comment_Text = COALESCE(@Comment_Text, Comment_Text), ExternalLink_Text = COALESCE(@ExternalLink_Text, ExternalLink_Text), ExternalLink_Url = COALESCE(@ExternalLink_Url, ExternalLink_Url)"
+                      + " WHERE Execution_Id = @Execution_Id AND ManualAction_Sequence = @ManualAction_Sequence RETURNING ManualAction_Sequence",
+                new { Execution_Id, Complete_UserName, Comment_Text, ExternalLink_Text, ExternalLink_Url, ManualAction_Sequence, Task_Name, Task_Description, AssignedTo_Principal_Name });
+
+            /// <summary>
+            /// Creates a pending run (mode R) of the retention policy, made by the signed-in user, and returns its id;
+            /// <paramref name="simulation"/> is recorded with it. The execution dispatcher runs it.
+            /// </summary>
+            public Task<int?> Executions_CreateRetentionPolicyExecutionAsync(int retentionPolicyId, bool simulation, bool highAvailabilityActive) => this.ScalarAsync<int?>(
+                "WITH e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, CreatedBy_User_Name) VALUES ('R', 'P', @userName) RETURNING Execution_Id)"
+                + " INSERT INTO RetentionPolicyExecutions (Execution_Id, RetentionPolicy_Id, Simulation_Indicator) SELECT Execution_Id, @retentionPolicyId, @simulation FROM e RETURNING Execution_Id",
+                new { retentionPolicyId, simulation, userName = CurrentUserName });
+
+            private const string CreateManualSql =
+                "WITH e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, CreatedBy_User_Name) VALUES ('M', 'P', @userName) RETURNING Execution_Id)"
+                + " INSERT INTO ManualExecutions (Execution_Id, ExecutionType_Name, ManualExecution_Configuration) SELECT Execution_Id, @name, @data FROM e RETURNING Execution_Id";
+
+            /// <summary>
+            /// Creates a pending manual execution (mode M) of the named kind whose work is the persisted object
+            /// XML <paramref name="pipelineXml"/>, and returns its id. The execution dispatcher runs it, in
+            /// high availability mode or not (<paramref name="highAvailabilityActive"/>); there is no batch table,
+            /// so <paramref name="batchOperationId"/> is not stored.
+            /// </summary>
+            public int? Executions_CreateManualExecution(string context, string pipelineXml, bool? highAvailabilityActive, int? batchOperationId = null) =>
+                this.Scalar<int?>(CreateManualSql, new { name = context, data = pipelineXml, userName = CurrentUserName });
+            public Task<int?> Executions_CreateManualExecutionAsync(string ManualExecutionName, string ManualExecutionData, bool? AlwaysCreatePendingExecution, int? BatchOperation_Id = null) =>
+                this.ScalarAsync<int?>(CreateManualSql, new { name = ManualExecutionName, data = ManualExecutionData, userName = CurrentUserName });
 
             public Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes) => this.ScalarAsync<int>(
                 "WITH e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Application_Id)"

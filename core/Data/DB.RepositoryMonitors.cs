@@ -21,6 +21,8 @@ namespace Privobex.BuildMaster.Data
         public static Task<List<RepositoryMonitors_Extended>> RepositoryMonitors_GetRepositoryMonitorsAsync(bool activeOnly) => Context.Default.RepositoryMonitors_GetRepositoryMonitorsAsync(activeOnly);
         public static Task RepositoryMonitors_RecordCheckAsync(int RepositoryMonitor_Id, string LastCheck_Result_Text) => Context.Default.RepositoryMonitors_RecordCheckAsync(RepositoryMonitor_Id, LastCheck_Result_Text);
         public static Task RepositoryMonitors_DeleteRepositoryMonitorAsync(int RepositoryMonitor_Id) => Context.Default.RepositoryMonitors_DeleteRepositoryMonitorAsync(RepositoryMonitor_Id);
+        public static int RepositoryMonitors_CreateOrUpdateRepositoryMonitor(int? RepositoryMonitor_Id, string RepositoryMonitor_Name, string RepositoryMonitor_Configuration, int? Application_Id, int? ExecuteOn_Server_Id, string Plan_Name, bool Active_Indicator)
+            => Context.Default.RepositoryMonitors_CreateOrUpdateRepositoryMonitor(RepositoryMonitor_Id, RepositoryMonitor_Name, RepositoryMonitor_Configuration, Application_Id, ExecuteOn_Server_Id, Plan_Name, Active_Indicator);
 
         partial class Context
         {
@@ -53,6 +55,29 @@ namespace Privobex.BuildMaster.Data
                 new { RepositoryMonitor_Id, LastCheck_Result_Text });
 
             public Task RepositoryMonitors_DeleteRepositoryMonitorAsync(int RepositoryMonitor_Id) => this.ExecuteAsync("DELETE FROM RepositoryMonitors WHERE RepositoryMonitor_Id = @RepositoryMonitor_Id", new { RepositoryMonitor_Id });
+
+            /// <summary>
+            /// Saves a monitor (a new one when the id is null) and returns its id. Branch states
+            /// and the last check are kept when an existing monitor is saved again.
+            /// </summary>
+            public int RepositoryMonitors_CreateOrUpdateRepositoryMonitor(int? RepositoryMonitor_Id, string RepositoryMonitor_Name, string RepositoryMonitor_Configuration, int? Application_Id, int? ExecuteOn_Server_Id, string Plan_Name, bool Active_Indicator)
+            {
+                var args = new { RepositoryMonitor_Id, RepositoryMonitor_Name, RepositoryMonitor_Configuration, Application_Id, ExecuteOn_Server_Id, Plan_Name, Active_Indicator };
+                if (RepositoryMonitor_Id == null)
+                {
+                    return this.Scalar<int>(
+                        "INSERT INTO RepositoryMonitors (RepositoryMonitor_Name, RepositoryMonitor_Configuration, Application_Id, ExecuteOn_Server_Id, Plan_Name, Active_Indicator)" +
+                        " VALUES (@RepositoryMonitor_Name, @RepositoryMonitor_Configuration, @Application_Id, @ExecuteOn_Server_Id, @Plan_Name, @Active_Indicator) RETURNING RepositoryMonitor_Id",
+                        args);
+                }
+
+                this.Execute(
+                    "UPDATE RepositoryMonitors SET RepositoryMonitor_Name = @RepositoryMonitor_Name, RepositoryMonitor_Configuration = @RepositoryMonitor_Configuration," +
+                    " Application_Id = @Application_Id, ExecuteOn_Server_Id = @ExecuteOn_Server_Id, Plan_Name = @Plan_Name, Active_Indicator = @Active_Indicator" +
+                    " WHERE RepositoryMonitor_Id = @RepositoryMonitor_Id",
+                    args);
+                return RepositoryMonitor_Id.Value;
+            }
         }
     }
 }

@@ -1,4 +1,7 @@
+using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
+using Dapper;
 using System.Linq;
 using Privobex.BuildMaster.Data.Tables;
 
@@ -25,8 +28,10 @@ namespace Privobex.BuildMaster.Data
         public static Outputs.Security_GetRole Security_GetRole(int? Role_Id) => Context.Default.Security_GetRole(Role_Id);
         public static int Security_CreateOrUpdateRole(int? Role_Id, string Role_Name, string Role_Description, string Tasks_Csv) => Context.Default.Security_CreateOrUpdateRole(Role_Id, Role_Name, Role_Description, Tasks_Csv);
         public static void Security_DeleteRole(int Role_Id) => Context.Default.Security_DeleteRole(Role_Id);
-        public static void Security_AddPrivilege(int? Privilege_Id, int UserDirectory_Id, string Principal_Name, string PrincipalType_Code, int Role_Id, int? ApplicationGroup_Id, int? Application_Id, int? Environment_Id, string PrivilegeType_Code)
-            => Context.Default.Security_AddPrivilege(Privilege_Id, UserDirectory_Id, Principal_Name, PrincipalType_Code, Role_Id, ApplicationGroup_Id, Application_Id, Environment_Id, PrivilegeType_Code);
+        public static void Security_AddPrivilege(int? securityPrivilegeId, int directoryId, string principalName, string principalType, int roleId, int? applicationGroupId, int? applicationId, int? environmentId, string privilegeType)
+            => Context.Default.Security_AddPrivilege(securityPrivilegeId, directoryId, principalName, principalType, roleId, applicationGroupId, applicationId, environmentId, privilegeType);
+        public static int? Security_GetOrAddAnonymousRole(string Tasks_Csv, string Role_Description = null) => Context.Default.Security_GetOrAddAnonymousRole(Tasks_Csv, Role_Description);
+        public static Task Security_RemovePrivilegeAsync(int Privilege_Id) => Context.Default.Security_RemovePrivilegeAsync(Privilege_Id);
 
         partial class Context
         {
@@ -81,6 +86,34 @@ namespace Privobex.BuildMaster.Data
             /// directory in the given scope; a privilege that is already there is left as it is.
             /// A <paramref name="Privilege_Id"/> rewrites that privilege instead.
             /// </summary>
+            /// <summary>
+            /// The unnamed role whose tasks are exactly those of <paramref name="Tasks_Csv"/> (task ids,
+            /// comma-separated), made when there is none; null when the list names no task.
+            /// </summary>
+            public int? Security_GetOrAddAnonymousRole(string Tasks_Csv, string Role_Description = null)
+            {
+                var ids = (Tasks_Csv ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries)
+                    .Select(t => int.Parse(t.Trim(), System.Globalization.CultureInfo.InvariantCulture)).Distinct().OrderBy(i => i).ToArray();
+                if (ids.Length == 0)
+                    return null;
+
+                return this.Run((c, t) =>
+                {
+                    var existing = c.ExecuteScalar<int?>(
+                        "SELECT r.Role_Id FROM Roles r WHERE r.Role_Name IS NULL"
+                        + " AND ARRAY(SELECT x.Task_Id FROM RoleTasks x WHERE x.Role_Id = r.Role_Id ORDER BY x.Task_Id) = @ids ORDER BY r.Role_Id LIMIT 1",
+                        new { ids }, t);
+                    if (existing != null)
+                        return existing;
+
+                    var roleId = c.ExecuteScalar<int>("INSERT INTO Roles (Role_Name, Role_Description) VALUES (NULL, @Role_Description) RETURNING Role_Id", new { Role_Description }, t);
+                    c.Execute("INSERT INTO RoleTasks (Role_Id, Task_Id) SELECT @roleId, unnest(@ids)", new { roleId, ids }, t);
+                    return (int?)roleId;
+                });
+            }
+
+            public Task Security_RemovePrivilegeAsync(int Privilege_Id) => this.ExecuteAsync("DELETE FROM Privileges WHERE Privilege_Id = @Privilege_Id", new { Privilege_Id });
+
             public void Security_AddPrivilege(int? Privilege_Id, int UserDirectory_Id, string Principal_Name, string PrincipalType_Code, int Role_Id, int? ApplicationGroup_Id, int? Application_Id, int? Environment_Id, string PrivilegeType_Code)
             {
                 var args = new { Privilege_Id, UserDirectory_Id, Principal_Name, PrincipalType_Code, Role_Id, ApplicationGroup_Id, Application_Id, Environment_Id, PrivilegeType_Code };

@@ -12,12 +12,12 @@ namespace Privobex.BuildMaster.Data
         {
             public sealed class Users_GetUser
             {
-                public List<Users> Users { get; set; }
+                public List<Tables.Users> Users { get; set; }
                 public List<UserGroups> UserGroups { get; set; }
             }
             public sealed class Users_GetUsers
             {
-                public List<Users> Users { get; set; }
+                public List<Tables.Users> Users { get; set; }
                 public List<UserGroups> UserGroups { get; set; }
             }
         }
@@ -40,13 +40,13 @@ namespace Privobex.BuildMaster.Data
                 $"SELECT {UserColumns} FROM Users WHERE LOWER(User_Name) = LOWER(@User_Name); " +
                 "SELECT ug.User_Name, ug.Group_Name FROM UserGroups ug WHERE LOWER(ug.User_Name) = LOWER(@User_Name) ORDER BY ug.Group_Name",
                 new { User_Name },
-                g => new Outputs.Users_GetUser { Users = g.Read<Users>().ToList(), UserGroups = g.Read<UserGroups>().ToList() });
+                g => new Outputs.Users_GetUser { Users = g.Read<Tables.Users>().ToList(), UserGroups = g.Read<UserGroups>().ToList() });
 
             public Outputs.Users_GetUsers Users_GetUsers() => this.QueryMultiple(
                 $"SELECT {UserColumns} FROM Users ORDER BY User_Name; " +
                 "SELECT User_Name, Group_Name FROM UserGroups ORDER BY User_Name, Group_Name",
                 null,
-                g => new Outputs.Users_GetUsers { Users = g.Read<Users>().ToList(), UserGroups = g.Read<UserGroups>().ToList() });
+                g => new Outputs.Users_GetUsers { Users = g.Read<Tables.Users>().ToList(), UserGroups = g.Read<UserGroups>().ToList() });
             public Task<Outputs.Users_GetUsers> Users_GetUsersAsync() => Task.Run(() => this.Users_GetUsers());
 
             public List<Groups> Users_GetGroups() => this.Query<Groups>("SELECT Group_Name FROM Groups ORDER BY Group_Name");

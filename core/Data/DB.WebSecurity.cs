@@ -29,8 +29,10 @@ namespace Privobex.BuildMaster.Data
 
             private const string PrivilegesSql =
                 "SELECT p.Privilege_Id, p.UserDirectory_Id, p.Principal_Name, p.PrincipalType_Code, p.Role_Id, r.Role_Name, " +
-                "p.ApplicationGroup_Id, p.Application_Id, p.Environment_Id, p.PrivilegeType_Code " +
+                "p.ApplicationGroup_Id, ag.ApplicationGroup_Name, p.Application_Id, a.Application_Name, p.Environment_Id, e.Environment_Name, p.PrivilegeType_Code " +
                 "FROM Privileges p JOIN Roles r ON r.Role_Id = p.Role_Id " +
+                "LEFT JOIN ApplicationGroups ag ON ag.ApplicationGroup_Id = p.ApplicationGroup_Id LEFT JOIN Applications a ON a.Application_Id = p.Application_Id " +
+                "LEFT JOIN Environments e ON e.Environment_Id = p.Environment_Id " +
                 "WHERE (@UserDirectory_Id IS NULL OR p.UserDirectory_Id = @UserDirectory_Id) AND (@Application_Id IS NULL OR p.Application_Id = @Application_Id) " +
                 "ORDER BY p.Principal_Name, p.Privilege_Id";
 

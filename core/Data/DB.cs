@@ -95,6 +95,9 @@ namespace Privobex.BuildMaster.Data
 
             public static Context Default { get; } = new Context(true, false);
 
+            /// <summary>The command timeout in seconds (null: the provider's default).</summary>
+            public int? Timeout { get; set; }
+
             public void BeginTransaction()
             {
                 if (this.perCall)
@@ -132,16 +135,16 @@ namespace Privobex.BuildMaster.Data
             }
 
             /// <summary>Rows of <paramref name="sql"/>, columns bound to properties by name (any case).</summary>
-            internal List<T> Query<T>(string sql, object args = null) => this.Run((c, t) => c.Query<T>(sql, args, t).AsList());
-            internal Task<List<T>> QueryAsync<T>(string sql, object args = null) => this.RunAsync(async (c, t) => (await c.QueryAsync<T>(sql, args, t).ConfigureAwait(false)).AsList());
-            internal T QueryFirst<T>(string sql, object args = null) => this.Run((c, t) => c.QueryFirstOrDefault<T>(sql, args, t));
-            internal Task<T> QueryFirstAsync<T>(string sql, object args = null) => this.RunAsync((c, t) => c.QueryFirstOrDefaultAsync<T>(sql, args, t));
-            internal T Scalar<T>(string sql, object args = null) => this.Run((c, t) => c.ExecuteScalar<T>(sql, args, t));
-            internal Task<T> ScalarAsync<T>(string sql, object args = null) => this.RunAsync((c, t) => c.ExecuteScalarAsync<T>(sql, args, t));
-            internal int Execute(string sql, object args = null) => this.Run((c, t) => c.Execute(sql, args, t));
-            internal Task<int> ExecuteAsync(string sql, object args = null) => this.RunAsync((c, t) => c.ExecuteAsync(sql, args, t));
+            internal List<T> Query<T>(string sql, object args = null) => this.Run((c, t) => c.Query<T>(sql, args, t, commandTimeout: this.Timeout).AsList());
+            internal Task<List<T>> QueryAsync<T>(string sql, object args = null) => this.RunAsync(async (c, t) => (await c.QueryAsync<T>(sql, args, t, this.Timeout).ConfigureAwait(false)).AsList());
+            internal T QueryFirst<T>(string sql, object args = null) => this.Run((c, t) => c.QueryFirstOrDefault<T>(sql, args, t, this.Timeout));
+            internal Task<T> QueryFirstAsync<T>(string sql, object args = null) => this.RunAsync((c, t) => c.QueryFirstOrDefaultAsync<T>(sql, args, t, this.Timeout));
+            internal T Scalar<T>(string sql, object args = null) => this.Run((c, t) => c.ExecuteScalar<T>(sql, args, t, this.Timeout));
+            internal Task<T> ScalarAsync<T>(string sql, object args = null) => this.RunAsync((c, t) => c.ExecuteScalarAsync<T>(sql, args, t, this.Timeout));
+            internal int Execute(string sql, object args = null) => this.Run((c, t) => c.Execute(sql, args, t, this.Timeout));
+            internal Task<int> ExecuteAsync(string sql, object args = null) => this.RunAsync((c, t) => c.ExecuteAsync(sql, args, t, this.Timeout));
             /// <summary>Several result sets, read in order by <paramref name="read"/>.</summary>
-            internal T QueryMultiple<T>(string sql, object args, Func<SqlMapper.GridReader, T> read) => this.Run((c, t) => { using (var grid = c.QueryMultiple(sql, args, t)) return read(grid); });
+            internal T QueryMultiple<T>(string sql, object args, Func<SqlMapper.GridReader, T> read) => this.Run((c, t) => { using (var grid = c.QueryMultiple(sql, args, t, this.Timeout)) return read(grid); });
 
             public void Dispose()
             {

@@ -5,9 +5,9 @@ namespace Privobex.BuildMaster.Extensibility
     /// application, deployable, execution, environment, server, promotion, server role, release,
     /// build); null where the scope does not apply.
     /// </summary>
-    public sealed class SimpleBuildMasterContext
+    public sealed class SimpleBuildMasterContext : IBuildMasterContext
     {
-        public SimpleBuildMasterContext(int? applicationGroupId = null, int? applicationId = null, int? deployableId = null, int? executionId = null, int? environmentId = null, int? serverId = null, int? promotionId = null, int? serverRoleId = null, int? releaseId = null, int? buildId = null)
+        public SimpleBuildMasterContext(int? applicationGroupId = null, int? applicationId = null, int? deployableId = null, int? executionId = null, int? environmentId = null, int? serverId = null, int? promotionId = null, int? serverRoleId = null, int? releaseId = null, int? buildId = null, int? projectId = null)
         {
             this.ApplicationGroupId = applicationGroupId;
             this.ApplicationId = applicationId;
@@ -19,6 +19,7 @@ namespace Privobex.BuildMaster.Extensibility
             this.ServerRoleId = serverRoleId;
             this.ReleaseId = releaseId;
             this.BuildId = buildId;
+            this.ProjectId = projectId;
         }
 
         public int? ApplicationGroupId { get; }
@@ -31,5 +32,9 @@ namespace Privobex.BuildMaster.Extensibility
         public int? ServerRoleId { get; }
         public int? ReleaseId { get; }
         public int? BuildId { get; }
+        public int? ProjectId { get; }
+        public Rafts.RaftItemId PipelineId => null;
+        public string PipelineStageName => null;
+        public System.Threading.CancellationToken CancellationToken => default;
     }
 }

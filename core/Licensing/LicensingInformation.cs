@@ -48,6 +48,9 @@ namespace Privobex.BuildMaster.Licensing
 
         public static void InvalidateCache() => current = null;
 
+        /// <summary>True when the licence is not valid or is a free edition key (no enterprise features).</summary>
+        public static bool IsFreeEditionOrInvalid => !Current.IsValid || Current.LicenseKey.LicenseType == BuildMasterLicenseType.Free;
+
         /// <summary>The limits of the licence key and whether this installation keeps them.</summary>
         public static IEnumerable<LicensableProperty> EnumerateLicensableProperties()
         {

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.ExecutionEngine;
@@ -23,6 +24,14 @@ namespace Privobex.BuildMaster.Variables
                 foreach (var v in variables)
                     this.variables[v.Key] = v.Value;
             }
+        }
+
+        /// <summary>The context of <paramref name="context"/>'s ids with the variables' values.</summary>
+        public BuildMasterVariableEvaluationContext(IBuildMasterContext context, IEnumerable<BuildMasterVariable> variables)
+            : this(
+                context as SimpleBuildMasterContext ?? new SimpleBuildMasterContext(context?.ApplicationGroupId, context?.ApplicationId, context?.DeployableId, context?.ExecutionId, context?.EnvironmentId, context?.ServerId, context?.PromotionId, context?.ServerRoleId, context?.ReleaseId, context?.BuildId, context?.ProjectId),
+                variables?.Select(v => new KeyValuePair<RuntimeVariableName, RuntimeValue>(v.Name, v.Value)))
+        {
         }
 
         public SimpleBuildMasterContext Context { get; }

@@ -121,6 +121,7 @@ namespace Privobex.Diagnostics
         public static void Warning(string message) => Log(MessageLevel.Warning, message);
         public static void Error(string message) => Log(MessageLevel.Error, message);
         public static void Error(string message, Exception ex) => Log(MessageLevel.Error, message, null, ex?.ToString(), ex);
+        public static void Error(string message, string category, string details, Exception ex = null) => Log(MessageLevel.Error, message, category, details, ex);
     }
 
     /// <summary>

@@ -24,11 +24,20 @@ namespace Privobex.ExecutionEngine
         {
         }
         public ScopedStatementBlock(IEnumerable<Statement> statements)
+            : this(statements, null)
+        {
+        }
+        public ScopedStatementBlock(IEnumerable<Statement> statements, IEnumerable<NamedTemplate> templates)
         {
             this.Statements = (statements ?? Enumerable.Empty<Statement>()).Where(s => s != null).ToList().AsReadOnly();
+            this.Templates = (templates ?? Enumerable.Empty<NamedTemplate>()).ToDictionary(t => t.Name, StringComparer.OrdinalIgnoreCase);
         }
 
         public IReadOnlyList<Statement> Statements { get; }
+        /// <summary>The modules (named templates) the block defines, by name.</summary>
+        public IReadOnlyDictionary<string, NamedTemplate> Templates { get; }
+
+        public void Write(ScriptWriter writer) => writer.WriteBlock(this);
     }
 
     /// <summary>

@@ -61,6 +61,8 @@ namespace Privobex.Licensing
         public BuildMasterLicenseType LicenseType { get; private set; }
         public DateTime? ExpiresDate { get; private set; }
         public int? MaxFullUsers { get; private set; }
+        /// <summary>True when the licence allows LDAP/Active Directory user directories.</summary>
+        public bool Ldap { get; private set; }
     }
 
     /// <summary>

@@ -61,6 +61,8 @@ namespace Privobex.Security
         {
             return GetProvider().CanPerformTask(this.UserInfo, taskId, applicationGroupId, applicationId, environmentId, serverId);
         }
+        public bool CanPerformTask(BuildMasterSecuredTask task, int? applicationGroupId = null, int? applicationId = null, int? environmentId = null, int? serverId = null)
+            => this.CanPerformTask((int)task, applicationGroupId, applicationId, environmentId, serverId);
         public bool CanPerformAnyTask() => GetProvider().CanPerformAnyTask(this.UserInfo);
 
         /// <exception cref="SecuredTaskDeniedException">The user may not perform the task.</exception>
@@ -79,8 +81,16 @@ namespace Privobex.Security
             : base($"User {userName} is not authorized to perform task {(Enum.IsDefined(typeof(BuildMasterSecuredTask), taskId) ? ((BuildMasterSecuredTask)taskId).ToString() : taskId.ToString())}.")
         {
             this.TaskId = taskId;
+            this.UserName = userName;
+        }
+        public SecuredTaskDeniedException(BuildMasterSecuredTask task, string userName)
+            : this(userName, (int)task)
+        {
         }
 
         public int TaskId { get; }
+        public string UserName { get; }
+        /// <summary>The task's name (its number when it has none).</summary>
+        public string SecuredTaskName => Enum.IsDefined(typeof(BuildMasterSecuredTask), this.TaskId) ? ((BuildMasterSecuredTask)this.TaskId).ToString() : this.TaskId.ToString();
     }
 }

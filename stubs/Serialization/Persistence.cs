@@ -39,6 +39,21 @@ namespace Privobex.Serialization
             return result;
         }
 
+        /// <summary>True when the XML is a persisted object of exactly type <typeparamref name="T"/> (not a derived type).</summary>
+        public static bool IsExactType<T>(this string xml)
+        {
+            if (string.IsNullOrWhiteSpace(xml))
+                return false;
+            try
+            {
+                return XElement.Parse(xml).Name.LocalName == typeof(T).FullName;
+            }
+            catch (System.Xml.XmlException)
+            {
+                return false;
+            }
+        }
+
         public static bool TryDeserializeFromPersistedObjectXml<T>(string xml, out T value, bool throwIfUnknownType = false)
         {
             try
@@ -131,6 +146,10 @@ namespace Privobex.Serialization
 
             return obj;
         }
+
+        /// <summary>The properties of <paramref name="type"/> that are persisted; with <paramref name="declaredOnly"/>, only those the type itself declares.</summary>
+        public static IEnumerable<PropertyInfo> GetPersistentProperties(Type type, bool declaredOnly) =>
+            GetPersistedProperties(type).Where(p => !declaredOnly || p.DeclaringType == type);
 
         private static IEnumerable<PropertyInfo> GetPersistedProperties(Type type)
         {

@@ -6,6 +6,17 @@ namespace Privobex.Web
 {
     public static class HttpExtensions
     {
+        /// <summary>True when the client accepts a gzip-compressed response.</summary>
+        public static bool CompressionSupported(this HttpContext context) =>
+            (context.Request.Headers["Accept-Encoding"] ?? string.Empty).IndexOf("gzip", StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>Redirects permanently (301) without throwing and ends the request once the handler returns.</summary>
+        public static void RedirectPermanentAndCompleteRequest(this HttpResponse response, string url)
+        {
+            response.RedirectPermanent(url, false);
+            HttpContext.Current?.ApplicationInstance?.CompleteRequest();
+        }
+
         /// <summary>Redirects without throwing and ends the request once the handler returns.</summary>
         public static void RedirectAndCompleteRequest(this HttpResponse response, string url)
         {

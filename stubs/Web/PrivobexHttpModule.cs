@@ -35,7 +35,7 @@ namespace Privobex.Web
 
         private static void Add(Action<BeginEventHandler, EndEventHandler> add, Func<HttpApplication, Task> step)
         {
-            var helper = new EventHandlerTaskAsyncHelper((s, e) => step((HttpApplication)s));
+            var helper = new EventHandlerTaskAsyncHelper((s, e) => HttpContextFlow.Run(((HttpApplication)s).Context, () => step((HttpApplication)s)));
             add(helper.BeginEventHandler, helper.EndEventHandler);
         }
 
@@ -88,7 +88,7 @@ namespace Privobex.Web
         protected virtual string GetIntegratedAuthenticationUserName(HttpApplication app, string logonUser) => logonUser;
 
         /// <summary>True for handlers whose errors are written as plain text (AJAX calls).</summary>
-        protected virtual bool ShouldWriteExceptionAsText(IHttpHandler handler) => handler is Handlers.IDelegatingHttpHandler;
+        protected virtual bool ShouldWriteExceptionAsText(IHttpHandler handler) => handler is Handlers.IDelegatingHttpHandler d && d.Method != null;
 
         protected static void WriteTextException(HttpResponse response, Exception ex)
         {

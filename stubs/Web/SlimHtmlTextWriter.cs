@@ -16,6 +16,9 @@ namespace Privobex.Web
 
         public override Encoding Encoding => this.inner.Encoding;
 
+        /// <summary>Whether indenting is off; this writer never indents, so it only keeps the setting.</summary>
+        public bool DisableFormatting { get; set; }
+
         public override void Write(char value)
         {
             this.CloseStartTag();

@@ -99,18 +99,20 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
             this.Add("Change Scripts", ChangeScriptsOverviewPage.BuildUrl(exec.Application_Id));
         }
 
-        public void Add(string name, string href)
+        public ApplicationNavigationBanner Add(string name, string href)
         {
             this.BreadcrumbBanner.Breadcrumb.Add(name, href);
+            return this;
         }
         /// <summary>
         /// href is only evaluated when add is true, so a URL that cannot be built for an absent
         /// item is never computed.
         /// </summary>
-        public void Add(string name, Func<string> href, bool add)
+        public ApplicationNavigationBanner Add(string name, Func<string> href, bool add)
         {
             if (add)
                 Add(name, href());
+            return this;
         }
 
         public BreadcrumbBanner BreadcrumbBanner { get; }

@@ -9,12 +9,11 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.Diagnostics;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Handlers;
-using Privobex.Web.Handlers.Data;
 using DT = System.Data;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Controls

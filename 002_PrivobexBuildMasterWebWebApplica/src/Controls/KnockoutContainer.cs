@@ -4,7 +4,7 @@ using System.IO;
 using System.Text;
 using System.Web;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;

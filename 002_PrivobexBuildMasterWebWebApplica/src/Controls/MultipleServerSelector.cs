@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.BuildMaster.Data;
+using Tables = Privobex.BuildMaster.Data.Tables;
 using Privobex.Data;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -7,7 +7,6 @@ using System.Xml.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Licensing;
-using Privobex.BuildMaster.Web.Configuration;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensibility;
 using Privobex.Extensibility.UserDirectories;

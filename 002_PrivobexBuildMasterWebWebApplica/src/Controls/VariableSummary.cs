@@ -19,6 +19,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
     /// </summary>
     internal sealed class VariableSummary : Div
     {
+        public VariableSummary(int? environmentId = null, int? serverId = null, int? serverRoleId = null, int? applicationGroupId = null, int? Application_Id = null)
+            : this(new Privobex.BuildMaster.Extensibility.SimpleBuildMasterContext(applicationGroupId: applicationGroupId, applicationId: Application_Id, environmentId: environmentId, serverId: serverId, serverRoleId: serverRoleId))
+        {
+        }
         public VariableSummary(IBuildMasterContext context)
         {
             this.ID = "variable-summary";

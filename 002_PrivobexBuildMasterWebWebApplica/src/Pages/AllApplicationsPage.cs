@@ -19,6 +19,7 @@ using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
+using ButtonLinks = Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
@@ -58,7 +59,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
 
                 var groupChain = new ApplicationGroupChain(appGroupInfo);
 
-                var ctlAllApplications = new Div { ID = nameof(ctlAllApplications), Class = "all-applications2" };
+                var ctlAllApplications = new Div { ID = "ctlAllApplications", Class = "all-applications2" };
                 var ddlAppGroup = new Select(
                     new Option("any", string.Empty),
                     from a in (from g in appGroupInfo.Values select new { g, name = BuildGroupName(groupChain, g) }).OrderBy(a => a.name)

@@ -12,7 +12,7 @@ using Privobex.Diagnostics;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.PageFree;
-using static Privobex.BuildMaster.Data.Tables;
+using Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers
 {
@@ -40,7 +40,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers
 
                 // Viewing the log at all needs this privilege for the execution's application and
                 // environment.
-                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewServerExecutionEngineLog, appId: rawExec.Application_Id, envId: rawExec.Environment_Id);
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewServerExecutionEngineLog, applicationId: rawExec.Application_Id, environmentId: rawExec.Environment_Id);
 
                 // A missing or unparsable level means 0, so no entries are filtered out.
                 var minimumLevel = AH.ParseInt(context.Request.QueryString["level"]) ?? 0;
@@ -56,7 +56,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers
                     context.Response.ContentType = "text/plain";
                 }
 
-                bool canViewSecuredData = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewServerExecutionData, appId: rawExec.Application_Id, envId: rawExec.Environment_Id);
+                bool canViewSecuredData = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewServerExecutionData, applicationId: rawExec.Application_Id, environmentId: rawExec.Environment_Id);
 
                 // The redaction flag is Yes only for users with the execution data privilege who
                 // ask for every level.

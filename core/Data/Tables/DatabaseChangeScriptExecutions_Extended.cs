@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public DateTime? CanceledOn_Date { get; set; }
         public string CanceledBy_User_Name { get; set; }
         public string CreatedBy_User_Name { get; set; }
-        public int? Application_Id { get; set; }
+        public int Application_Id { get; set; }
         public string Application_Name { get; set; }
         public int? ApplicationGroup_Id { get; set; }
         public int? Release_Id { get; set; }

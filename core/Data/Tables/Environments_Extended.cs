@@ -8,5 +8,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Parent_Environment_Name { get; set; }
         public int? Display_Order { get; set; }
         public bool Active_Indicator { get; set; }
+        public int Servers_Count { get; set; }
     }
 }

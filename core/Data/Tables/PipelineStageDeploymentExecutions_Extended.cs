@@ -1,8 +1,9 @@
 using System;
+using Privobex.BuildMaster.Data;
 
 namespace Privobex.BuildMaster.Data.Tables
 {
-    public sealed class PipelineStageDeploymentExecutions_Extended
+    public sealed class PipelineStageDeploymentExecutions_Extended : IBuildData
     {
         public int Execution_Id { get; set; }
         public string ExecutionMode_Code { get; set; }
@@ -27,5 +28,7 @@ namespace Privobex.BuildMaster.Data.Tables
         public string Environment_Name { get; set; }
         public string Pipeline_Name { get; set; }
         public string PipelineStage_Name { get; set; }
+        public int? Promotion_Id { get; set; }
+        int IBuildData.Build_Id => this.Build_Id.GetValueOrDefault();
     }
 }

@@ -1,8 +1,9 @@
 using System;
+using Privobex.BuildMaster.Data;
 
 namespace Privobex.BuildMaster.Data.Tables
 {
-    public sealed class PipelineStageTargetExecutions_Extended
+    public sealed class PipelineStageTargetExecutions_Extended : IBuildData
     {
         public int Execution_Id { get; set; }
         public string ExecutionMode_Code { get; set; }
@@ -30,5 +31,10 @@ namespace Privobex.BuildMaster.Data.Tables
         public string PipelineStage_Name { get; set; }
         public string Plan_Name { get; set; }
         public int? PipelineStageTarget_Index { get; set; }
+        public int? Promotion_Id { get; set; }
+        int IBuildData.Build_Id => this.Build_Id.GetValueOrDefault();
+        public DateTime CreatedOn_Date { get; set; }
+        public string PromotionStatus_Name { get; set; }
+        public DateTime? Promoted_Date { get; set; }
     }
 }

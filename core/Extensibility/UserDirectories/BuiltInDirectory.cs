@@ -55,11 +55,33 @@ namespace Privobex.BuildMaster.Extensibility.UserDirectories
             return new BuiltInUser(row, data.UserGroups.Select(g => g.Group_Name));
         }
 
+        public override IEnumerable<IUserDirectoryPrincipal> FindPrincipals(string searchTerm)
+        {
+            var term = searchTerm ?? string.Empty;
+            var data = DB.Users_GetUsers();
+            foreach (var row in data.Users.Where(u => Contains(u.User_Name, term) || Contains(u.Display_Name, term)))
+                yield return new BuiltInUser(row, data.UserGroups.Where(g => string.Equals(g.User_Name, row.User_Name, StringComparison.OrdinalIgnoreCase)).Select(g => g.Group_Name));
+            foreach (var row in DB.Users_GetGroups().Where(g => Contains(g.Group_Name, term)))
+                yield return new BuiltInGroup(row.Group_Name);
+        }
+
+        private static bool Contains(string value, string term) => value != null && value.IndexOf(term, StringComparison.OrdinalIgnoreCase) >= 0;
+
+        /// <summary>Stores the PBKDF2 hash of <paramref name="password"/> with a new salt for the user.</summary>
+        public static void SetPassword(string userName, string password)
+        {
+            using (var pbkdf = new Rfc2898DeriveBytes(password, 10, 10000))
+            {
+                var hash = pbkdf.GetBytes(20);
+                DB.Users_SetPassword(userName, hash, pbkdf.Salt);
+            }
+        }
+
         private sealed class BuiltInUser : IUserDirectoryUser
         {
             private readonly HashSet<string> groups;
 
-            public BuiltInUser(Users row, IEnumerable<string> groups)
+            public BuiltInUser(Data.Tables.Users row, IEnumerable<string> groups)
             {
                 this.Name = row.User_Name;
                 this.DisplayName = row.Display_Name;

@@ -48,9 +48,9 @@ namespace Privobex.BuildMaster.Web.Security
 
         public void InvalidateCache() => this.cached = null;
 
-        private static bool Covers(int? privilegeScope, int? requested) => privilegeScope == null || privilegeScope == requested;
+        internal static bool Covers(int? privilegeScope, int? requested) => privilegeScope == null || privilegeScope == requested;
 
-        private static bool AppliesTo(PrivilegeTasks p, IUserDirectoryUser user)
+        internal static bool AppliesTo(PrivilegeTasks p, IUserDirectoryUser user)
         {
             if (p.PrincipalType_Code == "U")
                 return string.Equals(p.Principal_Name, user.Name, StringComparison.OrdinalIgnoreCase);
@@ -72,7 +72,7 @@ namespace Privobex.BuildMaster.Web.Security
         {
             public Cached()
             {
-                int directoryId = BuildMasterConfig.Web.UserDirectoryId ?? 1;
+                int directoryId = BuildMasterConfig.Web.UserDirectoryId;
                 this.Directory = new Lazy<UserDirectory>(() => Factory.CreateUserDirectory(directoryId), System.Threading.LazyThreadSafetyMode.PublicationOnly);
                 this.Privileges = new Lazy<List<PrivilegeTasks>>(() => DB.Security_GetPrivilegeTasks(directoryId), System.Threading.LazyThreadSafetyMode.PublicationOnly);
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Web;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Security;
@@ -37,6 +38,9 @@ namespace Privobex.BuildMaster.Web.Security
         {
             UserContext.Current.ValidatePrivileges((int)task, applicationGroupId, applicationId, environmentId, serverId);
         }
+
+        /// <summary>Whether the current user may perform each of the tasks, in order.</summary>
+        public static IEnumerable<bool> CanPerformTasks(IEnumerable<ScopedTask> tasks) => UserContext.Current.CanPerformTasks(tasks);
 
         /// <summary>Forgets the cached user directory and privileges, so they are read again.</summary>
         public static void InvalidateCache() => UserContext.InvalidateCache();

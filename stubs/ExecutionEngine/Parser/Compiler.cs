@@ -36,7 +36,8 @@ namespace Privobex.ExecutionEngine.Parser
             var parser = new ScriptParser(text ?? string.Empty);
             try
             {
-                return new ScriptProcessorOutput(new ScopedStatementBlock(parser.ParseStatements(true)), null);
+                var statements = parser.ParseStatements(true);
+                return new ScriptProcessorOutput(new ScopedStatementBlock(statements, parser.Templates), null);
             }
             catch (ScriptSyntaxException ex)
             {
@@ -64,6 +65,9 @@ namespace Privobex.ExecutionEngine.Parser
             private int pos;
 
             public ScriptParser(string text) => this.text = text;
+
+            /// <summary>The modules (module Name&lt;$a, $b = x, out $c&gt; { ... }) read so far.</summary>
+            public List<NamedTemplate> Templates { get; } = new List<NamedTemplate>();
 
             private bool AtEnd => this.pos >= this.text.Length;
             private char Peek => this.AtEnd ? '\0' : this.text[this.pos];
@@ -116,9 +120,40 @@ namespace Privobex.ExecutionEngine.Parser
                         return new AwaitStatement(ProcessedString.Unquote(this.ReadUntilSemicolon()));
                     case "else":
                         throw this.Error("else without if.");
+                    case "module":
+                        this.Templates.Add(this.ParseModule());
+                        return null;
                     default:
                         return this.ParseAction(word);
                 }
+            }
+
+            private NamedTemplate ParseModule()
+            {
+                this.SkipTrivia();
+                var name = this.ReadWord();
+                if (name.Length == 0)
+                    throw this.Error("Expected a module name.");
+                var header = this.ReadHeader("module " + name).Trim();
+                var parameters = new List<TemplateArgumentInfo>();
+                if (header.Length > 0)
+                {
+                    if (!header.StartsWith("<") || !header.EndsWith(">"))
+                        throw this.Error($"Expected module {name}<$parameters> {{ ... }}.");
+                    foreach (var raw in ProcessedString.SplitTopLevel(header.Substring(1, header.Length - 2), ','))
+                    {
+                        var p = raw.Trim();
+                        if (p.Length == 0)
+                            continue;
+                        bool isOutput = p.StartsWith("out ", StringComparison.OrdinalIgnoreCase);
+                        if (isOutput)
+                            p = p.Substring(4).Trim();
+                        int equals = p.IndexOf('=');
+                        var variable = RuntimeVariableName.TryParse((equals < 0 ? p : p.Substring(0, equals)).Trim()) ?? throw this.Error($"Invalid module parameter {raw.Trim()}.");
+                        parameters.Add(new TemplateArgumentInfo(variable.ToString(), equals < 0 ? null : ProcessedString.Unquote(p.Substring(equals + 1)), isOutput));
+                    }
+                }
+                return new NamedTemplate(name, parameters, this.ParseBlock());
             }
 
             private ScopedStatementBlock ParseBlock()

@@ -24,6 +24,15 @@ namespace Privobex.Extensibility.UserDirectories
         /// <summary>The named user when <paramref name="password"/> is theirs; otherwise null.</summary>
         public abstract IUserDirectoryUser TryGetAndValidateUser(string userName, string password);
 
+        /// <summary>What the directory is, for messages and lists (its type's name unless it says more).</summary>
+        public virtual Privobex.Documentation.RichDescription GetDescription() => new Privobex.Documentation.RichDescription(this.GetType().Name);
+
+        /// <summary>Messages the directory logs while it searches (the directory editors show them).</summary>
+        public event EventHandler<Privobex.Diagnostics.LogMessageEventArgs> MessageLogged;
+
+        /// <summary>The users and groups whose names contain <paramref name="searchTerm"/>; none unless the directory can search.</summary>
+        public virtual System.Collections.Generic.IEnumerable<IUserDirectoryPrincipal> FindPrincipals(string searchTerm) => new IUserDirectoryPrincipal[0];
+
         /// <summary>
         /// The user of a Windows logon name ("DOMAIN\user" or "user@domain"), or null.
         /// </summary>

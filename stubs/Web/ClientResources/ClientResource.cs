@@ -28,8 +28,8 @@ namespace Privobex.Web.ClientResources
         /// <summary>The file under the web folder, else a resource embedded in the assembly.</summary>
         public Stream Open(ClientResourceManager manager)
         {
-            var physical = HostingEnvironment.MapPath("~" + this.Path.Split('?')[0]);
-            if (physical != null && File.Exists(physical))
+            var physical = WebFiles.Find(this.Path);
+            if (physical != null)
                 return File.OpenRead(physical);
             return ClientResourceManager.OpenEmbedded(this.Assembly ?? typeof(ClientResource).Assembly, this.Path.Split('?')[0]) ?? throw new FileNotFoundException("Client resource not found.", this.Path);
         }
@@ -57,6 +57,14 @@ namespace Privobex.Web.ClientResources
         public StylesheetResource(Assembly assembly, string path, params ClientResource[] dependencies) : base(assembly, path, dependencies) { }
 
         public override void WriteTag(SlimHtmlTextWriter writer) => writer.Write("<link rel=\"stylesheet\" type=\"text/css\" href=\"" + HttpUtility.HtmlAttributeEncode(this.Path) + "\" />");
+    }
+
+    /// <summary>Resources included together; it writes no tag of its own.</summary>
+    public sealed class ClientResourceGroup : ClientResource
+    {
+        public ClientResourceGroup(params ClientResource[] resources) : base("group:" + System.Guid.NewGuid().ToString("N") + ":" + string.Join("+", System.Linq.Enumerable.Select(resources, r => r.Path)), resources)
+        {
+        }
     }
 
     /// <summary>The resources a page includes, each once, dependencies first.</summary>
@@ -93,20 +101,48 @@ namespace Privobex.Web.ClientResources
         }
     }
 
-    /// <summary>The outside client libraries (from npm, copied to the web folder by the build).</summary>
-    public static class PrivobexLibCR
+    /// <summary>
+    /// The outside client libraries (from npm, copied to the web folder by the build). The framework's
+    /// own resources (PrivobexLibWebCR) derive from this class, so both names reach these; a
+    /// "using static" of either brings in only the members it declares, so no name is imported twice.
+    /// </summary>
+    public class PrivobexLibCR
     {
-        public static ClientResource jquery => PrivobexLibWebCR.jquery;
+        protected PrivobexLibCR()
+        {
+        }
+
+        public static ClientResource jquery { get; } = new JavascriptResource("/Resources/jquery/jquery.min.js");
         public static ClientResource knockout { get; } = new JavascriptResource("/Resources/knockout/knockout-latest.js");
-        public static ClientResource jqui { get; } = new JavascriptResource("/Resources/jquery-ui/jquery-ui.min.js", PrivobexLibWebCR.jquery);
-        public static ClientResource select2 { get; } = new JavascriptResource("/Resources/select2/js/select2.min.js", PrivobexLibWebCR.jquery, new StylesheetResource("/Resources/select2/css/select2.min.css"));
+        public static ClientResource jqui { get; } = new JavascriptResource("/Resources/jquery-ui/jquery-ui.min.js", jquery);
+        /// <summary>jQuery UI's core; the bundle from npm holds it (so it is the same script as <see cref="jqui"/>).</summary>
+        public static ClientResource jqui_core => jqui;
+        public static ClientResource select2 { get; } = new JavascriptResource("/Resources/select2/js/select2.min.js", jquery, new StylesheetResource("/Resources/select2/css/select2.min.css"));
+        /// <summary>The jQuery timepicker (npm package "timepicker").</summary>
+        public static ClientResource jquery_timepicker { get; } = new JavascriptResource("/Resources/timepicker/jquery.timepicker.min.js", jquery, new StylesheetResource("/Resources/timepicker/jquery.timepicker.min.css"));
     }
 
-    public static class PrivobexLibWebCR
+    public class PrivobexLibWebCR : PrivobexLibCR
     {
-        public static ClientResource jquery { get; } = new JavascriptResource("/Resources/jquery/jquery.min.js");
-        public static ClientResource knockout => PrivobexLibCR.knockout;
+        protected PrivobexLibWebCR()
+        {
+        }
+
         /// <summary>The page framework's script: postbacks, modal dialogs and action calls.</summary>
         public static ClientResource privobexweb { get; } = new JavascriptResource(typeof(PrivobexLibWebCR).Assembly, PrivobexWebScript.Path);
+        /// <summary>Action hyperlinks (links that call an action handler): the framework's script does them.</summary>
+        public static ClientResource inedojq_actionhyperlink => privobexweb;
+        /// <summary>The general page helpers: the framework's script does them.</summary>
+        public static ClientResource AH => privobexweb;
+        /// <summary>Knockout for pages whose scripts open modal dialogs (the framework's script opens them).</summary>
+        public static ClientResource knockout_modal { get; } = new ClientResourceGroup(knockout, privobexweb);
+        /// <summary>Knockout for pages that reorder items (they move items with buttons, so knockout is all they need).</summary>
+        public static ClientResource ah_kodragdrop { get; } = new ClientResourceGroup(knockout);
+        /// <summary>Dialogs in an iframe: the framework's script opens them.</summary>
+        public static ClientResource inedojq_frameddialog => privobexweb;
+        /// <summary>The code editor: the pages edit code in a plain text area, so it needs no script of its own.</summary>
+        public static ClientResource ace { get; } = new ClientResourceGroup();
+        /// <summary>The code editor's dark theme (see <see cref="ace"/>).</summary>
+        public static ClientResource ace_dark_theme { get; } = new ClientResourceGroup();
     }
 }

@@ -23,24 +23,42 @@ var PrivobexWeb = (function () {
         form.submit();
         return false;
     }
-    function openModal(url) {
+    var modalRedirect = null;
+    function raiseEvent(target, name, argument) {
+        var form = document.getElementById('__pageForm');
+        var values = { __eventTarget: target, __eventName: name, __eventArgument: argument == null ? '' : argument };
+        for (var k in values) {
+            var input = document.createElement('input');
+            input.type = 'hidden'; input.name = k; input.value = values[k];
+            form.appendChild(input);
+        }
+        document.getElementById('__postback').value = '';
+        form.submit();
+        return false;
+    }
+    function openModal(url, width, height, redirect) {
+        modalRedirect = redirect || null;
         var overlay = document.createElement('div');
         overlay.id = 'privobex-modal';
         overlay.setAttribute('style', 'position:fixed;left:0;top:0;right:0;bottom:0;background:rgba(0,0,0,.4);z-index:1000;');
         var frame = document.createElement('iframe');
         frame.src = url;
-        frame.setAttribute('style', 'position:absolute;left:10%;top:8%;width:80%;height:80%;border:0;background:#fff;');
+        var w = width ? width + 'px' : '80%', h = height ? height + 'px' : '80%';
+        frame.setAttribute('style', 'position:absolute;left:50%;top:50%;transform:translate(-50%,-50%);width:' + w + ';height:' + h + ';border:0;background:#fff;');
         overlay.appendChild(frame);
         document.body.appendChild(overlay);
         return false;
     }
-    function modalClosed() {
+    function modalClosed(url, refresh) {
         var overlay = document.getElementById('privobex-modal');
         if (overlay) overlay.parentNode.removeChild(overlay);
-        window.location.reload();
+        if (refresh === false && !url) return;
+        url = url || modalRedirect;
+        if (url) window.location.href = url; else window.location.reload();
     }
-    function closeModal() {
-        if (window.parent && window.parent !== window && window.parent.PrivobexWeb) window.parent.PrivobexWeb.modalClosed();
+    function closeModal(url, refresh) {
+        if (window.parent && window.parent !== window && window.parent.PrivobexWeb) window.parent.PrivobexWeb.modalClosed(url, refresh);
+        else if (url) window.location.href = url;
         else window.history.back();
         return false;
     }
@@ -48,7 +66,7 @@ var PrivobexWeb = (function () {
         var msg = link.getAttribute('data-confirm');
         if (msg && !window.confirm(msg)) return false;
         var args = JSON.parse(link.getAttribute('data-action-args') || '{}');
-        post(link.getAttribute('data-action-url'), args, function () { window.location.reload(); });
+        post(link.getAttribute('data-action-url'), args, function () { var r = link.getAttribute('data-redirect'); if (r) window.location.href = r; else window.location.reload(); });
         return false;
     }
     function ajaxRender() {
@@ -58,7 +76,24 @@ var PrivobexWeb = (function () {
         })(els[i]);
     }
     if (document.readyState === 'loading') document.addEventListener('DOMContentLoaded', ajaxRender); else ajaxRender();
-    return { post: post, postBack: postBack, openModal: openModal, closeModal: closeModal, modalClosed: modalClosed, action: action };
+    function autoComplete(input) {
+        var list = document.getElementById(input.id + '_values');
+        var values = { __autocomplete: input.getAttribute('data-autocomplete'), term: input.value };
+        var form = document.getElementById('__pageForm');
+        for (var i = 0; form && i < form.elements.length; i++) {
+            var e = form.elements[i];
+            if (e.name && e.name !== '__postback' && !(e.type === 'checkbox' && !e.checked)) values[e.name] = e.value;
+        }
+        post(window.location.href, values, function (status, text) {
+            if (status !== 200 || !list) return;
+            list.innerHTML = '';
+            JSON.parse(text).forEach(function (v) { var o = document.createElement('option'); o.value = v; list.appendChild(o); });
+        });
+    }
+    document.addEventListener('input', function (e) {
+        if (e.target && e.target.getAttribute && e.target.getAttribute('data-autocomplete')) autoComplete(e.target);
+    });
+    return { raiseEvent: raiseEvent, post: post, postBack: postBack, openModal: openModal, closeModal: closeModal, modalClosed: modalClosed, action: action };
 })();
 ";
     }

@@ -23,8 +23,36 @@ namespace Privobex.Web.Controls
         Loading,
         Pending,
         Executing,
+        Processing,
         Failed,
-        Complete
+        Complete,
+        None,
+        Remark,
+        Info,
+        Working,
+        User,
+        Deleted,
+        Unknown,
+        InfoAlt,
+        Canceled,
+        NotApplicable,
+        Progress,
+        Secondary,
+        ProcessCompleted,
+        ProcessStarted,
+        NeutralInfo,
+        OK,
+        Other,
+        Idle,
+        Inactive,
+        Normal,
+        Drifted,
+        Tip,
+        Danger,
+        Status,
+        Plain,
+        Default,
+        Cancelled
     }
 
     /// <summary>A short status line; its type is written as a CSS class.</summary>
@@ -40,7 +68,10 @@ namespace Privobex.Web.Controls
         public static InfoBlock Error(params object[] content) => new InfoBlock(content) { BlockType = InfoBlockType.Error };
         public static InfoBlock Warning(params object[] content) => new InfoBlock(content) { BlockType = InfoBlockType.Warning };
         public static InfoBlock Success(params object[] content) => new InfoBlock(content) { BlockType = InfoBlockType.Success };
+        public static InfoBlock Drifted(params object[] content) => new InfoBlock(content) { BlockType = InfoBlockType.Drifted };
+        public static InfoBlock Info(params object[] content) => new InfoBlock(content) { BlockType = InfoBlockType.Info };
         public static InfoBlock Pending(params object[] content) => new InfoBlock(content) { BlockType = InfoBlockType.Pending };
+        public static InfoBlock Unknown(params object[] content) => new InfoBlock(content) { BlockType = InfoBlockType.Unknown };
         public static InfoBlock Executing(params object[] content) => new InfoBlock(content) { BlockType = InfoBlockType.Executing };
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
@@ -71,7 +102,11 @@ namespace Privobex.Web.Controls
         public StyledTableRow(params object[] content) : base("tr")
         {
             foreach (var c in content ?? new object[0])
-                this.Controls.Add(c is StyledTableCell || c is Td || c is Th ? (ISimpleControl)c : new StyledTableCell(c));
+            {
+                // a null item makes no cell (a column left out)
+                if (c != null)
+                    this.Controls.Add(c is StyledTableCell || c is Td || c is Th ? (ISimpleControl)c : new StyledTableCell(c));
+            }
         }
 
         public ControlCollection Cells => this.Controls;
@@ -84,6 +119,30 @@ namespace Privobex.Web.Controls
             foreach (var h in headings)
                 this.Controls.Add(new Th(h));
         }
+        /// <summary>Each item that is not already a header cell becomes one; a null item makes no cell.</summary>
+        public StyledTableHeaderRow(params object[] headings) : base("tr")
+        {
+            foreach (var h in headings ?? new object[0])
+            {
+                if (h != null)
+                    this.Controls.Add(h is StyledTableHeaderCell || h is Th ? (ISimpleControl)h : new Th(h));
+            }
+        }
+
+        public ControlCollection Cells => this.Controls;
+    }
+
+    public class StyledTableHeaderCell : Element
+    {
+        public StyledTableHeaderCell(params object[] content) : base("th", content)
+        {
+        }
+
+        public int? ColumnSpan
+        {
+            get => AH.ParseInt(this.Attributes.TryGetValue("colspan", out var c) ? c : null);
+            set => this.Attributes["colspan"] = value?.ToString();
+        }
     }
 
     public class StyledTableCell : Element
@@ -92,10 +151,22 @@ namespace Privobex.Web.Controls
         {
         }
 
-        public int? Width
+        /// <summary>The cell's width: pixels (an int) or a percentage (CssUnit.Percentage).</summary>
+        public CssUnit? Width
         {
-            get => AH.ParseInt(this.Attributes.TryGetValue("width", out var w) ? w : null);
-            set => this.Attributes["width"] = value?.ToString();
+            get => this.width;
+            set
+            {
+                this.width = value;
+                this.Attributes["width"] = value?.ToString();
+            }
+        }
+        private CssUnit? width;
+
+        public int? ColumnSpan
+        {
+            get => AH.ParseInt(this.Attributes.TryGetValue("colspan", out var c) ? c : null);
+            set => this.Attributes["colspan"] = value?.ToString();
         }
     }
 
@@ -118,15 +189,6 @@ namespace Privobex.Web.Controls
         }
     }
 
-    public static class JavaScript
-    {
-        /// <summary>Writes the value as JSON (safe inside a script element).</summary>
-        public static void WriteJson(TextWriter writer, object value)
-        {
-            writer.Write(JsonConvert.SerializeObject(value, new JsonSerializerSettings { StringEscapeHandling = StringEscapeHandling.EscapeHtml }));
-        }
-    }
-
     /// <summary>
     /// A call of an [AjaxMethod] static method with its arguments, made by a link's click: the
     /// browser posts to the method's URL (see DynamicHttpHandling) with the arguments as form
@@ -145,8 +207,13 @@ namespace Privobex.Web.Controls
 
         public static ActionHandlerDirective Create(Action method) => new ActionHandlerDirective(method);
         public static ActionHandlerDirective Create<T>(Action<T> method, T arg) => new ActionHandlerDirective(method, arg);
+        public static ActionHandlerDirective Create<T1, T2>(Action<T1, T2> method, T1 arg1, T2 arg2) => new ActionHandlerDirective(method, arg1, arg2);
         public static ActionHandlerDirective CreateAsync(Func<Task> method) => new ActionHandlerDirective(method);
         public static ActionHandlerDirective CreateAsync<T>(Func<T, Task> method, T arg) => new ActionHandlerDirective(method, arg);
+        public static ActionHandlerDirective Create<T1, T2, T3>(Action<T1, T2, T3> method, T1 arg1, T2 arg2, T3 arg3) => new ActionHandlerDirective(method, arg1, arg2, arg3);
+        public static ActionHandlerDirective Create<T1, T2, T3, T4>(Action<T1, T2, T3, T4> method, T1 arg1, T2 arg2, T3 arg3, T4 arg4) => new ActionHandlerDirective(method, arg1, arg2, arg3, arg4);
+        public static ActionHandlerDirective CreateAsync<T1, T2>(Func<T1, T2, Task> method, T1 arg1, T2 arg2) => new ActionHandlerDirective(method, arg1, arg2);
+        public static ActionHandlerDirective CreateAsync<T1, T2, T3>(Func<T1, T2, T3, Task> method, T1 arg1, T2 arg2, T3 arg3) => new ActionHandlerDirective(method, arg1, arg2, arg3);
 
         internal void WriteDataAttributes(Element element)
         {
@@ -168,15 +235,24 @@ namespace Privobex.Web.Controls
         {
             this.Action = action;
         }
+        public ActionHyperLink() : base("#", new object[0])
+        {
+        }
 
-        public ActionHandlerDirective Action { get; }
+        public ActionHandlerDirective Action { get; private set; }
+        public ActionHandlerDirective ActionHandler { get => this.Action; set => this.Action = value; }
         public string ConfirmationMessage { get; set; }
         public bool RefreshOnClose { get; set; }
-        public ISimpleControl UpdateOnClose { get; set; }
+        /// <summary>What to show again after the action or dialog (a control or a PartialRenderDirective); the page is reloaded.</summary>
+        public object UpdateOnClose { get; set; }
+        /// <summary>Where the browser goes once the action has run (instead of reloading).</summary>
+        public string RedirectToOnClose { get; set; }
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
             this.Action.WriteDataAttributes(this);
+            if (this.RedirectToOnClose != null)
+                this.Attributes["data-redirect"] = this.RedirectToOnClose;
             this.Attributes["onclick"] = "return PrivobexWeb.action(this);";
             if (this.ConfirmationMessage != null)
                 this.Attributes["data-confirm"] = this.ConfirmationMessage;
@@ -184,13 +260,6 @@ namespace Privobex.Web.Controls
         }
     }
 
-    public class ActionButtonLink : ActionHyperLink
-    {
-        public ActionButtonLink(ActionHandlerDirective action, params object[] content) : base(action, content)
-        {
-            this.Classes.Add("button");
-        }
-    }
 
     /// <summary>A link that opens its URL in a modal dialog (an iframe); closing it reloads this page.</summary>
     public class ModalHyperLink : A
@@ -198,16 +267,32 @@ namespace Privobex.Web.Controls
         public ModalHyperLink() : base()
         {
         }
+        /// <summary>A link whose content is the text.</summary>
+        public ModalHyperLink(string url, string text) : base(url, (object)text)
+        {
+        }
+        /// <summary>A link with the given content (its Href set apart).</summary>
+        public ModalHyperLink(params object[] content) : base(content)
+        {
+        }
         public ModalHyperLink(string href, params object[] content) : base(href, content)
+        {
+        }
+        /// <summary>A link around <paramref name="content"/>; its Href is set afterwards.</summary>
+        public ModalHyperLink(ISimpleControl content) : base(null, content)
         {
         }
 
         public bool RefreshOnClose { get; set; }
-        public ISimpleControl UpdateOnClose { get; set; }
+        /// <summary>What to show again after the action or dialog (a control or a PartialRenderDirective); the page is reloaded.</summary>
+        public object UpdateOnClose { get; set; }
+        /// <summary>Size of the dialog in pixels; 0 leaves the default size.</summary>
+        public int ModalWidth { get; set; }
+        public int ModalHeight { get; set; }
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
-            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href);";
+            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, " + this.ModalWidth + ", " + this.ModalHeight + ");";
             base.WriteAttributes(writer);
         }
     }
@@ -224,10 +309,13 @@ namespace Privobex.Web.Controls
 
         public string Url { get; }
         public ISimpleControl LoadingContent { get; set; }
+        /// <summary>Values the method reads from the request's query string.</summary>
+        public IDictionary<string, string> QueryStringArguments { get; } = new Dictionary<string, string>();
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
-            this.Attributes["data-ajax-render"] = this.Url;
+            var query = string.Join("&", System.Linq.Enumerable.Select(this.QueryStringArguments, a => Uri.EscapeDataString(a.Key) + "=" + Uri.EscapeDataString(a.Value ?? string.Empty)));
+            this.Attributes["data-ajax-render"] = query.Length == 0 ? this.Url : this.Url + "?" + query;
             base.WriteAttributes(writer);
         }
 

@@ -20,7 +20,24 @@ namespace Privobex.Web.Controls
     /// <summary>A control that always needs an id (or never, when false).</summary>
     public interface IMandatoryClientIdPolicyContainer
     {
+        string ID { get; set; }
         bool? IsIdRequired { get; }
+    }
+
+    /// <summary>
+    /// A control that handles events its script raises (PrivobexWeb.raiseEvent: a postback naming the
+    /// control's id, the event and an argument), after the posted values are bound.
+    /// </summary>
+    public interface ISimpleEventProcesser
+    {
+        System.Threading.Tasks.Task ProcessEventAsync(string eventName, string eventArgument);
+    }
+
+    /// <summary>A control that takes the values posted under its key (a name it sets on its inputs).</summary>
+    public interface ISimplePostControl
+    {
+        string Key { get; set; }
+        void SetValues(string[] values);
     }
 
     /// <summary>Marks a control written in code (no markup); informational only.</summary>
@@ -80,7 +97,8 @@ namespace Privobex.Web.Controls
         public LiteralHtml() : this(null, false)
         {
         }
-        public LiteralHtml(string text, bool htmlEncode = false)
+        /// <param name="otherControlsAreEncoded">Says that the text is HTML already (informational; raw HTML is written as it is).</param>
+        public LiteralHtml(string text, bool htmlEncode = false, bool otherControlsAreEncoded = false)
         {
             this.Text = text;
             this.HtmlEncode = htmlEncode;
@@ -88,20 +106,24 @@ namespace Privobex.Web.Controls
 
         public string Text { get; set; }
         public bool HtmlEncode { get; set; }
+        public bool Visible { get; set; } = true;
 
         public void WriteHtml(SlimHtmlTextWriter writer)
         {
-            if (this.Text != null)
+            if (this.Text != null && this.Visible)
                 writer.Write(this.HtmlEncode ? HttpUtility.HtmlEncode(this.Text) : this.Text);
         }
 
         public override string ToString() => this.HtmlEncode ? HttpUtility.HtmlEncode(this.Text) : this.Text;
+
+        /// <summary>The text as raw HTML.</summary>
+        public static explicit operator LiteralHtml(string html) => new LiteralHtml(html, false);
     }
 
     /// <summary>
     /// An HTML element with attributes and children. A null tag name writes only the children.
     /// </summary>
-    public class Element : ISimpleControl
+    public class Element : ISimpleElement, IEnumerable
     {
         private string id;
 
@@ -114,9 +136,15 @@ namespace Privobex.Web.Controls
         public string TagName { get; protected set; }
         public ControlCollection Controls { get; } = new ControlCollection();
         public IDictionary<string, string> Attributes { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-        public ICollection<string> Classes { get; } = new List<string>();
+        public List<string> Classes { get; } = new List<string>();
         public bool Visible { get; set; } = true;
         public string Style { get; set; }
+        /// <summary>The element's tooltip (its title attribute).</summary>
+        public string Title
+        {
+            get => this.Attributes.TryGetValue("title", out var t) ? t : null;
+            set => this.Attributes["title"] = value;
+        }
         /// <summary>When true an id is always written; otherwise only when set or used.</summary>
         public bool IsIdRequired { get; set; }
 
@@ -142,6 +170,17 @@ namespace Privobex.Web.Controls
             }
         }
 
+        /// <summary>Replaces the children with the HTML (written as it is).</summary>
+        public string InnerHtml
+        {
+            get => string.Concat(this.Controls.OfType<LiteralHtml>().Select(l => l.ToString()));
+            set
+            {
+                this.Controls.Clear();
+                this.Controls.Add(new LiteralHtml(value, false));
+            }
+        }
+
         /// <summary>Replaces the children with the HTML-encoded text.</summary>
         public string InnerText
         {
@@ -153,8 +192,28 @@ namespace Privobex.Web.Controls
             }
         }
 
+        /// <summary>Adds content as children (so an element takes a collection initializer).</summary>
+        public void Add(object content) => this.Controls.AddRange(content);
+        IEnumerator IEnumerable.GetEnumerator() => this.Controls.GetEnumerator();
+
         /// <summary>The page being processed in this request.</summary>
         public SimplePageBase Page => SimplePageBase.Current;
+
+        private bool initialized;
+
+        /// <summary>
+        /// Runs once, after the page has made its controls and before any is written (and before
+        /// posted values are bound); a control may add its children here.
+        /// </summary>
+        protected virtual System.Threading.Tasks.Task InitializeAsync() => System.Threading.Tasks.Task.CompletedTask;
+
+        internal async System.Threading.Tasks.Task EnsureInitializedAsync()
+        {
+            if (this.initialized)
+                return;
+            this.initialized = true;
+            await this.InitializeAsync();
+        }
 
         /// <summary>Client resources (scripts, stylesheets) this control needs.</summary>
         protected virtual IEnumerable<ClientResource> GetClientResources() => Enumerable.Empty<ClientResource>();
@@ -216,9 +275,10 @@ namespace Privobex.Web.Controls
     public static class AhControls
     {
         public static void AddLiteral(ControlCollection controls, string html) => controls.AddLiteral(html);
+        public static void Add(ControlCollection controls, params object[] content) => controls.Add(content);
 
         /// <summary>Yields the items with a separator made by <paramref name="separator"/> between each two.</summary>
-        public static IEnumerable<ISimpleControl> Interleave<T>(IEnumerable<T> items, Func<ISimpleControl> separator) where T : ISimpleControl
+        public static IEnumerable<ISimpleControl> Interleave<T>(this IEnumerable<T> items, Func<ISimpleControl> separator) where T : ISimpleControl
         {
             bool first = true;
             foreach (var item in items)
@@ -230,12 +290,32 @@ namespace Privobex.Web.Controls
             }
         }
 
+        /// <summary>Makes the link open its URL in a modal dialog (closing it reloads the page); returns the link.</summary>
+        public static T ToModalLink<T>(this T link, object updateOnClose = null) where T : Privobex.Web.Controls.SimpleHtml.A
+        {
+            link.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href);";
+            return link;
+        }
+
         public static string RenderToString(ISimpleControl control)
         {
             using (var sw = new StringWriter())
             {
                 control.WriteHtml(new SlimHtmlTextWriter(sw));
                 return sw.ToString();
+            }
+        }
+
+        /// <summary>Initializes the controls and, after each, its children (those it added included).</summary>
+        internal static async System.Threading.Tasks.Task InitializeTreeAsync(IEnumerable<ISimpleControl> controls)
+        {
+            foreach (var c in controls.ToList())
+            {
+                if (c is Element e)
+                {
+                    await e.EnsureInitializedAsync();
+                    await InitializeTreeAsync(e.Controls);
+                }
             }
         }
 
@@ -258,6 +338,21 @@ namespace Privobex.Web.Controls
     {
         /// <summary>Writes any control's HTML (also those whose WriteHtml is protected).</summary>
         public static void WriteHtml(this ISimpleControl control, SlimHtmlTextWriter writer) => control.WriteHtml(writer);
+
+        /// <summary>Adds the text (HTML-encoded) to the element's content; returns the element.</summary>
+        public static T AddText<T>(this T element, string text) where T : Element
+        {
+            element.Controls.Add(new LiteralHtml(text, true));
+            return element;
+        }
+
+        /// <summary>Adds the CSS class to the element; returns the element.</summary>
+        public static T AddClass<T>(this T element, string className) where T : Element
+        {
+            if (!element.Classes.Contains(className))
+                element.Classes.Add(className);
+            return element;
+        }
 
         public static T WithVisibility<T>(this T element, bool visible) where T : Element
         {

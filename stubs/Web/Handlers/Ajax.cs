@@ -35,7 +35,9 @@ namespace Privobex.Web.Handlers
 
         public MethodInfo Method { get; }
 
-        public override async Task ProcessRequestAsync(HttpContext context)
+        public override Task ProcessRequestAsync(HttpContext context) => HttpContextFlow.Run(context, () => this.ProcessRequestCoreAsync(context));
+
+        private async Task ProcessRequestCoreAsync(HttpContext context)
         {
             if (!string.Equals(context.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
                 throw new HttpException(405, "Method not allowed.");
@@ -50,7 +52,7 @@ namespace Privobex.Web.Handlers
                     args[p.Position] = context;
                     continue;
                 }
-                var raw = context.Request.Form[p.Name] ?? context.Request.Form["arg" + position];
+                var raw = context.Request.Form[p.Name] ?? context.Request.Form["arg" + position] ?? context.Request.QueryString[p.Name];
                 position++;
                 args[p.Position] = ConvertArgument(raw, p);
             }
@@ -62,6 +64,13 @@ namespace Privobex.Web.Handlers
             }
             catch (TargetInvocationException ex) when (ex.InnerException != null)
             {
+                if (this.Method.IsDefined(typeof(WriteExceptionsAsTextAttribute), false))
+                {
+                    context.Response.StatusCode = 500;
+                    context.Response.ContentType = "text/plain";
+                    context.Response.Write(ex.InnerException.Message);
+                    return;
+                }
                 System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(ex.InnerException).Throw();
                 throw;
             }

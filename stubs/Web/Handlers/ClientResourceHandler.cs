@@ -29,9 +29,8 @@ namespace Privobex.Web.Handlers
             if (string.Equals(args.Url, PrivobexWebScript.Path, StringComparison.OrdinalIgnoreCase))
                 return new Handler(ctx => Write(ctx, "application/javascript", w => w.Write(PrivobexWebScript.Text)));
 
-            string physical = null;
-            try { physical = HostingEnvironment.MapPath("~" + args.Url); } catch (HttpException) { }
-            if (physical != null && File.Exists(physical))
+            var physical = WebFiles.Find(args.Url);
+            if (physical != null)
                 return new Handler(ctx => { ctx.Response.ContentType = MimeMapping.GetMimeMapping(physical); ctx.Response.TransmitFile(physical); });
 
             var path = this.prefix != null && args.Url.StartsWith(this.prefix, StringComparison.OrdinalIgnoreCase) ? args.Url.Substring(this.prefix.Length) : args.Url;

@@ -34,6 +34,9 @@ namespace Privobex.Web.Handlers
             return DelegateUrlPrefix + m.DeclaringType.Assembly.GetName().Name + "/" + Uri.EscapeDataString(m.DeclaringType.FullName) + "/" + m.Name;
         }
 
+        /// <summary>The URL that calls the [AjaxMethod] method, which handles the request itself through its HttpContext.</summary>
+        public static string GetProcessRequestDelegateUrl(Action<HttpContext> method) => GetJavascriptDataUrl(method);
+
         /// <summary>The handler for a request: a delegate URL's method, else the first registered handler that answers.</summary>
         public static IHttpHandler GetHandler(GetHandlerParams args)
         {

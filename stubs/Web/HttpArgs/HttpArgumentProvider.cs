@@ -23,8 +23,11 @@ namespace Privobex.Web.HttpArgs
         public bool IsOptional { get; set; }
 
         /// <summary>Turns the text value into the property's type.</summary>
-        public virtual object ConvertValue(string value, Type type) => HttpArgumentProvider.ConvertValue(value, type);
-        public virtual string FormatValue(object value) => HttpArgumentProvider.FormatValue(value);
+        public virtual object ConvertValue(string value, Type type) => this.ConvertFromString(type, value);
+        public virtual string FormatValue(object value) => this.ConvertToString(value);
+        /// <summary>The conversions an argument type of the application overrides (IdArgs).</summary>
+        protected virtual object ConvertFromString(Type targetType, string value) => HttpArgumentProvider.ConvertValue(value, targetType);
+        protected virtual string ConvertToString(object value) => HttpArgumentProvider.FormatValue(value);
     }
 
     /// <summary>A bool written as Y or N.</summary>

@@ -18,6 +18,8 @@ namespace Privobex.Web.PageFree
     {
         public AlternateUrlAttribute(string url) => this.Url = url;
         public string Url { get; }
+        public bool CopyQueryString { get; set; }
+        public RedirectType RedirectType { get; set; }
     }
 
     /// <summary>
@@ -32,6 +34,12 @@ namespace Privobex.Web.PageFree
         {
         }
         public RegexUrlAttribute(string expression) => this.Expression = expression;
+        /// <summary>URLs made of <paramref name="rootUrl"/> followed by text matching <paramref name="rest"/>.</summary>
+        public RegexUrlAttribute(string rootUrl, string rest)
+        {
+            this.RootUrl = rootUrl;
+            this.Expression = "^" + System.Text.RegularExpressions.Regex.Escape(rootUrl) + "(?:" + rest + ")$";
+        }
 
         public string Expression { get; set; }
         public string RootUrl { get; set; }

@@ -44,6 +44,10 @@ namespace Privobex.Web.PageFree
                         continue;
                 }
 
+                // an alternate URL that redirects sends the browser to the canonical one
+                if (route.Alternate != null && route.Alternate.RedirectType != RedirectType.None && GetCanonicalUrl(route.Type) is string canonical)
+                    return new RedirectHandler(canonical, route.Alternate.RedirectType == RedirectType.Permanent, route.Alternate.CopyQueryString);
+
                 var handler = (IHttpHandler)Activator.CreateInstance(route.Type, true);
                 if (match != null)
                     BindGroups(handler, route.Regex, match);
@@ -99,7 +103,7 @@ namespace Privobex.Web.PageFree
                 if (canonical != null)
                     list.Add(new Route(type, canonical.Url, null));
                 foreach (var alternate in type.GetCustomAttributes<AlternateUrlAttribute>())
-                    list.Add(new Route(type, alternate.Url, null));
+                    list.Add(new Route(type, alternate.Url, null) { Alternate = alternate });
                 var regexUrl = type.GetCustomAttribute<RegexUrlAttribute>(true);
                 if (regexUrl != null)
                 {
@@ -126,6 +130,8 @@ namespace Privobex.Web.PageFree
             public Type Type { get; }
             public string Path { get; }
             public Regex Regex { get; }
+            /// <summary>The [AlternateUrl] of the route, when it is one.</summary>
+            public AlternateUrlAttribute Alternate { get; set; }
         }
     }
 }

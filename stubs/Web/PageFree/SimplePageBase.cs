@@ -21,6 +21,7 @@ namespace Privobex.Web.PageFree
         private const string AutoIdKey = "Privobex.Web.PageFree.SimplePageBase.AutoId";
         private readonly ClientResourceManager clientResources = new ClientResourceManager();
         private bool? closeModal;
+        private string closeModalUrl;
 
         protected SimplePageBase()
         {
@@ -39,6 +40,10 @@ namespace Privobex.Web.PageFree
         protected virtual string PageLanguage => "en";
 
         public bool IsModal() => this.GetType().IsDefined(typeof(ModalPageAttribute), true);
+        /// <summary>The frame the page is written in; a popup window page has no site header or footer.</summary>
+        protected virtual Privobex.Web.Controls.FauxMasterPage FauxMasterPage => Privobex.Web.Controls.FauxMasterPages.Default;
+        /// <summary>False when an input of the postback failed validation.</summary>
+        public bool IsValid { get; private set; } = true;
         public bool IsPostBack => this.Context != null && this.Context.Request.HttpMethod == "POST" && this.Context.Request.Form["__postback"] != null;
 
         public virtual ISimpleControl GetNotificationBar() => null;
@@ -47,8 +52,15 @@ namespace Privobex.Web.PageFree
         protected virtual string GetProductVersionText() => PrivobexLib.ApplicationVersion?.ToString();
 
         protected static KeyValuePair<string, object> Arg(string name, object value) => new KeyValuePair<string, object>(name, value);
+        /// <summary>The URL of the page <typeparamref name="TPage"/> with the arguments (see HttpArgumentProvider.BuildUrl).</summary>
+        protected static string BuildUrl<TPage>(params KeyValuePair<string, object>[] args) => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<TPage>(args);
 
         public void IncludeClientResource(ClientResource resource) => this.clientResources.Include(resource);
+        public void IncludeClientResources(params ClientResource[] resources)
+        {
+            foreach (var resource in resources)
+                this.IncludeClientResource(resource);
+        }
 
         /// <summary>The framework script and jQuery, which every page uses.</summary>
         protected virtual void IncludePageClientResources()
@@ -70,8 +82,37 @@ namespace Privobex.Web.PageFree
             return Task.CompletedTask;
         }
 
+        /// <summary>Set to close the modal dialog this page is in once the response is written (see <see cref="PageFree.CloseModalOptions"/>).</summary>
+        public CloseModalOptions CloseModalOptions
+        {
+            get => this.closeModal == null ? null : new CloseModalOptions { TriggerRefresh = this.closeModal.Value };
+            set => this.closeModal = value?.TriggerRefresh;
+        }
+
         /// <summary>Closes the modal dialog this page is in once the response is written; the opener reloads.</summary>
-        public void CloseModalWindow(bool refresh = true) => this.closeModal = refresh;
+        /// <param name="refresh">Whether the opener reloads; the other flags are other names of it, and the first given wins.</param>
+        public void CloseModalWindow(bool refresh = true, bool? refreshParent = null, bool? reloadParent = null, bool? navigateOnClose = null, bool? sendModalDataBack = null)
+            => this.closeModal = refreshParent ?? reloadParent ?? navigateOnClose ?? sendModalDataBack ?? refresh;
+        /// <summary>Closes the modal dialog this page is in; the opener goes to <paramref name="redirectUrl"/>.</summary>
+        /// <summary>Closes the dialog, handing <paramref name="args"/> to the opener: a URL (string) is opened there; other values reload it.</summary>
+        public void CloseModalWindowWithArgs(object args)
+        {
+            if (args is string url)
+                this.CloseModalWindow(url);
+            else
+                this.CloseModalWindow(true);
+        }
+        public void CloseModalWindow(string redirectUrl)
+        {
+            this.closeModal = true;
+            this.closeModalUrl = redirectUrl;
+        }
+
+        /// <summary>Whether only parts of the page are being written again (never: this framework reloads whole pages).</summary>
+        public bool IsPartialRender() => false;
+
+        /// <summary>Writes an error of the page to the log.</summary>
+        protected void LogError(string message, string details = null) => Privobex.Diagnostics.Logger.Log(Privobex.Diagnostics.MessageLevel.Error, message, "Web", details);
 
         public void RedirectAndCompleteRequest(string url) => this.Context.Response.RedirectAndCompleteRequest(url);
 
@@ -85,18 +126,36 @@ namespace Privobex.Web.PageFree
             return "ctl" + n;
         }
 
-        public override async Task ProcessRequestAsync(HttpContext context)
+        public override Task ProcessRequestAsync(HttpContext context) => HttpContextFlow.Run(context, () => this.ProcessRequestCoreAsync(context));
+
+        private async Task ProcessRequestCoreAsync(HttpContext context)
         {
             this.Context = context;
             context.Items[ContextKey] = this;
             context.Items[AutoIdKey] = 0;
 
             await this.InitializeAsync();
+            await AhControls.InitializeTreeAsync(this.MainContent);
 
             var all = this.MainContent.SelectMany(AhControls.Descendants).ToList();
             // ids in tree order, the same on the GET and on the postback
             foreach (var e in all.Where(c => c is IPostBackDataHandler || c is PostBackButtonLink).Cast<Element>())
                 _ = e.ID;
+            // a control that posts values under its own key gets one from its id, when it has none
+            foreach (var c in all.OfType<ISimplePostControl>().Where(c => !(c is IPostBackDataHandler) && string.IsNullOrEmpty(c.Key)))
+                c.Key = ControlId(c) + "$value";
+
+            // suggestions for an input that asks the server for them (AhTextInput.GetAutoCompleteValues)
+            var autoCompleteId = context.Request.HttpMethod == "POST" ? context.Request.Form["__autocomplete"] : null;
+            if (autoCompleteId != null)
+            {
+                var input = all.OfType<AhTextInput>().FirstOrDefault(i => i.ID == autoCompleteId && i.GetAutoCompleteValues != null)
+                    ?? throw new HttpException(404, "There is no input " + autoCompleteId + " with suggestions.");
+                var values = await input.GetAutoCompleteValues(context.Request.Form["term"] ?? string.Empty, context);
+                context.Response.ContentType = "application/json";
+                context.Response.Write(Newtonsoft.Json.JsonConvert.SerializeObject((values ?? Enumerable.Empty<string>()).ToList()));
+                return;
+            }
 
             if (this.IsPostBack)
             {
@@ -104,6 +163,8 @@ namespace Privobex.Web.PageFree
                 var inputs = all.OfType<IPostBackDataHandler>().ToList();
                 foreach (var input in inputs)
                     input.LoadPostData(form);
+                foreach (var control in all.OfType<ISimplePostControl>().Where(c => !(c is IPostBackDataHandler)))
+                    control.SetValues(form.GetValues(control.Key));
 
                 bool valid = true;
                 foreach (var input in inputs)
@@ -112,16 +173,32 @@ namespace Privobex.Web.PageFree
                         valid = false;
                 }
 
+                this.IsValid = valid;
+                // an event raised by a control's script (PrivobexWeb.raiseEvent)
+                var eventTarget = form["__eventTarget"];
+                if (valid && !string.IsNullOrEmpty(eventTarget))
+                {
+                    var processor = all.OfType<ISimpleEventProcesser>().FirstOrDefault(c => ControlId(c) == eventTarget)
+                        ?? throw new HttpException(400, "There is no control " + eventTarget + " to handle the event.");
+                    await processor.ProcessEventAsync(form["__eventName"], form["__eventArgument"]);
+                }
+
+                var changedList = all.OfType<SelectList>().FirstOrDefault(l => l.AutoPostBack && l.ID == form["__postback"]);
+                if (valid && changedList?.SelectedValueChangedAsync != null)
+                    await changedList.SelectedValueChangedAsync();
+
                 var button = all.OfType<PostBackButtonLink>().FirstOrDefault(b => b.ID == form["__postback"]);
                 if (valid && button != null)
                     await button.RunAsync();
 
-                if (context.Response.IsRequestBeingRedirected)
+                if (context.Response.IsRequestBeingRedirected || context.Response.RedirectLocation != null)
                     return;
             }
 
             this.WriteDocument(context, all);
         }
+
+        private static string ControlId(object control) => (control as IMandatoryClientIdPolicyContainer)?.ID ?? (control as Element)?.ID;
 
         private void WriteDocument(HttpContext context, List<ISimpleControl> all)
         {
@@ -135,16 +212,22 @@ namespace Privobex.Web.PageFree
             var w = new SlimHtmlTextWriter(context.Response.Output);
             w.Write("<!DOCTYPE html>\n<html lang=\"" + this.PageLanguage + "\"><head><meta charset=\"utf-8\" />");
             w.Write("<title>" + HttpUtility.HtmlEncode(this.Title) + "</title>");
-            foreach (var c in this.HeadContent)
-                c.WriteHtml(w);
+            // the scripts first: head content may hold scripts that use them (jQuery)
+            foreach (var e in this.HeadContent.SelectMany(AhControls.Descendants).OfType<Element>())
+            {
+                foreach (var r in e.GetClientResourcesInternal())
+                    this.IncludeClientResource(r);
+            }
             foreach (var r in this.clientResources.Resources)
                 r.WriteTag(w);
+            foreach (var c in this.HeadContent)
+                c.WriteHtml(w);
             w.Write("</head><body class=\"" + (this.IsModal() ? "modal" : "page") + (this.IsDarkModeEnabled ? " dark-mode" : "") + "\">");
 
             if (this.closeModal != null)
-                w.Write("<script type=\"text/javascript\">PrivobexWeb.closeModal();</script>");
+                w.Write("<script type=\"text/javascript\">PrivobexWeb.closeModal(" + (this.closeModalUrl != null ? HttpUtility.JavaScriptStringEncode(this.closeModalUrl, true) : (this.closeModal == false ? "null, false" : "")) + ");</script>");
 
-            if (!this.IsModal())
+            if (!this.IsModal() && this.FauxMasterPage.ShowSiteFrame)
             {
                 w.Write("<div id=\"header\">");
                 this.GetNavigationBar()?.WriteHtml(w);
@@ -165,7 +248,7 @@ namespace Privobex.Web.PageFree
             w.Write("</div></form>");
 
             var version = this.GetProductVersionText();
-            if (!this.IsModal() && version != null)
+            if (!this.IsModal() && this.FauxMasterPage.ShowSiteFrame && version != null)
                 w.Write("<div id=\"footer\">" + HttpUtility.HtmlEncode(version) + "</div>");
             w.Write("</body></html>");
         }

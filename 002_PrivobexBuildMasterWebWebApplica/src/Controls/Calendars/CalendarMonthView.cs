@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Calendars;
+using Calendar = Privobex.BuildMaster.Calendars.Calendar;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Calendars;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Calendars;
 using Privobex.Security;

@@ -1,12 +1,10 @@
 using System.Collections;
-using Privobex.BuildMaster.ApplicationExtensions;
 using Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
-using Privobex.Web.Controls.Navigation;
 using Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Controls.Layout

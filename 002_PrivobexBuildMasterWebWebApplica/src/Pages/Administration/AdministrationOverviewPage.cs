@@ -4,7 +4,6 @@ using Privobex.Diagnostics;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.Layout;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Licensing;

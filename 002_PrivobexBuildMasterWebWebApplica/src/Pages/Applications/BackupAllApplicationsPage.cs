@@ -4,7 +4,6 @@ using System.Web;
 using Privobex.BuildMaster.Applications.ImportExport;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Controls.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Packages;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources;

@@ -245,7 +245,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 
                                 BuildMasterServiceMessenger.RunExecuter("Execution Dispatcher");
 
-                                this.CloseModalWindow(Executions.ExecutionInProgressPage.BuildUrl(executionId));
+                                this.CloseModalWindow(Pages.Executions.ExecutionInProgressPage.BuildUrl(executionId));
                             }
                         },
                         new CloseModalButtonLink()

@@ -1,8 +1,8 @@
 using System;
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
@@ -16,7 +16,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Controls;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {

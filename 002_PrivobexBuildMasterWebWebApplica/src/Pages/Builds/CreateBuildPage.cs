@@ -7,10 +7,7 @@ using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.Extensibility.VariableTemplates;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.BuildMaster.Web.WebApplication.Pages.CustomSecureResources;
-using Privobex.BuildMaster.Web.WebApplication.Pages.generic;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
-using Privobex.BuildMaster.Web.WebApplication.WebApplication.Controls;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.Security;
@@ -22,6 +19,9 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 {
+    using Applications = Privobex.BuildMaster.Applications;
+    using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
+
     [CanonicalUrl("/builds/create")]
     [ModalPage(MinimumWidth = 640, MinimumHeight = 480)]
     [SecuredTaskRequired(BuildMasterSecuredTask.BuildCreateWorkflow)]
@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                         new InfoBox(
                             InfoBoxType.Warning,
                             new SimpleHtml.B("There are no active releases."),
-                            new SimpleHtml.P("You need to ", new SimpleHtml.A(SelectReleaseTemplatePage.BuildUrl(this.ApplicationId, continue_url: this.Context.Request.RawUrl), "create a release"), " before you can create a build.")
+                            new SimpleHtml.P("You need to ", new SimpleHtml.A(SelectReleaseTemplatePage.BuildUrl(this.ApplicationId, returnUrl: this.Context.Request.RawUrl), "create a release"), " before you can create a build.")
                         ),
                         new ActionButtonContainer(
                             new CloseModalButtonLink()

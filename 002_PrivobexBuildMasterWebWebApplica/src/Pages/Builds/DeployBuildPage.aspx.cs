@@ -1,5 +1,6 @@
 using System;
 using Privobex.BuildMaster.Data;
+using Tables = Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
+using Tables = Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Controls;

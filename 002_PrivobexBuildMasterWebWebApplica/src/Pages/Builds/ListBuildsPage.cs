@@ -17,6 +17,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 

@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
         {
             yield return this.GetSideBySideStyleSheetResource();
             // The dark mode sheet is added after the base sheet so its rules take effect over it.
-            if (Users.UserConfig.DarkMode)
+            if (BuildMaster.Users.UserConfig.DarkMode)
                 yield return this.GetSideBySideDarkModeStyleSheetResource();
             yield return this.GetSideBySideJavaScriptResource();
         }

@@ -13,7 +13,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Calendars
 {
     [PageTitle("Calendar Views")]
     [CanonicalUrl("/calendars/views")]
-    internal sealed class CalendarViewsPage : BuildMasterSimplePage, Security.IPrivilegesValidator
+    internal sealed class CalendarViewsPage : BuildMasterSimplePage, Web.Security.IPrivilegesValidator
     {
         public static string BuildUrl(int calendarId) => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<CalendarViewsPage>(Arg(nameof(CalendarViewsPage.CalendarId), calendarId));
 
@@ -107,7 +107,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Calendars
         /// <summary>
         /// Access is checked above against the calendar itself rather than here.
         /// </summary>
-        void Security.IPrivilegesValidator.ValidatePrivileges() { }
+        void Web.Security.IPrivilegesValidator.ValidatePrivileges() { }
 
         protected override void AddSideBySideResources()
         {

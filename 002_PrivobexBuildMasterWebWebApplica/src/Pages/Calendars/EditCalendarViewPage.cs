@@ -1,6 +1,5 @@
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Calendars;
-using Privobex.BuildMaster.Calendars.Filters;
 using Privobex.BuildMaster.Data;
 using Privobex.Serialization;
 using Privobex.BuildMaster.Web.Security;

@@ -11,6 +11,7 @@ using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using System;
 using System.Globalization;
+using Calendar = Privobex.BuildMaster.Calendars.Calendar;
 using System.Linq;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Calendars

@@ -9,14 +9,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
     using Privobex.BuildMaster.Data;
     using Privobex.BuildMaster.Data.Tables;
     using Privobex.BuildMaster.Extensibility;
-    using Privobex.BuildMaster.Files;
     using Privobex.BuildMaster.Util.Files;
     using Privobex.BuildMaster.Web.Controls;
-    using Privobex.BuildMaster.Web.Controls.Extensions;
     using Privobex.BuildMaster.Web.Security;
     using Privobex.BuildMaster.Web.WebApplication.Controls;
     using Privobex.Data;
-    using Privobex.PrivobexLib.Util;
+    using static Privobex.PrivobexLib.Util;
     using Privobex.Security;
     using Privobex.Web;
     using Privobex.Web.ClientResources;
@@ -283,7 +281,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             var context = new SimpleBuildMasterContext(
                 applicationGroupId: config.ApplicationGroup_Id,
                 applicationId: config.Application_Id,
-                deploymentPackageId: config.Deployable_Id,
+                deployableId: config.Deployable_Id,
                 environmentId: config.Environment_Id
             );
 

@@ -76,7 +76,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
         {
             var how = deployment.Execution_Id.HasValue
                 ? deployment.Release_Name + " Build " + deployment.Build_Number
-                : "Manually" + Util.ConcatNE(" by ", deployment.DeployedBy_User_Name);
+                : "Manually" + PrivobexLib.Util.ConcatNE(" by ", deployment.DeployedBy_User_Name);
 
             return deployment.Environment_Name + " - " + how + ", " + WUtil.FormatUtcDateTime(deployment.DeployedOn_Date);
         }
@@ -127,7 +127,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             public string editUrl => EditConfigurationFilePage.BuildUrl(this.id);
             public string deployUrl => DeployConfigurationFilePage.BuildUrl(this.id);
             public string historyUrl => ConfigurationFileDeploymentHistoryPage.BuildUrl(applicationId, configurationFileId: this.id);
-            public string versionsUrl => instances.Any(i => i.CanView()) ? AllConfigurationFileVersionsPage.BuildUrl(applicationId, configFileId: this.id, instanceId: null) : "#";
+            public string versionsUrl => instances.Any(i => i.CanView()) ? AllConfigurationFileVersionsPage.BuildUrl(applicationId, configurationFileId: this.id, instanceName: null) : "#";
             public string restoreUrl => RestoreConfigurationFilePage.BuildUrl(this.id);
             public ConfigFileInstanceInfo[] instances { get; }
             public Array versions { get; }

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Security;
 using System.Web.UI;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.Extended._CodeGenerator;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
@@ -108,7 +107,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             {
                 grid.Rows.Add(new StyledTableRow(
                     new StyledTableCell(deployment.ConfigurationFile_Name ?? deployment.FilePath_Text, " v", deployment.Version_Number),
-                    new StyledTableCell(deployment.DeployedTo_Path, new LiteralHtml("<br/>"), "on " + deployment.Server_Name + Util.ConcatNE(" (", deployment.Environment_Name, ")")),
+                    new StyledTableCell(deployment.DeployedTo_Path, new LiteralHtml("<br/>"), "on " + deployment.Server_Name + PrivobexLib.Util.ConcatNE(" (", deployment.Environment_Name, ")")),
                     GetDeployedByControl(deployment),
                     WUtil.FormatUtcDateTime(deployment.DeployedOn_Date)));
             }

@@ -1,14 +1,12 @@
 using System;
 using System.Web.UI;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.Extended._CodeGenerator;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.Security;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.VariableList;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.BuildMaster.Web.Security;
@@ -24,6 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
     [SecuredTaskRequired(BuildMasterSecuredTask.ViewConfigurationFiles)]
     internal sealed class ConfigurationFileOverviewPage : ApplicationSimplePageBase, ISecuredByApplicationShim
     {
+        int? ISecuredByApplicationShim.ApplicationId => this.ApplicationId;
         public static string BuildUrl(int applicationId)
         {
             return BuildBaseUrl<ConfigurationFileOverviewPage>(applicationId);

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
     [ModalPage(Width = 512, MinimumHeight = 300)]
     [CanonicalUrl("/applications/configuration-files/purge-file")]
     [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageConfigurationFiles)]
-    internal sealed class PurgeConfigurationFilePage : BuildMasterSimplePage, Security.ISecuredByApplicationShim
+    internal sealed class PurgeConfigurationFilePage : BuildMasterSimplePage, Web.Security.ISecuredByApplicationShim
     {
         private readonly Lazy<ConfigurationFiles_Extended> getConfigFile;
 
@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
         /// The application check reads the same lazy record as the page, so the file is loaded once
         /// per request.
         /// </summary>
-        int? Security.ISecuredByApplicationShim.ApplicationId => this.getConfigFile.Value.Application_Id;
+        int? Web.Security.ISecuredByApplicationShim.ApplicationId => this.getConfigFile.Value.Application_Id;
 
         public static string BuildUrl(int configurationFileId)
         {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Security;

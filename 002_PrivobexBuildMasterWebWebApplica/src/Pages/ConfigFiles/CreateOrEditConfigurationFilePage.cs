@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
-using Privobex.BuildMaster.Data.Queries;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;

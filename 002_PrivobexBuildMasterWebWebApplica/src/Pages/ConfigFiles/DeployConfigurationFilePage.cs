@@ -11,8 +11,8 @@ using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.ExecutionEngine.Variables;
-using Privobex.PrivobexLib;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib;
+using static Privobex.PrivobexLib.Util;
 using Privobex.IO;
 using Privobex.Security;
 using Privobex.Serialization;
@@ -98,7 +98,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             };
 
             var ddlInstance = new SelectList { ID = "ddlInstance" };
-            ddlInstance.Items.AddRange(instances.Where(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Deployment_DeployArtifacts, appId: i.Application_Id, envId: i.Environment_Id))
+            ddlInstance.Items.AddRange(instances.Where(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Deployment_DeployArtifacts, applicationId: i.Application_Id, environmentId: i.Environment_Id))
                                                             .Select(i => new SelectListItem(i.Instance_Name, i.Instance_Name)));
 
             var ddlVersion = new SelectList { ID = "ddlVersion" };
@@ -142,7 +142,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                     // at render, and a posted value can name a server or instance the user was
                     // never shown.
                     WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Deployment_DeployArtifacts, serverId: server.Server_Id);
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Deployment_DeployArtifacts, appId: instance.Application_Id, envId: instance.Environment_Id);
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Deployment_DeployArtifacts, applicationId: instance.Application_Id, environmentId: instance.Environment_Id);
 
                     var customDeploy = new DeployConfigFileExecution
                     {
@@ -219,7 +219,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
 
             // Preview is gated on creating executions for the instance's application and
             // environment, not on deploying artifacts.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Deployment_CreateExecutions, appId: configFile.Application_Id, envId: configFile.Environment_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Deployment_CreateExecutions, applicationId: configFile.Application_Id, environmentId: configFile.Environment_Id);
 
             var errors = new List<string>();
 
@@ -235,7 +235,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             // messages are dropped.
             deployer.MessageLogged += (s, e) =>
             {
-                if (e.Level >= Diagnostics.MessageLevel.Warning)
+                if (e.Level >= Privobex.Diagnostics.MessageLevel.Warning)
                     errors.Add(e.Message);
             };
 
@@ -284,7 +284,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             var instances = this.getConfigInstances.Value;
 
             // first verify this user can do anything
-            if (!instances.Any(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Deployment_DeployArtifacts, appId: i.Application_Id, envId: i.Environment_Id)))
+            if (!instances.Any(i => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Deployment_DeployArtifacts, applicationId: i.Application_Id, environmentId: i.Environment_Id)))
                 throw new SecuredTaskDeniedException(BuildMasterSecuredTask.Deployment_DeployArtifacts, WebUserContext.UserInfo.Name);
         }
 

@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -17,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
     [ModalPage(Width = 512, MinimumHeight = 300)]
     [CanonicalUrl("/applications/configuration-files/restore-file")]
     [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ManageConfigurationFiles)]
-    internal sealed class RestoreConfigurationFilePage : BuildMasterSimplePage, Security.ISecuredByApplicationShim
+    internal sealed class RestoreConfigurationFilePage : BuildMasterSimplePage, Web.Security.ISecuredByApplicationShim
     {
         private readonly Lazy<ConfigurationFiles_Extended> getConfigFile;
 
@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
 
         [Privobex.Web.HttpArgs.QueryStringArgument]
         public int ConfigurationFileId { get; set; }
-        int? Security.ISecuredByApplicationShim.ApplicationId => this.getConfigFile.Value.Application_Id;
+        int? Web.Security.ISecuredByApplicationShim.ApplicationId => this.getConfigFile.Value.Application_Id;
 
         public static string BuildUrl(int configurationFileId)
         {

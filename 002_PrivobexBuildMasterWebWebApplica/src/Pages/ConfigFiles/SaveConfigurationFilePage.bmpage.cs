@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
 {
     [ModalPage(Width = 640, MinimumHeight = 400)]
     [CanonicalUrl("/applications/configuration-files/edit/save")]
-    internal sealed class SaveConfigurationFilePage : BuildMasterSimplePage, Security.ISecuredByApplicationShim, Security.IPrivilegesValidator
+    internal sealed class SaveConfigurationFilePage : BuildMasterSimplePage, Web.Security.ISecuredByApplicationShim, Web.Security.IPrivilegesValidator
     {
         private readonly Lazy<ConfigurationFiles_Extended> getConfigFile;
         private readonly Lazy<int> getMaxVersion;
@@ -34,7 +34,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
         public int ConfigurationFileId { get; set; }
         [Privobex.Web.HttpArgs.QueryStringArgument(IsOptional = true)]
         public string[] ModifiedInstances { get; set; }
-        int? Security.ISecuredByApplicationShim.ApplicationId => this.getConfigFile.Value.Application_Id;
+        int? Web.Security.ISecuredByApplicationShim.ApplicationId => this.getConfigFile.Value.Application_Id;
 
         public static string BuildUrl(int configurationFileId, string[] modifiedInstances = null)
         {
@@ -130,6 +130,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             );
         }
 
-        void Security.IPrivilegesValidator.ValidatePrivileges() { }
+        void Web.Security.IPrivilegesValidator.ValidatePrivileges() { }
     }
 }

@@ -6,6 +6,7 @@ using System.Web;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.ConfigurationFiles;
+using Privobex.BuildMaster.Variables;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.IO;
 using Privobex.Web.Controls;
@@ -16,7 +17,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
     [ModalPage]
     [CanonicalUrl("/applications/configuration-files/view")]
     [Privobex.Security.SecuredTaskRequired(Privobex.Security.BuildMasterSecuredTask.ViewConfigurationFiles)]
-    internal sealed class ViewConfigurationFilePage : BuildMasterSimplePage, Security.ISecuredByApplicationShim, Security.ISecuredByEnvironment
+    internal sealed class ViewConfigurationFilePage : BuildMasterSimplePage, Web.Security.ISecuredByApplicationShim, Web.Security.ISecuredByEnvironment
     {
         private readonly Lazy<ConfigurationFileVersions_Extended> configVersion;
 
@@ -27,11 +28,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             this.configVersion = new Lazy<ConfigurationFileVersions_Extended>(() => DB.ConfigurationFiles_GetConfigurationFileVersion(this.ConfigurationFileId, this.InstanceName, this.Version).First());
         }
 
-        int? Security.ISecuredByApplicationShim.ApplicationId => this.configVersion.Value.Application_Id;
+        int? Web.Security.ISecuredByApplicationShim.ApplicationId => this.configVersion.Value.Application_Id;
         /// <summary>
         /// Access is checked against both the application and the instance's environment.
         /// </summary>
-        int? Security.ISecuredByEnvironment.EnvironmentId => this.configVersion.Value.Environment_Id;
+        int? Web.Security.ISecuredByEnvironment.EnvironmentId => this.configVersion.Value.Environment_Id;
 
         [Privobex.Web.HttpArgs.QueryStringArgument]
         public int ConfigurationFileId { get; set; }

@@ -15,7 +15,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Editors;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.Security;
 using BuildMasterData = Privobex.BuildMaster.Data.DB;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials

@@ -8,7 +8,6 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.EventListeners;
-using Privobex.BuildMaster.Web.Controls.ApplicationManagement;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
@@ -23,7 +22,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
-using Privobex.Web.Web_Controls;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
 {
@@ -31,7 +29,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
     [CanonicalUrl("/event/listeners")]
     internal sealed class AllEventListenersPage : BuildMasterSimplePage, IPrivilegesValidator
     {
-        public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<AllEventListenersPage>();
+        public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<AllEventListenersPage>();
 
         protected override void CreateChildControls()
         {

@@ -12,7 +12,6 @@ using Privobex.BuildMaster.Extensibility.EventListeners;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
 using Privobex.ExecutionEngine;
-using Privobex.ExecutionEngine.Parameters;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Serialization;
 using Privobex.Web;

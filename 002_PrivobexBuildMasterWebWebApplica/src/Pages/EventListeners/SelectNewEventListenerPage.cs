@@ -9,6 +9,7 @@ using Privobex.Extensibility.UserDirectories;
 using Privobex.Web;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
+using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners

@@ -89,7 +89,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                     {
                         // If no pipeline is found or the target cannot be described, the stage
                         // name is left as it is.
-                        var targetDescription = new BuildModel(pipelineStageDetails.Build_Id, null).Pipeline?.TryDescribeTarget(pipelineStageDetails.PipelineStage_Name, pipelineStageDetails.PipelineStageTarget_Index!.Value);
+                        var targetDescription = new BuildModel((int)pipelineStageDetails.Build_Id, null).Pipeline?.TryDescribeTarget(pipelineStageDetails.PipelineStage_Name, pipelineStageDetails.PipelineStageTarget_Index!.Value);
                         if (targetDescription is not null)
                             stageName += $" ({targetDescription})";
                     }
@@ -120,7 +120,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
             else if (dbUpgradeDetails != null)
             {
                 this.MainContent.Add(new ApplicationNavigationBanner(
-                    dbUpgradeDetails.Application_Id,
+                    (int)dbUpgradeDetails.Application_Id,
                     "Execution #" + dbUpgradeDetails.Execution_Id.ToString(),
                     dbUpgradeDetails
                 ));
@@ -226,8 +226,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                         Color = ButtonColor.Blue,
                         Solid = true
                     },
-                    new ButtonLink(SimpleHandlers.Api.ExecutionLogHandler.BuildUrl(this.ExecutionId, MessageLevel.Debug, false), "View Log Text") { Target = "_blank", Color = ButtonColor.Gray },
-                    new ButtonLink(SimpleHandlers.Api.ExecutionLogHandler.BuildUrl(this.ExecutionId, MessageLevel.Debug, true), "Download Full Log") { Color = ButtonColor.Gray }
+                    new ButtonLink(SimpleHandlers.ExecutionLogHandler.BuildUrl(this.ExecutionId, MessageLevel.Debug, false), "View Log Text") { Target = "_blank", Color = ButtonColor.Gray },
+                    new ButtonLink(SimpleHandlers.ExecutionLogHandler.BuildUrl(this.ExecutionId, MessageLevel.Debug, true), "Download Full Log") { Color = ButtonColor.Gray }
             ));
         }
 
@@ -251,7 +251,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 // does not exist, makes the row show the plain name.
                 var raft = RaftItemId.TryParse(RaftItemType.Script, this.ExecutionInfo.ApplicationId, this.ExecutionInfo.PlanName);
                 if (raft is not null)
-                    raftResults = RaftItems.GetItem(raft);
+                    raftResults = Privobex.BuildMaster.Rafts.RaftItems.GetItem(raft);
 
                 if (raftResults.Exists)
                     executionDetails.Rows.Add(new StyledTableRow("Script:", new OtterScriptHyperlink(raftResults)));

@@ -13,6 +13,7 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 using Privobex.BuildMaster.Web.Security;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
 {
@@ -97,7 +98,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
 
                     // Refreshing the opener lets the calling page show the changed issue list once
                     // the modal closes.
-                    this.CloseModalWindow(refreshOpener: true);
+                    this.CloseModalWindow(true);
                 }
             };
 

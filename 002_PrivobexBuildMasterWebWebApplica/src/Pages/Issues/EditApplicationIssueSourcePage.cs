@@ -1,4 +1,5 @@
 using System.Linq;
+using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout;
@@ -9,6 +10,7 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.PageFree;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
 {
@@ -41,7 +43,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
                 if (issueSourceTypes.Count == 0)
                 {
                     this.MainContent.Add(
-                        Privobex.Web.Controls.InfoBox.Info(
+                        InfoBox.Info(
                             new SimpleHtml.P("There are no issue sources in any currently installed extensions."),
                             new SimpleHtml.P("Visit the ", new SimpleHtml.A(Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extensions.ExtensionsOverviewPage.BuildUrl(), "Extensions page")
                             {
@@ -72,7 +74,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
                 // Several sources cannot be handled in this modal, so the user is sent to the full
                 // overview page instead.
                 this.MainContent.Add(
-                    Privobex.Web.Controls.InfoBox.Warning(
+                    InfoBox.Warning(
                         new SimpleHtml.P("This application has multiple issue sources configured; use the ", new SimpleHtml.A(IssueSourcesOverviewPage.BuildUrl(), "issue sources page")
                         {
                             Target = "_top"

@@ -16,7 +16,6 @@ using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
-using Privobex.Collections;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
 {

@@ -16,7 +16,6 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Applications;
 using Privobex.Web.Handlers;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Web.HttpArgs;
-using Privobex.BuildMaster.ExecutionEngine;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
 {
@@ -169,7 +168,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
 
             bool showConfigureApplicationWarning = !appSettings.AllowBuildMasterIssues;
 
-            var optionalActions = new List<SimplePageControl>() {
+            var optionalActions = new List<ISimpleControl>() {
                         new ActionHyperLink(ActionHandlerDirective.CreateAsync<int>(QuickRefreshAsync, app.Application_Id), "quick refresh")
                         {
                             UpdateOnClose = tblIssues

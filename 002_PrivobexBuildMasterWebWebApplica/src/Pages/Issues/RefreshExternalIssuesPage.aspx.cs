@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.BuildMaster.Windows.ServiceApplication.Issues;
@@ -62,7 +61,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
             };
             var button = new PostBackButtonLink(
                 text: "Refresh Issues",
-                clickHandler: () => {
+                action: () => {
                     var releaseId = issueSource.Application_Id ?? AH.ParseInt(ddlApplications.SelectedValue);
                     Tables.Releases_Slim release = null;
                     if (ddlReleases.SelectedReleaseNumber != null)

@@ -1,5 +1,4 @@
 using System.Linq;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.Extensibility;
 using Privobex.Extensibility.IssueSources;
 using Privobex.Security;

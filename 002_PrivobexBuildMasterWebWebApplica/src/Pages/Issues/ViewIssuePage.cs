@@ -84,7 +84,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
                         new StyledTableCell(new B(issue.Title_Text)) { ColumnSpan = 2 }
                     ),
                     new StyledTableRow("Type", issue.Type_Text ?? "") { Visible = issue.Type_Text != null },
-                    new StyledTableRow("Status", new InfoBlock(statusText, Util.ConcatNE(" on ", WUtil.FormatUtcDateTime(issue.ClosedOn_Date))) { BlockType = status, Solid = false }),
+                    new StyledTableRow("Status", new InfoBlock(statusText, PrivobexLib.Util.ConcatNE(" on ", WUtil.FormatUtcDateTime(issue.ClosedOn_Date))) { BlockType = status, Solid = false }),
                     new StyledTableRow("Release", issue.Release_Name ?? "(no release)"),
                     new StyledTableRow("Created", WUtil.FormatFriendlyUserActionTime(issue.CreatedBy_User_Name, issue.CreatedOn_Date)),
                     new StyledTableRow("Issue Tracker ID", new A(issue.IssueTracker_IssueId_Text ?? "") { Target = "_blank", Href = issue.IssueTracker_IssueUrl_Text }) { Visible = issue.IssueTracker_IssueId_Text != null },

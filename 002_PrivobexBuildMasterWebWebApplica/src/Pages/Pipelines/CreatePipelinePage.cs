@@ -3,7 +3,6 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Extensibility.RaftRepositories;
@@ -15,8 +14,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
-using Privobex.Web.Security;
 using Select = Privobex.Web.Controls.SimpleHtml.Select;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines

@@ -1,7 +1,6 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases;
 using Privobex.Documentation;
@@ -13,8 +12,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
-using Privobex.Web.Security;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 {
@@ -57,9 +54,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                 // Returns to the application's pipeline list for application pipelines and to the
                 // global list otherwise.
                 if (this.PipelineId.ApplicationId.IsNotGlobal)
-                    this.CloseModalWindow(ListPipelinesPage.BuildUrl(this.PipelineId.ApplicationId, truncateAtBottom: false));
+                    this.CloseModalWindow(ListPipelinesPage.BuildUrl(this.PipelineId.ApplicationId, global: false));
                 else
-                    this.CloseModalWindow(ListPipelinesPage.BuildUrl(truncateAtBottom: false));
+                    this.CloseModalWindow(ListPipelinesPage.BuildUrl(global: false));
             })
             {
                 Class = "button solid red"

@@ -1,6 +1,5 @@
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Documentation;
 using Privobex.Security;
@@ -11,8 +10,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
-using Privobex.Web.Security;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 {

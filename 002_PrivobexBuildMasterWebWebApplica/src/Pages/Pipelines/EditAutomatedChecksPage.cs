@@ -2,7 +2,6 @@ using System;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web;
@@ -12,8 +11,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
-using Privobex.Web.Security;
 using DIV = Privobex.Web.Controls.SimpleHtml.Div;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
@@ -85,7 +82,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                     // option 2.
                     gate.AutomatedChecks = new AutomatedChecks
                     {
-                        Issues = new Issues
+                        Issues = new BuildMaster.Pipelines.Issues
                         {
                             Closed = ddlIssues.SelectedValue == "1",
                             Statuses = txtIssueStatuses.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)

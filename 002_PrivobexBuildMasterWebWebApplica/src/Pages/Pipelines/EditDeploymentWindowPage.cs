@@ -3,7 +3,6 @@ using System.Globalization;
 using System.Linq;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;
@@ -15,9 +14,9 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 {
-    [PageFree.ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
-    [PageFree.CanonicalUrl("/pipelines/deployment-window")]
-    [PageFree.PageTitle("Create Deployment Window")]
+    [Privobex.Web.PageFree.ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
+    [Privobex.Web.PageFree.CanonicalUrl("/pipelines/deployment-window")]
+    [Privobex.Web.PageFree.PageTitle("Create Deployment Window")]
     [SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
     internal sealed class EditDeploymentWindowPage : PipelineEditorPage
     {

@@ -2,10 +2,9 @@ using System;
 using System.Web;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.WebApplication;
-using Privobex.BuildMaster.Factory;
+using static Privobex.BuildMaster.Factory;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Security;
@@ -20,9 +19,9 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 {
-    [PageFree.ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
-    [PageFree.CanonicalUrl("/pipelines/edit-manual-approval-group")]
-    [PageFree.PageTitle("Create Group Approval")]
+    [Privobex.Web.PageFree.ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
+    [Privobex.Web.PageFree.CanonicalUrl("/pipelines/edit-manual-approval-group")]
+    [Privobex.Web.PageFree.PageTitle("Create Group Approval")]
     [Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
     internal sealed class EditGroupApprovalPage : PipelineEditorPage
     {

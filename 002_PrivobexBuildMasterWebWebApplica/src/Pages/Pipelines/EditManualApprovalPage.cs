@@ -5,10 +5,9 @@ using System.ComponentModel;
 using System.Web;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.WebApplication;
-using Privobex.BuildMaster.Factory;
+using static Privobex.BuildMaster.Factory;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Security;
@@ -23,9 +22,9 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 {
-    [PageFree.ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
-    [PageFree.CanonicalUrl("/pipelines/edit-manual-approval")]
-    [PageFree.PageTitle("Create User Approval")]
+    [Privobex.Web.PageFree.ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
+    [Privobex.Web.PageFree.CanonicalUrl("/pipelines/edit-manual-approval")]
+    [Privobex.Web.PageFree.PageTitle("Create User Approval")]
     [Privobex.Security.SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
     internal sealed class EditManualApprovalPage : PipelineEditorPage
     {

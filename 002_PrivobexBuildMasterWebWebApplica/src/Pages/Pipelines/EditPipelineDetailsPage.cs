@@ -1,9 +1,8 @@
 using System;
 using System.Web;
-using Privobex.BuildMaster.Factory;
+using static Privobex.BuildMaster.Factory;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Security;
 using Privobex.Web;
@@ -16,9 +15,9 @@ using Privobex.Web.PageFree;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
 {
-    [PageFree.ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
-    [PageFree.CanonicalUrl("/pipelines/edit-details")]
-    [PageFree.PageTitle("Edit Pipeline Details")]
+    [Privobex.Web.PageFree.ModalPage(MinimumWidth = 650, MinimumHeight = 450)]
+    [Privobex.Web.PageFree.CanonicalUrl("/pipelines/edit-details")]
+    [Privobex.Web.PageFree.PageTitle("Edit Pipeline Details")]
     [SecuredTaskRequired(BuildMasterSecuredTask.ManagePipelines)]
     internal sealed class EditPipelineDetailsPage : PipelineEditorPage
     {

@@ -8,7 +8,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.SimpleLists;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 

@@ -5,7 +5,6 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.ExecutionEngine.Configurations;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
@@ -15,7 +14,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.SimpleLists;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
 

@@ -11,7 +11,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;

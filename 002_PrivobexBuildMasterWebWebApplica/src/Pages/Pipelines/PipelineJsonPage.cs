@@ -5,7 +5,7 @@ using Privobex.BuildMaster.Infrastructure;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

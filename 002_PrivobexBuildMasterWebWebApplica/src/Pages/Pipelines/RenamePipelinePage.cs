@@ -4,7 +4,6 @@ using Privobex.BuildMaster.Extensibility.RaftRepositories;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
 using Privobex.Extensibility.RaftRepositories;

@@ -3,7 +3,6 @@ using System.Linq;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensibility;
 using Privobex.Extensibility.PromotionRequirements;

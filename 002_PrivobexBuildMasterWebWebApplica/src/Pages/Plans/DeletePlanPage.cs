@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
@@ -10,7 +9,6 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
 
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Plans

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
-using Privobex.BuildMaster.Files;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Util.Files;
 using Privobex.BuildMaster.Web.Security;
@@ -30,7 +29,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 
         public static string BuildUrl(RaftItemId raftitemId, string sourceVersion, string targetVersion)
         {
-            return HttpArgs.HttpArgumentProvider.BuildUrl<CompareRaftItemVersionsPage>(Arg("RaftItemId", raftitemId), Arg("SourceVersion", sourceVersion), Arg("TargetVersion", targetVersion));
+            return HttpArgumentProvider.BuildUrl<CompareRaftItemVersionsPage>(Arg("RaftItemId", raftitemId), Arg("SourceVersion", sourceVersion), Arg("TargetVersion", targetVersion));
         }
 
         protected override async Task CreateChildControlsAsync()

@@ -25,7 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 
         public static string BuildUrl(RaftId raftId)
         {
-            return HttpArgs.HttpArgumentProvider.BuildUrl<DeleteRaftPage>(Arg("RaftId", raftId));
+            return Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<DeleteRaftPage>(Arg("RaftId", raftId));
         }
 
         protected override async Task CreateChildControlsAsync()

@@ -42,7 +42,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
             [IdQueryStringArgument]
             public RaftId RaftId { get; set; }
 
-            public static string BuildUrl(RaftId raftId) => HttpArgumentProvider.BuildUrl<DownloadRaftHandler>(new("RaftId", raftId));
+            public static string BuildUrl(RaftId raftId) => HttpArgumentProvider.BuildUrl<DownloadRaftHandler>(Arg("RaftId", raftId));
 
             protected override async Task ProcessRequestAsync(HttpContext context)
             {
@@ -202,7 +202,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
         /// <summary>
         /// Returns either a repository or the exception that prevented building it, never throwing.
         /// </summary>
-        internal static (RaftRepository2? rafts, Exception? deserializeEx) deserializeSafe(Tables.Rafts raft)
+        internal static (RaftRepository2? rafts, Exception? deserializeEx) deserializeSafe(Data.Tables.Rafts raft)
         {
             // A raft with no stored configuration is read as a database-backed repository for its
             // id.

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using System.Web;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Pages;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
@@ -12,8 +11,6 @@ using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageState;
-using Privobex.Web.Security;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
 {

@@ -12,7 +12,6 @@ using System.IO.Compression;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Converters;
 using Privobex.BuildMaster.Extensibility;
-using Privobex.BuildMaster.Web.Controls.Reference;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Documentation;
 using Privobex.Extensibility;

@@ -3,7 +3,6 @@ using System.Linq;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.CodeEditors;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.Web;

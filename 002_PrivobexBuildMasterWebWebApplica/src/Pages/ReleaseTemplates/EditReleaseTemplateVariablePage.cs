@@ -4,7 +4,6 @@ using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.Extensibility;
 using Privobex.Extensibility.VariableTemplates;

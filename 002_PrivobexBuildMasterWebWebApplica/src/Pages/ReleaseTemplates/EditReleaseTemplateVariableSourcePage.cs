@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.Extensibility;
 using Privobex.Extensibility.Credentials;

@@ -3,12 +3,10 @@ using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Files;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
@@ -18,13 +16,12 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
-using Privobex.SDK;
+using static Privobex.SDK;
 using Privobex.Web;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
-using Privobex.Web.Controls.SimplePageControls;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
@@ -163,10 +160,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                         new InfoBox(InfoBoxType.Info, "There is no default release template, which means you will have to select the initial pipeline for each release, and you ",
                             "won't be able to prompt for variables when creating or deploying builds. Learn more by reading the ",
                             PrivobexDocsLink.ReleaseTemplates("Release Templates Documentation"), ".",
-                            new ActionButtonContainer(new ButtonLinks.ActionButtonLink(ActionHandlerDirective.CreateAsync<int>(CreateDefaultTemplate, appIdInContext.Id), "Create Default Release Template") { RefreshOnClose = true })
+                            new ActionButtonContainer(new Privobex.Web.Controls.ButtonLinks.ActionButtonLink(ActionHandlerDirective.CreateAsync<int>(CreateDefaultTemplate, appIdInContext.Id), "Create Default Release Template") { RefreshOnClose = true })
                         ) { Visible = !appIdInContext.IsGlobal && canManage && string.IsNullOrEmpty(ApplicationConfiguration.TryCreate(this.ApplicationId)?.DefaultReleaseTemplateName) && !releaseTemplates.Any(t => t.Data.Name.Equals("Default", StringComparison.Ordinal)) },
                         table),
-                    new ActionButtonContainer(new ButtonLinks.OpenModalButtonLink(CreateReleaseTemplatePage.BuildUrl(appIdInContext), "Create Release Template")) { Visible = canManage }
+                    new ActionButtonContainer(new Privobex.Web.Controls.ButtonLinks.OpenModalButtonLink(CreateReleaseTemplatePage.BuildUrl(appIdInContext), "Create Release Template")) { Visible = canManage }
                 }
             );
         }

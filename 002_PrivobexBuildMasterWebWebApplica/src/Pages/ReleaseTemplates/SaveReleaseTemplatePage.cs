@@ -1,6 +1,6 @@
 using System.Linq;
 using Privobex.BuildMaster.Applications;
-using Privobex.BuildMaster.Files;
+using Privobex.BuildMaster.Util.Files;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
 using Privobex.Security;

@@ -10,6 +10,7 @@ using Privobex.BuildMaster.Web.WebApplication.Controls.Variables;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Extensibility.VariableTemplates;
+using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -65,7 +66,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 
             // With no prior release, a null number is passed and the scheme decides the first
             // number.
-            var nextReleaseNumber = Releases.GetNextReleaseNumber(lastRelease?.Release_Number, app.ReleaseNumber_Scheme_Name);
+            var nextReleaseNumber = API.Releases.GetNextReleaseNumber(lastRelease?.Release_Number, app.ReleaseNumber_Scheme_Name);
             
             // Used only to show the notice about an existing active release; it does not block
             // creation.
@@ -92,7 +93,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
             // from.
             if (template != null && ctlDeployables.Tags.Count > 0)
             {
-                if (template.DefaultDeployableOption == DefaultDeployableOption.UseSpecificSelections)
+                if (template.DefaultDeployableOption == DefaultDeployableOption.Specific)
                 {
                     foreach (var item in template.Deployables)
                     {
@@ -103,7 +104,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 {
                     // UseLastRelease means the latest release of any template; any other
                     // non-specific option uses the latest release of this template.
-                    var source = template.DefaultDeployableOption == DefaultDeployableOption.UseLastRelease
+                    var source = template.DefaultDeployableOption == DefaultDeployableOption.FromPreviousRelease
                         ? DB.Releases_GetReleasesSlim(this.ApplicationId, null, 1, null).FirstOrDefault()
                         : lastRelease;
                     if (source != null)
@@ -136,7 +137,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 var deploymentVariables = ctlVariables?.GetVariableValues();
                 var formTemplate = template;
 
-                var createdRelease = Releases.CreateRelease(applicationId, pipeline, releaseNumber, releaseName, null, rDeployables, deploymentVariables, formTemplate);
+                var createdRelease = API.Releases.CreateRelease(applicationId, pipeline, releaseNumber, releaseName, null, rDeployables, deploymentVariables, formTemplate);
 
                 // Reloaded to get the release id needed for the overview link.
                 var release = DB.Releases_GetReleaseSlim(this.ApplicationId, createdRelease);

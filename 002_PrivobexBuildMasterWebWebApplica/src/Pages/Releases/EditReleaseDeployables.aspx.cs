@@ -51,7 +51,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
             {
                 // The update is keyed by application and release number, matching how releases are
                 // addressed elsewhere.
-                Releases.UpdateReleaseDeployables(release.Application_Id, release.Release_Number, ctlReleaseDeployables.GetReleaseDeployables());
+                API.Releases.UpdateReleaseDeployables(release.Application_Id, release.Release_Number, ctlReleaseDeployables.GetReleaseDeployables());
                 // An empty string is treated the same as no return URL.
                 if (string.IsNullOrEmpty(this.ReturnUrl))
                 {

@@ -209,7 +209,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
                 ctlVariables,
                 new ActionButtonContainer(
                     new LeftAlignedButtonContainer(
-                        new ButtonLink(SelectReleaseTemplatePage.BuildUrl(this.ApplicationId, allowNoTemplate: true, releaseId: this.ReleaseId), "Change Template...")
+                        new ButtonLink(SelectReleaseTemplatePage.BuildUrl(this.ApplicationId, doNotRedirect: true, releaseId: this.ReleaseId), "Change Template...")
                         {
                             Color = ButtonColor.Teal,
                             Solid = false

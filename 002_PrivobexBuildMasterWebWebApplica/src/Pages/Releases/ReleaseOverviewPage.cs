@@ -18,7 +18,6 @@ using Privobex.BuildMaster.Variables;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Builds;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Deployables;
 using Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScripts;
 using Privobex.Security;

@@ -8,6 +8,7 @@ using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.ExecutionEngine;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
+using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

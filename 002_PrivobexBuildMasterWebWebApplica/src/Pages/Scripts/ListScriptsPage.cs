@@ -8,6 +8,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.Extensibility.RaftRepositories;
+using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

@@ -9,6 +9,8 @@ using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Parser;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
+using Privobex.Web;
+using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;

@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources
     [CanonicalUrl("/secure-resources/edit")]
     [ModalPage(MinimumWidth = 600, MinimumHeight = 400)]
     [SecuredTaskRequired(BuildMasterSecuredTask.ManageCredentialsAll)]
-    internal sealed class EditSecureResourcePage : BuildMasterSimplePage, Security.ISecuredByApplicationShim
+    internal sealed class EditSecureResourcePage : BuildMasterSimplePage, Web.Security.ISecuredByApplicationShim
     {
         [QueryStringArgument(IsOptional = true)]
         public int? SecureResourceId { get; set; }

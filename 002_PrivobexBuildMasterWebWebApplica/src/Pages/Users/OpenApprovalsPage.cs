@@ -13,6 +13,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Security;
 using Privobex.Web.Controls;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;

@@ -38,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Users
             var directory = WebUserContext.CurrentUserDirectory;
             // If neither lookup finds the name, principal is null and both checks below come out
             // false.
-            var principal = directory.TryGetUser(action.AssignedTo_Principal_Name) ?? directory.TryGetGroup(action.AssignedTo_Principal_Name);
+            var principal = directory.TryGetUser(action.AssignedTo_Principal_Name) ?? (IUserDirectoryPrincipal)directory.TryGetGroup(action.AssignedTo_Principal_Name);
             if ((principal as IUserDirectoryUser)?.Equals(WebUserContext.UserInfo) ?? false)
                 return true;
             // When principal is a user that did not match, the cast gives null and the group name

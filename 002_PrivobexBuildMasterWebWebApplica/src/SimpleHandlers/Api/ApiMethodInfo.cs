@@ -57,7 +57,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api
                     return ApiMethodReturnType.Table;
                 if (type.IsNested && type.DeclaringType == typeof(DB.Outputs))
                     return ApiMethodReturnType.Set;
-                if (type.IsNested && type.DeclaringType == typeof(Tables))
+                if (type.Namespace == typeof(Data.Tables.ApiKeys).Namespace)
                     return ApiMethodReturnType.Row;
 
                 return ApiMethodReturnType.OutParameter;

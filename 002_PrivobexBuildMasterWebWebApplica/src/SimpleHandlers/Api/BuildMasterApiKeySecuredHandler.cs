@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Security.Principal;
 using System.Threading.Tasks;
 using System.Web;
+using Privobex.BuildMaster.ApiKeys;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
@@ -40,7 +41,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api
         {
             ApiKeySecuredHandler.Initialize(
                 outputTableType: typeof(DB.Outputs),
-                dbTableType: typeof(Tables),
+                dbTableType: typeof(Data.Tables.ApiKeys),
                 storedProcLoader: () => new DbContext().GetStoredProcInfo(),
                 keyLister: DB.ApiKeys_GetApiKeys,
                 keyFetcher: DB.ApiKeys_GetApiKeyByName,

@@ -20,6 +20,13 @@ namespace Privobex.BuildMaster.Web.Security.UserDirectories
         }
         public override IUserDirectoryUser TryGetAndValidateUser(string userName, string password) => this.NotFound(userName);
 
+        /// <summary>The domains the forest trusts: none, as no domain controller can be reached.</summary>
+        public string[] GetTrustedDomains()
+        {
+            this.MessageLogged?.Invoke(this, new LogMessageEventArgs(MessageLevel.Debug, "No domain controller is available; no trusted domains were found."));
+            return new string[0];
+        }
+
         private IUserDirectoryUser NotFound(string name)
         {
             this.MessageLogged?.Invoke(this, new LogMessageEventArgs(MessageLevel.Debug, "No directory server is available; \"" + name + "\" was not found."));

@@ -8,7 +8,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Issues
     /// <summary>
     /// Pulls the issues of an issue source, for an application and release when given.
     /// </summary>
-    public class IssueSourceExecution
+    public class IssueSourceExecution : GeneralExecutions.GeneralExecution
     {
         public int? IssueSourceId { get; set; }
         public int? ApplicationId { get; set; }
@@ -16,12 +16,10 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Issues
 
         public Task ExecuteAsync()
         {
-            Logger.Log(
-                MessageLevel.Warning,
-                $"Issue source {this.IssueSourceId?.ToString() ?? "(none)"} (application {this.ApplicationId?.ToString() ?? "any"}, release {this.ReleaseId?.ToString() ?? "any"}): no issue tracker server can be reached; no issues found.",
-                "Issues"
-            );
-            return Task.CompletedTask;
+            var message = $"Issue source {this.IssueSourceId?.ToString() ?? "(none)"} (application {this.ApplicationId?.ToString() ?? "any"}, release {this.ReleaseId?.ToString() ?? "any"}): no issue tracker server can be reached; no issues found.";
+            Logger.Log(MessageLevel.Warning, message, "Issues");
+            // the pull is recorded on the sources, with what it found, for the pages that wait for it
+            return Data.DB.IssueSources_RecordPullAsync(this.IssueSourceId, this.ApplicationId, "No issue tracker server can be reached.");
         }
     }
 }

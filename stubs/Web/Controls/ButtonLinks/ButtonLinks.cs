@@ -1,6 +1,7 @@
 // Replacement for the outside Privobex.Web library: button links. A postback button posts the
 // page's form to the page's own URL naming itself; the page then binds the inputs, validates
 // them and runs the button's Click/ClickAsync.
+using System.Web;
 using System;
 using System.Threading.Tasks;
 using Privobex.Web.Controls.SimpleHtml;
@@ -12,6 +13,29 @@ namespace Privobex.Web.Controls.ButtonLinks
     {
         public ButtonLink() : base() => this.Classes.Add("button");
         public ButtonLink(string href, params object[] content) : base(href, content) => this.Classes.Add("button");
+
+        /// <summary>The button's color (a CSS class).</summary>
+        public ButtonColor Color
+        {
+            set
+            {
+                foreach (var name in Enum.GetNames(typeof(ButtonColor)))
+                    this.Classes.Remove(name.ToLowerInvariant());
+                this.Classes.Add(value.ToString().ToLowerInvariant());
+            }
+        }
+
+        /// <summary>A filled button rather than an outlined one.</summary>
+        public bool Solid
+        {
+            get => this.Classes.Contains("solid");
+            set
+            {
+                this.Classes.Remove("solid");
+                if (value)
+                    this.Classes.Add("solid");
+            }
+        }
     }
 
     public class PostBackButtonLink : ButtonLink
@@ -19,10 +43,10 @@ namespace Privobex.Web.Controls.ButtonLinks
         public PostBackButtonLink() : base()
         {
         }
-        public PostBackButtonLink(string text, Action click) : base()
+        public PostBackButtonLink(string text, Action action) : base()
         {
             this.InnerText = text;
-            this.Click = click;
+            this.Click = action;
         }
 
         public Action Click { get; set; }
@@ -46,15 +70,27 @@ namespace Privobex.Web.Controls.ButtonLinks
     /// <summary>Opens a URL in a modal dialog; closing it reloads this page.</summary>
     public class OpenModalButtonLink : ButtonLink
     {
+        public OpenModalButtonLink()
+        {
+        }
         public OpenModalButtonLink(string href, params object[] content) : base(href, content)
         {
         }
 
         public bool RefreshOnClose { get; set; }
+        /// <summary>The content to bring up to date when the dialog closes (the page is reloaded).</summary>
+        /// <summary>What to show again after the action or dialog (a control or a PartialRenderDirective); the page is reloaded.</summary>
+        public object UpdateOnClose { get; set; }
+        /// <summary>Size of the dialog in pixels; 0 leaves the default size.</summary>
+        public int ModalWidth { get; set; }
+        public int ModalHeight { get; set; }
+        /// <summary>The URL to go to when the dialog closes, instead of reloading this page.</summary>
+        public string RedirectToOnClose { get; set; }
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
-            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href);";
+            var redirect = this.RedirectToOnClose == null ? "" : ", '" + HttpUtility.JavaScriptStringEncode(this.RedirectToOnClose) + "'";
+            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, " + this.ModalWidth + ", " + this.ModalHeight + redirect + ");";
             base.WriteAttributes(writer);
         }
     }
@@ -65,11 +101,49 @@ namespace Privobex.Web.Controls.ButtonLinks
         public CloseModalButtonLink() : base("#", "Cancel")
         {
         }
+        public CloseModalButtonLink(string text) : base("#", text)
+        {
+        }
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
             this.Attributes["onclick"] = "return PrivobexWeb.closeModal();";
             base.WriteAttributes(writer);
+        }
+    }
+
+    public class ActionButtonLink : ActionHyperLink
+    {
+        public ActionButtonLink(ActionHandlerDirective action, params object[] content) : base(action, content)
+        {
+            this.Classes.Add("button");
+        }
+        public ActionButtonLink() : base()
+        {
+            this.Classes.Add("button");
+        }
+
+        /// <summary>The button's color (a CSS class).</summary>
+        public ButtonColor Color
+        {
+            set
+            {
+                foreach (var name in Enum.GetNames(typeof(ButtonColor)))
+                    this.Classes.Remove(name.ToLowerInvariant());
+                this.Classes.Add(value.ToString().ToLowerInvariant());
+            }
+        }
+
+        /// <summary>A filled button rather than an outlined one.</summary>
+        public bool Solid
+        {
+            get => this.Classes.Contains("solid");
+            set
+            {
+                this.Classes.Remove("solid");
+                if (value)
+                    this.Classes.Add("solid");
+            }
         }
     }
 }

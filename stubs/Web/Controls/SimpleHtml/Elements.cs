@@ -10,6 +10,7 @@ namespace Privobex.Web.Controls.SimpleHtml
     public class P : Element { public P(params object[] content) : base("p", content) { } }
     public class Span : Element { public Span(params object[] content) : base("span", content) { } }
     public class Ul : Element { public Ul(params object[] content) : base("ul", content) { } }
+    public class Ol : Element { public Ol(params object[] content) : base("ol", content) { } }
     public class Li : Element { public Li(params object[] content) : base("li", content) { } }
     public class H1 : Element { public H1(params object[] content) : base("h1", content) { } }
     public class H2 : Element { public H2(params object[] content) : base("h2", content) { } }
@@ -21,6 +22,7 @@ namespace Privobex.Web.Controls.SimpleHtml
     public class Tr : Element { public Tr(params object[] content) : base("tr", content) { } }
     public class Th : Element { public Th(params object[] content) : base("th", content) { } }
     public class Td : Element { public Td(params object[] content) : base("td", content) { } }
+    public class Pre : Element { public Pre(params object[] content) : base("pre", content) { } }
 
     public class A : Element
     {
@@ -39,12 +41,19 @@ namespace Privobex.Web.Controls.SimpleHtml
     public class Img : Element
     {
         public Img() : base("img") { }
+        public Img(string src, string alt = null) : this() { this.Src = src; this.Alt = alt; }
         public string Src { get => this.Attributes.TryGetValue("src", out var v) ? v : null; set => this.Attributes["src"] = value; }
         public string Alt { get => this.Attributes.TryGetValue("alt", out var v) ? v : null; set => this.Attributes["alt"] = value; }
     }
 
     public class Option : Element
     {
+        public Option() : this(string.Empty, string.Empty)
+        {
+        }
+        public Option(string text) : this(text, text)
+        {
+        }
         public Option(string text, string value, bool selected = false) : base("option", text)
         {
             this.Value = value;
@@ -52,6 +61,8 @@ namespace Privobex.Web.Controls.SimpleHtml
         }
         public string Value { get; set; }
         public bool Selected { get; set; }
+        /// <summary>The option group (optgroup label) the option is shown under; null for none.</summary>
+        public string OptGroup { get; set; }
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
@@ -68,8 +79,13 @@ namespace Privobex.Web.Controls.SimpleHtml
         public Select(params Option[] options) : base("select", options)
         {
         }
+        public Select(params object[] options) : base("select", options)
+        {
+        }
 
         public IEnumerable<Option> Options => this.Controls.OfType<Option>();
+        /// <summary>The options (and any other content) of the list.</summary>
+        public ControlCollection Items => this.Controls;
 
         public string SelectedValue
         {
@@ -85,6 +101,40 @@ namespace Privobex.Web.Controls.SimpleHtml
         {
             writer.WriteAttribute("name", this.ID);
             base.WriteAttributes(writer);
+        }
+
+        protected override void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            if (!this.Options.Any(o => o.OptGroup != null))
+            {
+                base.WriteHtml(writer);
+                return;
+            }
+
+            // consecutive options of one group are written in an optgroup element
+            var content = this.Controls.ToList();
+            this.Controls.Clear();
+            Element group = null;
+            foreach (var c in content)
+            {
+                var name = (c as Option)?.OptGroup;
+                if (name == null)
+                {
+                    group = null;
+                    this.Controls.Add(c);
+                    continue;
+                }
+                if (group == null || group.Attributes["label"] != name)
+                {
+                    group = new Element("optgroup");
+                    group.Attributes["label"] = name;
+                    this.Controls.Add(group);
+                }
+                group.Controls.Add(c);
+            }
+            base.WriteHtml(writer);
+            this.Controls.Clear();
+            this.Controls.AddRange(content);
         }
 
         void IPostBackDataHandler.LoadPostData(System.Collections.Specialized.NameValueCollection form)

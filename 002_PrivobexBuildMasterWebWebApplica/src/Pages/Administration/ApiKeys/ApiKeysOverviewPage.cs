@@ -15,11 +15,8 @@ using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.HttpArgs;
 using Privobex.BuildMaster.ApiKeys;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Configuration;
 using Privobex.Diagnostics;
-using Privobex.Extensibility.UserAccounts;
 using Privobex.Extensibility;
-using Privobex.UPack;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys
 {

@@ -1,7 +1,6 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Configuration.ApiKeys;
 using Privobex.Security;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

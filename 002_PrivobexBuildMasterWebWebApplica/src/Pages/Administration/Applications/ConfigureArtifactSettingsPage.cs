@@ -1,5 +1,6 @@
 using System.IO;
 using System.Linq;
+using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Web.WebApplication.Pages.SecureResources;
 using Privobex.Extensions.SecureResources;
 using Privobex.Security;

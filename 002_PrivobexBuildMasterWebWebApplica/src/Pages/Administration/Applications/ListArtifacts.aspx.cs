@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using Privobex.BuildMaster.Applications;
 using System.Threading.Tasks;
 using System.Web;
 using Privobex.BuildMaster.Data;

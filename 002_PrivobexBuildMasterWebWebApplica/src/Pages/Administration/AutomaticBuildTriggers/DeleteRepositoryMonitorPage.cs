@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
     [ModalPage(MinimumHeight = 300)]
     [PageTitle("Delete Repository Monitor")]
     [CanonicalUrl("/administration/repository-monitors/delete")]
-    internal sealed class DeleteRepositoryMonitorPage : BuildMasterSimplePage, Security.IPrivilegesValidator
+    internal sealed class DeleteRepositoryMonitorPage : BuildMasterSimplePage, IPrivilegesValidator
     {
         [QueryStringArgument]
         public int RepositoryMonitorId { get; set; }
@@ -78,7 +78,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
         /// monitor needs the application-level privilege for that application. A global or missing
         /// monitor needs the system-wide ManageRepositoryMonitors privilege.
         /// </summary>
-        void Security.IPrivilegesValidator.ValidatePrivileges()
+        void IPrivilegesValidator.ValidatePrivileges()
         {
             var monitor = DB.RepositoryMonitors_GetRepositoryMonitor(this.RepositoryMonitorId).RepositoryMonitors_Extended.FirstOrDefault();
             if (monitor?.Application_Id != null)

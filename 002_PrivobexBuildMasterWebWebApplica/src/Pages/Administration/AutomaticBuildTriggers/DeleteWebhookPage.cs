@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
     [ModalPage(MinimumHeight = 300)]
     [PageTitle("Delete Webhook")]
     [CanonicalUrl("/administration/webhooks/delete")]
-    internal sealed class DeleteWebhookPage : BuildMasterSimplePage, Security.IPrivilegesValidator
+    internal sealed class DeleteWebhookPage : BuildMasterSimplePage, IPrivilegesValidator
     {
         [QueryStringArgument]
         public int WebhookId { get; set; }
@@ -62,7 +62,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Automatic
         /// Otherwise, including when no webhook is found, the global ManageRepositoryMonitors
         /// privilege is required.
         /// </summary>
-        void Security.IPrivilegesValidator.ValidatePrivileges()
+        void IPrivilegesValidator.ValidatePrivileges()
         {
             var webhook = DB.Webhooks_GetWebhook(this.WebhookId, null);
             if (webhook != null && webhook.Application_Id != null)

@@ -1,7 +1,6 @@
 using System.Web;
 using Privobex.BuildMaster.Calendars;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Security;
 using Privobex.Web;

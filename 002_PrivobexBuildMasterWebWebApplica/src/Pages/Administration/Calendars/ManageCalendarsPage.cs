@@ -69,7 +69,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Calendars
                         new TitledContainerHeading(
                             type.ToString(),
                             new ActionButtonContainer(
-                                new ModalHyperLink(EditCalendarPage.BuildUrl(calendarType: type), "create")
+                                new ModalHyperLink(EditCalendarPage.BuildUrl(type: type), "create")
                                 {
                                     Visible = !WebUserContext.IsAnonymous && (type == CalendarType.Global && canManageGlobal)
                                 }

@@ -57,7 +57,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Events
                 dataTable.Rows[1].Cells[1].Width = 500;
             }
 
-            this.MainContent.Add(eventTable, dataTable, new ActionButtonContainer(new Web.Controls.ButtonLinks.CloseModalButtonLink()));
+            this.MainContent.Add(eventTable, dataTable, new ActionButtonContainer(new Privobex.Web.Controls.ButtonLinks.CloseModalButtonLink()));
         }
     }
 }

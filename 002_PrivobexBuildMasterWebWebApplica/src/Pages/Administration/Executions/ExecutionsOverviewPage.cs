@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
-using Privobex.BuildMaster.Security;
-using Privobex.BuildMaster.Web.Controls.YuiComponents;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;
 using Privobex.Security;
 using Privobex.Web;

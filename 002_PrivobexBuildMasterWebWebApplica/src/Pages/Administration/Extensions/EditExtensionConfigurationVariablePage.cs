@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
+using Tables = Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Variables;
 using Privobex.Extensibility;
 using Privobex.Extensibility.VariableFunctions;
@@ -136,7 +137,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
                     {
                         DB.Variables_CreateOrUpdateVariable(
                             variableName: this.VariableName,
-                            variableFunctionType: "S",
+                            variableFunction: "S",
                             variableValue: PrivobexLib.UTF8Encoding.GetBytes(txtValue.Value),
                             environmentId: AH.ParseInt(ddlEnvironment.SelectedValue),
                             serverRoleId: AH.ParseInt(ddlServerRole.SelectedValue),
@@ -144,9 +145,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
                             applicationGroupId: AH.ParseInt(ddlApplicationGroup.SelectedValue),
                             applicationId: AH.ParseInt((ddlApplication.SelectedValue)),
                             deployableId: AH.ParseInt(ddlDeployable.SelectedValue),
-                            preserve: false,
-                            isSensitive: false,
-                            originalVariableId: variable?.Variable_Id
+                            sensitive: false,
+                            evaluateVariables: false,
+                            variableId: variable?.Variable_Id
                         );
                     }
                     else if (variable != null && !this.ExpandScopes)

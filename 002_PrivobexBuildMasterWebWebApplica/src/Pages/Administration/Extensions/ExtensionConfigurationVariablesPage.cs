@@ -158,7 +158,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
             if (v.ServerRole_Id != null)
             {
                 global = false;
-                var r = DB.ServerRoles_GetServerRole(v.ServerRole_Id);
+                var r = DB.ServerRoles_GetServerRole(v.ServerRole_Id.Value);
                 yield return new ServerRoleButtonLink(r);
             }
             if (v.ApplicationGroup_Id != null)

@@ -67,8 +67,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
                         },
                         AdditionalDependencies =
                         {
-                            Web.ClientResources.PrivobexLibWebCR.knockout_modal,
-                            new Web.ClientResources.JavascriptResource("/resources/Scripts/urls.js")
+                            Privobex.Web.ClientResources.PrivobexLibWebCR.knockout_modal,
+                            new Privobex.Web.ClientResources.JavascriptResource("/resources/Scripts/urls.js")
                         }
                     },
                     new TitledContainer("Create Your Own Extension", new P("Check out the ", PrivobexDocsLink.ExtendingBuildMaster("Writing a Simple Operation Using the Privobex SDK"), " tutorial to learn how to extend BuildMaster and add your own Operations, Variable Functions, and more."))
@@ -76,7 +76,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
             );
         }
 
-        [Web.Handlers.AjaxMethod]
+        [Privobex.Web.Handlers.AjaxMethod]
         public static async Task<object> GetExtensionsAsync()
         {
             try
@@ -127,10 +127,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
 
         protected override void AddSideBySideResources()
         {
-            this.IncludeClientResource(new Web.ClientResources.StylesheetResource("/pages/administration/extensions/extensionsoverviewpage.cs.css"));
-            this.IncludeClientResource(new Web.ClientResources.JavascriptResource("/pages/administration/extensions/extensionsoverviewpage.cs.js"));
+            this.IncludeClientResource(new Privobex.Web.ClientResources.StylesheetResource("/pages/administration/extensions/extensionsoverviewpage.cs.css"));
+            this.IncludeClientResource(new Privobex.Web.ClientResources.JavascriptResource("/pages/administration/extensions/extensionsoverviewpage.cs.js"));
             if (IsDarkModeEnabled)
-                this.IncludeClientResource(new Web.ClientResources.StylesheetResource("/pages/administration/extensions/extensionsoverviewpage.cs.darkmode.css"));
+                this.IncludeClientResource(new Privobex.Web.ClientResources.StylesheetResource("/pages/administration/extensions/extensionsoverviewpage.cs.darkmode.css"));
         }
 
         private sealed class ExtensionJsonData

@@ -35,7 +35,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
 
         protected override void AddSideBySideResources()
         {
-            this.IncludeClientResource(new Web.ClientResources.JavascriptResource("/pages/administration/extensions/installextensionsstatuspage.cs.js"));
+            this.IncludeClientResource(new Privobex.Web.ClientResources.JavascriptResource("/pages/administration/extensions/installextensionsstatuspage.cs.js"));
         }
 
         [AjaxMethod]

@@ -3,6 +3,7 @@ using System.Web;
 using System.Web.UI;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Licensing;
 using Privobex.Security;
 using Privobex.Web.ClientResources;

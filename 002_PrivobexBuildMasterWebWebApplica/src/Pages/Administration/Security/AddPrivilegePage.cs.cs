@@ -6,7 +6,6 @@ using System.Web.UI.HtmlControls;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.BuildMasterExtensions;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Serialization;
 using Privobex.Web;

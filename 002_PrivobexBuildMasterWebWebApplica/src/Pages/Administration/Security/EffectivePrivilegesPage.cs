@@ -3,7 +3,7 @@ using System.Linq;
 using System.Web.UI;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
     [PageTitle("Tasks - Security")]
     internal sealed class TasksPage : SecurityPageBase
     {
-        public static string BuildUrl(int? userDirectoryId) => BuildUrlBase<TasksPage>(userDirectoryId);
+        public static string BuildUrl(int? userDirectoryId = null) => BuildUrlBase<TasksPage>(userDirectoryId);
 
         [Privobex.Web.Handlers.AjaxMethod]
         private static async Task RemovePrivilege(int privilegeId)

@@ -14,6 +14,7 @@ using Privobex.Extensions.UserDirectories;
 using Privobex.BuildMaster.Extensibility.UserDirectories;
 using Privobex.Extensibility.UserDirectories;
 using System;
+using System.Reflection;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security
 {

@@ -91,7 +91,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                         Mode = "sqlserver",
                         Width = CssUnit.Percentage(100),
                         Height = 400,
-                        DarkMode = Users.UserConfig.DarkMode
+                        DarkMode = BuildMaster.Users.UserConfig.DarkMode
                     }
                 )
             );

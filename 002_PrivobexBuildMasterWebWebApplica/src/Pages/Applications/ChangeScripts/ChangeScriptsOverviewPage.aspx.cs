@@ -1,10 +1,7 @@
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Web.Controls.Plans;
 using Privobex.BuildMaster.Web.Security;
-using Privobex.BuildMaster.Web.Controls.Deployment;
 using Privobex.BuildMaster.Web.Controls;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.BuildMaster.Web.WebApplication.Resources;
@@ -41,7 +38,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
 
         protected override void CreateChildControls()
         {
-            if (!WebUserContext.CanPerformTask( SecuredTasks.Application_SqlScripts_View, applicationId: this.ApplicationId))
+            if (!WebUserContext.CanPerformTask( BuildMasterSecuredTask.ChangeScripts_View, applicationId: this.ApplicationId))
             {
                 this.MainContent.Add(
                     new ApplicationNavigationBanner(this.ApplicationId, this.Title),
@@ -109,7 +106,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                     new BannerSection("Group:", ddlGroup)
                 ),
                 new ContentContainer(
-                    new[]
+                    new ISimpleControl[]
                     {
                         new InfoBox(
                             new P("There must be at least one release for this application in order to create an change script."),
@@ -117,7 +114,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                                 new OpenModalButtonLink(SelectReleaseTemplatePage.BuildUrl(this.ApplicationId, null, null, null), "Create Release")
                             )
                             {
-                                Visible = WebUserContext.CanPerformTask(SecuredTasks.Application_Releases_Manage, applicationId: this.ApplicationId)
+                                Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Releases_Manage, applicationId: this.ApplicationId)
                             }
                         )
                         {
@@ -137,9 +134,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.ChangeScrip
                                     }
                                 )
                                 {
-                                    Visible = WebUserContext.CanPerformTask(SecuredTasks.Application_SqlScripts_View, applicationId: this.ApplicationId)
+                                    Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ChangeScripts_View, applicationId: this.ApplicationId)
                                 },
-                                new OpenModalButtonLink(CreateOrUpdateChangeScriptPage.BuildUrl(this.ApplicationId), "Create SQL Script") { Visible = WebUserContext.CanPerformTask(SecuredTasks.Application_SqlScripts_Create, applicationId: this.ApplicationId) }
+                                new OpenModalButtonLink(CreateOrUpdateChangeScriptPage.BuildUrl(this.ApplicationId), "Create SQL Script") { Visible = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ChangeScripts_Manage, applicationId: this.ApplicationId) }
                             ),
                             new RenderJQueryDocReadyDelegator(w =>
                             {
@@ -168,9 +165,9 @@ bindTable();
 
         private static TitledContainer GetChangeScriptsTable(int appId, string releaseNumber, string state, int? count, string deployable, string groupName, System.Collections.Generic.IList<DatabaseChangeScripts_Extended> allScripts)
         {
-            WebUserContext.ValidatePrivileges(SecuredTasks.Application_View, applicationId: appId);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ApplicationView, applicationId: appId);
 
-            var scripts = from s in allScripts
+            System.Collections.Generic.IEnumerable<DatabaseChangeScripts_Extended> scripts = from s in allScripts
                           where string.IsNullOrEmpty(releaseNumber) || releaseNumber == s.Release_Number
                           where string.IsNullOrEmpty(deployable) || deployable == s.Deployable_Name
                           where string.IsNullOrEmpty(groupName) || groupName == s.Group_Name
@@ -205,9 +202,9 @@ bindTable();
                 ID = "tblChangeScripts"
             };
 
-            var allowEdit = WebUserContext.CanPerformTask(SecuredTasks.Application_SqlScripts_View, applicationId: appId);
-            var allowCreateExecute = WebUserContext.CanPerformTask(SecuredTasks.Application_SqlScripts_Create, applicationId: appId);
-            var allowExecute = WebUserContext.CanPerformTask(SecuredTasks.Application_SqlScripts_Execute, applicationId: appId);
+            var allowEdit = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ChangeScripts_View, applicationId: appId);
+            var allowCreateExecute = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ChangeScripts_Manage, applicationId: appId);
+            var allowExecute = WebUserContext.CanPerformTask(BuildMasterSecuredTask.ExecuteChangeScripts, applicationId: appId);
 
             int row = 0;
             foreach (var script in scripts)

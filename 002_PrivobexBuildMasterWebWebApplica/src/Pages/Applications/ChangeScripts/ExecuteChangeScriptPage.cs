@@ -2,7 +2,6 @@ using System;
 using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Extensibility.Providers.Database;
 using Privobex.BuildMaster.Users;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Executions;

@@ -3,7 +3,6 @@ using System.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Web.Controls.Extensions;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
@@ -14,10 +14,9 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageFree.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Releases;
 using Privobex.Security;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
@@ -109,7 +108,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
             // values read back from the Pipeline argument.
             var pipelineSelect = new Select(
                 new Option("any", ""),
-                Pipelines.PipelineCache.GetPipelinesAccessibleToApplication(this.ApplicationId).Select(p => new Option(p.ToAppRelativeId(this.ApplicationId)))
+                BuildMaster.Pipelines.PipelineCache.GetPipelinesAccessibleToApplication(this.ApplicationId).Select(p => new Option(p.ToAppRelativeId(this.ApplicationId)))
             );
 
             // Deployables exist only per application, so the global view keeps just "any".

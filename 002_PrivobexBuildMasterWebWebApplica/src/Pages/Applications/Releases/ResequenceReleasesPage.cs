@@ -12,6 +12,7 @@ using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
+using Privobex.Web.ClientResources;
 using Privobex.Web.Handlers;
 using Privobex.Web.PageFree;
 
@@ -230,7 +231,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                         {
                             options += "identifiers: [";
                             var rows = new List<StyledTableRow>();
-                            foreach (var tr in this.Rows)
+                            foreach (StyledTableRow tr in this.Rows)
                             {
                                 if (tr is StyledTableHeaderRow)
                                     continue;
@@ -260,18 +261,18 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                         // '...'".
                         if (!string.IsNullOrEmpty(AjaxData))
                         {
-                            options = Util.ConcatNE(options, ",");
+                            options = PrivobexLib.Util.ConcatNE(options, ",");
                             options += "ajaxData: {" + this.AjaxData + "}";
                         }
 
-                        options = Util.ConcatNE(options, ",");
+                        options = PrivobexLib.Util.ConcatNE(options, ",");
                         // The td filter keeps the header row, which has only th cells, from being
                         // dragged.
                         options += "items: 'tbody tr:has(td)" + (this.ExcludeLastRow ? ":not(:last-child)" : "") + "'";
 
                         if (this.HandleSelector != null)
                         {
-                            options = Util.ConcatNE(options, ",");
+                            options = PrivobexLib.Util.ConcatNE(options, ",");
                             options += string.Format("handle: '{0}'", HandleSelector);
                         }
 

@@ -154,7 +154,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                             principalName: principalName,
                             principalType: principalType,
                             roleId: r,
-                            taskId: null,
+                            applicationGroupId: null,
                             applicationId: this.ApplicationId,
                             environmentId: environmentId,
                             privilegeType: this.Deny == true ? "D" : "G"
@@ -172,7 +172,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                             principalName: principalName,
                             principalType: principalType,
                             roleId: tmpRoleId,
-                            taskId: null,
+                            applicationGroupId: null,
                             applicationId: this.ApplicationId,
                             environmentId: environmentId,
                             privilegeType: this.Deny == true ? "D" : "G"
@@ -182,7 +182,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
 
                 // Cached user privileges are dropped so the new grant or restriction takes effect
                 // without waiting for the cache.
-                Security.WebUserContext.InvalidateCache();
+                Web.Security.WebUserContext.InvalidateCache();
                 this.CloseModalWindow(false);
             };
 

@@ -205,12 +205,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 tasksTable,
 
                 new ActionButtonContainer(
-                    new OpenModalButtonLink(ApplicationAddPrivilegePage.BuildUrl(this.ApplicationId, isRestrict: true), "Add Restriction")
+                    new OpenModalButtonLink(ApplicationAddPrivilegePage.BuildUrl(this.ApplicationId, deny: true), "Add Restriction")
                     {
                         Class = "button solid red",
                         UpdateOnClose = tasksTable
                     },
-                    new OpenModalButtonLink(ApplicationAddPrivilegePage.BuildUrl(this.ApplicationId, isRestrict: false), "Add Permission")
+                    new OpenModalButtonLink(ApplicationAddPrivilegePage.BuildUrl(this.ApplicationId, deny: false), "Add Permission")
                     {
                         Class = "button solid blue",
                         UpdateOnClose = tasksTable

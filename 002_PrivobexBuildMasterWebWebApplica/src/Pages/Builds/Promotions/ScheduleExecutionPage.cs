@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
     /// </summary>
     [ModalPage(Height = 400, MinimumWidth = 600)]
     [CanonicalUrl("/builds/execution/schedule")]
-    internal sealed class ScheduleExecutionPage : BuildMasterSimplePage, Security.IPrivilegesValidator
+    internal sealed class ScheduleExecutionPage : BuildMasterSimplePage, Web.Security.IPrivilegesValidator
     {
         [QueryStringArgument]
         public int PromotionId { get; set; }
@@ -126,7 +126,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
         /// <summary>
         /// Left empty; the permission check happens in CreateChildControls instead.
         /// </summary>
-        void Security.IPrivilegesValidator.ValidatePrivileges()
+        void Web.Security.IPrivilegesValidator.ValidatePrivileges()
         {
         }
     }

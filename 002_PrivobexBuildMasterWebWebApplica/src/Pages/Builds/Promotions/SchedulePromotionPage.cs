@@ -21,7 +21,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
     [ModalPage]
     [PageTitle("Schedule Build Promotion")]
     [CanonicalUrl("/builds/promote/schedule")]
-    internal sealed class SchedulePromotionPage : BuildMasterSimplePage, Security.IPrivilegesValidator
+    internal sealed class SchedulePromotionPage : BuildMasterSimplePage, Web.Security.IPrivilegesValidator
     {
         [QueryStringArgument]
         public int BuildId { get; set; }
@@ -125,7 +125,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Promotions
         /// <summary>
         /// Left empty; the permission check happens in CreateChildControls instead.
         /// </summary>
-        void Security.IPrivilegesValidator.ValidatePrivileges()
+        void Web.Security.IPrivilegesValidator.ValidatePrivileges()
         {
         }
     }

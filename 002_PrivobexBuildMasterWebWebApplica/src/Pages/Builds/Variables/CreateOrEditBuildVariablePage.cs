@@ -5,7 +5,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Data;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

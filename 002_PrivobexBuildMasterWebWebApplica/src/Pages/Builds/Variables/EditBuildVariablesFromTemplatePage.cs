@@ -9,7 +9,7 @@ using Privobex.Extensibility.VariableTemplates;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Variables;
 using Privobex.Data;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;

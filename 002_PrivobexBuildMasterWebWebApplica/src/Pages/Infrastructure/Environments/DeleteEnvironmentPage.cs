@@ -5,6 +5,7 @@ using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using Layout = Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;

@@ -3,6 +3,7 @@ using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Web.Controls;
+using Layout = Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.PageFree;
 using Privobex.Security;

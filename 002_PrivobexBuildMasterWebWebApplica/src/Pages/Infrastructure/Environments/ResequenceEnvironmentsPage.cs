@@ -10,6 +10,7 @@ using Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
 using Privobex.Serialization;
 using Privobex.Web.ClientResources;
 using Privobex.Web.Controls;
+using Layout = Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.PageFree;

@@ -1,15 +1,11 @@
 using System.Linq;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Extensibility.Providers.Source;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Applications;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Deployment.Environments;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Agents;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.Editing;
 using Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs;
 using Privobex.Documentation;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Serialization;
 using Privobex.Web;
 using Privobex.Web.Controls;

@@ -1,5 +1,4 @@
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.Editing;

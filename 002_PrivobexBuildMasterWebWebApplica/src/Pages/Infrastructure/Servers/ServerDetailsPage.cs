@@ -6,17 +6,13 @@ using System.Web;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.Agents;
-using Privobex.BuildMaster.Extensibility.Providers.Source;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Applications;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Deployment.Environments;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Agents;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.Editing;
 using Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs;
 using Privobex.Documentation;
-using Privobex.PrivobexLib.Util;
+using static Privobex.PrivobexLib.Util;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web;
@@ -322,7 +318,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers
                 .Case("UPDAT", InfoBlockType.Progress)
                 .End();
 
-            return new InfoBlock(Domains.ServerStatus.GetName(status))
+            return new InfoBlock(Data.Domains.ServerStatus.GetName(status))
             {
                 BlockType = statusStyle,
                 Solid = status == "ERROR"

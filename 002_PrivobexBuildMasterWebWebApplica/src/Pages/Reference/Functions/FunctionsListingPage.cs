@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
-using Privobex.BuildMaster.Web.WebApplication.Documentation;
 using Privobex.Documentation;
 using Privobex.Extensibility;
 using Privobex.Extensibility.VariableFunctions;
@@ -21,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Reference.Functions
     internal sealed class FunctionsListingPage : ExtensibleReferencePageBase
     {
         protected override string TypeCategory => "functions";
-        public static string BuildUrl() => HttpArgs.HttpArgumentProvider.BuildUrl<FunctionsListingPage>();
+        public static string BuildUrl() => Privobex.Web.HttpArgs.HttpArgumentProvider.BuildUrl<FunctionsListingPage>();
 
         protected override IEnumerable<ExtensibleItem> EnumerateExtensibleItems(IEnumerable<Type> types)
         {

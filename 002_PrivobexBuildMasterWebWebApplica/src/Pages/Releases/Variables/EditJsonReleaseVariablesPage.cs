@@ -11,12 +11,16 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using static Privobex.BuildMaster.Data.DB;
+using Tables = Privobex.BuildMaster.Data.Tables;
+using SimpleHtml = Privobex.Web.Controls.SimpleHtml;
 
 using Privobex.Web.Controls.ButtonLinks;
 using Privobex.Web.Controls.Layout; 
 
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
 {
+    using Infrastructure = Privobex.BuildMaster.Infrastructure;
+
     /// <summary>
     /// Modal page that edits every variable of one release as a single JSON document and saves the
     /// additions, changes and deletions together.
@@ -175,7 +179,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases.Variables
                     Mode = "json",
                     Width = CssUnit.Percentage(100),
                     Height = 450,
-                    DarkMode = Users.UserConfig.DarkMode
+                    DarkMode = BuildMaster.Users.UserConfig.DarkMode
                 };
 
                 this.Controls.Add(new SimpleHtml.Div(txtJson));

@@ -6,7 +6,6 @@ using Privobex.Security;
 using Privobex.BuildMaster.Variables;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls.Variables;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Templates.Variables;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;

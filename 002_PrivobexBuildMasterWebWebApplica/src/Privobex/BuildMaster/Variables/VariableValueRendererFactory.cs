@@ -11,7 +11,7 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Variables;
 using Privobex.Extensibility.VariableTemplates;
-using Privobex.PrivobexLib;
+using static Privobex.PrivobexLib;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.SimpleHtml;
 
@@ -39,6 +39,22 @@ namespace Privobex.BuildMaster.Variables
                 build.BuildVariables.ToDictionary(v => v.Variable_Name, v => UTF8Encoding.GetString(v.Variable_Value))),
             build.ReleaseTemplate)
         {
+        }
+
+        /// <summary>
+        /// Renders the variables of <paramref name="context"/>: a variable that the release template
+        /// gives a custom renderer (an OtterScript expression of $Value) is shown as that expression's
+        /// value; any other is shown as its text.
+        /// </summary>
+        private VariableValueRendererFactory(VariableTemplateContext context, ReleaseTemplate template)
+        {
+            this.context = context;
+            this.renderers = new Dictionary<string, Func<RuntimeValue, VariableTemplateContext, ISimpleControl>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var variable in (template?.TemplateVariables ?? new List<TemplateVariable>()).Where(v => !string.IsNullOrWhiteSpace(v.Name) && !string.IsNullOrWhiteSpace(v.CustomRenderer)))
+            {
+                var renderer = variable.CustomRenderer;
+                this.renderers[variable.Name] = (value, ctx) => new CustomVariableValueRenderer(renderer, ctx, value);
+            }
         }
 
         public ISimpleControl CreateRenderer(BuildMasterVariable variable)

@@ -9,7 +9,7 @@ using System.Web;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Applications.ImportExport;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB.Outputs;
+using static Privobex.BuildMaster.Data.DB.Outputs;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility.ManualExecutions;
@@ -103,7 +103,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
                 WebUserContext.UserInfo?.Name,
                 DateTime.UtcNow,
                 info.Description,
-                SerializeToPersistedObjectXml(defaultConfig),
+                Persistence.SerializeToPersistedObjectXml(defaultConfig),
                 info.Raft,
                 null
             )).Value;
@@ -153,7 +153,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
             // execution is always created, so any service instance can pick it up.
             var executionId = (await DB.Executions_CreateManualExecutionAsync(
                 ManualExecutionName: "Clone Application",
-                ManualExecutionData: SerializeToPersistedObjectXml(task),
+                ManualExecutionData: Persistence.SerializeToPersistedObjectXml(task),
                 AlwaysCreatePendingExecution: BuildMasterConfig.Service.HighAvailabilityMode,
                 BatchOperation_Id: null
             )).Value;
@@ -223,7 +223,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
 
             var executionId = (await DB.Executions_CreateManualExecutionAsync(
                 ManualExecutionName: "Import Application",
-                ManualExecutionData: SerializeToPersistedObjectXml(task),
+                ManualExecutionData: Persistence.SerializeToPersistedObjectXml(task),
                 AlwaysCreatePendingExecution: BuildMasterConfig.Service.HighAvailabilityMode,
                 BatchOperation_Id: null
             )).Value;
@@ -281,7 +281,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
                 ApplicationGroup_Id: appGroupId ?? current.ApplicationGroup_Id,
                 ArtifactStorage_AssetDirectory_Name: null,
                 BuildNumber_Scheme_Name: info.BuildNumberScheme ?? current.BuildNumber_Scheme_Name,
-                Application_PersistedConfiguration: SerializeToPersistedObjectXml(config),
+                Application_PersistedConfiguration: Persistence.SerializeToPersistedObjectXml(config),
                 Raft_Name: info.Raft ?? current.Raft_Name
             );
 
@@ -415,7 +415,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
         {
             // The configuration is copied through a serialize and deserialize round trip so that
             // edits below do not mutate the instance passed in.
-            var configuration = DeserializeFromPersistedObjectXml<ApplicationConfiguration>(SerializeToPersistedObjectXml(initialConfig), true);
+            var configuration = Persistence.DeserializeFromPersistedObjectXml<ApplicationConfiguration>(Persistence.SerializeToPersistedObjectXml(initialConfig), true);
 
             // Each setting is applied only when it is present, so omitted properties keep the
             // value from initialConfig.

@@ -6,12 +6,10 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Web;
-using Privobex.AH;
-using Privobex.Authorization;
+using static Privobex.AH;
 using Privobex.BuildMaster.ApiKeys;
-using Privobex.BuildMaster.Application;
 using Privobex.BuildMaster.Data;
-using Privobex.BuildMaster.Data.DB;
+using static Privobex.BuildMaster.Data.DB;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Pipelines;
@@ -415,7 +413,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
 
             try
             {
-                await DB.Releases_CancelReleaseAsync(applicationId, releaseNumber, release.Reason);
+                await DB.Releases_CancelReleaseAsync(applicationId.Value, releaseNumber, release.Reason);
             }
             catch (Exception ex)
             {
@@ -446,7 +444,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Releases
 
             try
             {
-                await DB.Releases_UnCancelReleaseAsync(applicationId, releaseNumber);
+                await DB.Releases_UnCancelReleaseAsync(applicationId.Value, releaseNumber);
             }
             catch (Exception ex)
             {

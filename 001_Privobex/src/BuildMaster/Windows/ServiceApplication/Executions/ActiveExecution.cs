@@ -14,6 +14,7 @@ using Privobex.BuildMaster.Extensibility;
 using Privobex.Extensibility.Operations;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
+using Privobex.Extensibility.RaftRepositories;
 using Privobex.BuildMaster.Variables;
 using Privobex.Diagnostics;
 using Privobex.Documentation;

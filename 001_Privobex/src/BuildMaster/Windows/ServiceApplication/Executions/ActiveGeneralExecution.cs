@@ -1,13 +1,18 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Privobex.BuildMaster.Applications.ImportExport;
 using Privobex.BuildMaster.Data.Tables;
+using Privobex.BuildMaster.Data.Domains;
+using Privobex.BuildMaster.Extensibility.ManualExecutions;
+using Privobex.BuildMaster.Windows.ServiceApplication.Issues;
 using Privobex.Diagnostics;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 {
     /// <summary>
-    /// Runs a manual (general) execution of the type it names. No manual execution types are
-    /// written yet: the run logs the type and fails.
+    /// Runs a manual (general) execution: the work stored with it as persisted object XML is read
+    /// back and run, logging into the execution's log.
     /// </summary>
     internal sealed class ActiveGeneralExecution : ActiveLoggedExecution
     {
@@ -21,10 +26,35 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
         public override string Description => $"{this.execution.ExecutionType_Name} ({this.ExecutionId})";
 
-        protected override Task<string> RunAsync(ILogger logger, CancellationToken cancellationToken)
+        protected override async Task<string> RunAsync(ILogger logger, CancellationToken cancellationToken)
         {
-            logger.LogError($"Manual execution type \"{this.execution.ExecutionType_Name}\" is not available.");
-            return Task.FromResult<string>(null);
+            var work = Persistence.DeserializeFromPersistedObjectXml<object>(this.execution.ManualExecution_Configuration, true);
+            switch (work)
+            {
+                case ImportApplicationExecution import:
+                    import.Execute(logger);
+                    break;
+                case ExportApplicationExecution export:
+                    export.Execute(logger);
+                    break;
+                case CloneApplicationExecution clone:
+                    clone.Execute(logger);
+                    break;
+                case ImportInfrastructureExecution infrastructure:
+                    infrastructure.Execute(logger);
+                    break;
+                case DeployConfigFileExecution deploy:
+                    return deploy.Execute(logger, this.ExecutionId) ? null : ExecutionStatus.Error;
+                case IssueSourceExecution issues:
+                    logger.LogInformation($"Pulling the issues of issue source {issues.IssueSourceId}...");
+                    await issues.ExecuteAsync().ConfigureAwait(false);
+                    break;
+                default:
+                    logger.LogError($"Manual execution type \"{this.execution.ExecutionType_Name}\" ({work?.GetType().FullName ?? "no work stored"}) can't be run.");
+                    break;
+            }
+
+            return null;
         }
     }
 }

@@ -1,12 +1,14 @@
 using System.Threading;
 using System.Threading.Tasks;
+using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.Diagnostics;
 
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 {
     /// <summary>
-    /// Runs a retention policy. Purging is not written yet: the run logs the policy and fails.
+    /// Runs a retention policy: purges the executions (L), builds (B) or releases (R) that match the
+    /// policy's filters and that it does not keep, and logs how many were purged.
     /// </summary>
     internal sealed class ActiveRetentionPolicyExecution : ActiveLoggedExecution
     {
@@ -20,10 +22,25 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
         public override string Description => $"Retention policy execution ({this.ExecutionId}) of {this.policy.RetentionPolicy_Name}";
 
-        protected override Task<string> RunAsync(ILogger logger, CancellationToken cancellationToken)
+        protected override async Task<string> RunAsync(ILogger logger, CancellationToken cancellationToken)
         {
-            logger.LogError($"Retention policy \"{this.policy.RetentionPolicy_Name}\" (purge type {this.policy.PurgeType_Code}) was not run: purging is not available in this version.");
-            return Task.FromResult<string>(null);
+            logger.LogInformation($"Running retention policy \"{this.policy.RetentionPolicy_Name}\" (purge type {this.policy.PurgeType_Code}).");
+            switch (this.policy.PurgeType_Code)
+            {
+                case "L":
+                    logger.LogInformation($"Purged {await DB.RetentionPurge_PurgeExecutionsAsync(this.policy).ConfigureAwait(false)} execution(s) with their logs.");
+                    break;
+                case "B":
+                    logger.LogInformation($"Purged {await DB.RetentionPurge_PurgeBuildsAsync(this.policy).ConfigureAwait(false)} build(s).");
+                    break;
+                case "R":
+                    logger.LogInformation($"Purged {await DB.RetentionPurge_PurgeReleasesAsync(this.policy).ConfigureAwait(false)} release(s).");
+                    break;
+                default:
+                    logger.LogInformation($"Nothing to purge: there is no data of purge type {this.policy.PurgeType_Code}.");
+                    break;
+            }
+            return null;
         }
     }
 }

@@ -115,7 +115,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
                                     select new System.Xml.Linq.XElement("group",g)
                                 )                   
                             ).ToString(System.Xml.Linq.SaveOptions.DisableFormatting),
-                            YNIndicator.No
+                            false
                         );
                         context.CommitTransaction();
 

@@ -1,8 +1,10 @@
 using System;
+using System.Reflection;
 using System.ComponentModel;
 using System.Linq;
 using System.Text;
 using Privobex.BuildMaster.Data;
+using Tables = Privobex.BuildMaster.Data.Tables;
 using Privobex.Diagnostics;
 using Privobex.Extensibility.UserDirectories;
 using Privobex.Security;

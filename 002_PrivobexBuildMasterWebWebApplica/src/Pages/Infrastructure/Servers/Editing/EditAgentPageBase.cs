@@ -100,7 +100,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.E
             var chkActive = new AhCheckboxInput
             {
                 LabelText = "Server is active",
-                Checked = this.Server?.Active_Indicator ?? YNIndicator.Yes
+                Checked = this.Server?.Active_Indicator ?? (bool)YNIndicator.Yes
             };
 
             this.MainContent.Add(

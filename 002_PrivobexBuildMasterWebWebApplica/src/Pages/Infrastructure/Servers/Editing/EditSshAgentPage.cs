@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Privobex.BuildMaster.Extensibility.Agents.Ssh;
-using Privobex.BuildMaster.Security;
 using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Credentials;
 using Privobex.Extensions.Credentials;

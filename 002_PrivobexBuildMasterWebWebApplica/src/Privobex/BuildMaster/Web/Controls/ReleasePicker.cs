@@ -118,7 +118,7 @@ namespace Privobex.BuildMaster.Web.Controls
                 // target, whose return URL is the current page.
                 createItem.Attributes.Add("disabled", "disabled");
 
-                createItem.Attributes.Add("data-url", SelectReleaseTemplatePage.BuildUrl((Privobex.BuildMaster.ApplicationId)(int?)this.ApplicationId, isEmbedded: null, returnUrl: request.RawUrl));
+                createItem.Attributes.Add("data-url", SelectReleaseTemplatePage.BuildUrl((Privobex.BuildMaster.ApplicationId)(int?)this.ApplicationId, returnUrl: request.RawUrl));
 
                 this.Items.Add(createItem);
             }

@@ -7,6 +7,7 @@ using Privobex.BuildMaster.Web;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
 using Privobex.BuildMaster.Web.WebApplication.Pages;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Administration;
+using Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ErrorLogs;
 using Privobex.Security;
 using Privobex.Serialization;
 using Privobex.Web.ClientResources;
@@ -17,7 +18,6 @@ using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;
 using Privobex.Web.PageFree;
-using Privobex.Web.PageStates;
 
 namespace Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs
 {

@@ -14,6 +14,7 @@ using Privobex.Extensibility.Operations;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Web;
 using Privobex.Web.Controls;
+using Privobex.Web.Controls.Layout;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Web.Handlers;
 using Privobex.Web.HttpArgs;

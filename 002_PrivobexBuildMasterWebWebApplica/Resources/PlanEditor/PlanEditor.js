@@ -1,0 +1,1 @@
+// The plan editor (WebResources.PlanEditor), which no page of this version includes.

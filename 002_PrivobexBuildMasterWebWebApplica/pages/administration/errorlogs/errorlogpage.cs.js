@@ -1,0 +1,1 @@
+// ErrorLogPage: its links (delete a message, delete all) are the framework's action links; nothing more is needed here.

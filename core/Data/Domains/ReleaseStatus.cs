@@ -1,0 +1,23 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Privobex.BuildMaster.Data.Domains
+{
+    /// <summary>The statuses of a release (Releases.ReleaseStatus_Code, shown by name).</summary>
+    public sealed class ReleaseStatus : DomainBase
+    {
+        public const string Active = "Active";
+        public const string Deployed = "Deployed";
+        public const string Cancelled = "Cancelled";
+
+        private static readonly KeyValuePair<string, string>[] values =
+        {
+            new KeyValuePair<string, string>(Active, "Active"),
+            new KeyValuePair<string, string>(Deployed, "Deployed"),
+            new KeyValuePair<string, string>(Cancelled, "Cancelled")
+        };
+
+        public static IEnumerable<string> GetValues() => values.Select(v => v.Key);
+        public static string GetName(string value) => GetName(values, value);
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace Privobex.BuildMaster.Data.Tables
+{
+    public sealed class BuildTestResults_AllGroups
+    {
+        public string Group_Name { get; set; }
+    }
+}
