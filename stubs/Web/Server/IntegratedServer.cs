@@ -2,6 +2,7 @@
 // whose requests are relayed to an ASP.NET application domain made over the web folder (Mono's System.Web).
 // The assembly of this class must be in <physical path>/bin, so the ASP.NET domain can load its host.
 using System;
+using System.Threading;
 using System.IO;
 using System.Net;
 using System.Runtime.Remoting;
@@ -150,16 +151,22 @@ namespace Privobex.Web.Server
             }
         }
 
+        private static int hostCount;
+
         private AspNetHost GetHost()
         {
             lock (this.hostLock)
             {
                 if (this.host == null)
                 {
-                    var host = (AspNetHost)ApplicationHost.CreateApplicationHost(
+                    // The application manager makes the domain with ApplicationHost.CreateApplicationHost
+                    // and registers it as hosted, which HostingEnvironment.QueueBackgroundWorkItem needs.
+                    var host = (AspNetHost)ApplicationManager.GetApplicationManager().CreateObject(
+                        "BuildMaster" + Interlocked.Increment(ref hostCount),
                         typeof(AspNetHost),
                         this.configuration.VirtualPath ?? "/",
-                        Path.GetFullPath(this.configuration.PhysicalPath)
+                        Path.GetFullPath(this.configuration.PhysicalPath),
+                        false
                     );
                     host.UseDefaultPages = this.configuration.UseDefaultPages;
                     this.host = host;
