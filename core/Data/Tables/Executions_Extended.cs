@@ -2,7 +2,7 @@ using System;
 
 namespace Privobex.BuildMaster.Data.Tables
 {
-    public sealed class Executions_Extended
+    public class Executions_Extended
     {
         public int Execution_Id { get; set; }
         public string ExecutionMode_Code { get; set; }
