@@ -3,7 +3,7 @@ using Privobex.BuildMaster.Data;
 
 namespace Privobex.BuildMaster.Data.Tables
 {
-    public sealed class Builds_Slim : IBuildData
+    public class Builds_Slim : IBuildData
     {
         public int Build_Id { get; set; }
         public string Build_Number { get; set; }

@@ -3,7 +3,7 @@ using Privobex.BuildMaster.Data;
 
 namespace Privobex.BuildMaster.Data.Tables
 {
-    public sealed class Releases_Slim : IReleaseData
+    public class Releases_Slim : IReleaseData
     {
         public int Release_Id { get; set; }
         public int Application_Id { get; set; }

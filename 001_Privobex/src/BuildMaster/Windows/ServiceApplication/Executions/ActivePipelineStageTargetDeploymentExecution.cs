@@ -1,7 +1,5 @@
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data.Tables;
-using Privobex.BuildMaster.Extensibility;
-using Privobex.BuildMaster.Variables;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Variables;
 
@@ -22,8 +20,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
         public override string Description => $"Deployment ({this.execution.Execution_Id}) of {this.execution.Application_Name} {this.execution.Release_Number} build {this.execution.Build_Number} to {this.execution.PipelineStage_Name}";
 
-        protected override IVariableEvaluationContext Variables => new BuildMasterVariableEvaluationContext(
-            new SimpleBuildMasterContext(this.execution.ApplicationGroup_Id, this.execution.Application_Id, null, this.execution.Execution_Id, this.execution.Environment_Id, null, null, null, this.execution.Release_Id, this.execution.Build_Id), null);
+        protected override IVariableEvaluationContext Variables => GetVariables(this.execution);
 
         public static Task<ActivePipelineStageTargetDeploymentExecution> CreateAsync(PipelineStageTargetExecutions_Extended execution, ScopedStatementBlock script) =>
             Task.FromResult(new ActivePipelineStageTargetDeploymentExecution(execution, script));

@@ -2,8 +2,10 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data.Domains;
+using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Variables;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
@@ -32,6 +34,12 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
         /// The variables the script sees besides its own; none by default.
         /// </summary>
         protected virtual IVariableEvaluationContext Variables => null;
+
+        /// <summary>
+        /// The variables of the execution's application, environment, release and build.
+        /// </summary>
+        protected static IVariableEvaluationContext GetVariables(Executions_Extended execution) => new BuildMasterVariableEvaluationContext(
+            new SimpleBuildMasterContext(execution.ApplicationGroup_Id, execution.Application_Id, null, execution.Execution_Id, execution.Environment_Id, null, null, null, execution.Release_Id, execution.Build_Id), null);
 
         public override ActiveExecutionStatus GetStatus()
         {
