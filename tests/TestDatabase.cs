@@ -14,7 +14,8 @@ namespace Privobex.BuildMaster.Tests
     /// </summary>
     public sealed class TestDatabase
     {
-        public const string Name = "buildmaster_tests";
+        /// <summary>buildmaster_tests, or the name BUILDMASTER_TESTS_DB gives (for several checkouts tested at once).</summary>
+        public static readonly string Name = Environment.GetEnvironmentVariable("BUILDMASTER_TESTS_DB") ?? "buildmaster_tests";
         private static readonly object initLock = new object();
         private static bool created;
 
@@ -33,12 +34,12 @@ namespace Privobex.BuildMaster.Tests
                     new NpgsqlCommand($"CREATE DATABASE {Name}", conn).ExecuteNonQuery();
                 }
 
-                var configPath = Path.Combine(Path.GetTempPath(), "buildmaster-tests.config");
+                var configPath = Path.Combine(Path.GetTempPath(), Name + ".config");
                 File.WriteAllText(configPath,
                     "<BuildMasterConfig>" +
                     $"<ConnectionString>Host=localhost;Database={Name};Username=buildmaster;Password=buildmaster</ConnectionString>" +
                     "<WebServer Enabled=\"true\" Urls=\"http://localhost:8622/\" />" +
-                    "<Messenger Endpoint=\"tcp://127.0.0.1:4243\" Key=\"tests\" />" +
+                    $"<Messenger Endpoint=\"tcp://127.0.0.1:{4243 + Math.Abs(Name.GetHashCode() % 1000)}\" Key=\"tests\" />" +
                     "</BuildMasterConfig>");
                 Environment.SetEnvironmentVariable(SharedConfig.PathVariable, configPath);
                 SharedConfig.Reload();
