@@ -301,7 +301,7 @@ namespace Privobex.BuildMaster.Web.WebApplication
                 int envId = (handler as ISecuredByEnvironment)?.EnvironmentId ?? 0;
 
                 foreach (var t in requiredTasks)
-                    WebUserContext.ValidatePrivileges((BuildMasterSecuredTask)t.Task, applicationGroupId: appId, environmentId: envId);
+                    WebUserContext.ValidatePrivileges((BuildMasterSecuredTask)t.Task, applicationId: appId, environmentId: envId);
             }
         }
 

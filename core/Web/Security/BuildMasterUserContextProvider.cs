@@ -12,14 +12,15 @@ namespace Privobex.BuildMaster.Web.Security
     /// Where <see cref="UserContext"/> gets BuildMaster's user directory and privileges: the directory
     /// that BuildMasterConfig.Web.UserDirectoryId names, and the Privileges table. A privilege applies to
     /// a user named by it (principal type U) or to a member of a group named by it (G, "Everyone" meaning
-    /// all users); it covers a request when each of its scope values (application group, application,
-    /// environment) is empty or equal to the requested one. A task is allowed when a grant covers it and
-    /// no deny does. Both are cached for a minute or until <see cref="InvalidateCache"/>.
+    /// all users); it covers a request when each of its scope values (application, environment) is empty
+    /// or equal to the requested one, and its application group is empty or holds the requested group (or
+    /// the requested application's group) at any depth. A task is allowed when a grant covers it and no
+    /// deny does. All are cached for a minute or until <see cref="InvalidateCache"/>.
     /// </summary>
     internal sealed class BuildMasterUserContextProvider : IUserContextProvider
     {
         private static readonly TimeSpan CacheTime = TimeSpan.FromMinutes(1);
-        private static readonly BuildMasterUserContextProvider Instance = new BuildMasterUserContextProvider();
+        internal static readonly BuildMasterUserContextProvider Instance = new BuildMasterUserContextProvider();
 
         private volatile Cached cached;
 
@@ -38,7 +39,7 @@ namespace Privobex.BuildMaster.Web.Security
         public bool CanPerformTask(IUserDirectoryUser user, int taskId, int? applicationGroupId, int? applicationId, int? environmentId, int? serverId)
         {
             var applicable = this.GetCached().Privileges.Value
-                .Where(p => p.Task_Id == taskId && AppliesTo(p, user) && Covers(p.ApplicationGroup_Id, applicationGroupId) && Covers(p.Application_Id, applicationId) && Covers(p.Environment_Id, environmentId))
+                .Where(p => p.Task_Id == taskId && AppliesTo(p, user) && this.Covers(p, applicationGroupId, applicationId, environmentId))
                 .ToList();
 
             return applicable.Any(p => p.PrivilegeType_Code == "G") && !applicable.Any(p => p.PrivilegeType_Code == "D");
@@ -49,6 +50,14 @@ namespace Privobex.BuildMaster.Web.Security
         public void InvalidateCache() => this.cached = null;
 
         internal static bool Covers(int? privilegeScope, int? requested) => privilegeScope == null || privilegeScope == requested;
+
+        internal bool Covers(PrivilegeTasks p, int? applicationGroupId, int? applicationId, int? environmentId)
+        {
+            var c = this.GetCached();
+            var groupId = applicationGroupId ?? c.Applications.Value.FirstOrDefault(a => a.Application_Id == applicationId)?.ApplicationGroup_Id;
+            return (p.ApplicationGroup_Id == null || (groupId != null && c.Groups.Value.IsDescendantOfGroup(p.ApplicationGroup_Id.Value, groupId.Value)))
+                && Covers(p.Application_Id, applicationId) && Covers(p.Environment_Id, environmentId);
+        }
 
         internal static bool AppliesTo(PrivilegeTasks p, IUserDirectoryUser user)
         {
@@ -75,11 +84,15 @@ namespace Privobex.BuildMaster.Web.Security
                 int directoryId = BuildMasterConfig.Web.UserDirectoryId;
                 this.Directory = new Lazy<UserDirectory>(() => Factory.CreateUserDirectory(directoryId), System.Threading.LazyThreadSafetyMode.PublicationOnly);
                 this.Privileges = new Lazy<List<PrivilegeTasks>>(() => DB.Security_GetPrivilegeTasks(directoryId), System.Threading.LazyThreadSafetyMode.PublicationOnly);
+                this.Applications = new Lazy<List<Applications_Extended>>(() => DB.Applications_GetApplications(null, true), System.Threading.LazyThreadSafetyMode.PublicationOnly);
+                this.Groups = new Lazy<ApplicationGroupChain>(() => new ApplicationGroupChain(DB.ApplicationGroups_GetApplicationGroups().ToDictionary(g => g.ApplicationGroup_Id)), System.Threading.LazyThreadSafetyMode.PublicationOnly);
             }
 
             public DateTime Created { get; } = DateTime.UtcNow;
             public Lazy<UserDirectory> Directory { get; }
             public Lazy<List<PrivilegeTasks>> Privileges { get; }
+            public Lazy<List<Applications_Extended>> Applications { get; }
+            public Lazy<ApplicationGroupChain> Groups { get; }
         }
     }
 }

@@ -11,7 +11,7 @@ namespace Privobex.BuildMaster.Web.Security
     /// <summary>
     /// Checks tasks against the privileges of one user directory (not only the active one), with the
     /// same rules as the signed-in user's checks: a privilege applies to the user it names or to the
-    /// groups the user belongs to, and covers a scope when each of its scope values is empty or equal.
+    /// groups the user belongs to, and covers a scope as those checks do (an application group covers its applications).
     /// </summary>
     public sealed class TaskChecker
     {
@@ -26,9 +26,7 @@ namespace Privobex.BuildMaster.Web.Security
         {
             var applicable = this.privileges
                 .Where(p => p.Task_Id == (int)task.Task && BuildMasterUserContextProvider.AppliesTo(p, user)
-                    && BuildMasterUserContextProvider.Covers(p.ApplicationGroup_Id, task.ApplicationGroupId)
-                    && BuildMasterUserContextProvider.Covers(p.Application_Id, task.ApplicationId)
-                    && BuildMasterUserContextProvider.Covers(p.Environment_Id, task.EnvironmentId))
+                    && BuildMasterUserContextProvider.Instance.Covers(p, task.ApplicationGroupId, task.ApplicationId, task.EnvironmentId))
                 .ToList();
 
             if (applicable.Any(p => p.PrivilegeType_Code == "D"))

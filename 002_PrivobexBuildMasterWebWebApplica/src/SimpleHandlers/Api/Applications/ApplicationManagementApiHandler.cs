@@ -264,7 +264,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
             // The privilege is checked against the existing application, before any new group is
             // resolved. Moving an application to another group is therefore not checked against
             // the target group.
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.CreateOrManageApplications, current.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.CreateOrManageApplications, applicationId: current.Application_Id);
 
             int? appGroupId = ParseApplicationGroup(info);
             // Changes are layered onto the stored configuration, so fields omitted from the
@@ -302,7 +302,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Application
 
             var app = await GetApplicationAsync(nameOrId);
 
-            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.CreateOrManageApplications, app.Application_Id);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.CreateOrManageApplications, applicationId: app.Application_Id);
 
             // A command timeout of 1000 is used for the purge context, separate from the default
             // context the other calls use.

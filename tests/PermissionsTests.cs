@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Web;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Licensing;
+using Privobex.BuildMaster.Web.Security;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Consolation;
+using Privobex.Security;
+using Xunit;
+
+namespace Privobex.BuildMaster.Tests
+{
+    /// <summary>Privileges scoped to an application or an application group, and the secured tasks the security pages edit.</summary>
+    [Collection("Database")]
+    public sealed class PermissionsTests
+    {
+        private static readonly MethodInfo validateSecuredTasks = WebPageTestHelper.WebAssembly
+            .GetType(WebPageTestHelper.WebAssemblyName + ".BuildMasterHttpModule", true)
+            .GetMethod("ValidateSecuredTasks", BindingFlags.NonPublic | BindingFlags.Static);
+
+        private readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public PermissionsTests(TestDatabase database)
+        {
+            ConsoleApplication.Run(typeof(Program), new[] { "resetadminpassword" });
+            BuildMasterConfig.InvalidateCache();
+            LicensingInformation.InvalidateCache();
+        }
+
+        [Fact]
+        public void ApplicationAndGroupGrants_OpenTheirApplicationsOnly()
+        {
+            int groupId = DB.ApplicationGroups_CreateOrUpdateApplicationGroup(null, "Group " + this.suffix, null, null);
+            int inGroup = DB.Applications_CreateApplication("In Group " + this.suffix, null, null, groupId, "Admin", null, "Admin", null, null, null, null, null).Value;
+            int other = DB.Applications_CreateApplication("Other " + this.suffix, null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
+            string bob = this.CreateUser("bob", groupId: null, applicationId: other);
+            string alice = this.CreateUser("alice", groupId, applicationId: null);
+
+            Assert.True(MayOpenOverview(bob, other));
+            Assert.False(MayOpenOverview(bob, inGroup));
+            Assert.True(MayOpenOverview(alice, inGroup));
+            Assert.False(MayOpenOverview(alice, other));
+            Assert.Equal(200, WebPageTestHelper.Get("/applications/" + other + "/overview", bob).StatusCode);
+        }
+
+        /// <summary>A user of the built-in directory granted the application overview's task in one scope.</summary>
+        private string CreateUser(string name, int? groupId, int? applicationId)
+        {
+            name += this.suffix;
+            DB.Users_CreateOrUpdateUser(name, name, null, null, false);
+            int roleId = DB.Security_CreateOrUpdateRole(null, "Role " + name, null, ((int)BuildMasterSecuredTask.ManageAppOptions).ToString());
+            DB.Security_AddPrivilege(null, BuildMasterConfig.Web.UserDirectoryId, name, "U", roleId, groupId, applicationId, null, "G");
+            WebUserContext.InvalidateCache();
+            ApplicationCache.Invalidate();
+            return name;
+        }
+
+        /// <summary>The check the HTTP module makes of the page's [SecuredTaskRequired] before it runs.</summary>
+        private static bool MayOpenOverview(string userName, int applicationId)
+        {
+            var url = "/applications/" + applicationId + "/overview";
+            var handler = WebPageTestHelper.GetHandler(url);
+            var app = new HttpApplication();
+            typeof(HttpApplication).GetField("context", BindingFlags.NonPublic | BindingFlags.Instance)
+                .SetValue(app, new HttpContext(new HttpRequest("", "http://localhost" + url, ""), new HttpResponse(TextWriter.Null)));
+            WebUserContext.SetUser(WebUserContext.CurrentUserDirectory.TryGetUser(userName));
+            try
+            {
+                validateSecuredTasks.Invoke(null, new object[] { app, handler });
+                return true;
+            }
+            catch (TargetInvocationException ex) when (ex.InnerException is SecuredTaskDeniedException)
+            {
+                return false;
+            }
+            finally
+            {
+                WebUserContext.SetUser(null);
+            }
+        }
+    }
+}
