@@ -1,6 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
+using System.Text.RegularExpressions;
 using System.Web;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Licensing;
@@ -44,6 +46,27 @@ namespace Privobex.BuildMaster.Tests
             Assert.False(MayOpenOverview(alice, other));
             Assert.Equal(200, WebPageTestHelper.Get("/applications/" + other + "/overview", bob).StatusCode);
         }
+
+        [Fact]
+        public void RoleEditor_CreatesARoleWithTwoTasks()
+        {
+            const string url = "/administration/security/customize-tasks/edit";
+            var page = WebPageTestHelper.Get(url);
+            var form = page.Inputs.ToList();
+            form[0] = WebPageTestHelper.Value(form[0].Key, "Deployer " + this.suffix);
+            form.Add(WebPageTestHelper.Value(CheckBoxName(page, "Configure BuildMaster"), "true"));
+            form.Add(WebPageTestHelper.Value(CheckBoxName(page, "Deploy"), "true"));
+            form.Add(WebPageTestHelper.Value("__postback", page.GetButtonId("Create Task")));
+
+            WebPageTestHelper.Post(url, form);
+
+            var roles = DB.Security_GetRoles();
+            int roleId = roles.Roles.Single(r => r.Role_Name == "Deployer " + this.suffix).Role_Id;
+            Assert.Equal(new[] { "Admin_ConfigureBuildMaster", "Builds_Deploy" }, roles.RoleTasks_Extended.Where(t => t.Role_Id == roleId).Select(t => t.Task_Name).OrderBy(n => n));
+        }
+
+        private static string CheckBoxName(WebPageResponse page, string label) =>
+            Regex.Match(page.Body, "<input type=\"checkbox\" name=\"([^\"]+)\"[^>]*/> " + Regex.Escape(label) + "</label>").Groups[1].Value;
 
         /// <summary>A user of the built-in directory granted the application overview's task in one scope.</summary>
         private string CreateUser(string name, int? groupId, int? applicationId)

@@ -33,7 +33,7 @@ namespace Privobex.BuildMaster.Tests
             var roles = DB.Security_GetRoles();
             var administer = roles.Roles.Single(r => r.Role_Name == "Administer");
             var roleTasks = roles.RoleTasks_Extended.Where(t => t.Role_Id == administer.Role_Id).Select(t => t.Task_Id).OrderBy(i => i);
-            Assert.Equal(Enum.GetValues(typeof(Privobex.Security.BuildMasterSecuredTask)).Cast<int>().OrderBy(i => i), roleTasks);
+            Assert.Equal(Enum.GetValues(typeof(Privobex.Security.BuildMasterSecuredTask)).Cast<int>().Distinct().OrderBy(i => i), roleTasks);
 
             Assert.Equal(1L, Count("SELECT COUNT(*) FROM Privileges WHERE UserDirectory_Id = 1 AND Principal_Name = 'Administrators' AND PrincipalType_Code = 'G' AND PrivilegeType_Code = 'G' AND Role_Id = " + administer.Role_Id
                 + " AND ApplicationGroup_Id IS NULL AND Application_Id IS NULL AND Environment_Id IS NULL"));
