@@ -4,12 +4,14 @@ using System.Linq;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Web;
+using Privobex.BuildMaster.ApiKeys;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Consolation;
 using Privobex.Security;
+using Privobex.Serialization;
 using Xunit;
 
 namespace Privobex.BuildMaster.Tests
@@ -29,6 +31,9 @@ namespace Privobex.BuildMaster.Tests
             ConsoleApplication.Run(typeof(Program), new[] { "resetadminpassword" });
             BuildMasterConfig.InvalidateCache();
             LicensingInformation.InvalidateCache();
+            // what the HTTP module does on the first request: the API handlers find the keys
+            WebPageTestHelper.WebAssembly.GetType(WebPageTestHelper.WebAssemblyName + ".SimpleHandlers.Api.BuildMasterApiKeySecuredHandler", true)
+                .GetMethod("Initialize").Invoke(null, null);
         }
 
         [Fact]
@@ -63,6 +68,23 @@ namespace Privobex.BuildMaster.Tests
             var roles = DB.Security_GetRoles();
             int roleId = roles.Roles.Single(r => r.Role_Name == "Deployer " + this.suffix).Role_Id;
             Assert.Equal(new[] { "Admin_ConfigureBuildMaster", "Builds_Deploy" }, roles.RoleTasks_Extended.Where(t => t.Role_Id == roleId).Select(t => t.Task_Name).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void ApiKeyWithoutImpersonation_IsLimitedByItsApiFlagsAlone()
+        {
+            var name = "Listed " + this.suffix;
+            DB.Applications_CreateApplication(name, null, null, null, "Admin", null, "Admin", null, null, null, null, null);
+            string nobody = this.CreateUser("nobody", null, -1);
+            DB.ApiKeys_CreateOrUpdateApiKey("system" + this.suffix, null, Persistence.SerializeToPersistedObjectXml(new ApiKey { AllowApplicationManagementApi = true }));
+            DB.ApiKeys_CreateOrUpdateApiKey("nobody" + this.suffix, null, Persistence.SerializeToPersistedObjectXml(new ApiKey { AllowApplicationManagementApi = true, ImpersonateUser = nobody }));
+
+            var asSystem = WebPageTestHelper.Get("/api/applications/list?key=system" + this.suffix, null);
+            var asNobody = WebPageTestHelper.Get("/api/applications/list?key=nobody" + this.suffix, null);
+
+            Assert.True(asSystem.StatusCode == 200, asSystem.Body);
+            Assert.Contains("\"" + name + "\"", asSystem.Body);
+            Assert.Equal("[]", asNobody.Body);
         }
 
         private static string CheckBoxName(WebPageResponse page, string label) =>

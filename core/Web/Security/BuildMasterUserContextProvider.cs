@@ -15,7 +15,8 @@ namespace Privobex.BuildMaster.Web.Security
     /// all users); it covers a request when each of its scope values (application, environment) is empty
     /// or equal to the requested one, and its application group is empty or holds the requested group (or
     /// the requested application's group) at any depth. A task is allowed when a grant covers it and no
-    /// deny does. All are cached for a minute or until <see cref="InvalidateCache"/>.
+    /// deny does. All are cached for a minute or until <see cref="InvalidateCache"/>. An API key that
+    /// impersonates no user runs as the system: only the key's own API flags limit it.
     /// </summary>
     internal sealed class BuildMasterUserContextProvider : IUserContextProvider
     {
@@ -38,6 +39,9 @@ namespace Privobex.BuildMaster.Web.Security
 
         public bool CanPerformTask(IUserDirectoryUser user, int taskId, int? applicationGroupId, int? applicationId, int? environmentId, int? serverId)
         {
+            if (ReferenceEquals(user, UserDirectory.ApiKeyUser))
+                return true;
+
             var applicable = this.GetCached().Privileges.Value
                 .Where(p => p.Task_Id == taskId && AppliesTo(p, user) && this.Covers(p, applicationGroupId, applicationId, environmentId))
                 .ToList();
