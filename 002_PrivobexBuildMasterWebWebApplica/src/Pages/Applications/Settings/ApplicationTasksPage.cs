@@ -193,7 +193,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                 },
 
                 InfoBox.Info(
-                    new P("The following table displays privileges scoped directly to the ", ApplicationCache.GetApplication(this.ApplicationId), " application only. "),
+                    new P("The following table displays privileges scoped directly to the ", ApplicationCache.GetApplication(this.ApplicationId).Application_Name, " application only. "),
                     new P("To test, view, or modify permissions at the system or application group level, visit the ", new A(TasksPage.BuildUrl(), "System Tasks"), " page.")
                     {
                         // The link leads to a page that needs system security rights, so it is
