@@ -11,7 +11,7 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions
     /// scripts and pipelines (its raft items) and its variables, without history (stored as
     /// persisted object XML).
     /// </summary>
-    public sealed class CloneApplicationExecution
+    public sealed class CloneApplicationExecution : GeneralExecutions.GeneralExecution
     {
         public int ApplicationId { get; set; }
         public string NewApplicationName { get; set; }

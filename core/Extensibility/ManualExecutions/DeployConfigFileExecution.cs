@@ -14,7 +14,7 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions
     /// persisted object XML): the text as <see cref="ConfigurationFileDeployer"/> makes it is written
     /// through the server's agent, and the deployment is recorded.
     /// </summary>
-    public sealed class DeployConfigFileExecution
+    public sealed class DeployConfigFileExecution : GeneralExecutions.GeneralExecution
     {
         public int ConfigFileId { get; set; }
         public string InstanceName { get; set; }

@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions
     /// name, without case) and, with <see cref="Mirror"/>, deletes those the document leaves out. In
     /// dry-run mode it only logs what it would change.
     /// </summary>
-    public sealed class ImportInfrastructureExecution
+    public sealed class ImportInfrastructureExecution : GeneralExecutions.GeneralExecution
     {
         /// <summary>The document as UTF-8 JSON.</summary>
         public byte[] InfrastructureJson { get; set; }

@@ -1,0 +1,52 @@
+using System;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Licensing;
+using Privobex.BuildMaster.Web.Security;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Consolation;
+using Xunit;
+
+namespace Privobex.BuildMaster.Tests
+{
+    /// <summary>Applications and releases: cloning with its progress page, release templates, releases' names and status.</summary>
+    [Collection("Database")]
+    public sealed class ApplicationReleaseTests
+    {
+        private readonly string suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+
+        public ApplicationReleaseTests(TestDatabase database)
+        {
+            ConsoleApplication.Run(typeof(Program), new[] { "resetadminpassword" });
+            BuildMasterConfig.InvalidateCache();
+            WebUserContext.InvalidateCache();
+            LicensingInformation.InvalidateCache();
+        }
+
+        [Fact]
+        public async Task CloneApplication_ShowsItsProgressToTheEnd()
+        {
+            int sourceId = this.CreateApplication("Source");
+
+            var cloned = WebPageTestHelper.PostBack("/administration/applications/clone", "Clone Application", "Admin", sourceId.ToString(), "Clone " + this.suffix);
+            var progressUrl = "/executions/execution-in-progress?ExecutionId=" + Regex.Match(cloned.Body, "ExecutionId=(\\d+)").Groups[1].Value;
+            Assert.Equal(200, WebPageTestHelper.Get(progressUrl).StatusCode);
+
+            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.ExecutionDispatcherRunner"), true);
+            await runner.RunOnceAsync();
+
+            var ended = WebPageTestHelper.Get(progressUrl);
+            Assert.Contains("\"ExecutionsEnded\":true", ended.Body);
+            ApplicationCache.Invalidate();
+            Assert.NotNull(ApplicationCache.GetApplication("Clone " + this.suffix));
+        }
+
+        private int CreateApplication(string name, int? groupId = null)
+        {
+            int id = DB.Applications_CreateApplication(name + " " + this.suffix, null, null, groupId, "Admin", null, "Admin", null, null, null, null, null).Value;
+            ApplicationCache.Invalidate();
+            return id;
+        }
+    }
+}
