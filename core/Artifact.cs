@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.IO.Compression;
 using System.Threading.Tasks;
+using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility;
@@ -48,7 +49,9 @@ namespace Privobex.BuildMaster
 
         /// <summary>
         /// Records the artifact of the context's build (replacing one of the same name) and returns
-        /// the stream its zip file is written to.
+        /// the stream its zip file is written to. The application's storage setting (else the
+        /// system's) decides: none is made when artifacts are disabled, and an asset directory can't
+        /// be reached here.
         /// </summary>
         public static async Task<Stream> CreateArtifactAsync(IBuildMasterContext context, string artifactName, long length, bool userUploaded = false)
         {
@@ -56,6 +59,12 @@ namespace Privobex.BuildMaster
                 throw new ArgumentException("An artifact must belong to a build.", nameof(context));
             if (string.IsNullOrWhiteSpace(artifactName) || artifactName.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0)
                 throw new ArgumentException("Invalid artifact name: " + artifactName, nameof(artifactName));
+            var config = ApplicationConfiguration.TryCreate(new ApplicationId(context.ApplicationId ?? 0));
+            var mode = config?.ArtifactStorageMode ?? BuildMasterConfig.Artifacts.Mode;
+            if (mode == ArtifactStorageMode.Disabled)
+                throw new InvalidOperationException("Artifacts are disabled for this application.");
+            if (mode == ArtifactStorageMode.AssetDirectory)
+                throw new InvalidOperationException("Artifacts are stored in an asset directory, which can't be reached.");
 
             await DB.Context.Default.Artifacts_CreateOrUpdateArtifactAsync(context.BuildId.Value, artifactName, context.DeployableId, context.ExecutionId).ConfigureAwait(false);
             var artifact = await GetArtifactAsync(context.BuildId.Value, artifactName).ConfigureAwait(false);

@@ -2,6 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
@@ -40,6 +41,20 @@ namespace Privobex.BuildMaster.Tests
             Assert.Contains("\"ExecutionsEnded\":true", ended.Body);
             ApplicationCache.Invalidate();
             Assert.NotNull(ApplicationCache.GetApplication("Clone " + this.suffix));
+        }
+
+        [Fact]
+        public async Task ArtifactsDisabledForAnApplication_AreNotStored()
+        {
+            int appId = this.CreateApplication("No Artifacts");
+            int buildId = DB.Context.Default.Builds_CreateBuild(appId, null, "1", null);
+            ApplicationCache.GetApplications();
+
+            WebPageTestHelper.PostBack("/administration/artifacts/application-configuration?ApplicationId=" + appId, "Save Changes", "Admin", "unincluse");
+
+            var context = new SimpleBuildMasterContext(applicationId: appId, buildId: buildId);
+            var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => Artifact.CreateArtifactAsync(context, "app", 0));
+            Assert.Equal("Artifacts are disabled for this application.", refused.Message);
         }
 
         private int CreateApplication(string name, int? groupId = null)

@@ -144,6 +144,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                         DB.Applications_EditApplication(this.ApplicationId, app.Application_Name, app.Application_Description, app.ApplicationGroup_Id, null, app.BuildNumber_Scheme_Name, Persistence.SerializeToPersistedObjectXml(appConfig), app.Raft_Name);
                         // true signals that something changed, so the page that opened the modal
                         // can react.
+                        ApplicationCache.Invalidate();
                         this.CloseModalWindow(true);
                     }),
                     new CloseModalButtonLink()

@@ -97,6 +97,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
                         );
                     }
 
+                    ApplicationCache.Invalidate();
                     // The modal closes only after the database write has completed.
                     this.CloseModalWindow();
                 }
