@@ -2,11 +2,14 @@ using System;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Consolation;
+using Privobex.Extensibility.RaftRepositories;
 using Xunit;
 
 namespace Privobex.BuildMaster.Tests
@@ -55,6 +58,21 @@ namespace Privobex.BuildMaster.Tests
             var context = new SimpleBuildMasterContext(applicationId: appId, buildId: buildId);
             var refused = await Assert.ThrowsAsync<InvalidOperationException>(() => Artifact.CreateArtifactAsync(context, "app", 0));
             Assert.Equal("Artifacts are disabled for this application.", refused.Message);
+        }
+
+        [Fact]
+        public async Task SelectReleaseTemplate_TwoTemplatesWithoutADefault_AreListedToPick()
+        {
+            int appId = this.CreateApplication("Two Templates");
+            foreach (var name in new[] { "First", "Second" })
+                await RaftItems.WriteItemAsync(RaftItemType.ReleaseTemplate, appId, name, new ReleaseTemplate { Name = name, Pipeline = "Standard" }.ToJson());
+
+            var page = WebPageTestHelper.Get("/releases/select-template?ApplicationId=" + appId);
+
+            Assert.Equal(200, page.StatusCode);
+            Assert.Contains("<span class=\"title\">Second</span>", page.Body);
+            var create = Regex.Match(page.Body, "href=\"(/releases/create[^\"]*)\"><span class=\"title\">First</span>").Groups[1].Value;
+            Assert.Equal(200, WebPageTestHelper.Get(System.Web.HttpUtility.HtmlDecode(create)).StatusCode);
         }
 
         private int CreateApplication(string name, int? groupId = null)

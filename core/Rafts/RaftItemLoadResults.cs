@@ -5,14 +5,10 @@ namespace Privobex.BuildMaster.Rafts
 {
     /// <summary>
     /// An item looked up by id: the item (null when it is missing or could not be read, and
-    /// <see cref="Error"/> then says why).
+    /// <see cref="Error"/> then says why). A value: the default one is no item (nothing was loaded).
     /// </summary>
-    public sealed class RaftItemLoadResults
+    public struct RaftItemLoadResults
     {
-        /// <summary>No item (nothing was loaded).</summary>
-        public RaftItemLoadResults()
-        {
-        }
         public RaftItemLoadResults(RaftItemId raftItemId, RaftItem2 item, string error = null)
         {
             this.RaftItemId = raftItemId;
