@@ -2,6 +2,7 @@ using System;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.ApiKeys;
 using Privobex.BuildMaster.Applications;
 using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Rafts;
@@ -10,6 +11,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Consolation;
 using Privobex.Extensibility.RaftRepositories;
+using Privobex.Serialization;
 using Xunit;
 
 namespace Privobex.BuildMaster.Tests
@@ -73,6 +75,33 @@ namespace Privobex.BuildMaster.Tests
             Assert.Contains("<span class=\"title\">Second</span>", page.Body);
             var create = Regex.Match(page.Body, "href=\"(/releases/create[^\"]*)\"><span class=\"title\">First</span>").Groups[1].Value;
             Assert.Equal(200, WebPageTestHelper.Get(System.Web.HttpUtility.HtmlDecode(create)).StatusCode);
+        }
+
+        [Fact]
+        public void ReleaseApi_StatusFilterInAnyCase()
+        {
+            int appId = this.CreateApplication("Api");
+            DB.Releases_CreateOrUpdateRelease(appId, "2.0", null);
+            DB.ApiKeys_CreateOrUpdateApiKey("releases" + this.suffix, null, Persistence.SerializeToPersistedObjectXml(new ApiKey { AllowReleaseAndPackageDeploymentApi = true }));
+            WebPageTestHelper.WebAssembly.GetType(WebPageTestHelper.WebAssemblyName + ".SimpleHandlers.Api.BuildMasterApiKeySecuredHandler", true).GetMethod("Initialize").Invoke(null, null);
+
+            var releases = WebPageTestHelper.Get("/api/releases?status=active&applicationId=" + appId + "&key=releases" + this.suffix, null);
+
+            Assert.Contains("\"number\":\"2.0\"", releases.Body);
+        }
+
+        [Fact]
+        public void UnnamedRelease_ShowsItsNumberOnIssuesAndChangeScripts()
+        {
+            int appId = this.CreateApplication("Unnamed");
+            DB.Releases_CreateOrUpdateRelease(appId, "3.1", null);
+            DB.Issues_CreateIssue(appId, "3.1", "Bug", "An issue", null, false);
+            DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(appId, "3.1", null, "First.sql", "SELECT 1", true, null, null);
+
+            Assert.Contains(">#1</a></td><td>3.1</td>", WebPageTestHelper.Get("/applications/" + appId + "/issues").Body);
+            var export = WebPageTestHelper.Get("/applications/" + appId + "/change-scripts/export");
+            Assert.Equal(200, export.StatusCode);
+            Assert.Contains("0001. 3.1/First.sql", export.Body);
         }
 
         private int CreateApplication(string name, int? groupId = null)

@@ -113,12 +113,12 @@ namespace Privobex.BuildMaster.Data
 
             /// <summary>
             /// Releases, newest (highest sequence) first; each filter applies when given. A status is
-            /// a name (Active, Cancelled, Deployed); a deployable is one the release includes.
+            /// a name (Active, Cancelled, Deployed) in any case; a deployable is one the release includes.
             /// </summary>
             private const string ReleasesSql =
                 ReleaseExtendedSql
                 + " WHERE (@applicationId::int IS NULL OR r.Application_Id = @applicationId)"
-                + " AND (@releaseStatus::text IS NULL OR " + ReleaseStatusName + " = @releaseStatus)"
+                + " AND (@releaseStatus::text IS NULL OR LOWER(" + ReleaseStatusName + ") = LOWER(@releaseStatus))"
                 + " AND (@pipelineName::text IS NULL OR r.Pipeline_Name = @pipelineName)"
                 + " AND (@deployableName::text IS NULL OR EXISTS (SELECT 1 FROM ReleaseDeployables rd JOIN Deployables d ON d.Deployable_Id = rd.Deployable_Id WHERE rd.Release_Id = r.Release_Id AND d.Deployable_Name = @deployableName))"
                 + " ORDER BY COALESCE(r.Release_Sequence, r.Release_Id) DESC, r.Release_Id DESC LIMIT @count";
@@ -127,7 +127,7 @@ namespace Privobex.BuildMaster.Data
 
             /// <summary>
             /// Releases of the application (every application's when null), newest first, at most
-            /// <paramref name="rowCount"/>; a status is a name (Active, Cancelled, Deployed);
+            /// <paramref name="rowCount"/>; a status is a name (Active, Cancelled, Deployed) in any case;
             /// <paramref name="releaseNumber"/> picks a release by its number, or the releases made
             /// from the release template of that name. This schema has no stages with ids:
             /// <paramref name="stageId"/> filters nothing.
@@ -135,7 +135,7 @@ namespace Privobex.BuildMaster.Data
             private const string ReleasesSlimSql =
                 "SELECT " + ReleaseSlimColumns + ReleaseSlimFrom
                 + " WHERE (@applicationId::int IS NULL OR r.Application_Id = @applicationId)"
-                + " AND (@releaseStatus_Active::text IS NULL OR " + ReleaseStatusName + " = @releaseStatus_Active)"
+                + " AND (@releaseStatus_Active::text IS NULL OR LOWER(" + ReleaseStatusName + ") = LOWER(@releaseStatus_Active))"
                 + " AND (@releaseNumber::text IS NULL OR r.Release_Number = @releaseNumber OR r.ReleaseTemplate_Name = @releaseNumber)"
                 + " ORDER BY COALESCE(r.Release_Sequence, r.Release_Id) DESC, r.Release_Id DESC LIMIT @rowCount";
             public List<Releases_Slim> Releases_GetReleasesSlim(int? applicationId, string releaseStatus_Active = null, int? rowCount = null, string releaseNumber = null, int? stageId = null) => this.Query<Releases_Slim>(ReleasesSlimSql, new { applicationId, releaseStatus_Active, rowCount, releaseNumber });

@@ -177,7 +177,7 @@ SELECT e.Execution_Id, e.ExecutionMode_Code, e.ExecutionRunState_Code, e.Executi
        e.Start_Date, e.End_Date, e.Start_Date AS ExecutionStart_Date, e.End_Date AS ExecutionEnded_Date,
        e.CanceledOn_Date, e.CanceledBy_User_Name, e.CreatedBy_User_Name,
        e.Application_Id, a.Application_Name, a.ApplicationGroup_Id,
-       e.Release_Id, r.Release_Number, r.Release_Name,
+       e.Release_Id, r.Release_Number, COALESCE(r.Release_Name, r.Release_Number) AS Release_Name,
        e.Build_Id, b.Build_Number,
        e.Environment_Id, env.Environment_Name
   FROM Executions e

@@ -30,7 +30,7 @@ CREATE TABLE Issues (
 CREATE INDEX IX_Issues_Application ON Issues (Application_Id, Release_Id);
 
 CREATE VIEW Issues_Extended AS
-SELECT i.Issue_Id, i.Application_Id, a.Application_Name, i.Release_Id, r.Release_Number, r.Release_Name,
+SELECT i.Issue_Id, i.Application_Id, a.Application_Name, i.Release_Id, r.Release_Number, COALESCE(r.Release_Name, r.Release_Number) AS Release_Name,
        i.IssueSource_Id, i.Type_Text, i.Title_Text, i.Description_Text, i.Closed_Indicator, i.ClosedOn_Date,
        i.CreatedOn_Date, i.CreatedBy_User_Name, i.IssueTracker_IssueId_Text, i.IssueTracker_IssueStatus_Text,
        i.IssueTracker_IssueUrl_Text, (i.IssueSource_Id IS NULL) AS BuildMasterIssue_Indicator
