@@ -1,14 +1,12 @@
 // The artifact's "browse" button: ArtifactFileBrowserButton.Initialize({ applicationId, releaseNumber,
-// buildNumber, artifactName, elementId }) makes the button (elementId) show the artifact's file tree
-// below it (see inedobm_filetree.js).
+// buildNumber, artifactName, elementId }) makes the button (elementId) show or hide the artifact's file
+// tree that the page writes (the .artifact-file-tree element, see inedobm_filetree.js).
 var ArtifactFileBrowserButton = {
     Initialize: function (args) {
         $(function () {
-            var $button = $('#' + args.elementId), $tree = null;
-            $button.on('click', function () {
-                if ($tree) { $tree.toggle(); return false; }
-                $tree = $('<div class="artifact-file-tree"></div>').insertAfter($button);
-                $tree.inedobm_artifactfiletreebrowser({ ApplicationId: args.applicationId, ReleaseNumber: args.releaseNumber, BuildNumber: args.buildNumber, ArtifactName: args.artifactName });
+            var $tree = $('.artifact-file-tree').hide();
+            $('#' + args.elementId).on('click', function () {
+                $tree.toggle();
                 return false;
             });
         });

@@ -137,6 +137,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                         )
                     )
                 ),
+                new ArtifactFiles(artifact, artifact.FullPath) { Class = "artifact-file-tree" },
                 new ActionButtonContainer(new CloseModalButtonLink())
             );
         }
