@@ -1,11 +1,14 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
 using System.Web;
 using Privobex.Agents;
 using Privobex.BuildMaster.Rafts;
-using Privobex.BuildMaster.Web.WebApplication.Pages.Plans;
 using Privobex.BuildMaster.Web.WebApplication.Pages.Rafts;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;
+using Privobex.BuildMaster.Web.WebApplication.Controls.Layout;
 using Privobex.BuildMaster.Web.WebApplication.PageFree;
 using Privobex.Extensibility.RaftRepositories;
 using Privobex.Security;
@@ -40,6 +43,55 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
                 );
         }
 
+        protected override async Task CreateChildControlsAsync()
+        {
+            // A global application or the Global tab lists the shared items.
+            var appIdInContext = (this.ApplicationId.IsGlobal || this.Global) ? ApplicationId.Global : this.ApplicationId;
+            var count = this.Count == "all" ? int.MaxValue : AH.ParseInt(this.Count) ?? 50;
+
+            var items = new List<UnifiedScriptItem>();
+            using (var source = new RaftItemSource())
+            {
+                foreach (var type in new[] { RaftItemType.Script, RaftItemType.Module })
+                    items.AddRange((await source.GetItemsAsync(appIdInContext, type)).Where(this.brt).Select(i => new UnifiedScriptItem(i)));
+            }
+
+            var results = new StyledTable(new StyledTableHeaderRow("Name", "Type", "Versions", "Last Modified", " "));
+            foreach (var item in items.OrderBy(i => i.Name, StringComparer.OrdinalIgnoreCase).Take(count))
+            {
+                results.Rows.Add(
+                    new StyledTableRow(
+                        item.OpenerLink ?? new Span(item.ItemId.ToAppRelativeId(appIdInContext)),
+                        item.TypeName,
+                        item.VersionsControl,
+                        WUtil.FormatFriendlyUserActionTime(item.LastModifiedBy, item.LastModifiedDate, DateTimeFormat.Relative),
+                        new ActionButtonContainer(
+                            new ModalHyperLink(RenameScriptPage.BuildUrl(item.ItemId), "rename"),
+                            new ModalHyperLink((item.GetDeleteUrl ?? DeleteScriptPage.BuildUrl)(item.ItemId), "delete")
+                        ) { Visible = item.CanManage }
+                    )
+                );
+            }
+            if (!items.Any())
+                results.Rows.Add(new StyledTableRow(new StyledTableCell("There are no scripts.") { ColumnSpan = 5 }));
+
+            this.MainContent.Add(
+                new ContentContainer(
+                    new BuildMasterBanner(this.ApplicationId, this.Title),
+                    new SolidTabs(
+                        new Tab("Application", BuildUrl(this.ApplicationId), !this.Global),
+                        new Tab("Global (Shared)", BuildUrl(this.ApplicationId, true), this.Global)
+                    ) { Visible = this.ApplicationId.IsNotGlobal },
+                    results,
+                    new ActionButtonContainer(
+                        new OpenModalButtonLink(CreateScriptPage.BuildUrl(RaftItemType.Script, appIdInContext, ".ps1"), "Create PowerShell Script"),
+                        new OpenModalButtonLink(CreateScriptPage.BuildUrl(RaftItemType.Script, appIdInContext, ".sh"), "Create Shell Script"),
+                        new OpenModalButtonLink(CreateScriptPage.BuildUrl(RaftItemType.Module, appIdInContext), "Create Module")
+                    )
+                )
+            );
+        }
+
         /// <summary>
         /// Filter for the optional Type argument: a null Type keeps every item, otherwise only
         /// items of that type.
@@ -70,7 +122,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
                     {
                         this.OpenerLink = new OtterScriptHyperlink(loadResults);
                     }
-                    this.GetDeleteUrl = DeletePlanPage.BuildUrl;
+                    this.GetDeleteUrl = DeleteScriptPage.BuildUrl;
                     this.VersionsControl = new A(ListRaftItemVersionsPage.BuildUrl(loadResults.RaftItemId), s.ItemVersion.ToString());
                 }
                 else if(s.ItemType == RaftItemType.Script)
