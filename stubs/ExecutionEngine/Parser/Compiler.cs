@@ -134,7 +134,8 @@ namespace Privobex.ExecutionEngine.Parser
                 var name = this.ReadWord();
                 if (name.Length == 0)
                     throw this.Error("Expected a module name.");
-                var header = this.ReadHeader("module " + name).Trim();
+                this.SkipTrivia();
+                var header = this.Peek == '{' ? string.Empty : this.ReadHeader("module " + name).Trim();
                 var parameters = new List<TemplateArgumentInfo>();
                 if (header.Length > 0)
                 {
