@@ -166,14 +166,14 @@ namespace Privobex.BuildMaster.Data
             }
 
             /// <summary>
-            /// The instance's version <paramref name="Version_Number"/> (the latest when null), with the file's application.
+            /// The instance's latest version at or below <paramref name="Version_Number"/> (the latest when null), with the file's application.
             /// </summary>
             public List<ConfigurationFileVersions_Extended> ConfigurationFiles_GetConfigurationFileVersion(int? ConfigurationFile_Id, string Instance_Name, int? Version_Number) => this.Query<ConfigurationFileVersions_Extended>(
                 "SELECT v.ConfigurationFile_Id, f.Application_Id, a.ApplicationGroup_Id, f.Deployable_Id, f.FilePath_Text, v.Instance_Name, i.Environment_Id, e.Environment_Name, v.Version_Number, v.File_Bytes, v.VersionNotes_Text," +
                 " v.CreatedOn_Date AS Version_CreatedOn_Date, v.CreatedBy_User_Name AS Version_CreatedBy_User_Name, i.Template_Indicator, i.Template_Instance_Name, i.TransformType_Code" +
                 " FROM ConfigurationFileVersions v JOIN ConfigurationFiles f ON f.ConfigurationFile_Id = v.ConfigurationFile_Id JOIN Applications a ON a.Application_Id = f.Application_Id" +
                 " JOIN ConfigurationFileInstances i ON i.ConfigurationFile_Id = v.ConfigurationFile_Id AND i.Instance_Name = v.Instance_Name LEFT JOIN Environments e ON e.Environment_Id = i.Environment_Id" +
-                " WHERE v.ConfigurationFile_Id = @ConfigurationFile_Id AND lower(v.Instance_Name) = lower(@Instance_Name) AND (@Version_Number::int IS NULL OR v.Version_Number = @Version_Number)" +
+                " WHERE v.ConfigurationFile_Id = @ConfigurationFile_Id AND lower(v.Instance_Name) = lower(@Instance_Name) AND (@Version_Number::int IS NULL OR v.Version_Number <= @Version_Number)" +
                 " ORDER BY v.Version_Number DESC LIMIT 1",
                 new { ConfigurationFile_Id, Instance_Name, Version_Number });
 
