@@ -24,7 +24,7 @@ namespace Privobex.BuildMaster.Data
                 new { executionId });
 
             private const string ChangeScriptSelect =
-                "SELECT s.Script_Id, s.Script_Guid, s.Application_Id, a.Application_Name, s.Release_Id, r.Release_Number, r.Release_Name, r.Release_Sequence::bigint AS Numeric_Release_Number," +
+                "SELECT s.Script_Id, s.Script_Guid, s.Application_Id, a.Application_Name, s.Release_Id, r.Release_Number, COALESCE(r.Release_Name, r.Release_Number) AS Release_Name, r.Release_Sequence::bigint AS Numeric_Release_Number," +
                 " s.Deployable_Id, d.Deployable_Name, s.Script_Name, s.Script_Text, s.Active_Indicator, s.Group_Name, s.ModifiedOn_Date, s.ModifiedBy_User_Name" +
                 " FROM DatabaseChangeScripts s JOIN Applications a ON a.Application_Id = s.Application_Id" +
                 " JOIN Releases r ON r.Release_Id = s.Release_Id LEFT JOIN Deployables d ON d.Deployable_Id = s.Deployable_Id";
