@@ -97,13 +97,13 @@ namespace Privobex.BuildMaster.Data
             public Task<Outputs.Servers_GetServer> Servers_GetServerAsync(int? serverId) => Task.Run(() => this.Servers_GetServer(serverId));
 
             /// <summary>
-            /// Active servers in the role and the environment; a null argument does not filter.
+            /// The servers in the role and the environment; a null argument does not filter.
             /// </summary>
             public Outputs.Servers_SearchServers Servers_SearchServers(int? ServerRoleId = null, int? Environment_Id = null) => new Outputs.Servers_SearchServers
             {
                 Servers = this.Query<Tables.Servers>(
-                    "SELECT " + ServerColumns + " FROM Servers s WHERE s.Active_Indicator" +
-                    " AND (@ServerRoleId::int IS NULL OR EXISTS (SELECT 1 FROM ServerRolesServers rs WHERE rs.Server_Id = s.Server_Id AND rs.ServerRole_Id = @ServerRoleId))" +
+                    "SELECT " + ServerColumns + " FROM Servers s WHERE" +
+                    " (@ServerRoleId::int IS NULL OR EXISTS (SELECT 1 FROM ServerRolesServers rs WHERE rs.Server_Id = s.Server_Id AND rs.ServerRole_Id = @ServerRoleId))" +
                     " AND (@Environment_Id::int IS NULL OR EXISTS (SELECT 1 FROM ServersEnvironments se WHERE se.Server_Id = s.Server_Id AND se.Environment_Id = @Environment_Id))" +
                     " ORDER BY s.Server_Name",
                     new { ServerRoleId, Environment_Id })
@@ -126,11 +126,11 @@ namespace Privobex.BuildMaster.Data
             private const string GetEnvironmentsSql = "SELECT " + EnvironmentColumns + EnvironmentFrom + " ORDER BY e.Display_Order NULLS LAST, e.Environment_Name";
 
             /// <summary>
-            /// The environment and its active servers.
+            /// The environment and its servers.
             /// </summary>
             public Outputs.Environments_GetEnvironment Environments_GetEnvironment(int? environmentId) => this.QueryMultiple(
                 "SELECT " + EnvironmentColumns + EnvironmentFrom + " WHERE e.Environment_Id = @environmentId;" +
-                "SELECT " + ServerColumns + " FROM Servers s JOIN ServersEnvironments se ON se.Server_Id = s.Server_Id WHERE se.Environment_Id = @environmentId AND s.Active_Indicator ORDER BY s.Server_Name",
+                "SELECT " + ServerColumns + " FROM Servers s JOIN ServersEnvironments se ON se.Server_Id = s.Server_Id WHERE se.Environment_Id = @environmentId ORDER BY s.Server_Name",
                 new { environmentId },
                 g => new Outputs.Environments_GetEnvironment
                 {

@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
                 }
             };
 
-            var txtServers = new MultipleServerSelector();
+            var txtServers = new MultipleServerSelector(includeInactive: true);
 
             if (role != null)
             {
