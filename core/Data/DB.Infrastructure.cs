@@ -31,6 +31,7 @@ namespace Privobex.BuildMaster.Data
                 public List<ServerRoles_Extended> ServerRoles_Extended { get; set; }
                 public List<ServersEnvironments> ServersEnvironments { get; set; }
                 public List<ServerRolesServers> ServerRolesServers { get; set; }
+                public List<Tables.Variables> Variables { get; set; }
             }
         }
 
@@ -222,14 +223,15 @@ namespace Privobex.BuildMaster.Data
 
             public void ServerRoles_DeleteServerRole(int ServerRole_Id) => this.Execute("DELETE FROM ServerRoles WHERE ServerRole_Id = @ServerRole_Id", new { ServerRole_Id });
 
-            /// <summary>Every server, environment and role, with the servers' environments and roles.</summary>
+            /// <summary>Every server, environment and role, with the servers' environments and roles, and the variables.</summary>
             public Outputs.Infrastructure_GetInfrastructure Infrastructure_GetInfrastructure() => new Outputs.Infrastructure_GetInfrastructure
             {
                 Servers = this.Servers_GetServers(true),
                 Environments_Extended = this.Environments_GetEnvironments(),
                 ServerRoles_Extended = this.ServerRoles_GetServerRoles(),
                 ServersEnvironments = this.Query<ServersEnvironments>("SELECT Server_Id, Environment_Id FROM ServersEnvironments ORDER BY Server_Id, Environment_Id"),
-                ServerRolesServers = this.Query<ServerRolesServers>("SELECT ServerRole_Id, Server_Id FROM ServerRolesServers ORDER BY ServerRole_Id, Server_Id")
+                ServerRolesServers = this.Query<ServerRolesServers>("SELECT ServerRole_Id, Server_Id FROM ServerRolesServers ORDER BY ServerRole_Id, Server_Id"),
+                Variables = this.Variables_GetVariables()
             };
         }
     }

@@ -4,12 +4,13 @@ using System.IO;
 using System.Linq;
 using Newtonsoft.Json;
 using Privobex.BuildMaster.Data;
+using Tables = Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster.Infrastructure
 {
     /// <summary>
-    /// The whole infrastructure (servers, server roles, environments) as the JSON document that
-    /// the administration pages export and import. Servers name their roles and environments.
+    /// The whole infrastructure (servers, server roles, environments, each with its variables) as the
+    /// JSON document that the administration pages export and import. Servers name their roles and environments.
     /// </summary>
     [JsonObject(MemberSerialization.OptIn)]
     public sealed class AllInfrastructureJsonModel
@@ -25,6 +26,14 @@ namespace Privobex.BuildMaster.Infrastructure
 
             var environmentNames = data.Environments_Extended.ToDictionary(e => e.Environment_Id, e => e.Environment_Name);
             var roleNames = data.ServerRoles_Extended.ToDictionary(r => r.ServerRole_Id, r => r.ServerRole_Name);
+            // the variables of exactly one server, role or environment (null when it has none)
+            Dictionary<string, string> variablesOf(int? serverId, int? roleId, int? environmentId)
+            {
+                var variables = (data.Variables ?? new List<Tables.Variables>())
+                    .Where(v => v.Server_Id == serverId && v.ServerRole_Id == roleId && v.Environment_Id == environmentId && v.ApplicationGroup_Id == null && v.Application_Id == null && v.Deployable_Id == null)
+                    .ToDictionary(v => v.Variable_Name, v => PrivobexLib.UTF8Encoding.GetString(v.Variable_Value ?? new byte[0]), StringComparer.OrdinalIgnoreCase);
+                return variables.Count > 0 ? variables : null;
+            }
 
             this.Servers = data.Servers
                 .OrderBy(s => s.Server_Name, StringComparer.OrdinalIgnoreCase)
@@ -38,13 +47,14 @@ namespace Privobex.BuildMaster.Infrastructure
                     Roles = data.ServerRolesServers.Where(rs => rs.Server_Id == s.Server_Id && roleNames.ContainsKey(rs.ServerRole_Id))
                         .Select(rs => roleNames[rs.ServerRole_Id]).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList(),
                     Environments = data.ServersEnvironments.Where(se => se.Server_Id == s.Server_Id && environmentNames.ContainsKey(se.Environment_Id))
-                        .Select(se => environmentNames[se.Environment_Id]).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList()
+                        .Select(se => environmentNames[se.Environment_Id]).OrderBy(n => n, StringComparer.OrdinalIgnoreCase).ToList(),
+                    Variables = variablesOf(s.Server_Id, null, null)
                 })
                 .ToList();
 
             this.ServerRoles = data.ServerRoles_Extended
                 .OrderBy(r => r.ServerRole_Name, StringComparer.OrdinalIgnoreCase)
-                .Select(r => new ServerRoleModel { Name = r.ServerRole_Name })
+                .Select(r => new ServerRoleModel { Name = r.ServerRole_Name, Variables = variablesOf(null, r.ServerRole_Id, null) })
                 .ToList();
 
             this.Environments = data.Environments_Extended
@@ -53,7 +63,8 @@ namespace Privobex.BuildMaster.Infrastructure
                 {
                     Name = e.Environment_Name,
                     ParentName = e.Parent_Environment_Id != null && environmentNames.TryGetValue(e.Parent_Environment_Id.Value, out var parent) ? parent : null,
-                    Active = e.Active_Indicator
+                    Active = e.Active_Indicator,
+                    Variables = variablesOf(null, null, e.Environment_Id)
                 })
                 .ToList();
         }
@@ -160,6 +171,8 @@ namespace Privobex.BuildMaster.Infrastructure
             public List<string> Roles { get; set; } = new List<string>();
             [JsonProperty("environments")]
             public List<string> Environments { get; set; } = new List<string>();
+            [JsonProperty("variables")]
+            public Dictionary<string, string> Variables { get; set; }
         }
 
         [JsonObject(MemberSerialization.OptIn)]
@@ -167,6 +180,8 @@ namespace Privobex.BuildMaster.Infrastructure
         {
             [JsonProperty("name")]
             public string Name { get; set; }
+            [JsonProperty("variables")]
+            public Dictionary<string, string> Variables { get; set; }
         }
 
         [JsonObject(MemberSerialization.OptIn)]
@@ -178,6 +193,8 @@ namespace Privobex.BuildMaster.Infrastructure
             public string ParentName { get; set; }
             [JsonProperty("active")]
             public bool Active { get; set; } = true;
+            [JsonProperty("variables")]
+            public Dictionary<string, string> Variables { get; set; }
         }
     }
 }

@@ -12,14 +12,14 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions
     /// <summary>
     /// A manual execution that imports an infrastructure document (<see cref="AllInfrastructureJsonModel"/>):
     /// creates the missing server roles, environments and servers, updates the existing ones (matched by
-    /// name, without case) and, with <see cref="Mirror"/>, deletes those the document leaves out. In
-    /// dry-run mode it only logs what it would change.
+    /// name, without case), with <see cref="IncludeVariables"/> sets their variables and, with <see cref="Mirror"/>,
+    /// deletes those the document leaves out. In dry-run mode it only logs what it would change.
     /// </summary>
     public sealed class ImportInfrastructureExecution
     {
         /// <summary>The document as UTF-8 JSON.</summary>
         public byte[] InfrastructureJson { get; set; }
-        /// <summary>Variables are not part of the infrastructure document; the option is recorded only.</summary>
+        /// <summary>The variables of the document's servers, roles and environments are set too.</summary>
         public bool IncludeVariables { get; set; }
         public bool Mirror { get; set; }
         public bool DryRun { get; set; }
@@ -80,7 +80,7 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions
                 if (this.DryRun)
                     continue;
 
-                DB.Servers_CreateOrUpdateServer(
+                serverIds[server.Name] = DB.Servers_CreateOrUpdateServer(
                     serverName: server.Name,
                     agentConfig: server.AgentConfiguration,
                     activeIndicator: server.Active,
@@ -89,7 +89,26 @@ namespace Privobex.BuildMaster.Extensibility.ManualExecutions
                     enableTerminalServices: server.EnableTerminalServices,
                     serverRoleIds: string.Join(",", server.Roles.Select(r => roleIds[r])),
                     serverId: exists ? serverId : (int?)null
-                );
+                ).Value;
+            }
+
+            if (this.IncludeVariables)
+            {
+                void importVariables(string kind, string name, Dictionary<string, string> variables, int? serverId, int? roleId, int? environmentId)
+                {
+                    foreach (var variable in variables ?? new Dictionary<string, string>())
+                    {
+                        logger.LogInformation($"{prefix}Setting variable {variable.Key} of {kind} {name}.");
+                        if (!this.DryRun)
+                            DB.Variables_CreateOrUpdateVariable(variable.Key, variable.Value.StartsWith("@(") ? "V" : (variable.Value.StartsWith("%(") ? "M" : "S"), PrivobexLib.UTF8Encoding.GetBytes(variable.Value), environmentId, roleId, serverId);
+                    }
+                }
+                foreach (var role in model.ServerRoles)
+                    importVariables("server role", role.Name, role.Variables, null, roleIds[role.Name], null);
+                foreach (var env in model.Environments)
+                    importVariables("environment", env.Name, env.Variables, null, null, envIds[env.Name]);
+                foreach (var server in model.Servers)
+                    importVariables("server", server.Name, server.Variables, serverIds.TryGetValue(server.Name, out var id) ? id : (int?)null, null, null);
             }
 
             if (!this.Mirror)
