@@ -98,6 +98,8 @@ namespace Privobex.BuildMaster
         public static void Restart() => Messenger.SendMessage(new RestartServiceMessage());
         public static void RestartService() => Restart();
 
+        /// <summary>Tells the service to read its configuration again (after settings were saved).</summary>
+        public static void ReapplyConfiguration() => Send(new ReapplyConfigurationMessage());
         public static void RunExecuter(string name) => Send(new RunExecuterMessage(name));
         public static void RunPromotionRequirementVerifierExecuter(int? buildId) => Send(new RunPromotionRequirementVerifierExecuterMessage(buildId));
         public static void RunRepositoryMonitorExecuter(int? repositoryMonitorId) => Send(new RunRepositoryMonitorMessage(repositoryMonitorId));
