@@ -11,7 +11,7 @@ namespace Privobex.Extensions.Credentials
         [DisplayName("User name")]
         public string UserName { get; set; }
         [DisplayName("Password")]
-        [PasswordPropertyText]
+        [PasswordPropertyText(true)]
         public string Password { get; set; }
 
         public override RichDescription GetDescription() => new RichDescription(this.UserName);
