@@ -19,6 +19,7 @@ namespace Privobex.BuildMaster.Data
         public static Outputs.RepositoryMonitors_GetRepositoryMonitor RepositoryMonitors_GetRepositoryMonitor(int? RepositoryMonitor_Id) => Context.Default.RepositoryMonitors_GetRepositoryMonitor(RepositoryMonitor_Id);
         public static Task<Outputs.RepositoryMonitors_GetRepositoryMonitor> RepositoryMonitors_GetRepositoryMonitorAsync(int? RepositoryMonitor_Id) => Context.Default.RepositoryMonitors_GetRepositoryMonitorAsync(RepositoryMonitor_Id);
         public static Task<List<RepositoryMonitors_Extended>> RepositoryMonitors_GetRepositoryMonitorsAsync(bool activeOnly) => Context.Default.RepositoryMonitors_GetRepositoryMonitorsAsync(activeOnly);
+        public static Task<int> RepositoryMonitors_CreateExecutionAsync(int RepositoryMonitor_Id) => Context.Default.RepositoryMonitors_CreateExecutionAsync(RepositoryMonitor_Id);
         public static Task RepositoryMonitors_RecordCheckAsync(int RepositoryMonitor_Id, string LastCheck_Result_Text) => Context.Default.RepositoryMonitors_RecordCheckAsync(RepositoryMonitor_Id, LastCheck_Result_Text);
         public static Task RepositoryMonitors_DeleteRepositoryMonitorAsync(int RepositoryMonitor_Id) => Context.Default.RepositoryMonitors_DeleteRepositoryMonitorAsync(RepositoryMonitor_Id);
         public static int RepositoryMonitors_CreateOrUpdateRepositoryMonitor(int? RepositoryMonitor_Id, string RepositoryMonitor_Name, string RepositoryMonitor_Configuration, int? Application_Id, int? ExecuteOn_Server_Id, string Plan_Name, bool Active_Indicator)
@@ -53,6 +54,17 @@ namespace Privobex.BuildMaster.Data
             public Task RepositoryMonitors_RecordCheckAsync(int RepositoryMonitor_Id, string LastCheck_Result_Text) => this.ExecuteAsync(
                 "UPDATE RepositoryMonitors SET LastChecked_Date = now(), LastCheck_Result_Text = @LastCheck_Result_Text WHERE RepositoryMonitor_Id = @RepositoryMonitor_Id",
                 new { RepositoryMonitor_Id, LastCheck_Result_Text });
+
+            /// <summary>
+            /// Queues a pending build trigger execution (mode T) of the monitor, which runs its script or
+            /// creates a build of its application; returns its id.
+            /// </summary>
+            public Task<int> RepositoryMonitors_CreateExecutionAsync(int RepositoryMonitor_Id) => this.ScalarAsync<int>(
+                "WITH m AS (SELECT RepositoryMonitor_Id, left(RepositoryMonitor_Name, 50) AS RepositoryMonitor_Name, Application_Id, Plan_Name FROM RepositoryMonitors WHERE RepositoryMonitor_Id = @RepositoryMonitor_Id)," +
+                " e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Application_Id) SELECT 'T', 'P', Application_Id FROM m RETURNING Execution_Id)" +
+                " INSERT INTO BuildTriggerExecutions (Execution_Id, Plan_Name, RepositoryMonitor_Id, RepositoryMonitor_Name)" +
+                " SELECT e.Execution_Id, m.Plan_Name, m.RepositoryMonitor_Id, m.RepositoryMonitor_Name FROM e, m RETURNING Execution_Id",
+                new { RepositoryMonitor_Id });
 
             public Task RepositoryMonitors_DeleteRepositoryMonitorAsync(int RepositoryMonitor_Id) => this.ExecuteAsync("DELETE FROM RepositoryMonitors WHERE RepositoryMonitor_Id = @RepositoryMonitor_Id", new { RepositoryMonitor_Id });
 

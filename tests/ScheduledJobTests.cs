@@ -1,0 +1,40 @@
+using System;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility.RepositoryMonitors;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Serialization;
+using Xunit;
+
+namespace Privobex.BuildMaster.Tests
+{
+    /// <summary>Scheduled jobs (J51): the repository monitor runner runs them on their schedule.</summary>
+    [Collection("Database")]
+    public sealed class ScheduledJobTests
+    {
+        public ScheduledJobTests(TestDatabase database)
+        {
+        }
+
+        [Fact]
+        public async Task Runner_QueuesTheJobsScript_OncePerInterval()
+        {
+            var name = "Job " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int monitorId = DB.RepositoryMonitors_CreateOrUpdateRepositoryMonitor(null, name, new ScheduledJobMonitor { IntervalMinutes = 60 }.SerializeToPersistedObjectXml(), null, null, "JobScript", true);
+            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.RepositoryMonitorRunner"), true);
+
+            await runner.RunOnceAsync();
+            var result = DB.RepositoryMonitors_GetRepositoryMonitor(monitorId).RepositoryMonitors_Extended.Single().LastCheck_Result_Text;
+            var execution = await DB.Executions_GetBuildTriggerExecutionAsync(int.Parse(Regex.Match(result ?? "", @"\d+").Value));
+            Assert.Equal(monitorId, execution.RepositoryMonitor_Id);
+            Assert.Equal("JobScript", execution.Plan_Name);
+            Assert.Equal("P", execution.ExecutionRunState_Code);
+
+            // not due again within its interval
+            await runner.RunOnceAsync();
+            Assert.Equal(result, DB.RepositoryMonitors_GetRepositoryMonitor(monitorId).RepositoryMonitors_Extended.Single().LastCheck_Result_Text);
+        }
+    }
+}
