@@ -20,6 +20,9 @@ namespace Privobex.BuildMaster.Calendars
         public MonthInfo Previous => FromDate(new DateTime(this.Year, this.Month, 1).AddMonths(-1));
         public MonthInfo Next => FromDate(new DateTime(this.Year, this.Month, 1).AddMonths(1));
 
+        /// <summary>The month as the calendar heading shows it, such as "March 2024".</summary>
+        public override string ToString() => new DateTime(this.Year, this.Month, 1).ToString("MMMM yyyy", System.Globalization.CultureInfo.InvariantCulture);
+
         private static MonthInfo FromDate(DateTime date) => new MonthInfo(date.Year, date.Month);
     }
 }
