@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Privobex.BuildMaster.Tests
 {
-    public sealed class WebServerTests : IDisposable
+    public sealed partial class WebServerTests : IDisposable
     {
         private readonly string webPath = Path.Combine(Path.GetTempPath(), "bmwebtest-" + Guid.NewGuid().ToString("N"));
         private readonly int port;

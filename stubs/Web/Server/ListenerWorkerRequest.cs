@@ -113,6 +113,9 @@ namespace Privobex.Web.Server
                     return this.request.IsSecure ? "on" : "off";
                 case "SERVER_SOFTWARE":
                     return "Privobex Integrated Web Server";
+                case "GATEWAY_INTERFACE":
+                    // as under IIS; Mono's System.Web then leaves the body's framing to the listener
+                    return "CGI/1.1";
                 default:
                     return null;
             }
