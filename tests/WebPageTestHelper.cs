@@ -41,6 +41,9 @@ namespace Privobex.BuildMaster.Tests
                 AppDomain.CurrentDomain.SetData(".hostingInstallDir", Path.GetDirectoryName(typeof(object).Assembly.Location));
             }
             PrivobexLib.ApplicationName = "BuildMaster";
+            // This domain reads no Web.config: posted values are checked for markup as out/web/Web.config's httpRuntime says.
+            var validationMode = System.Xml.Linq.XDocument.Load(Path.Combine(web, "Web.config")).Descendants("httpRuntime").FirstOrDefault()?.Attribute("requestValidationMode")?.Value;
+            typeof(HttpRequest).GetField("validateRequestNewMode", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, validationMode == null || new Version(validationMode) >= new Version(4, 0));
             DynamicHttpHandling.AddDelegateHandlingAssembly(WebAssembly);
             var type = WebAssembly.GetType(WebAssemblyName + ".PageFree.BuildMasterPageFreeHandler", true);
             return (Handler)Activator.CreateInstance(type, WebAssembly);
@@ -159,7 +162,7 @@ namespace Privobex.BuildMaster.Tests
         }
 
         /// <summary>The web folder the build lays out (out/web), found above the tests' folder.</summary>
-        private static string FindWebFolder()
+        internal static string FindWebFolder()
         {
             for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
             {

@@ -1,0 +1,48 @@
+using System.Collections.Specialized;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Privobex.BuildMaster.Licensing;
+using Privobex.BuildMaster.Web.Security;
+using Privobex.Consolation;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Web.Server;
+using Xunit;
+
+namespace Privobex.BuildMaster.Tests
+{
+    /// <summary>The page framework's rules that the pages rely on, tried through the pages that rely on them.</summary>
+    [Collection("Database")]
+    public sealed class PageFrameworkTests
+    {
+        public PageFrameworkTests(TestDatabase database)
+        {
+            ConsoleApplication.Run(typeof(Program), new[] { "resetadminpassword" });
+            BuildMasterConfig.InvalidateCache();
+            WebUserContext.InvalidateCache();
+            LicensingInformation.InvalidateCache();
+            ApplicationCache.Invalidate();
+        }
+
+        [Fact]
+        public void PostedMarkup_IsTakenAsText()
+        {
+            // The web application's own Web.config decides this, so it is tried in the application's domain over out/web.
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var config = new WebServerConfiguration { VirtualPath = "/", PhysicalPath = WebPageTestHelper.FindWebFolder() };
+            config.Prefixes.Add(WebServerConfiguration.WebServerPrefix.Parse($"http://localhost:{port}/"));
+            using (var server = IntegratedServer.Create(config))
+            using (var client = new WebClient())
+            {
+                server.Start();
+                var form = new NameValueCollection { ["login-user"] = "<b>x</b>", ["login-password"] = "<config a=\"1\"/>", ["__postback"] = "login-button" };
+                var page = Encoding.UTF8.GetString(client.UploadValues($"http://localhost:{port}/log-in", form));
+
+                Assert.Contains("Your login attempt was not successful.", page);
+            }
+        }
+    }
+}
