@@ -2,6 +2,7 @@ using System.Collections.Specialized;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Consolation;
@@ -43,6 +44,17 @@ namespace Privobex.BuildMaster.Tests
 
                 Assert.Contains("Your login attempt was not successful.", page);
             }
+        }
+
+        [Fact]
+        public void CloseModalWindowWithArgs_HandsTheArgumentsToTheOpenersScript()
+        {
+            int applicationId = DB.Applications_CreateApplication("Modal Test " + System.Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
+            int fileId = DB.ConfigurationFiles_CreateConfigurationFile(applicationId, null, "web.config", "web.config", null).Value;
+
+            var response = WebPageTestHelper.PostBack("/applications/configuration-files/edit/save?configurationFileId=" + fileId, "Save", "Admin", "<b>notes</b>");
+
+            Assert.Contains("PrivobexWeb.closeModal(null, true, {\"VersionNotes\":\"\\u003cb\\u003enotes\\u003c/b\\u003e\",\"Releases\":\"\"});", response.Body);
         }
     }
 }

@@ -1,6 +1,6 @@
 // The page framework's own script (Privobex.Web), served by ClientResourceHandler at
 // /resources/PrivobexLibWeb/privobexweb.js: postbacks, modal dialogs (an iframe; closing it reloads
-// the opener) and calls of [AjaxMethod] methods.
+// the opener, or calls openModal's onClose with the arguments the dialog closed with) and calls of [AjaxMethod] methods.
 namespace Privobex.Web.ClientResources
 {
     internal static class PrivobexWebScript
@@ -23,7 +23,7 @@ var PrivobexWeb = (function () {
         form.submit();
         return false;
     }
-    var modalRedirect = null;
+    var modalRedirect = null, modalOnClose = null;
     function raiseEvent(target, name, argument) {
         var form = document.getElementById('__pageForm');
         var values = { __eventTarget: target, __eventName: name, __eventArgument: argument == null ? '' : argument };
@@ -36,8 +36,9 @@ var PrivobexWeb = (function () {
         form.submit();
         return false;
     }
-    function openModal(url, width, height, redirect) {
+    function openModal(url, width, height, redirect, onClose) {
         modalRedirect = redirect || null;
+        modalOnClose = onClose || null;
         var overlay = document.createElement('div');
         overlay.id = 'privobex-modal';
         overlay.setAttribute('style', 'position:fixed;left:0;top:0;right:0;bottom:0;background:rgba(0,0,0,.4);z-index:1000;');
@@ -49,15 +50,16 @@ var PrivobexWeb = (function () {
         document.body.appendChild(overlay);
         return false;
     }
-    function modalClosed(url, refresh) {
+    function modalClosed(url, refresh, args) {
         var overlay = document.getElementById('privobex-modal');
         if (overlay) overlay.parentNode.removeChild(overlay);
+        if (modalOnClose && !url) return modalOnClose(args);
         if (refresh === false && !url) return;
         url = url || modalRedirect;
         if (url) window.location.href = url; else window.location.reload();
     }
-    function closeModal(url, refresh) {
-        if (window.parent && window.parent !== window && window.parent.PrivobexWeb) window.parent.PrivobexWeb.modalClosed(url, refresh);
+    function closeModal(url, refresh, args) {
+        if (window.parent && window.parent !== window && window.parent.PrivobexWeb) window.parent.PrivobexWeb.modalClosed(url, refresh, args);
         else if (url) window.location.href = url;
         else window.history.back();
         return false;

@@ -22,6 +22,7 @@ namespace Privobex.Web.PageFree
         private readonly ClientResourceManager clientResources = new ClientResourceManager();
         private bool? closeModal;
         private string closeModalUrl;
+        private string closeModalArgs;
 
         protected SimplePageBase()
         {
@@ -93,15 +94,17 @@ namespace Privobex.Web.PageFree
         /// <param name="refresh">Whether the opener reloads; the other flags are other names of it, and the first given wins.</param>
         public void CloseModalWindow(bool refresh = true, bool? refreshParent = null, bool? reloadParent = null, bool? navigateOnClose = null, bool? sendModalDataBack = null)
             => this.closeModal = refreshParent ?? reloadParent ?? navigateOnClose ?? sendModalDataBack ?? refresh;
-        /// <summary>Closes the modal dialog this page is in; the opener goes to <paramref name="redirectUrl"/>.</summary>
-        /// <summary>Closes the dialog, handing <paramref name="args"/> to the opener: a URL (string) is opened there; other values reload it.</summary>
+        /// <summary>Closes the dialog, handing <paramref name="args"/> to the opener: a URL (string) is opened there; other values
+        /// go as JSON to the callback the opener's script gave PrivobexWeb.openModal (without one, the opener reloads).</summary>
         public void CloseModalWindowWithArgs(object args)
         {
             if (args is string url)
                 this.CloseModalWindow(url);
             else
-                this.CloseModalWindow(true);
+                this.closeModalArgs = Newtonsoft.Json.JsonConvert.SerializeObject(args, new Newtonsoft.Json.JsonSerializerSettings { StringEscapeHandling = Newtonsoft.Json.StringEscapeHandling.EscapeHtml });
+            this.closeModal = true;
         }
+        /// <summary>Closes the modal dialog this page is in; the opener goes to <paramref name="redirectUrl"/>.</summary>
         public void CloseModalWindow(string redirectUrl)
         {
             this.closeModal = true;
@@ -225,7 +228,7 @@ namespace Privobex.Web.PageFree
             w.Write("</head><body class=\"" + (this.IsModal() ? "modal" : "page") + (this.IsDarkModeEnabled ? " dark-mode" : "") + "\">");
 
             if (this.closeModal != null)
-                w.Write("<script type=\"text/javascript\">PrivobexWeb.closeModal(" + (this.closeModalUrl != null ? HttpUtility.JavaScriptStringEncode(this.closeModalUrl, true) : (this.closeModal == false ? "null, false" : "")) + ");</script>");
+                w.Write("<script type=\"text/javascript\">PrivobexWeb.closeModal(" + (this.closeModalUrl != null ? HttpUtility.JavaScriptStringEncode(this.closeModalUrl, true) : this.closeModalArgs != null ? "null, true, " + this.closeModalArgs : (this.closeModal == false ? "null, false" : "")) + ");</script>");
 
             if (!this.IsModal() && this.FauxMasterPage.ShowSiteFrame)
             {
