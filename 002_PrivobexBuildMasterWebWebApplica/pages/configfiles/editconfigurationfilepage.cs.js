@@ -1,11 +1,14 @@
-// EditConfigurationFilePage: each instance's text in a text area; Save posts them (as i_{instance
-// name} form values, with configFileId and notes) to args.saveFileUrl and reloads the page. Links
+// EditConfigurationFilePage: each instance's text in a text area; Save opens the "Save changes" dialog
+// (args.getDiffUrl, with the modified instances) and, when it closes with its version notes and
+// releases, posts the texts (as i_{instance name} form values, with configFileId, notes and releases)
+// to args.saveFileUrl and reloads the page. Links
 // open the pages that add instances or templates, compare, migrate and delete; a deleted instance
 // can be restored through args.restoreInstanceUrl.
 function BmInitializeEditConfigurationFilePage(args) {
     function Instance(i) {
         this.name = i.name;
         this.text = ko.observable(i.text || '');
+        this.original = i.text || '';
         this.active = i.active;
         this.template = !!i.template;
         this.deleteUrl = i.deleteUrl;
@@ -16,7 +19,6 @@ function BmInitializeEditConfigurationFilePage(args) {
         description: args.description,
         instances: $.map(args.configurationInstances || [], function (i) { return new Instance(i); }),
         templates: $.map(args.templateInstances || [], function (i) { return new Instance(i); }),
-        notes: ko.observable(''),
         message: ko.observable(''),
         links: [
             { text: 'Add instance', url: args.getNewInstanceUrl },
@@ -34,13 +36,17 @@ function BmInitializeEditConfigurationFilePage(args) {
         }
     };
     vm.save = function () {
-        var data = { configFileId: args.configurationFileId, notes: vm.notes() };
-        $.each(vm.instances.concat(vm.templates), function (i, x) { if (x.active) data['i_' + x.name] = x.text(); });
-        vm.message('Saving...');
-        $.ajax({ url: args.saveFileUrl, type: 'POST', data: data })
-            .done(function () { window.location.reload(); })
-            .fail(function (xhr) { vm.message(xhr.responseText || 'The file could not be saved.'); });
-        return false;
+        var all = vm.instances.concat(vm.templates);
+        var modified = $.map(all, function (x) { return x.active && x.text() !== x.original ? '&ModifiedInstances=' + encodeURIComponent(x.name) : null; });
+        return PrivobexWeb.openModal(args.getDiffUrl + modified.join(''), 0, 0, null, function (result) {
+            if (!result) return;
+            var data = { configFileId: args.configurationFileId, notes: result.VersionNotes, releases: result.Releases };
+            $.each(all, function (i, x) { if (x.active) data['i_' + x.name] = x.text(); });
+            vm.message('Saving...');
+            $.ajax({ url: args.saveFileUrl, type: 'POST', data: data })
+                .done(function () { window.location.reload(); })
+                .fail(function (xhr) { vm.message(xhr.responseText || 'The file could not be saved.'); });
+        });
     };
     ko.applyBindings(vm, document.getElementById('edit-configuration-file'));
 }
