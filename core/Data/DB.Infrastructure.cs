@@ -31,6 +31,7 @@ namespace Privobex.BuildMaster.Data
                 public List<ServerRoles_Extended> ServerRoles_Extended { get; set; }
                 public List<ServersEnvironments> ServersEnvironments { get; set; }
                 public List<ServerRolesServers> ServerRolesServers { get; set; }
+                public List<Tables.Variables> Variables { get; set; }
             }
         }
 
@@ -97,13 +98,13 @@ namespace Privobex.BuildMaster.Data
             public Task<Outputs.Servers_GetServer> Servers_GetServerAsync(int? serverId) => Task.Run(() => this.Servers_GetServer(serverId));
 
             /// <summary>
-            /// Active servers in the role and the environment; a null argument does not filter.
+            /// The servers in the role and the environment; a null argument does not filter.
             /// </summary>
             public Outputs.Servers_SearchServers Servers_SearchServers(int? ServerRoleId = null, int? Environment_Id = null) => new Outputs.Servers_SearchServers
             {
                 Servers = this.Query<Tables.Servers>(
-                    "SELECT " + ServerColumns + " FROM Servers s WHERE s.Active_Indicator" +
-                    " AND (@ServerRoleId::int IS NULL OR EXISTS (SELECT 1 FROM ServerRolesServers rs WHERE rs.Server_Id = s.Server_Id AND rs.ServerRole_Id = @ServerRoleId))" +
+                    "SELECT " + ServerColumns + " FROM Servers s WHERE" +
+                    " (@ServerRoleId::int IS NULL OR EXISTS (SELECT 1 FROM ServerRolesServers rs WHERE rs.Server_Id = s.Server_Id AND rs.ServerRole_Id = @ServerRoleId))" +
                     " AND (@Environment_Id::int IS NULL OR EXISTS (SELECT 1 FROM ServersEnvironments se WHERE se.Server_Id = s.Server_Id AND se.Environment_Id = @Environment_Id))" +
                     " ORDER BY s.Server_Name",
                     new { ServerRoleId, Environment_Id })
@@ -126,11 +127,11 @@ namespace Privobex.BuildMaster.Data
             private const string GetEnvironmentsSql = "SELECT " + EnvironmentColumns + EnvironmentFrom + " ORDER BY e.Display_Order NULLS LAST, e.Environment_Name";
 
             /// <summary>
-            /// The environment and its active servers.
+            /// The environment and its servers.
             /// </summary>
             public Outputs.Environments_GetEnvironment Environments_GetEnvironment(int? environmentId) => this.QueryMultiple(
                 "SELECT " + EnvironmentColumns + EnvironmentFrom + " WHERE e.Environment_Id = @environmentId;" +
-                "SELECT " + ServerColumns + " FROM Servers s JOIN ServersEnvironments se ON se.Server_Id = s.Server_Id WHERE se.Environment_Id = @environmentId AND s.Active_Indicator ORDER BY s.Server_Name",
+                "SELECT " + ServerColumns + " FROM Servers s JOIN ServersEnvironments se ON se.Server_Id = s.Server_Id WHERE se.Environment_Id = @environmentId ORDER BY s.Server_Name",
                 new { environmentId },
                 g => new Outputs.Environments_GetEnvironment
                 {
@@ -222,14 +223,15 @@ namespace Privobex.BuildMaster.Data
 
             public void ServerRoles_DeleteServerRole(int ServerRole_Id) => this.Execute("DELETE FROM ServerRoles WHERE ServerRole_Id = @ServerRole_Id", new { ServerRole_Id });
 
-            /// <summary>Every server, environment and role, with the servers' environments and roles.</summary>
+            /// <summary>Every server, environment and role, with the servers' environments and roles, and the variables.</summary>
             public Outputs.Infrastructure_GetInfrastructure Infrastructure_GetInfrastructure() => new Outputs.Infrastructure_GetInfrastructure
             {
                 Servers = this.Servers_GetServers(true),
                 Environments_Extended = this.Environments_GetEnvironments(),
                 ServerRoles_Extended = this.ServerRoles_GetServerRoles(),
                 ServersEnvironments = this.Query<ServersEnvironments>("SELECT Server_Id, Environment_Id FROM ServersEnvironments ORDER BY Server_Id, Environment_Id"),
-                ServerRolesServers = this.Query<ServerRolesServers>("SELECT ServerRole_Id, Server_Id FROM ServerRolesServers ORDER BY ServerRole_Id, Server_Id")
+                ServerRolesServers = this.Query<ServerRolesServers>("SELECT ServerRole_Id, Server_Id FROM ServerRolesServers ORDER BY ServerRole_Id, Server_Id"),
+                Variables = this.Variables_GetVariables()
             };
         }
     }
