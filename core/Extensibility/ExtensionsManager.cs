@@ -1,34 +1,53 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
 
 namespace Privobex.BuildMaster.Extensibility
 {
     /// <summary>
     /// The installed extensions and the components (classes of the SDK's extensible base classes)
-    /// they and BuildMaster itself provide. No extension packages are installed in this build, so the
-    /// extension list is empty and components come from BuildMaster's own assemblies.
+    /// they and BuildMaster itself provide. An extension is a universal package (a .upack zip file:
+    /// upack.json with its name and version, and its assemblies under package/) in the built-in or the
+    /// extensions folder; its assemblies are unpacked into the common cache folder and loaded from
+    /// there. BuildMaster's own components are listed as the extension named <see cref="BuiltInExtensionName"/>.
     /// </summary>
     public static class ExtensionsManager
     {
-        private static volatile IReadOnlyList<PrivobexExtension> extensions = new PrivobexExtension[0];
+        public const string BuiltInExtensionName = "Privobex.BuildMaster";
+
+        private static volatile IReadOnlyList<PrivobexExtension> extensions = new[] { PrivobexExtension.BuiltIn };
 
         public static string ExtensionsPath { get; private set; }
         public static string CommonCachePath { get; private set; }
         public static string BuiltInExtensionsPath { get; private set; }
 
+        /// <summary>
+        /// Loads the extension packages of the two folders (one of the extensions folder replaces a
+        /// built-in one of the same name); a package that can't be loaded is listed with the reason.
+        /// </summary>
         public static void SetEnvironmentConfiguration(string extensionsPath, string commonCachePath, string builtInExtensionsPath)
         {
             ExtensionsPath = extensionsPath;
             CommonCachePath = commonCachePath;
             BuiltInExtensionsPath = builtInExtensionsPath;
-            extensions = new PrivobexExtension[0];
+
+            var packages = new[] { builtInExtensionsPath, extensionsPath }
+                .Where(p => !string.IsNullOrEmpty(p) && Directory.Exists(p))
+                .SelectMany(p => Directory.GetFiles(p, "*.upack").OrderBy(f => f, StringComparer.OrdinalIgnoreCase))
+                .Select(LoadPackage)
+                .GroupBy(e => e.Name, StringComparer.OrdinalIgnoreCase)
+                .Select(g => g.Last());
+
+            extensions = new[] { PrivobexExtension.BuiltIn }.Concat(packages).ToList();
         }
         /// <summary>
-        /// Completes when the extensions are loaded (at once: none are installed).
+        /// Completes when the extensions are loaded (at once: they are loaded when the folders are set).
         /// </summary>
         public static Task WaitForInitializationAsync() => Task.CompletedTask;
 
@@ -40,19 +59,61 @@ namespace Privobex.BuildMaster.Extensibility
         /// </summary>
         public static IEnumerable<ExtensionComponent> GetComponentsByBaseClass<TBase>(bool includeHidden = false) where TBase : class
         {
-            var assemblies = new[] { typeof(TBase).Assembly, typeof(ExtensionsManager).Assembly }
-                .Concat(AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name.StartsWith("Privobex.BuildMaster", StringComparison.OrdinalIgnoreCase)))
-                .Distinct()
-                .Select(a => (assembly: a, extension: (PrivobexExtension)null))
-                .Concat(GetExtensions().Where(e => e.Assembly != null).Select(e => (assembly: e.Assembly, extension: e)));
-
-            return assemblies
-                .SelectMany(a => GetTypes(a.assembly).Where(t => typeof(TBase).IsAssignableFrom(t) && t != typeof(TBase) && t.IsPublic && !t.IsAbstract && !t.IsInterface && t.GetConstructor(Type.EmptyTypes) != null)
-                    .Select(t => new ExtensionComponent(t, typeof(TBase), a.extension)))
+            return GetExtensions()
+                .SelectMany(e => e.GetAssemblies().SelectMany(GetTypes).Where(t => typeof(TBase).IsAssignableFrom(t) && t != typeof(TBase) && IsComponentType(t))
+                    .Select(t => new ExtensionComponent(t, typeof(TBase), e.Name == BuiltInExtensionName ? null : e)))
                 .Where(c => includeHidden || !c.Hidden)
                 .GroupBy(c => c.ComponentType)
                 .Select(g => g.First())
                 .ToList();
+        }
+
+        /// <summary>
+        /// The extension in the package file: its name and version from upack.json (else the file's
+        /// name), its assembly (the one named as the package, else the first) loaded from the cache folder.
+        /// </summary>
+        private static PrivobexExtension LoadPackage(string path)
+        {
+            var name = Path.GetFileNameWithoutExtension(path);
+            Version version = null;
+            string description = null;
+            try
+            {
+                using (var zip = ZipFile.OpenRead(path))
+                {
+                    var manifest = zip.GetEntry("upack.json");
+                    if (manifest != null)
+                    {
+                        using (var reader = new StreamReader(manifest.Open()))
+                        {
+                            var json = JObject.Parse(reader.ReadToEnd());
+                            name = (string)json["name"] ?? name;
+                            description = (string)json["description"];
+                            Version.TryParse(((string)json["version"] ?? string.Empty).Split('-', '+')[0], out version);
+                        }
+                    }
+
+                    var dlls = zip.Entries.Where(e => e.FullName.EndsWith(".dll", StringComparison.OrdinalIgnoreCase)).ToList();
+                    var main = dlls.FirstOrDefault(e => string.Equals(Path.GetFileNameWithoutExtension(e.Name), name, StringComparison.OrdinalIgnoreCase)) ?? dlls.FirstOrDefault()
+                        ?? throw new InvalidOperationException($"The extension package {path} holds no assembly.");
+
+                    var folder = Path.Combine(CommonCachePath ?? Path.GetTempPath(), name, version?.ToString() ?? "0");
+                    Directory.CreateDirectory(folder);
+                    foreach (var dll in dlls)
+                    {
+                        var target = Path.Combine(folder, dll.Name);
+                        if (!File.Exists(target) || new FileInfo(target).Length != dll.Length)
+                            dll.ExtractToFile(target, true);
+                    }
+
+                    var assembly = Assembly.LoadFrom(Path.Combine(folder, main.Name));
+                    return new PrivobexExtension(name, path, assembly, new ExtensionLoadResult(true, version ?? assembly.GetName().Version), description);
+                }
+            }
+            catch (Exception ex)
+            {
+                return new PrivobexExtension(name, path, null, new ExtensionLoadResult(false, version, new[] { ex }), description);
+            }
         }
 
         /// <summary>
@@ -64,12 +125,12 @@ namespace Privobex.BuildMaster.Extensibility
             if (string.IsNullOrEmpty(name))
                 return null;
 
-            foreach (var extension in GetExtensions().Where(e => e.Assembly != null))
+            foreach (var extension in GetExtensions())
             {
-                if (!string.IsNullOrEmpty(@namespace) && !string.Equals(@namespace, extension.ScriptNamespace ?? extension.Name, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrEmpty(@namespace) && !string.Equals(@namespace, extension.ScriptNamespace, StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                var type = GetTypes(extension.Assembly).FirstOrDefault(t => !t.IsAbstract && DerivesFrom(t, "Privobex.Extensibility.Operations.Operation") && GetScriptAliases(t).Contains(name, StringComparer.OrdinalIgnoreCase));
+                var type = extension.GetAssemblies().SelectMany(GetTypes).FirstOrDefault(t => !t.IsAbstract && DerivesFrom(t, "Privobex.Extensibility.Operations.Operation") && GetScriptAliases(t).Contains(name, StringComparer.OrdinalIgnoreCase));
                 if (type != null)
                     return type;
             }
@@ -77,7 +138,18 @@ namespace Privobex.BuildMaster.Extensibility
             return null;
         }
 
-        private static IEnumerable<Type> GetTypes(Assembly assembly)
+        /// <summary>A public class that can be made (no arguments).</summary>
+        internal static bool IsComponentType(Type type) => type.IsPublic && !type.IsAbstract && !type.IsInterface && type.GetConstructor(Type.EmptyTypes) != null;
+        /// <summary>The class below object that the type derives from at the root; null for none.</summary>
+        internal static Type GetRootBaseType(Type type)
+        {
+            Type root = null;
+            for (var t = type.BaseType; t != null && t != typeof(object); t = t.BaseType)
+                root = t;
+            return root;
+        }
+
+        internal static IEnumerable<Type> GetTypes(Assembly assembly)
         {
             try
             {
@@ -107,27 +179,49 @@ namespace Privobex.BuildMaster.Extensibility
     }
 
     /// <summary>
-    /// An extension package found in the extensions folder.
+    /// An extension package found in the extensions folder, or BuildMaster's own components (<see cref="BuiltIn"/>).
     /// </summary>
     public sealed class PrivobexExtension
     {
-        public PrivobexExtension(string name, string path, Assembly assembly, ExtensionLoadResult loadResult)
+        private readonly string description;
+
+        public PrivobexExtension(string name, string path, Assembly assembly, ExtensionLoadResult loadResult, string description = null)
         {
             this.Name = name;
             this.Path = path;
             this.Assembly = assembly;
             this.LoadResult = loadResult;
+            this.description = description;
         }
+
+        /// <summary>BuildMaster's own assemblies (and the SDK's), as one extension that is always loaded.</summary>
+        internal static PrivobexExtension BuiltIn { get; } = new PrivobexExtension(ExtensionsManager.BuiltInExtensionName, null, typeof(ExtensionsManager).Assembly, new ExtensionLoadResult(true, typeof(ExtensionsManager).Assembly.GetName().Version), "BuildMaster's own components.");
 
         public string Name { get; }
         public string Path { get; }
         public Assembly Assembly { get; }
         public ExtensionLoadResult LoadResult { get; }
         public Version Version => this.LoadResult?.Version ?? this.Assembly?.GetName().Version;
-        public string Description => this.Assembly?.GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description;
+        public string Description => this.description ?? this.Assembly?.GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description;
         public string IconUrl => null;
-        public string ScriptNamespace => this.Name;
-        public IEnumerable<ExtensionComponent> AllComponents => new ExtensionComponent[0];
+        public string ScriptNamespace => this == BuiltIn ? "BuildMaster" : this.Name;
+        /// <summary>The extension's components, each under the (abstract, Privobex) base class it derives from at the root.</summary>
+        public IEnumerable<ExtensionComponent> AllComponents => this.GetAssemblies()
+            .SelectMany(ExtensionsManager.GetTypes)
+            .Where(t => ExtensionsManager.IsComponentType(t) && ExtensionsManager.GetRootBaseType(t) is Type root && root.IsAbstract && root.Namespace.StartsWith("Privobex.", StringComparison.Ordinal))
+            .Select(t => new ExtensionComponent(t, ExtensionsManager.GetRootBaseType(t), this == BuiltIn ? null : this))
+            .ToList();
+
+        /// <summary>The assemblies the components come from: the extension's, or for BuiltIn BuildMaster's and the SDK's.</summary>
+        internal IEnumerable<Assembly> GetAssemblies()
+        {
+            if (this != BuiltIn)
+                return this.Assembly == null ? Enumerable.Empty<Assembly>() : new[] { this.Assembly };
+
+            return new[] { this.Assembly, typeof(Privobex.Extensibility.Operations.Operation).Assembly }
+                .Concat(AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name.StartsWith("Privobex.BuildMaster", StringComparison.OrdinalIgnoreCase)))
+                .Distinct();
+        }
     }
 
     public sealed class ExtensionLoadResult

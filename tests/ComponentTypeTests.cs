@@ -1,0 +1,94 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading.Tasks;
+using System.Web;
+using Npgsql;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Licensing;
+using Privobex.BuildMaster.Web.Security;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.BuildMaster.Windows.ServiceApplication.Issues;
+using Privobex.Consolation;
+using Privobex.Extensibility.RaftRepositories;
+using Privobex.Extensions.SecureResources;
+using Privobex.Serialization;
+using Xunit;
+
+namespace Privobex.BuildMaster.Tests
+{
+    /// <summary>
+    /// The component types the pages list (event listeners, database connections, issue sources,
+    /// package sources, extensions), used as the pages and the service's runners use them.
+    /// </summary>
+    [Collection("Database")]
+    public sealed class ComponentTypeTests
+    {
+        public ComponentTypeTests(TestDatabase database)
+        {
+            ConsoleApplication.Run(typeof(Program), new[] { "resetadminpassword" });
+            BuildMasterConfig.InvalidateCache();
+            WebUserContext.InvalidateCache();
+            LicensingInformation.InvalidateCache();
+            ApplicationCache.Invalidate();
+        }
+
+        [Fact]
+        public void Extensions_APackageInTheExtensionsFolderIsListed()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "extensions-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            using (var zip = ZipFile.Open(Path.Combine(folder, "Sample.upack"), ZipArchiveMode.Create))
+            {
+                using (var writer = new StreamWriter(zip.CreateEntry("upack.json").Open()))
+                    writer.Write("{\"name\":\"Sample\",\"version\":\"1.2.3\",\"description\":\"A sample extension.\"}");
+                zip.CreateEntryFromFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Privobex.Extensions.Operations.ProGet.dll"), "package/Privobex.Extensions.Operations.ProGet.dll");
+            }
+
+            try
+            {
+                ExtensionsManager.SetEnvironmentConfiguration(folder, Path.Combine(folder, "cache"), null);
+
+                var extension = ExtensionsManager.GetExtensions().Single(e => e.Name == "Sample");
+                Assert.True(extension.LoadResult.Loaded);
+                Assert.Equal(new Version(1, 2, 3), extension.Version);
+                Assert.Equal("Privobex.Extensions.Operations.ProGet", extension.Assembly.GetName().Name);
+                var details = WebPageTestHelper.Get("/administration/extensions/extension?ExtensionName=Sample");
+                Assert.Equal(200, details.StatusCode);
+                Assert.Contains("Sample Extension", details.Text);
+            }
+            finally
+            {
+                ExtensionsManager.SetEnvironmentConfiguration(null, null, null);
+            }
+        }
+
+        private static (int applicationId, int releaseId) CreateApplication(string prefix)
+        {
+            int applicationId = DB.Applications_CreateApplication(prefix + " " + Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
+            DB.Releases_CreateOrUpdateRelease(applicationId, "1.0", null);
+            ApplicationCache.Invalidate();
+            return (applicationId, DB.Releases_GetReleaseSlim(applicationId, "1.0").Release_Id);
+        }
+
+        private static TaskRunner CreateRunner(string name) =>
+            (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication." + name), true);
+
+        /// <summary>Runs the execution dispatcher until the execution <paramref name="find"/> gives has completed.</summary>
+        private static async Task<Data.Tables.Executions_Extended> RunExecutionsAsync(Func<Data.Tables.Executions_Extended> find)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                await CreateRunner("ExecutionDispatcherRunner").RunOnceAsync();
+                var execution = find();
+                if (execution?.ExecutionRunState_Code == "C")
+                    return execution;
+                await Task.Delay(100);
+            }
+            throw new TimeoutException("The execution did not complete.");
+        }
+    }
+}
