@@ -37,6 +37,32 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public async Task EventListener_PlanRunsWhenItsEventIsRecorded()
+        {
+            var (applicationId, releaseId) = CreateApplication("Events");
+            int buildId = new DB.Context().Builds_CreateBuild(applicationId, releaseId, "1", null);
+
+            // a "Run Plan" listener made through the edit page, active, waiting for BLDDEP
+            var listenerUrl = "/event/listeners/edit?EventListenerType=" + HttpUtility.UrlEncode("Privobex.BuildMaster.Extensibility.EventListeners.PlanEventListener,Privobex.BuildMaster.Core");
+            var page = WebPageTestHelper.Get(listenerUrl);
+            var form = page.Inputs.ToList();
+            form[3] = WebPageTestHelper.Value(form[3].Key, "BLDDEP");
+            form[4] = WebPageTestHelper.Value(form[4].Key, "Log-Information \"hello\";");
+            form.Add(WebPageTestHelper.Value(Regex.Match(page.Body, "type=\"checkbox\" name=\"(\\w+)\"").Groups[1].Value, "true"));
+            form.Add(WebPageTestHelper.Value("__postback", page.GetButtonId("Save Event Listener")));
+            WebPageTestHelper.Post(listenerUrl, form);
+
+            // marking the build deployed records the event; the service's runners then run the plan
+            WebPageTestHelper.PostBack("/builds/release-build?BuildId=" + buildId, "Deploy Build");
+            Assert.Contains(DB.Events_GetEventOccurrences(applicationId), o => o.Event_Code.Trim() == "BLDDEP");
+            await CreateRunner("EventListenerRunner").RunOnceAsync();
+            var execution = await RunExecutionsAsync(() => DB.Executions_GetExecutions().FirstOrDefault(e => e.ExecutionMode_Code == "E" && e.Application_Id == applicationId));
+
+            Assert.Equal("S", execution.ExecutionStatus_Code);
+            Assert.Contains("hello", DB.Executions_GetLogEntries(execution.Execution_Id).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)));
+        }
+
+        [Fact]
         public void Extensions_APackageInTheExtensionsFolderIsListed()
         {
             var folder = Path.Combine(Path.GetTempPath(), "extensions-" + Guid.NewGuid().ToString("N"));

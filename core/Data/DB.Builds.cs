@@ -134,11 +134,15 @@ namespace Privobex.BuildMaster.Data
                 "UPDATE Promotions SET PromotionStatus_Name = @promotionStatusName, StatusOverridden_Date = now(), StatusOverriddenBy_User_Name = @userName, StatusOverriddenReason_Text = @overriddenReason WHERE Promotion_Id = @promotionId",
                 new { promotionId, promotionStatusName, overriddenReason, userName = CurrentUserName });
 
-            /// <summary>Marks the build deployed, and its release with it.</summary>
+            /// <summary>Marks the build deployed, and its release with it; records the event BLDDEP with the release and build.</summary>
             public void Builds_DeployBuild(int buildId) => this.Execute(
                 "UPDATE Builds SET BuildStatus_Code = 'D', Deployed_Date = now() WHERE Build_Id = @buildId;"
-                + "UPDATE Releases SET ReleaseStatus_Code = 'D' WHERE Release_Id = (SELECT Release_Id FROM Builds WHERE Build_Id = @buildId)",
-                new { buildId });
+                + "UPDATE Releases SET ReleaseStatus_Code = 'D' WHERE Release_Id = (SELECT Release_Id FROM Builds WHERE Build_Id = @buildId);"
+                + " WITH o AS (INSERT INTO EventOccurences (Event_Code, User_Name, Application_Id) SELECT 'BLDDEP', @userName, r.Application_Id FROM Builds b JOIN Releases r ON r.Release_Id = b.Release_Id WHERE b.Build_Id = @buildId RETURNING EventOccurence_Id)"
+                + " INSERT INTO EventOccurenceDetails (EventOccurence_Id, Detail_Name, Detail_Value)"
+                + " SELECT o.EventOccurence_Id, d.name, d.value FROM o, Builds b JOIN Releases r ON r.Release_Id = b.Release_Id,"
+                + "  LATERAL (VALUES ('Release_Number', r.Release_Number), ('Build_Number', b.Build_Number)) d(name, value) WHERE b.Build_Id = @buildId",
+                new { buildId, userName = CurrentUserName });
 
             private const string RejectSql =
                 "UPDATE Builds SET BuildStatus_Code = 'R', Rejected_Date = now(), RejectedBy_User_Name = @userName, Rejection_Notes = @rejectionNotes WHERE Build_Id = @buildId";

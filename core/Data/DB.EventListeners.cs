@@ -2,6 +2,8 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data.Tables;
+using Privobex.BuildMaster.Extensibility.EventListeners;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Data
 {
@@ -63,12 +65,18 @@ namespace Privobex.BuildMaster.Data
                 int[] ids(string csv) => split(csv, ",").Select(int.Parse).ToArray();
 
                 {
+                    // the plan the runner starts is the listener's (its owner is the stored one when it is updated)
+                    var listener = Persistence.DeserializeFromPersistedObjectXml<EventListenerBase>(EventListener_Configuration);
+                    if (listener != null)
+                        listener.OwnerUsername = EventListener_Id == null ? Owner_User_Name : this.Scalar<string>("SELECT Owner_User_Name FROM EventListeners WHERE EventListener_Id = @EventListener_Id", new { EventListener_Id });
+                    var Plan_Text = listener?.GetPlanText();
+
                     int id = this.Scalar<int>(
                         EventListener_Id == null
-                            ? "INSERT INTO EventListeners (EventListener_Description, EventListener_Configuration, Owner_User_Name, Active_Indicator) VALUES (@EventListener_Description, @EventListener_Configuration, @Owner_User_Name, @Active_Indicator) RETURNING EventListener_Id"
-                            : "UPDATE EventListeners SET EventListener_Description = @EventListener_Description, EventListener_Configuration = @EventListener_Configuration, Active_Indicator = @Active_Indicator"
+                            ? "INSERT INTO EventListeners (EventListener_Description, EventListener_Configuration, Owner_User_Name, Active_Indicator, Plan_Text) VALUES (@EventListener_Description, @EventListener_Configuration, @Owner_User_Name, @Active_Indicator, @Plan_Text) RETURNING EventListener_Id"
+                            : "UPDATE EventListeners SET EventListener_Description = @EventListener_Description, EventListener_Configuration = @EventListener_Configuration, Active_Indicator = @Active_Indicator, Plan_Text = @Plan_Text"
                               + " WHERE EventListener_Id = @EventListener_Id RETURNING EventListener_Id",
-                        new { EventListener_Description, EventListener_Configuration, Owner_User_Name, Active_Indicator, EventListener_Id });
+                        new { EventListener_Description, EventListener_Configuration, Owner_User_Name, Active_Indicator, Plan_Text, EventListener_Id });
 
                     this.Execute(
                         "DELETE FROM EventListenerEvents WHERE EventListener_Id = @id; DELETE FROM EventListenerApplications WHERE EventListener_Id = @id;"
@@ -87,8 +95,8 @@ namespace Privobex.BuildMaster.Data
             /// <summary>
             /// Marks every event occurrence not processed yet as processed, and creates a pending event
             /// listener execution (mode E) for each active listener with a plan that waits for its
-            /// event (and, when the listener names applications or application groups, the occurrence's
-            /// application or its group).
+            /// event (and, when the listener names applications, application groups or pipeline stages, the
+            /// occurrence's application or its group, and the stage the occurrence names).
             /// Returns the new executions' ids; call it inside a transaction.
             /// </summary>
             public async Task<List<int>> EventListeners_CreateExecutionsAsync()
@@ -102,6 +110,9 @@ namespace Privobex.BuildMaster.Data
                     + "  OR EXISTS (SELECT 1 FROM EventListenerApplications a WHERE a.EventListener_Id = l.EventListener_Id AND a.Application_Id = o.Application_Id))"
                     + " AND (NOT EXISTS (SELECT 1 FROM EventListenerApplicationGroups g WHERE g.EventListener_Id = l.EventListener_Id)"
                     + "  OR EXISTS (SELECT 1 FROM EventListenerApplicationGroups g JOIN Applications ga ON ga.ApplicationGroup_Id = g.ApplicationGroup_Id WHERE g.EventListener_Id = l.EventListener_Id AND ga.Application_Id = o.Application_Id))"
+                    + " AND (NOT EXISTS (SELECT 1 FROM EventListenerStages s WHERE s.EventListener_Id = l.EventListener_Id)"
+                    + "  OR EXISTS (SELECT 1 FROM EventListenerStages s JOIN EventOccurenceDetails d ON d.EventOccurence_Id = o.EventOccurence_Id AND d.Detail_Name = 'PipelineStage_Name'"
+                    + "   WHERE s.EventListener_Id = l.EventListener_Id AND lower(s.PipelineStage_Name) = lower(d.Detail_Value)))"
                     + " ORDER BY o.EventOccurence_Id, l.EventListener_Id").ConfigureAwait(false);
 
                 var ids = new List<int>(matches.Count);

@@ -219,11 +219,18 @@ namespace Privobex.BuildMaster.Data
                 await this.ExecuteAsync("UPDATE Executions SET ExecutionRunState_Code = 'X', Start_Date = now() WHERE Execution_Id = @executionId AND ExecutionRunState_Code = 'P'", new { executionId }).ConfigureAwait(false) > 0;
 
             /// <summary>
-            /// Ends the execution with its status, and its log scopes still open.
+            /// Ends the execution with its status, and its log scopes still open; a pipeline stage
+            /// deployment (mode S) records the event DEPCMP with its stage, release, build and status.
             /// </summary>
             public Task Executions_CompleteExecutionAsync(int executionId, string statusCode) => this.ExecuteAsync(
                 "UPDATE ExecutionLogScopes SET End_Date = now() WHERE Execution_Id = @executionId AND End_Date IS NULL;"
-                + " UPDATE Executions SET ExecutionRunState_Code = 'C', ExecutionStatus_Code = @statusCode, End_Date = now() WHERE Execution_Id = @executionId",
+                + " UPDATE Executions SET ExecutionRunState_Code = 'C', ExecutionStatus_Code = @statusCode, End_Date = now() WHERE Execution_Id = @executionId;"
+                + " WITH o AS (INSERT INTO EventOccurences (Event_Code, User_Name, Application_Id)"
+                + "  SELECT 'DEPCMP', CreatedBy_User_Name, Application_Id FROM Executions WHERE Execution_Id = @executionId AND ExecutionMode_Code = 'S' RETURNING EventOccurence_Id)"
+                + " INSERT INTO EventOccurenceDetails (EventOccurence_Id, Detail_Name, Detail_Value)"
+                + " SELECT o.EventOccurence_Id, d.name, d.value FROM o, Executions_Extended x JOIN PipelineStageDeploymentExecutions s ON s.Execution_Id = x.Execution_Id,"
+                + "  LATERAL (VALUES ('Execution_Id', x.Execution_Id::text), ('PipelineStage_Name', s.PipelineStage_Name), ('Release_Number', x.Release_Number), ('Build_Number', x.Build_Number), ('ExecutionStatus_Code', @statusCode)) d(name, value)"
+                + " WHERE x.Execution_Id = @executionId AND d.value IS NOT NULL",
                 new { executionId, statusCode });
 
             /// <summary>

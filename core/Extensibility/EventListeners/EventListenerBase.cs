@@ -14,8 +14,14 @@ namespace Privobex.BuildMaster.Extensibility.EventListeners
         [Browsable(false)]
         public string OwnerUsername { get; set; }
 
+        /// <summary>The help text of a listener's event code setting: the events that are recorded.</summary>
+        protected const string EventCodeHelp = "The code of the event to act on: DEPCMP (a pipeline stage deployment completed) or BLDDEP (a build was marked as deployed).";
+
         /// <summary>The codes of the events the listener acts on.</summary>
         public abstract IEnumerable<string> GetEventTypes();
+
+        /// <summary>The OtterScript plan run (as an event listener execution) when one of its events occurs.</summary>
+        public abstract string GetPlanText();
 
         /// <summary>The description shown in lists: the type's [Description] unless the listener says more.</summary>
         public virtual RichDescription GetCustomDescription()

@@ -10,7 +10,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
     /// Every few seconds, turns the events that occurred since its last run into pending executions
     /// (mode E) of the active event listeners that wait for them; the execution dispatcher runs them.
     /// </summary>
-    [DisplayName("Event Listener")]
+    [DisplayName("Event Listener Dispatcher")]
     [Description("Creates executions of the event listeners whose events occurred.")]
     internal sealed class EventListenerRunner : Privobex.TaskRunnerWithLoupe
     {
