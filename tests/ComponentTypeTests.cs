@@ -14,6 +14,7 @@ using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.BuildMaster.Windows.ServiceApplication.Issues;
 using Privobex.Consolation;
 using Privobex.Extensibility.RaftRepositories;
+using Privobex.Extensions.DatabaseConnections;
 using Privobex.Extensions.SecureResources;
 using Privobex.Serialization;
 using Xunit;
@@ -60,6 +61,34 @@ namespace Privobex.BuildMaster.Tests
 
             Assert.Equal("S", execution.ExecutionStatus_Code);
             Assert.Contains("hello", DB.Executions_GetLogEntries(execution.Execution_Id).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)));
+        }
+
+        [Fact]
+        public async Task ChangeScript_RunsAgainstThePostgreSqlDatabase_AndFailsWithTheDatabasesMessage()
+        {
+            var (applicationId, _) = CreateApplication("Databases");
+            var table = "changescript_" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var connection = new PostgreSqlDatabaseConnection { ConnectionString = SharedConfig.ConnectionString };
+            int connectionId = DB.DatabaseConnections_CreateOrUpdateConnection("Test DB " + table, null, connection.SerializeToPersistedObjectXml(), null, applicationId, null, false, null);
+
+            async Task<Data.Tables.Executions_Extended> ExecuteAsync(string scriptText)
+            {
+                int scriptId = DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(applicationId, "1.0", null, "Script " + Guid.NewGuid().ToString("N"), scriptText, true, null, null);
+                int executionId = DB.DatabaseChangeScripts_CreateExecution(connectionId, scriptId.ToString(), null).Value;
+                return await RunExecutionsAsync(() => DB.Executions_GetExecution(executionId));
+            }
+
+            var created = await ExecuteAsync($"CREATE TABLE {table} (id INT); INSERT INTO {table} VALUES (1);");
+            Assert.Equal("S", created.ExecutionStatus_Code);
+            using (var conn = new NpgsqlConnection(SharedConfig.ConnectionString))
+            {
+                conn.Open();
+                Assert.Equal(1L, new NpgsqlCommand($"SELECT count(*) FROM {table}", conn).ExecuteScalar());
+            }
+
+            var failed = await ExecuteAsync("SELECT * FROM no_such_table_here;");
+            Assert.Equal("E", failed.ExecutionStatus_Code);
+            Assert.Contains(DB.Executions_GetLogEntries(failed.Execution_Id), e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text).Contains("relation \"no_such_table_here\" does not exist"));
         }
 
         [Fact]

@@ -1,6 +1,3 @@
-// Stand-in: database servers that change scripts run against (the providers of database connections,
-// from extensions) are outside servers this program does not reach: the run finds the script's
-// connection and its provider, logs them and fails without running the script.
 using System;
 using System.Linq;
 using System.Threading;
@@ -14,7 +11,8 @@ using Privobex.Serialization;
 namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 {
     /// <summary>
-    /// Runs a database change script against the database connection it names.
+    /// Runs a database change script against the database connection it names, through the
+    /// connection's provider; a script the database refuses ends the execution with its error.
     /// </summary>
     internal sealed class ActiveChangeScriptExecution : ActiveLoggedExecution
     {
@@ -28,7 +26,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
         public override string Description => $"Database change script execution ({this.ExecutionId})";
 
-        protected override Task<string> RunAsync(ILogger logger, CancellationToken cancellationToken)
+        protected override async Task<string> RunAsync(ILogger logger, CancellationToken cancellationToken)
         {
             logger.LogInformation($"Running change script \"{this.execution.Script_Name}\" against database \"{this.execution.Database_Name}\"...");
 
@@ -37,16 +35,27 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
             if (connection == null)
             {
                 logger.LogError($"Database connection \"{this.execution.Database_Name}\" was not found.");
-                return Task.FromResult<string>(null);
+                return null;
             }
 
             var provider = Persistence.DeserializeFromPersistedObjectXml<DatabaseConnection>(connection.DatabaseConnection_Configuration);
             if (provider == null)
+            {
                 logger.LogError($"The database provider of connection \"{connection.DatabaseConnection_Name}\" is not installed; the script was not run.");
-            else
-                logger.LogError($"Database connection \"{connection.DatabaseConnection_Name}\" ({provider.GetType().Name}) is a database server this program does not reach; the script was not run.");
+                return null;
+            }
 
-            return Task.FromResult<string>(null);
+            try
+            {
+                await provider.ExecuteQueryAsync(this.execution.Script_Text, cancellationToken).ConfigureAwait(false);
+                logger.LogInformation($"Change script \"{this.execution.Script_Name}\" ran.");
+            }
+            catch (Exception ex) when (!(ex is OperationCanceledException))
+            {
+                logger.LogError($"Change script \"{this.execution.Script_Name}\" failed: {ex.Message}");
+            }
+
+            return null;
         }
     }
 }
