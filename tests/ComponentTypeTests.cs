@@ -92,6 +92,26 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public async Task IssueSource_RefreshesForTheChosenRelease()
+        {
+            var (applicationId, releaseId) = CreateApplication("Issues");
+            var name = "Tracker " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            WebPageTestHelper.PostBack("/administration/issue-sources/edit?IssueSourceType=" + HttpUtility.UrlEncode("Privobex.Extensions.IssueSources.IssueTrackerIssueSource,Privobex.Stubs") + "&ApplicationId=" + applicationId, "Save Issue Source", "Admin", name, "", "PROJ");
+            var source = DB.IssueSources_GetIssueSources().Single(s => s.IssueSource_Name == name);
+
+            var refreshUrl = "/administration/issue-sources/pull?IssueSourceId=" + source.IssueSource_Id;
+            var page = WebPageTestHelper.Get(refreshUrl);
+            var release = Regex.Match(page.Body, "<select name=\"(\\w+)\"");
+            WebPageTestHelper.Post(refreshUrl, new[] { WebPageTestHelper.Value(release.Groups[1].Value, "1.0"), WebPageTestHelper.Value("__postback", page.GetButtonId("Refresh Issues")) });
+
+            var execution = await RunExecutionsAsync(() => DB.Executions_GetExecutions().Where(e => e.ExecutionMode_Code == "M").OrderByDescending(e => e.Execution_Id).First());
+            var work = DB.Executions_GetManualExecution(execution.Execution_Id).ManualExecution_Configuration.DeserializeFromPersistedObjectXml<IssueSourceExecution>();
+            Assert.Equal(releaseId, work.ReleaseId);
+            Assert.Equal("S", execution.ExecutionStatus_Code);
+            Assert.NotNull(DB.IssueSources_GetIssueSource(source.IssueSource_Id).Last_Pull_Date);
+        }
+
+        [Fact]
         public void Extensions_APackageInTheExtensionsFolderIsListed()
         {
             var folder = Path.Combine(Path.GetTempPath(), "extensions-" + Guid.NewGuid().ToString("N"));

@@ -131,6 +131,16 @@ namespace Privobex.BuildMaster.Web.Controls
                 this.SelectedReleaseNumber = "";
         }
 
+        /// <summary>
+        /// The posted value is the selected release number ("" for no release or all releases).
+        /// </summary>
+        protected override void LoadValue(string value)
+        {
+            base.LoadValue(value);
+            if (value != null)
+                this.SelectedReleaseNumber = value;
+        }
+
         protected override IEnumerable<ClientResource> GetClientResources()
         {
             return new JavascriptResource[]
