@@ -1,5 +1,7 @@
-// Stand-in: package sources are outside package feeds (ProGet, NuGet). No package source types are
-// installed in this program, so none are found.
+// Replacement for the outside Privobex SDK library: the package sources, i.e. the secure resources of
+// a package source type (see Privobex.Extensions.SecureResources.UniversalPackageSource), as the product
+// hands them over.
+using System;
 using System.Collections.Generic;
 using Privobex.Extensibility.Operations;
 
@@ -7,8 +9,11 @@ namespace Privobex
 {
     partial class SDK
     {
+        /// <summary>The product's package sources; set by the product when it loads.</summary>
+        public static Func<IEnumerable<PackageSourceInfo>> PackageSourcesProvider { get; set; }
+
         /// <summary>The package sources (secure resources of a package source type) the product knows.</summary>
-        public static IEnumerable<PackageSourceInfo> GetPackageSources() => new PackageSourceInfo[0];
+        public static IEnumerable<PackageSourceInfo> GetPackageSources() => PackageSourcesProvider?.Invoke() ?? new PackageSourceInfo[0];
 
         public sealed class PackageSourceInfo
         {

@@ -112,6 +112,45 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public async Task Backup_IsWrittenToTheFolderFeed_AndRestoredFromIt()
+        {
+            var feed = Path.Combine(Path.GetTempPath(), "feed-" + Guid.NewGuid().ToString("N"));
+            int sourceId = DB.SecureResources_CreateOrUpdateSecureResource("Backups " + Path.GetFileName(feed), null, null, new UniversalPackageSource { FeedUrl = new Uri(feed).AbsoluteUri }.SerializeToPersistedObjectXml(), null, null);
+            var (applicationId, _) = CreateApplication("Backup");
+            var application = ApplicationCache.GetApplication(applicationId);
+            using (var raft = Factory.CreateApplicationRaft(applicationId))
+            {
+                await raft.WriteRaftItemAsync(RaftItemType.Script, "Hello", PrivobexLib.UTF8Encoding.GetBytes("Log-Information \"hello\";"));
+                await raft.CommitAsync(null);
+            }
+            DB.Variables_CreateOrUpdateVariable("Greeting", null, PrivobexLib.UTF8Encoding.GetBytes("hi"), applicationId: applicationId);
+
+            WebPageTestHelper.PostBack("/backup-application", "Backup Applications", "Admin", application.Application_Name, sourceId.ToString());
+            var backup = await RunExecutionsAsync(() => DB.Executions_GetExecutions().Where(e => e.ExecutionMode_Code == "M").OrderByDescending(e => e.Execution_Id).First());
+            Assert.Equal("S", backup.ExecutionStatus_Code);
+            Assert.Single(Directory.GetFiles(feed, "*.upack"));
+
+            var restorePage = WebPageTestHelper.Get("/restore-application");
+            var names = Regex.Matches(restorePage.Body, "name=\"(ctl\\d+)\"").Cast<Match>().Select(m => m.Groups[1].Value).ToList();
+            WebPageTestHelper.Post("/restore-application", new[]
+            {
+                WebPageTestHelper.Value(names[0], sourceId.ToString()),
+                WebPageTestHelper.Value(names[1], application.Application_Name),
+                WebPageTestHelper.Value(names[4], "Rename"),
+                WebPageTestHelper.Value("__postback", restorePage.GetButtonId("Restore"))
+            });
+            var restore = await RunExecutionsAsync(() => DB.Executions_GetExecutions().Where(e => e.ExecutionMode_Code == "M").OrderByDescending(e => e.Execution_Id).First());
+            Assert.Equal("S", restore.ExecutionStatus_Code);
+
+            ApplicationCache.Invalidate();
+            var restored = ApplicationCache.GetApplication(application.Application_Name + " (2)");
+            Assert.NotNull(restored);
+            using (var raft = Factory.CreateApplicationRaft(restored.Application_Id))
+                Assert.Equal("Log-Information \"hello\";", (await raft.GetRaftItemAsync(RaftItemType.Script, "Hello")).ReadAllText());
+            Assert.Equal("hi", PrivobexLib.UTF8Encoding.GetString(DB.Variables_GetVariablesForScope(applicationId: restored.Application_Id).Single(v => v.Variable_Name == "Greeting").Variable_Value));
+        }
+
+        [Fact]
         public void Extensions_APackageInTheExtensionsFolderIsListed()
         {
             var folder = Path.Combine(Path.GetTempPath(), "extensions-" + Guid.NewGuid().ToString("N"));

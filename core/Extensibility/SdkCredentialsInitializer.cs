@@ -3,6 +3,9 @@ using System.Linq;
 using System.Xml.Linq;
 using Privobex.BuildMaster.Data;
 using Privobex.Extensibility.Credentials;
+using Privobex.Extensibility.Operations;
+using Privobex.Extensions.SecureResources;
+using Privobex.Serialization;
 
 namespace Privobex.BuildMaster.Extensibility
 {
@@ -17,6 +20,7 @@ namespace Privobex.BuildMaster.Extensibility
         {
             SDK.CredentialsProvider = GetCredentials;
             SDK.SecureResourcesProvider = GetSecureResources;
+            SDK.PackageSourcesProvider = GetPackageSources;
         }
 
         private static IEnumerable<SDK.CredentialsInfo> GetCredentials(CredentialResolutionContext context)
@@ -42,16 +46,31 @@ namespace Privobex.BuildMaster.Extensibility
                    where InScope(r.Application_Id, r.Environment_Id, context)
                    let type = GetPersistedType(r.Configuration_Xml)
                    where type != null
-                   select new SDK.SecureResourceInfo
+                   select ToInfo(r, type);
+        }
+
+        /// <summary>The secure resources that are universal package sources, with their feed URLs.</summary>
+        private static IEnumerable<SDK.PackageSourceInfo> GetPackageSources()
+        {
+            return from r in DB.SecureResources_GetSecureResources()
+                   where GetPersistedType(r.Configuration_Xml) == typeof(UniversalPackageSource)
+                   select new SDK.PackageSourceInfo
                    {
-                       Id = r.SecureResource_Id,
-                       Name = r.SecureResource_Name,
-                       InstanceType = type,
-                       ApplicationId = r.Application_Id,
-                       EnvironmentId = r.Environment_Id,
-                       CredentialName = r.Credential_Name
+                       ResourceInfo = ToInfo(r, typeof(UniversalPackageSource)),
+                       PackageType = AttachedPackageType.ProGet,
+                       FeedUrl = Persistence.DeserializeFromPersistedObjectXml<UniversalPackageSource>(r.Configuration_Xml).FeedUrl
                    };
         }
+
+        private static SDK.SecureResourceInfo ToInfo(Data.Tables.SecureResources r, System.Type type) => new SDK.SecureResourceInfo
+        {
+            Id = r.SecureResource_Id,
+            Name = r.SecureResource_Name,
+            InstanceType = type,
+            ApplicationId = r.Application_Id,
+            EnvironmentId = r.Environment_Id,
+            CredentialName = r.Credential_Name
+        };
 
         /// <summary>Global items, and with a scope those of its application and environment (or of none).</summary>
         private static bool InScope(int? applicationId, int? environmentId, CredentialResolutionContext context)
