@@ -8,6 +8,7 @@ using System.Web;
 using Npgsql;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Extensibility.EventListeners;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
@@ -61,6 +62,20 @@ namespace Privobex.BuildMaster.Tests
 
             Assert.Equal("S", execution.ExecutionStatus_Code);
             Assert.Contains("hello", DB.Executions_GetLogEntries(execution.Execution_Id).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)));
+        }
+
+        [Fact]
+        public async Task EmailEventListener_PlanSendsThroughSmtp_AndLogsTheUnreachableServer()
+        {
+            var listener = new EmailEventListener { EventCode = "BLDDEP", EmailAddresses = new[] { "ops@example.com" } };
+            BuildMasterConfig.Smtp.Host = "mail.invalid";
+            int executionId = await DB.Executions_CreateEventListenerExecutionAsync(null, null, PrivobexLib.UTF8Encoding.GetBytes(listener.GetPlanText()));
+            var execution = await RunExecutionsAsync(() => DB.Executions_GetExecution(executionId));
+
+            Assert.Equal("E", execution.ExecutionStatus_Code);
+            var log = DB.Executions_GetLogEntries(executionId).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)).ToList();
+            Assert.Contains("Sending email to ops@example.com...", log);
+            Assert.Contains("Unable to send email: Unable to connect to the SMTP server mail.invalid:25.", log);
         }
 
         [Fact]

@@ -282,15 +282,25 @@ namespace Privobex.ExecutionEngine.Parser
                 this.SkipTrivia();
                 if (this.Peek == '{')
                     throw this.Error($"Unsupported block statement \"{name}\".");
+                // Name(arguments); is the same call as Name arguments;
+                bool parenthesized = this.Peek == '(';
+                char end = parenthesized ? ')' : ';';
+                if (parenthesized)
+                    this.pos++;
 
                 while (true)
                 {
                     this.SkipTrivia();
                     if (this.AtEnd)
-                        throw this.Error($"Missing ; after {name}.");
-                    if (this.Peek == ';')
+                        throw this.Error($"Missing {end} after {name}.");
+                    if (this.Peek == end)
                     {
                         this.pos++;
+                        this.SkipTrivia();
+                        if (parenthesized && this.Peek != ';')
+                            throw this.Error($"Missing ; after {name}.");
+                        if (parenthesized)
+                            this.pos++;
                         break;
                     }
 
@@ -302,25 +312,25 @@ namespace Privobex.ExecutionEngine.Parser
                         this.pos++;
                         if (named.ContainsKey(argName))
                             throw this.Error($"Argument {argName} is given twice.");
-                        named[argName] = this.ReadValue();
+                        named[argName] = this.ReadValue(parenthesized);
                     }
                     else if (argName.Length > 0 && string.CompareOrdinal(this.text, this.pos, "=>", 0, 2) == 0)
                     {
                         this.pos += 2;
-                        var target = this.ReadValue();
+                        var target = this.ReadValue(parenthesized);
                         outputs[argName] = RuntimeVariableName.TryParse(target) ?? throw this.Error($"Expected a variable after {argName} =>.");
                     }
                     else
                     {
                         this.pos = start;
-                        positional.Add(this.ReadValue());
+                        positional.Add(this.ReadValue(parenthesized));
                     }
 
                     this.SkipTrivia();
                     if (this.Peek == ',')
                         this.pos++;
-                    else if (this.Peek != ';')
-                        throw this.Error($"Expected , or ; in the arguments of {name}.");
+                    else if (this.Peek != end)
+                        throw this.Error($"Expected , or {end} in the arguments of {name}.");
                 }
 
                 if (actionName.Namespace == null && logLevels.TryGetValue(actionName.Name, out var level))
@@ -337,9 +347,10 @@ namespace Privobex.ExecutionEngine.Parser
             }
 
             /// <summary>
-            /// One argument value, as processed-string text.
+            /// One argument value, as processed-string text: up to the next , or ; (or, <paramref name="inParentheses"/>,
+            /// the ) that closes the arguments).
             /// </summary>
-            private string ReadValue()
+            private string ReadValue(bool inParentheses = false)
             {
                 this.SkipSpaces();
                 if (this.Peek == '"' || this.Peek == '\'')
@@ -374,7 +385,15 @@ namespace Privobex.ExecutionEngine.Parser
                 {
                     char c = this.Peek;
                     if (c == '`') { this.pos += 2; continue; }
-                    if (!literal) { if (c == ',' || c == ';') break; }
+                    if (!literal)
+                    {
+                        if (c == ',' || c == ';' || (inParentheses && c == ')' && depth == 0))
+                            break;
+                        if (inParentheses && c == '(')
+                            depth++;
+                        else if (inParentheses && c == ')')
+                            depth--;
+                    }
                     else if (q != '\0') { if (c == q) q = '\0'; }
                     else if (c == '"' || c == '\'') q = c;
                     else if (c == '(') depth++;
