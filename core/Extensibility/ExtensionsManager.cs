@@ -7,6 +7,7 @@ using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
+using Privobex.Extensibility;
 
 namespace Privobex.BuildMaster.Extensibility
 {
@@ -125,17 +126,14 @@ namespace Privobex.BuildMaster.Extensibility
             if (string.IsNullOrEmpty(name))
                 return null;
 
-            foreach (var extension in GetExtensions())
-            {
-                if (!string.IsNullOrEmpty(@namespace) && !string.Equals(@namespace, extension.ScriptNamespace, StringComparison.OrdinalIgnoreCase))
-                    continue;
+            bool inNamespace(PrivobexExtension extension, Type type) => string.IsNullOrEmpty(@namespace)
+                || string.Equals(@namespace, extension.ScriptNamespace, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(@namespace, ScriptNamespaceAttribute.GetScriptNamespace(type), StringComparison.OrdinalIgnoreCase);
 
-                var type = extension.GetAssemblies().SelectMany(GetTypes).FirstOrDefault(t => !t.IsAbstract && DerivesFrom(t, "Privobex.Extensibility.Operations.Operation") && GetScriptAliases(t).Contains(name, StringComparer.OrdinalIgnoreCase));
-                if (type != null)
-                    return type;
-            }
-
-            return null;
+            return GetExtensions()
+                .SelectMany(e => e.GetAssemblies().SelectMany(GetTypes)
+                    .Where(t => !t.IsAbstract && DerivesFrom(t, "Privobex.Extensibility.Operations.Operation") && GetScriptAliases(t).Contains(name, StringComparer.OrdinalIgnoreCase) && inNamespace(e, t)))
+                .FirstOrDefault();
         }
 
         /// <summary>A public class that can be made (no arguments).</summary>
@@ -204,11 +202,12 @@ namespace Privobex.BuildMaster.Extensibility
         public Version Version => this.LoadResult?.Version ?? this.Assembly?.GetName().Version;
         public string Description => this.description ?? this.Assembly?.GetCustomAttribute<AssemblyDescriptionAttribute>()?.Description;
         public string IconUrl => null;
-        public string ScriptNamespace => this == BuiltIn ? "BuildMaster" : this.Name;
-        /// <summary>The extension's components, each under the (abstract, Privobex) base class it derives from at the root.</summary>
+        public string ScriptNamespace => this.Name;
+        /// <summary>The extension's components, each under the extensibility base class (of the SDK or BuildMaster) it derives from at the root.</summary>
         public IEnumerable<ExtensionComponent> AllComponents => this.GetAssemblies()
             .SelectMany(ExtensionsManager.GetTypes)
-            .Where(t => ExtensionsManager.IsComponentType(t) && ExtensionsManager.GetRootBaseType(t) is Type root && root.IsAbstract && root.Namespace.StartsWith("Privobex.", StringComparison.Ordinal))
+            .Where(t => ExtensionsManager.IsComponentType(t) && ExtensionsManager.GetRootBaseType(t) is Type root && root.IsAbstract
+                && (root.Namespace.StartsWith("Privobex.Extensibility", StringComparison.Ordinal) || root.Namespace.StartsWith("Privobex.BuildMaster.Extensibility", StringComparison.Ordinal)))
             .Select(t => new ExtensionComponent(t, ExtensionsManager.GetRootBaseType(t), this == BuiltIn ? null : this))
             .ToList();
 
