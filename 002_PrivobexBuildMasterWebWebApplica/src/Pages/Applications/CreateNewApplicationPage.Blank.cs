@@ -25,6 +25,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
         /// Writes a block for each template package in the Templates package source; each opens
         /// the page that creates an application from it.
         /// </summary>
+        [Privobex.Web.Handlers.AjaxMethod]
         private static async Task GetTemplates(HttpContext context)
         {
             var client = await ProGetClient.TryCreateTemplatesSourceAsync();
