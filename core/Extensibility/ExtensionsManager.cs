@@ -62,7 +62,7 @@ namespace Privobex.BuildMaster.Extensibility
         {
             return GetExtensions()
                 .SelectMany(e => e.GetAssemblies().SelectMany(GetTypes).Where(t => typeof(TBase).IsAssignableFrom(t) && t != typeof(TBase) && IsComponentType(t))
-                    .Select(t => new ExtensionComponent(t, typeof(TBase), e.Name == BuiltInExtensionName ? null : e)))
+                    .Select(t => new ExtensionComponent(t, typeof(TBase), e == PrivobexExtension.BuiltIn ? null : e)))
                 .Where(c => includeHidden || !c.Hidden)
                 .GroupBy(c => c.ComponentType)
                 .Select(g => g.First())
