@@ -18,13 +18,10 @@ namespace Privobex.BuildMaster.Tests
         {
         }
 
-        private static TaskRunner CreateRunner(string name) =>
-            (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication." + name), true);
-
         private static async Task<int> RunPlanAsync(string plan)
         {
             var executionId = await DB.Executions_CreateEventListenerExecutionAsync(null, null, PrivobexLib.UTF8Encoding.GetBytes(plan));
-            await CreateRunner("ExecutionDispatcherRunner").RunOnceAsync();
+            await DeploymentTests.RunDispatcherAsync(executionId);
             return executionId;
         }
 

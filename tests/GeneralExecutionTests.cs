@@ -27,8 +27,7 @@ namespace Privobex.BuildMaster.Tests
             var work = new ImportInfrastructureExecution { InfrastructureJson = PrivobexLib.UTF8Encoding.GetBytes("{\"roles\":[{\"name\":\"" + roleName + "\"}]}") };
             var executionId = DB.Executions_CreateManualExecution("Import Infrastructure", work.SerializeToPersistedObjectXml(), false).Value;
 
-            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.ExecutionDispatcherRunner"), true);
-            await runner.RunOnceAsync();
+            await DeploymentTests.RunDispatcherAsync(executionId);
 
             var execution = DB.Executions_GetExecution(executionId);
             Assert.Equal("C", execution.ExecutionRunState_Code);

@@ -43,7 +43,7 @@ namespace Privobex.BuildMaster.Tests
             }
 
             var executionId = await DB.RetentionPolicies_CreateExecutionAsync(policyId);
-            await ((TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.ExecutionDispatcherRunner"), true)).RunOnceAsync();
+            await DeploymentTests.RunDispatcherAsync(executionId);
 
             Assert.Equal("S", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
             Assert.NotNull(DB.Executions_GetExecution(executionIds[0]));

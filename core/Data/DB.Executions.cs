@@ -219,11 +219,14 @@ namespace Privobex.BuildMaster.Data
                 await this.ExecuteAsync("UPDATE Executions SET ExecutionRunState_Code = 'X', Start_Date = now() WHERE Execution_Id = @executionId AND ExecutionRunState_Code = 'P'", new { executionId }).ConfigureAwait(false) > 0;
 
             /// <summary>
-            /// Ends the execution with its status, and its log scopes still open.
+            /// Ends the execution with its status, and its log scopes still open; the promotion a stage
+            /// deployment carries out is then Completed (Failed when the status is E).
             /// </summary>
             public Task Executions_CompleteExecutionAsync(int executionId, string statusCode) => this.ExecuteAsync(
                 "UPDATE ExecutionLogScopes SET End_Date = now() WHERE Execution_Id = @executionId AND End_Date IS NULL;"
-                + " UPDATE Executions SET ExecutionRunState_Code = 'C', ExecutionStatus_Code = @statusCode, End_Date = now() WHERE Execution_Id = @executionId",
+                + " UPDATE Executions SET ExecutionRunState_Code = 'C', ExecutionStatus_Code = @statusCode, End_Date = now() WHERE Execution_Id = @executionId;"
+                + " UPDATE Promotions SET PromotionStatus_Name = CASE WHEN @statusCode = 'E' THEN 'Failed' ELSE 'Completed' END"
+                + " WHERE Promotion_Id = (SELECT Promotion_Id FROM PipelineStageDeploymentExecutions WHERE Execution_Id = @executionId)",
                 new { executionId, statusCode });
 
             /// <summary>

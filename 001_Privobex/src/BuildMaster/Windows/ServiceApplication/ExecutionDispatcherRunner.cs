@@ -34,7 +34,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         }
 
         /// <summary>
-        /// Starts the pending executions; the task completes when the started ones have ended.
+        /// Starts the pending executions; the task completes when they are started, not when they end,
+        /// so that the next run can start the executions they queue (a stage's target deployments).
         /// </summary>
         protected override async Task RunAsync(System.Threading.CancellationToken cancellationToken, object arguments)
         {
@@ -65,9 +66,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             }
 
             this.activeExecutions[exec.Execution_Id] = execution;
+            this.LogDebug($"Running {execution.Description}...");
+            _ = this.RunToEndAsync(exec.Execution_Id, execution);
+        }
+
+        private async Task RunToEndAsync(int executionId, ActiveExecution execution)
+        {
             try
             {
-                this.LogDebug($"Running {execution.Description}...");
                 await Task.Run(execution.ExecuteAsync).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -76,7 +82,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             }
             finally
             {
-                this.activeExecutions.TryRemove(exec.Execution_Id, out _);
+                this.activeExecutions.TryRemove(executionId, out _);
                 execution.Dispose();
             }
         }

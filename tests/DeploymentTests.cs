@@ -1,0 +1,106 @@
+using System;
+using System.Linq;
+using System.Threading.Tasks;
+using Npgsql;
+using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.DataModels;
+using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Extensibility.RaftRepositories;
+using Xunit;
+
+namespace Privobex.BuildMaster.Tests
+{
+    /// <summary>
+    /// Builds deployed through their pipeline as the running service does it: the execution
+    /// dispatcher starts the stage deployment, which queues a deployment of each target that the
+    /// dispatcher's next run starts; the target runs the plan, and the stage ends with its targets.
+    /// </summary>
+    [Collection("Database")]
+    public class DeploymentTests
+    {
+        public DeploymentTests(TestDatabase database)
+        {
+        }
+
+        /// <summary>
+        /// Runs the service's execution dispatcher as its timer does, until the executions have ended.
+        /// </summary>
+        internal static async Task RunDispatcherAsync(params int[] executionIds)
+        {
+            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.ExecutionDispatcherRunner"), true);
+            for (var until = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(100))
+            {
+                var run = runner.RunOnceAsync();
+                await Task.WhenAny(run, Task.Delay(until - DateTime.UtcNow));
+                if (run.IsCompleted && executionIds.All(id => DB.Executions_GetExecution(id).ExecutionRunState_Code == "C"))
+                    return;
+                Assert.True(DateTime.UtcNow < until, "The executions did not end.");
+            }
+        }
+
+        private static string[] LogLines(int executionId) => DB.Executions_GetLogEntries(executionId).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)).ToArray();
+
+        /// <summary>
+        /// A new application with the pipeline (its stages' targets run the plan "Deploy" in the
+        /// environments of the stages' names), a release 1.0.0 of it, and a build 1; returns the build.
+        /// </summary>
+        private static BuildModel CreateBuild(string plan, params PipelineStage[] stages)
+        {
+            DB.Builds_GetBuildSlimById(0); // applies the schema
+            var name = "App" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            var pipeline = new Pipeline { Name = "Standard" };
+            foreach (var stage in stages)
+            {
+                stage.Targets.Add(new PipelineStageTarget { EnvironmentName = stage.Name, PlanName = "Deploy" });
+                pipeline.Stages.Add(stage);
+            }
+
+            int buildId;
+            using (var conn = new NpgsqlConnection(SharedConfig.ConnectionString))
+            using (var cmd = new NpgsqlCommand(
+                "INSERT INTO Environments (Environment_Name) SELECT unnest(@stages) ON CONFLICT DO NOTHING;"
+                + " WITH a AS (INSERT INTO Applications (Application_Name) VALUES (@name) RETURNING Application_Id),"
+                + " i AS (INSERT INTO RaftItems (Application_Id, RaftItemType_Code, RaftItem_Name, Content_Bytes) SELECT Application_Id, 4, 'Standard', @pipeline FROM a),"
+                + " r AS (INSERT INTO Releases (Application_Id, Release_Number, Pipeline_Name) SELECT Application_Id, '1.0.0', 'Standard' FROM a RETURNING Release_Id)"
+                + " INSERT INTO Builds (Release_Id, Build_Number) SELECT Release_Id, '1' FROM r RETURNING Build_Id", conn))
+            {
+                cmd.Parameters.AddWithValue("stages", stages.Select(s => s.Name).ToArray());
+                cmd.Parameters.AddWithValue("name", name);
+                cmd.Parameters.AddWithValue("pipeline", PrivobexLib.UTF8Encoding.GetBytes(pipeline.ToJson()));
+                conn.Open();
+                buildId = (int)cmd.ExecuteScalar();
+            }
+
+            var build = new BuildModel(buildId);
+            RaftItems.WriteItem(new RaftItemId(RaftId.DefaultRaftId, build.Build.Application_Id, RaftItemType.Plan, "Deploy"), plan);
+            return build;
+        }
+
+        /// <summary>Promotes the build to the stage and deploys it there, as the promote page does.</summary>
+        private static async Task<int> DeployAsync(BuildModel build, string stageName, DateTime? startTime = null)
+        {
+            int promotionId = await build.PromoteBuildAsync(stageName, null, false);
+            return await build.DeployBuildAsync(promotionId, null, startTime);
+        }
+
+        [Fact]
+        public async Task BuildIsDeployedThroughBothStages()
+        {
+            var build = CreateBuild("Log-Information \"Deploying\";", new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });
+
+            foreach (var stage in new[] { "Integration", "Testing" })
+            {
+                int stageExecutionId = await DeployAsync(new BuildModel(build.BuildId), stage);
+                await RunDispatcherAsync(stageExecutionId);
+
+                Assert.Equal("S", DB.Executions_GetExecution(stageExecutionId).ExecutionStatus_Code);
+                var target = Assert.Single(DB.Executions_GetExecutionAndRelated(stageExecutionId), e => e.ExecutionMode_Code == "B");
+                Assert.Equal("S", target.ExecutionStatus_Code);
+                Assert.Contains("Deploying", LogLines(target.Execution_Id));
+                Assert.Equal("Completed", new BuildModel(build.BuildId).BuildPromotions.Single(p => p.PipelineStage_Name == stage).PromotionStatus_Name);
+            }
+        }
+    }
+}
