@@ -6,7 +6,9 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
+using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Consolation;
 using Privobex.Extensibility.RaftRepositories;
 using Xunit;
 
@@ -22,6 +24,8 @@ namespace Privobex.BuildMaster.Tests
     {
         public DeploymentTests(TestDatabase database)
         {
+            ConsoleApplication.Run(typeof(Program), new[] { "resetadminpassword" });
+            WebUserContext.InvalidateCache();
         }
 
         /// <summary>
@@ -73,8 +77,11 @@ namespace Privobex.BuildMaster.Tests
                 buildId = (int)cmd.ExecuteScalar();
             }
 
+            // the plan is made on the scripts page, then written as its editor does
             var build = new BuildModel(buildId);
-            RaftItems.WriteItem(new RaftItemId(RaftId.DefaultRaftId, build.Build.Application_Id, RaftItemType.Plan, "Deploy"), plan);
+            WebPageTestHelper.PostBack("/scripts/create?ItemType=Pipeline&ApplicationId=" + build.Build.Application_Id, "Create  Deployment Plan", "Admin", "Deploy");
+            RaftItems.WriteItem(Assert.Single(RaftItems.GetItems(build.Build.Application_Id.Value, RaftItemType.Plan)).RaftItemId, plan);
+            Assert.Equal("Standard", Assert.Single(RaftItems.GetItems(build.Build.Application_Id.Value, RaftItemType.Pipeline)).Name);
             return build;
         }
 

@@ -95,8 +95,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
                         int raftId = AH.ParseInt(ddlRafts.SelectedValue) ?? RaftId.DefaultRaftId.Id;
                         // The extension is appended here, so "deploy" entered for a ".ps1" script
                         // is stored as "deploy.ps1". For modules and plans ScriptType is empty and
-                        // the name is unchanged.
-                        var id = new RaftItemId(new RaftId(raftId), this.ApplicationId, this.ItemType, txtName.Value + this.ScriptType);
+                        // the name is unchanged. A deployment plan is stored as the plan type that
+                        // pipeline targets run, not as a pipeline.
+                        var id = new RaftItemId(new RaftId(raftId), this.ApplicationId, this.ItemType == RaftItemType.Pipeline ? RaftItemType.Plan : this.ItemType, txtName.Value + this.ScriptType);
                         RaftItems.WriteItem(id, writer.ToString());
                         this.CloseModalWindow(true);
                     }
