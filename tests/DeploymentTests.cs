@@ -47,17 +47,24 @@ namespace Privobex.BuildMaster.Tests
         private static string[] LogLines(int executionId) => DB.Executions_GetLogEntries(executionId).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)).ToArray();
 
         /// <summary>
-        /// A new application with the pipeline (its stages' targets run the plan "Deploy" in the
-        /// environments of the stages' names), a release 1.0.0 of it, and a build 1; returns the build.
+        /// A new application with the pipeline (each stage's target runs the plan "Deploy" in the
+        /// environment of the stage's name, for the server <paramref name="serverName"/> when given),
+        /// a release 1.0.0 of it, and a build 1; returns the build.
         /// </summary>
-        private static BuildModel CreateBuild(string plan, params PipelineStage[] stages)
+        private static BuildModel CreateBuild(string plan, string serverName, params PipelineStage[] stages)
         {
             DB.Builds_GetBuildSlimById(0); // applies the schema
             var name = "App" + Guid.NewGuid().ToString("N").Substring(0, 12);
             var pipeline = new Pipeline { Name = "Standard" };
             foreach (var stage in stages)
             {
-                stage.Targets.Add(new PipelineStageTarget { EnvironmentName = stage.Name, PlanName = "Deploy" });
+                var target = new PipelineStageTarget { EnvironmentName = stage.Name, PlanName = "Deploy" };
+                if (serverName != null)
+                {
+                    target.DefaultServerContext = DefaultTargetServerContext.Server;
+                    target.ServerNames.Add(serverName);
+                }
+                stage.Targets.Add(target);
                 pipeline.Stages.Add(stage);
             }
 
@@ -85,6 +92,8 @@ namespace Privobex.BuildMaster.Tests
             return build;
         }
 
+        private static byte[] Bytes(string text) => PrivobexLib.UTF8Encoding.GetBytes(text);
+
         /// <summary>Promotes the build to the stage and deploys it there, as the promote page does.</summary>
         private static async Task<int> DeployAsync(BuildModel build, string stageName, DateTime? startTime = null)
         {
@@ -93,19 +102,29 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
-        public async Task BuildIsDeployedThroughBothStages()
+        public async Task BuildIsDeployedThroughBothStagesWithItsVariables()
         {
-            var build = CreateBuild("Log-Information \"Deploying\";", new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });
+            var server = "srv" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var build = CreateBuild("Log-Information \"Deploying $Color $Ring $Owner $Zone $Rack $Org\";", server, new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });
+            int serverId = DB.Servers_CreateOrUpdateServer(server).Value;
+            DB.Variables_CreateOrUpdateBuildVariable(build.BuildId, "Color", "S", Bytes("blue"), false);
+            DB.Variables_CreateOrUpdateReleaseVariable(build.Build.Release_Id.Value, "Ring", "S", Bytes("beta"), false);
+            DB.Variables_CreateOrUpdateVariable("Owner", null, Bytes("ops"), applicationId: build.Build.Application_Id);
+            foreach (var environment in DB.Environments_GetEnvironments().Where(e => e.Environment_Name == "Integration" || e.Environment_Name == "Testing"))
+                DB.Variables_CreateOrUpdateVariable("Zone", null, Bytes("zone-" + environment.Environment_Name), environmentId: environment.Environment_Id);
+            DB.Variables_CreateOrUpdateVariable("Rack", null, Bytes("r7"), serverId: serverId);
+            DB.Variables_CreateOrUpdateVariable("Org", null, Bytes("acme"));
+            DB.Variables_CreateOrUpdateVariable("Color", null, Bytes("grey"));
 
             foreach (var stage in new[] { "Integration", "Testing" })
             {
                 int stageExecutionId = await DeployAsync(new BuildModel(build.BuildId), stage);
                 await RunDispatcherAsync(stageExecutionId);
 
-                Assert.Equal("S", DB.Executions_GetExecution(stageExecutionId).ExecutionStatus_Code);
                 var target = Assert.Single(DB.Executions_GetExecutionAndRelated(stageExecutionId), e => e.ExecutionMode_Code == "B");
+                Assert.Contains($"Deploying blue beta ops zone-{stage} r7 acme", LogLines(target.Execution_Id));
                 Assert.Equal("S", target.ExecutionStatus_Code);
-                Assert.Contains("Deploying", LogLines(target.Execution_Id));
+                Assert.Equal("S", DB.Executions_GetExecution(stageExecutionId).ExecutionStatus_Code);
                 Assert.Equal("Completed", new BuildModel(build.BuildId).BuildPromotions.Single(p => p.PipelineStage_Name == stage).PromotionStatus_Name);
             }
         }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
@@ -10,11 +12,14 @@ namespace Privobex.BuildMaster.Variables
     /// <summary>
     /// Variable values for a script or string evaluated in a BuildMaster context: the variables
     /// given, then the built-in ones of the context ($ApplicationId, $ReleaseId, $BuildId,
-    /// $ExecutionId, $EnvironmentId).
+    /// $ExecutionId, $EnvironmentId), then the stored variables that apply in the context (build,
+    /// release, then the configuration variables of the narrowest scope; a script running for a
+    /// server sees that server's too).
     /// </summary>
-    public sealed class BuildMasterVariableEvaluationContext : IVariableEvaluationContext
+    public sealed class BuildMasterVariableEvaluationContext : IServerVariableEvaluationContext
     {
         private readonly Dictionary<RuntimeVariableName, RuntimeValue> variables = new Dictionary<RuntimeVariableName, RuntimeValue>();
+        private readonly ConcurrentDictionary<string, Lazy<List<BuildMasterVariable>>> stored = new ConcurrentDictionary<string, Lazy<List<BuildMasterVariable>>>(StringComparer.OrdinalIgnoreCase);
 
         public BuildMasterVariableEvaluationContext(SimpleBuildMasterContext context, IEnumerable<KeyValuePair<RuntimeVariableName, RuntimeValue>> variables)
         {
@@ -36,19 +41,34 @@ namespace Privobex.BuildMaster.Variables
 
         public SimpleBuildMasterContext Context { get; }
 
-        public Task<RuntimeValue> TryGetVariableValueAsync(RuntimeVariableName variableName)
+        public Task<RuntimeValue> TryGetVariableValueAsync(RuntimeVariableName variableName) => this.TryGetVariableValueAsync(variableName, null);
+
+        public Task<RuntimeValue> TryGetVariableValueAsync(RuntimeVariableName variableName, string serverName)
         {
             if (this.variables.TryGetValue(variableName, out var value))
                 return Task.FromResult(value);
 
-            if (variableName.Type == RuntimeValueType.Scalar && this.Context != null)
+            if (this.Context == null)
+                return Task.FromResult<RuntimeValue>(null);
+
+            if (variableName.Type == RuntimeValueType.Scalar)
             {
                 var id = GetBuiltInId(variableName.Name);
                 if (id != null)
                     return Task.FromResult<RuntimeValue>(id.Value.ToString());
             }
 
-            return Task.FromResult<RuntimeValue>(null);
+            var stored = this.stored.GetOrAdd(serverName ?? string.Empty, name => new Lazy<List<BuildMasterVariable>>(() => BuildMasterVariable.GetVariablesAccessibleFromScope(this.WithServer(name)).ToList()));
+            return Task.FromResult(stored.Value.FirstOrDefault(v => v.Name.Equals(variableName))?.Value);
+        }
+
+        /// <summary>The context, for the named server when one is given.</summary>
+        private SimpleBuildMasterContext WithServer(string serverName)
+        {
+            var c = this.Context;
+            if (string.IsNullOrEmpty(serverName))
+                return c;
+            return new SimpleBuildMasterContext(c.ApplicationGroupId, c.ApplicationId, c.DeployableId, c.ExecutionId, c.EnvironmentId, Data.DB.Servers_GetServerByName(serverName)?.Server_Id, c.PromotionId, c.ServerRoleId, c.ReleaseId, c.BuildId, c.ProjectId);
         }
 
         private int? GetBuiltInId(string name)

@@ -15,4 +15,13 @@ namespace Privobex.ExecutionEngine.Variables
         /// </summary>
         Task<RuntimeValue> TryGetVariableValueAsync(RuntimeVariableName variableName);
     }
+
+    /// <summary>
+    /// A context whose values may depend on the server a script runs for: inside for server (or a
+    /// server context) the executer asks it with that server's name.
+    /// </summary>
+    public interface IServerVariableEvaluationContext : IVariableEvaluationContext
+    {
+        Task<RuntimeValue> TryGetVariableValueAsync(RuntimeVariableName variableName, string serverName);
+    }
 }
