@@ -33,7 +33,7 @@ namespace Privobex.BuildMaster.Tests
         /// </summary>
         internal static async Task RunDispatcherAsync(params int[] executionIds)
         {
-            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.ExecutionDispatcherRunner"), true);
+            var runner = CreateDispatcher();
             for (var until = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(100))
             {
                 var run = runner.RunOnceAsync();
@@ -43,6 +43,8 @@ namespace Privobex.BuildMaster.Tests
                 Assert.True(DateTime.UtcNow < until, "The executions did not end.");
             }
         }
+
+        private static TaskRunner CreateDispatcher() => (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.ExecutionDispatcherRunner"), true);
 
         private static string[] LogLines(int executionId) => DB.Executions_GetLogEntries(executionId).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)).ToArray();
 
@@ -83,6 +85,7 @@ namespace Privobex.BuildMaster.Tests
                 conn.Open();
                 buildId = (int)cmd.ExecuteScalar();
             }
+            ApplicationCache.Invalidate();
 
             // the plan is made on the scripts page, then written as its editor does
             var build = new BuildModel(buildId);
@@ -127,6 +130,22 @@ namespace Privobex.BuildMaster.Tests
                 Assert.Equal("S", DB.Executions_GetExecution(stageExecutionId).ExecutionStatus_Code);
                 Assert.Equal("Completed", new BuildModel(build.BuildId).BuildPromotions.Single(p => p.PipelineStage_Name == stage).PromotionStatus_Name);
             }
+        }
+
+        [Fact]
+        public async Task ScheduledDeploymentStartsAtItsTimeNotBefore()
+        {
+            var build = CreateBuild("Log-Information \"Deploying\";", null, new PipelineStage { Name = "Integration" });
+            var startTime = DateTime.UtcNow.AddSeconds(2);
+            int executionId = await DeployAsync(build, "Integration", startTime);
+
+            await CreateDispatcher().RunOnceAsync();
+            Assert.Equal("P", DB.Executions_GetExecution(executionId).ExecutionRunState_Code);
+
+            await RunDispatcherAsync(executionId);
+            var execution = DB.Executions_GetExecution(executionId);
+            Assert.Equal("S", execution.ExecutionStatus_Code);
+            Assert.True(execution.Start_Date.ToUniversalTime() >= startTime.AddMilliseconds(-1));
         }
     }
 }

@@ -7,7 +7,7 @@ namespace Privobex.BuildMaster.Data
 {
     partial class DB
     {
-        public static void Promotions_SchedulePromotion(int build_Id, string pipelineStage_Name, DateTime? promoteOn_Date, string scheduler_UserName, string scheduled_Reason, string variables_Xml = null) => Context.Default.Promotions_SchedulePromotion(build_Id, pipelineStage_Name, promoteOn_Date, scheduler_UserName, scheduled_Reason, variables_Xml);
+        public static void Promotions_SchedulePromotion(int build_Id, string pipelineStage_Name, DateTime? promoteOn_Date, string scheduled_Reason, string variables_Xml = null, string scheduler_UserName = null) => Context.Default.Promotions_SchedulePromotion(build_Id, pipelineStage_Name, promoteOn_Date, scheduled_Reason, variables_Xml, scheduler_UserName);
         public static Task<List<ScheduledPromotions>> Promotions_GetDueScheduledPromotionsAsync() => Context.Default.Promotions_GetDueScheduledPromotionsAsync();
         public static void Promotions_AddApproval(int build_Id, string pipelineStage_Name, int requirement_Index, string approvalType_Code, string user_Name, string requirement_Description, string comments_Text) => Context.Default.Promotions_AddApproval(build_Id, pipelineStage_Name, requirement_Index, approvalType_Code, user_Name, requirement_Description, comments_Text);
         public static void Promotions_DeleteApproval(int approval_Id) => Context.Default.Promotions_DeleteApproval(approval_Id);
@@ -15,10 +15,12 @@ namespace Privobex.BuildMaster.Data
         partial class Context
         {
             /// <summary>
-            /// Schedules the promotion of the build to the stage; a null date removes the schedule.
+            /// Schedules the promotion of the build to the stage, by the signed-in user unless
+            /// <paramref name="scheduler_UserName"/> is given; a null date removes the schedule.
             /// </summary>
-            public void Promotions_SchedulePromotion(int build_Id, string pipelineStage_Name, DateTime? promoteOn_Date, string scheduler_UserName, string scheduled_Reason, string variables_Xml = null)
+            public void Promotions_SchedulePromotion(int build_Id, string pipelineStage_Name, DateTime? promoteOn_Date, string scheduled_Reason, string variables_Xml = null, string scheduler_UserName = null)
             {
+                scheduler_UserName = scheduler_UserName ?? CurrentUserName;
                 if (promoteOn_Date == null)
                 {
                     this.Execute("DELETE FROM ScheduledPromotions WHERE Build_Id = @build_Id AND PipelineStage_Name = @pipelineStage_Name", new { build_Id, pipelineStage_Name });

@@ -12,9 +12,9 @@ using Privobex.Diagnostics;
 namespace Privobex.BuildMaster.Windows.ServiceApplication
 {
     /// <summary>
-    /// Every few seconds, starts each pending execution, oldest first: it is marked executing,
-    /// built by ActiveExecution.CreateAsync and run in the background; its log and final status go
-    /// to the database. Running executions are kept for GetExecutionStatus.
+    /// Every few seconds, starts each pending execution whose start date has come, oldest first:
+    /// it is marked executing, built by ActiveExecution.CreateAsync and run in the background; its
+    /// log and final status go to the database. Running executions are kept for GetExecutionStatus.
     /// </summary>
     [DisplayName("Execution Dispatcher")]
     [Description("Starts pending executions and runs them to their end.")]
@@ -40,6 +40,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         protected override async Task RunAsync(System.Threading.CancellationToken cancellationToken, object arguments)
         {
             var pending = DB.Executions_GetExecutions(MaxPendingPerRun, ExecutionRunState.Pending, null)
+                .Where(e => e.Start_Date.ToUniversalTime() <= DateTime.UtcNow)
                 .OrderBy(e => e.Execution_Id)
                 .ToList();
 
