@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Npgsql;
@@ -31,16 +32,19 @@ namespace Privobex.BuildMaster.Tests
         /// <summary>
         /// Runs the service's execution dispatcher as its timer does, until the executions have ended.
         /// </summary>
-        internal static async Task RunDispatcherAsync(params int[] executionIds)
+        internal static Task RunDispatcherAsync(params int[] executionIds) => RunDispatcherAsync(CreateDispatcher(), executionIds);
+
+        private static Task RunDispatcherAsync(TaskRunner runner, params int[] executionIds) => RunDispatcherAsync(runner, () => executionIds.All(id => DB.Executions_GetExecution(id).ExecutionRunState_Code == "C"));
+
+        private static async Task RunDispatcherAsync(TaskRunner runner, Func<bool> until)
         {
-            var runner = CreateDispatcher();
-            for (var until = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(100))
+            for (var timeout = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(100))
             {
                 var run = runner.RunOnceAsync();
-                await Task.WhenAny(run, Task.Delay(until - DateTime.UtcNow));
-                if (run.IsCompleted && executionIds.All(id => DB.Executions_GetExecution(id).ExecutionRunState_Code == "C"))
+                await Task.WhenAny(run, Task.Delay(TimeSpan.FromTicks(Math.Max(0, (timeout - DateTime.UtcNow).Ticks))));
+                if (run.IsCompleted && until())
                     return;
-                Assert.True(DateTime.UtcNow < until, "The executions did not end.");
+                Assert.True(DateTime.UtcNow < timeout, "The executions did not get there.");
             }
         }
 
@@ -146,6 +150,29 @@ namespace Privobex.BuildMaster.Tests
             var execution = DB.Executions_GetExecution(executionId);
             Assert.Equal("S", execution.ExecutionStatus_Code);
             Assert.True(execution.Start_Date.ToUniversalTime() >= startTime.AddMilliseconds(-1));
+        }
+
+        [Fact]
+        public async Task CanceledDeploymentStopsWhileRunning()
+        {
+            var list = "@(" + string.Join(",", Enumerable.Range(1, 40)) + ")";
+            var build = CreateBuild($"set @L = {list};\nforeach $a in @L {{ foreach $b in @L {{ foreach $c in @L {{ Log-Information \"$a $b $c\"; }} }} }}\nLog-Information \"done\";", null, new PipelineStage { Name = "Integration" });
+            int stageExecutionId = await DeployAsync(build, "Integration");
+            int targetExecutionId = 0;
+            var dispatcher = CreateDispatcher();
+            await RunDispatcherAsync(dispatcher, () =>
+            {
+                targetExecutionId = DB.Executions_GetExecutionAndRelated(stageExecutionId).FirstOrDefault(e => e.ExecutionMode_Code == "B")?.Execution_Id ?? 0;
+                return targetExecutionId != 0 && LogLines(targetExecutionId).Contains("1 1 1");
+            });
+
+            WebPageTestHelper.Post("/0x44/" + WebPageTestHelper.WebAssemblyName + "/" + WebPageTestHelper.WebAssemblyName + ".Pages.Executions.ExecutionInProgressPage/CancelExecution?executionId=" + stageExecutionId, new KeyValuePair<string, string>[0]);
+            await RunDispatcherAsync(dispatcher, stageExecutionId, targetExecutionId);
+
+            Assert.Equal("E", DB.Executions_GetExecution(targetExecutionId).ExecutionStatus_Code);
+            Assert.Contains("Execution was canceled.", LogLines(targetExecutionId));
+            Assert.DoesNotContain("done", LogLines(targetExecutionId));
+            Assert.Equal("E", DB.Executions_GetExecution(stageExecutionId).ExecutionStatus_Code);
         }
     }
 }

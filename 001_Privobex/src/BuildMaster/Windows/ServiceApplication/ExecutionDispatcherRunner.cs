@@ -14,7 +14,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
     /// <summary>
     /// Every few seconds, starts each pending execution whose start date has come, oldest first:
     /// it is marked executing, built by ActiveExecution.CreateAsync and run in the background; its
-    /// log and final status go to the database. Running executions are kept for GetExecutionStatus.
+    /// log and final status go to the database. Running executions are kept for GetExecutionStatus,
+    /// and stopped when they are canceled.
     /// </summary>
     [DisplayName("Execution Dispatcher")]
     [Description("Starts pending executions and runs them to their end.")]
@@ -39,6 +40,22 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         /// </summary>
         protected override async Task RunAsync(System.Threading.CancellationToken cancellationToken, object arguments)
         {
+            // Running executions that were canceled (the CanceledOn_Date a user's cancel sets) are stopped.
+            foreach (var active in this.activeExecutions)
+            {
+                if (DB.Executions_GetExecution(active.Key)?.CanceledOn_Date != null)
+                {
+                    try
+                    {
+                        active.Value.Cancel();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // it ended meanwhile
+                    }
+                }
+            }
+
             var pending = DB.Executions_GetExecutions(MaxPendingPerRun, ExecutionRunState.Pending, null)
                 .Where(e => e.Start_Date.ToUniversalTime() <= DateTime.UtcNow)
                 .OrderBy(e => e.Execution_Id)
