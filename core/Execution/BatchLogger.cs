@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Threading;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.Diagnostics;
@@ -8,15 +9,19 @@ namespace Privobex.BuildMaster.Execution
 {
     /// <summary>
     /// The log of a running execution: messages are buffered and written as entries of one log
-    /// scope, a batch at a time (when the buffer fills, on <see cref="Flush"/> and on dispose).
+    /// scope, a batch at a time (when the buffer fills, every second so that the running log shows
+    /// them, on <see cref="Flush"/> and on dispose).
     /// <see cref="StatusCode"/> follows the worst level logged: S normal, W warning, E error.
     /// </summary>
     public sealed class BatchLogger : ILogger, IDisposable
     {
         private const int BatchSize = 100;
+        private static readonly TimeSpan FlushInterval = TimeSpan.FromSeconds(1);
         private readonly object syncLock = new object();
+        private readonly object writeLock = new object();
         private readonly int executionId;
         private readonly int logScopeId;
+        private readonly Timer timer;
         private List<IMessage> buffer = new List<IMessage>();
         private MessageLevel highestLevel = MessageLevel.Debug;
 
@@ -24,6 +29,7 @@ namespace Privobex.BuildMaster.Execution
         {
             this.executionId = executionId;
             this.logScopeId = logScopeId;
+            this.timer = new Timer(_ => this.TryFlush(), null, FlushInterval, FlushInterval);
         }
 
         public event EventHandler<LogMessageEventArgs> MessageLogged;
@@ -64,22 +70,45 @@ namespace Privobex.BuildMaster.Execution
         /// </summary>
         public void Flush()
         {
-            List<IMessage> batch;
-            lock (this.syncLock)
+            // one batch at a time, so that the entries are numbered in the order logged
+            lock (this.writeLock)
             {
-                if (this.buffer.Count == 0)
-                    return;
-                batch = this.buffer;
-                this.buffer = new List<IMessage>();
-            }
+                List<IMessage> batch;
+                lock (this.syncLock)
+                {
+                    if (this.buffer.Count == 0)
+                        return;
+                    batch = this.buffer;
+                    this.buffer = new List<IMessage>();
+                }
 
-            using (var db = new DB.Context())
-            {
-                WriteLogMessages(db, this.executionId, this.logScopeId, batch, null);
+                using (var db = new DB.Context())
+                {
+                    WriteLogMessages(db, this.executionId, this.logScopeId, batch, null);
+                }
             }
         }
 
-        public void Dispose() => this.Flush();
+        /// <summary>
+        /// The timed flush, on a timer thread, where a failed write is not thrown (it would end the
+        /// process); the buffer's own flushes and the one on dispose report failures.
+        /// </summary>
+        private void TryFlush()
+        {
+            try
+            {
+                this.Flush();
+            }
+            catch
+            {
+            }
+        }
+
+        public void Dispose()
+        {
+            this.timer.Dispose();
+            this.Flush();
+        }
 
         /// <summary>
         /// Writes the messages, in order, as entries of the execution's log scope; an entry is dated
