@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Npgsql;
+using Privobex.BuildMaster.ApiKeys;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Pipelines;
@@ -11,6 +12,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Consolation;
 using Privobex.Extensibility.RaftRepositories;
+using Privobex.Serialization;
 using Xunit;
 
 namespace Privobex.BuildMaster.Tests
@@ -173,6 +175,27 @@ namespace Privobex.BuildMaster.Tests
             Assert.Contains("Execution was canceled.", LogLines(targetExecutionId));
             Assert.DoesNotContain("done", LogLines(targetExecutionId));
             Assert.Equal("E", DB.Executions_GetExecution(stageExecutionId).ExecutionStatus_Code);
+        }
+
+        [Fact]
+        public async Task DeployApiRefusesStageWithUnmetApprovalUnlessForced()
+        {
+            var testing = new PipelineStage { Name = "Testing" };
+            testing.Gate.UserApprovals.Add(new UserApproval { Name = "Admin" });
+            var build = CreateBuild("Log-Information \"Deploying\";", null, new PipelineStage { Name = "Integration" }, testing);
+            await build.PromoteBuildAsync("Integration");
+            var key = "key" + Guid.NewGuid().ToString("N");
+            // as the HTTP module does on the first request
+            WebPageTestHelper.WebAssembly.GetType(WebPageTestHelper.WebAssemblyName + ".SimpleHandlers.Api.BuildMasterApiKeySecuredHandler").GetMethod("Initialize").Invoke(null, null);
+            DB.ApiKeys_CreateOrUpdateApiKey(key, null, new ApiKey { AllowReleaseAndPackageDeploymentApi = true, ImpersonateUser = "Admin" }.SerializeToPersistedObjectXml());
+            WebPageResponse Deploy(string force) => WebPageTestHelper.Post("/api/releases/builds/deploy",
+                new[] { WebPageTestHelper.Value("key", key), WebPageTestHelper.Value("buildId", build.BuildId.ToString()), WebPageTestHelper.Value("toStage", "Testing"), WebPageTestHelper.Value("force", force) }, null);
+
+            Assert.Equal(400, Deploy("false").StatusCode);
+            Assert.Equal("Integration", DB.Builds_GetBuildSlimById(build.BuildId).Latest_PipelineStage_Name);
+
+            Assert.Equal(200, Deploy("true").StatusCode);
+            Assert.Equal("Testing", DB.Builds_GetBuildSlimById(build.BuildId).Latest_PipelineStage_Name);
         }
     }
 }

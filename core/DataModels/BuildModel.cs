@@ -231,8 +231,8 @@ namespace Privobex.BuildMaster.DataModels
 
         /// <summary>
         /// Promotes the build to the stage and returns the promotion's id. Unless
-        /// <paramref name="force"/>, the stage must be the pipeline's first or the one after the
-        /// stage the build is in.
+        /// <paramref name="force"/>, the build must be promotable there now (<see cref="CanPromote"/>:
+        /// stage order, the gate's manual approvals, deployment windows).
         /// </summary>
         /// <exception cref="InvalidOperationException">The build can't be promoted to the stage.</exception>
         public async Task<int> PromoteBuildAsync(string stageName, string comments = null, bool force = false)
@@ -245,8 +245,8 @@ namespace Privobex.BuildMaster.DataModels
                 throw new InvalidOperationException($"Pipeline {pipeline.Name} has no stage named {stageName}.");
             var stage = pipeline.Stages[index];
 
-            if (!force && index > 0 && !string.Equals(build.Latest_PipelineStage_Name, pipeline.Stages[index - 1].Name, StringComparison.OrdinalIgnoreCase))
-                throw new InvalidOperationException($"Build {build.Build_Number} must be in stage {pipeline.Stages[index - 1].Name} before it can be promoted to {stage.Name}.");
+            if (!force && !this.CanPromote(stage.Name, out var reason))
+                throw new InvalidOperationException(reason);
 
             int furthestIndex = pipeline.Stages.FindIndex(s => string.Equals(s.Name, build.Furthest_PipelineStage_Name, StringComparison.OrdinalIgnoreCase));
             string furthest = index > furthestIndex ? stage.Name : pipeline.Stages[furthestIndex].Name;
