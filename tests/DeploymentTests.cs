@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Npgsql;
 using Privobex.BuildMaster.ApiKeys;
@@ -196,6 +197,37 @@ namespace Privobex.BuildMaster.Tests
 
             Assert.Equal(200, Deploy("true").StatusCode);
             Assert.Equal("Testing", DB.Builds_GetBuildSlimById(build.BuildId).Latest_PipelineStage_Name);
+        }
+
+        [Fact]
+        public async Task RetentionSimulationRunFromItsPageDeletesNothing()
+        {
+            DB.Builds_GetBuildSlimById(0); // applies the schema
+            int policyId;
+            using (var conn = new NpgsqlConnection(SharedConfig.ConnectionString))
+            using (var cmd = new NpgsqlCommand(
+                "WITH a AS (INSERT INTO Applications (Application_Name) VALUES (@name) RETURNING Application_Id),"
+                + " e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, ExecutionStatus_Code, Application_Id) SELECT 'M', 'C', 'S', Application_Id FROM a, generate_series(1, 3))"
+                + " INSERT INTO RetentionPolicies (RetentionPolicy_Name, PurgeType_Code, PurgeIn_Application_Id, Retention_Count) SELECT @name, 'L', Application_Id, 1 FROM a RETURNING RetentionPolicy_Id", conn))
+            {
+                cmd.Parameters.AddWithValue("name", "Retain" + Guid.NewGuid().ToString("N").Substring(0, 12));
+                conn.Open();
+                policyId = (int)cmd.ExecuteScalar();
+            }
+            var applicationId = DB.RetentionPolicies_GetRetentionPolicies(Privobex.Data.YNIndicator.Yes).Single(p => p.RetentionPolicy_Id == policyId).PurgeIn_Application_Id;
+            int Executions() => DB.Executions_GetExecutions(1000, "C", null).Count(e => e.Application_Id == applicationId);
+
+            // the run-now page with "Run as a simulation" checked
+            var url = "/administration/retention/run-now?RetentionPolicyId=" + policyId;
+            var page = WebPageTestHelper.Get(url);
+            var simulation = Regex.Match(page.Body, "type=\"checkbox\" name=\"([^\"]+)\"").Groups[1].Value;
+            var response = WebPageTestHelper.Post(url, page.Inputs.Concat(new[] { WebPageTestHelper.Value(simulation, "true"), WebPageTestHelper.Value("__postback", page.GetButtonId("Execute Policy")) }));
+            int executionId = int.Parse(Regex.Match(response.Body, "ExecutionId=(\\d+)").Groups[1].Value);
+            await RunDispatcherAsync(executionId);
+
+            Assert.Equal("S", DB.Executions_GetExecution(executionId).ExecutionStatus_Code);
+            Assert.Contains("Would purge 2 execution(s) with their logs.", LogLines(executionId));
+            Assert.Equal(3, Executions());
         }
     }
 }

@@ -63,7 +63,7 @@ namespace Privobex.BuildMaster.Data
                 this.QueryFirstAsync<EventListenerExecutions_Extended>(DetailSql("d.EventListener_Id, d.EventOccurence_Id, d.PlanText_Bytes", "EventListenerExecutions"), new { executionId });
 
             public Task<RetentionPolicyExecutions> Executions_GetRetentionPolicyExecutionAsync(int executionId) =>
-                this.QueryFirstAsync<RetentionPolicyExecutions>("SELECT Execution_Id, RetentionPolicy_Id FROM RetentionPolicyExecutions WHERE Execution_Id = @executionId", new { executionId });
+                this.QueryFirstAsync<RetentionPolicyExecutions>("SELECT Execution_Id, RetentionPolicy_Id, Simulation_Indicator FROM RetentionPolicyExecutions WHERE Execution_Id = @executionId", new { executionId });
 
             private const string StageDeploymentSql =
                 "SELECT x.*, COALESCE(b.Pipeline_Name, r.Pipeline_Name) AS Pipeline_Name, d.PipelineStage_Name FROM Executions_Extended x"

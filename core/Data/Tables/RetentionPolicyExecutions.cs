@@ -6,5 +6,6 @@ namespace Privobex.BuildMaster.Data.Tables
     {
         public int Execution_Id { get; set; }
         public int? RetentionPolicy_Id { get; set; }
+        public bool Simulation_Indicator { get; set; }
     }
 }
