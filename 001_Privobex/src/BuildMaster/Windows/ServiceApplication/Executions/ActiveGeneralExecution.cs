@@ -1,8 +1,10 @@
+using System;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Applications.ImportExport;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Data.Domains;
+using Privobex.BuildMaster.Extensibility.Agents;
 using Privobex.BuildMaster.Extensibility.ManualExecutions;
 using Privobex.BuildMaster.Windows.ServiceApplication.Issues;
 using Privobex.Diagnostics;
@@ -45,6 +47,21 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
                     break;
                 case DeployConfigFileExecution deploy:
                     return deploy.Execute(logger, this.ExecutionId) ? null : ExecutionStatus.Error;
+                case UpgradeAgentExecution upgrade:
+                    foreach (var serverId in upgrade.ServerIds ?? new int[0])
+                    {
+                        logger.LogInformation($"Upgrading the agent of server {serverId} from {upgrade.SourceUrl}...");
+                        try
+                        {
+                            using (await BuildMasterAgent.CreateAsync(serverId).ConfigureAwait(false))
+                                logger.LogError($"The agent of server {serverId} offers no upgrade.");
+                        }
+                        catch (Exception ex)
+                        {
+                            logger.LogError($"The agent of server {serverId} was not upgraded: {ex.Message}");
+                        }
+                    }
+                    break;
                 case IssueSourceExecution issues:
                     logger.LogInformation($"Pulling the issues of issue source {issues.IssueSourceId}...");
                     await issues.ExecuteAsync().ConfigureAwait(false);
