@@ -63,7 +63,7 @@ namespace Privobex.BuildMaster.Data
                 this.QueryFirstAsync<EventListenerExecutions_Extended>(DetailSql("d.EventListener_Id, d.EventOccurence_Id, d.PlanText_Bytes", "EventListenerExecutions"), new { executionId });
 
             public Task<RetentionPolicyExecutions> Executions_GetRetentionPolicyExecutionAsync(int executionId) =>
-                this.QueryFirstAsync<RetentionPolicyExecutions>("SELECT Execution_Id, RetentionPolicy_Id FROM RetentionPolicyExecutions WHERE Execution_Id = @executionId", new { executionId });
+                this.QueryFirstAsync<RetentionPolicyExecutions>("SELECT Execution_Id, RetentionPolicy_Id, Simulation_Indicator FROM RetentionPolicyExecutions WHERE Execution_Id = @executionId", new { executionId });
 
             private const string StageDeploymentSql =
                 "SELECT x.*, COALESCE(b.Pipeline_Name, r.Pipeline_Name) AS Pipeline_Name, d.PipelineStage_Name FROM Executions_Extended x"
@@ -219,12 +219,15 @@ namespace Privobex.BuildMaster.Data
                 await this.ExecuteAsync("UPDATE Executions SET ExecutionRunState_Code = 'X', Start_Date = now() WHERE Execution_Id = @executionId AND ExecutionRunState_Code = 'P'", new { executionId }).ConfigureAwait(false) > 0;
 
             /// <summary>
-            /// Ends the execution with its status, and its log scopes still open; a pipeline stage
-            /// deployment (mode S) records the event DEPCMP with its stage, release, build and status.
+            /// Ends the execution with its status, and its log scopes still open; the promotion a stage
+            /// deployment carries out is then Completed (Failed when the status is E), and a pipeline
+            /// stage deployment (mode S) records the event DEPCMP with its stage, release, build and status.
             /// </summary>
             public Task Executions_CompleteExecutionAsync(int executionId, string statusCode) => this.ExecuteAsync(
                 "UPDATE ExecutionLogScopes SET End_Date = now() WHERE Execution_Id = @executionId AND End_Date IS NULL;"
                 + " UPDATE Executions SET ExecutionRunState_Code = 'C', ExecutionStatus_Code = @statusCode, End_Date = now() WHERE Execution_Id = @executionId;"
+                + " UPDATE Promotions SET PromotionStatus_Name = CASE WHEN @statusCode = 'E' THEN 'Failed' ELSE 'Completed' END"
+                + " WHERE Promotion_Id = (SELECT Promotion_Id FROM PipelineStageDeploymentExecutions WHERE Execution_Id = @executionId);"
                 + " WITH o AS (INSERT INTO EventOccurences (Event_Code, User_Name, Application_Id)"
                 + "  SELECT 'DEPCMP', CreatedBy_User_Name, Application_Id FROM Executions WHERE Execution_Id = @executionId AND ExecutionMode_Code = 'S' RETURNING EventOccurence_Id)"
                 + " INSERT INTO EventOccurenceDetails (EventOccurence_Id, Detail_Name, Detail_Value)"

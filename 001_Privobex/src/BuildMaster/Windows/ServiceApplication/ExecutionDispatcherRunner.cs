@@ -12,9 +12,10 @@ using Privobex.Diagnostics;
 namespace Privobex.BuildMaster.Windows.ServiceApplication
 {
     /// <summary>
-    /// Every few seconds, starts each pending execution, oldest first: it is marked executing,
-    /// built by ActiveExecution.CreateAsync and run in the background; its log and final status go
-    /// to the database. Running executions are kept for GetExecutionStatus.
+    /// Every few seconds, starts each pending execution whose start date has come, oldest first:
+    /// it is marked executing, built by ActiveExecution.CreateAsync and run in the background; its
+    /// log and final status go to the database. Running executions are kept for GetExecutionStatus,
+    /// and stopped when they are canceled.
     /// </summary>
     [DisplayName("Execution Dispatcher")]
     [Description("Starts pending executions and runs them to their end.")]
@@ -34,11 +35,29 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         }
 
         /// <summary>
-        /// Starts the pending executions; the task completes when the started ones have ended.
+        /// Starts the pending executions; the task completes when they are started, not when they end,
+        /// so that the next run can start the executions they queue (a stage's target deployments).
         /// </summary>
         protected override async Task RunAsync(System.Threading.CancellationToken cancellationToken, object arguments)
         {
+            // Running executions that were canceled (the CanceledOn_Date a user's cancel sets) are stopped.
+            foreach (var active in this.activeExecutions)
+            {
+                if (DB.Executions_GetExecution(active.Key)?.CanceledOn_Date != null)
+                {
+                    try
+                    {
+                        active.Value.Cancel();
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        // it ended meanwhile
+                    }
+                }
+            }
+
             var pending = DB.Executions_GetExecutions(MaxPendingPerRun, ExecutionRunState.Pending, null)
+                .Where(e => e.Start_Date.ToUniversalTime() <= DateTime.UtcNow)
                 .OrderBy(e => e.Execution_Id)
                 .ToList();
 
@@ -65,9 +84,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             }
 
             this.activeExecutions[exec.Execution_Id] = execution;
+            this.LogDebug($"Running {execution.Description}...");
+            _ = this.RunToEndAsync(exec.Execution_Id, execution);
+        }
+
+        private async Task RunToEndAsync(int executionId, ActiveExecution execution)
+        {
             try
             {
-                this.LogDebug($"Running {execution.Description}...");
                 await Task.Run(execution.ExecuteAsync).ConfigureAwait(false);
             }
             catch (Exception ex)
@@ -76,7 +100,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             }
             finally
             {
-                this.activeExecutions.TryRemove(exec.Execution_Id, out _);
+                this.activeExecutions.TryRemove(executionId, out _);
                 execution.Dispose();
             }
         }
