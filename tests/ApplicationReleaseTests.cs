@@ -36,11 +36,11 @@ namespace Privobex.BuildMaster.Tests
             int sourceId = this.CreateApplication("Source");
 
             var cloned = WebPageTestHelper.PostBack("/administration/applications/clone", "Clone Application", "Admin", sourceId.ToString(), "Clone " + this.suffix);
-            var progressUrl = "/executions/execution-in-progress?ExecutionId=" + Regex.Match(cloned.Body, "ExecutionId=(\\d+)").Groups[1].Value;
+            var executionId = Regex.Match(cloned.Body, "ExecutionId=(\\d+)").Groups[1].Value;
+            var progressUrl = "/executions/execution-in-progress?ExecutionId=" + executionId;
             Assert.Equal(200, WebPageTestHelper.Get(progressUrl).StatusCode);
 
-            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.ExecutionDispatcherRunner"), true);
-            await runner.RunOnceAsync();
+            await DeploymentTests.RunDispatcherAsync(int.Parse(executionId));
 
             var ended = WebPageTestHelper.Get(progressUrl);
             Assert.Contains("\"ExecutionsEnded\":true", ended.Body);
