@@ -36,5 +36,22 @@ namespace Privobex.BuildMaster.Tests
             await runner.RunOnceAsync();
             Assert.Equal(result, DB.RepositoryMonitors_GetRepositoryMonitor(monitorId).RepositoryMonitors_Extended.Single().LastCheck_Result_Text);
         }
+    
+        [Fact]
+        public async Task JobWithoutScript_CreatesABuildOfItsApplication()
+        {
+            var name = "Job " + Guid.NewGuid().ToString("N").Substring(0, 8);
+            int applicationId = DB.Applications_CreateApplication(name, null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
+            DB.Releases_CreateOrUpdateRelease(applicationId, "1.0", null);
+            DB.RepositoryMonitors_CreateOrUpdateRepositoryMonitor(null, name, new ScheduledJobMonitor { IntervalMinutes = 1 }.SerializeToPersistedObjectXml(), applicationId, null, null, true);
+            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.RepositoryMonitorRunner"), true);
+
+            await runner.RunOnceAsync();
+            var execution = DB.Executions_GetExecutions().Single(e => e.Application_Id == applicationId);
+            await DeploymentTests.RunDispatcherAsync(execution.Execution_Id);
+
+            Assert.Equal(Data.Domains.ExecutionStatus.Normal, DB.Executions_GetExecution(execution.Execution_Id).ExecutionStatus_Code);
+            Assert.Equal("1.0", Assert.Single(DB.Builds_GetBuildsSlim(applicationId)).Release_Number);
+        }
     }
 }
