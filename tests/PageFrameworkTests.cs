@@ -56,5 +56,15 @@ namespace Privobex.BuildMaster.Tests
 
             Assert.Contains("PrivobexWeb.closeModal(null, true, {\"VersionNotes\":\"\\u003cb\\u003enotes\\u003c/b\\u003e\",\"Releases\":\"\"});", response.Body);
         }
+
+        [Fact]
+        public void SignedInUser_StaysAcrossAwaits()
+        {
+            int executionId = DB.Executions_CreateManualExecution("User Test", "<none/>", false).Value;
+
+            var response = WebPageTestHelper.Get("/executions/logs?executionId=" + executionId);
+
+            Assert.Equal(200, response.StatusCode);
+        }
     }
 }

@@ -2,6 +2,7 @@
 // and the checks of the tasks that user may perform. The application supplies where the users and
 // the privileges come from by setting UserContext.Provider.
 using System;
+using System.Threading;
 using System.Web;
 using Privobex.Extensibility.UserDirectories;
 
@@ -21,6 +22,8 @@ namespace Privobex.Security
         private const string ItemKey = "Privobex.Security.UserContext";
         [ThreadStatic]
         private static UserContext threadContext;
+        // goes with the request's code through its awaits, where HttpContext.Current is not set
+        private static readonly AsyncLocal<UserContext> flowingContext = new AsyncLocal<UserContext>();
 
         public UserContext(IUserDirectoryUser user)
         {
@@ -30,15 +33,15 @@ namespace Privobex.Security
         public static IUserContextProvider Provider { get; set; }
 
         /// <summary>
-        /// The user of the current request (or thread when there is no request); the anonymous user
-        /// until one is set.
+        /// The user of the current request (or of the code it runs across awaits, or of the thread when
+        /// there is no request); the anonymous user until one is set.
         /// </summary>
         public static UserContext Current
         {
             get
             {
                 var http = HttpContext.Current;
-                var current = http != null ? http.Items[ItemKey] as UserContext : threadContext;
+                var current = http != null ? http.Items[ItemKey] as UserContext : flowingContext.Value ?? threadContext;
                 return current ?? new UserContext(UserDirectory.AnonymousUser);
             }
             set
@@ -48,6 +51,7 @@ namespace Privobex.Security
                     http.Items[ItemKey] = value;
                 else
                     threadContext = value;
+                flowingContext.Value = value;
             }
         }
 

@@ -1,9 +1,11 @@
 // Replacement for the outside Privobex.Web library: keeps HttpContext.Current set after the awaits of
-// a request's async code. Mono's System.Web keeps HttpContext.Current in the thread's call context,
-// which an await does not carry to its continuation. Here the request's code runs with a
-// synchronization context that sets HttpContext.Current before each continuation, and with the
-// execution context's flow suppressed, so that the continuation is not run inside a copy of the
-// execution context that would hide it again. (Putting the context in the logical call context
+// a request's async code. Mono's System.Web keeps HttpContext.Current in the thread's (illogical) call
+// context, which an await does not carry to its continuation, and which a continuation run inside the
+// captured execution context does not see. Here the request's context is also kept in an AsyncLocal,
+// which goes with the execution context into every continuation (also after ConfigureAwait(false))
+// and sets HttpContext.Current again there; so do the other values kept there, such as the request's
+// user (UserContext). The request's code also runs with a synchronization context that sets
+// HttpContext.Current before each continuation. (Putting the context in the logical call context
 // instead would make it travel with every call into the web server's domain, which fails.)
 using System;
 using System.Threading;
@@ -14,22 +16,28 @@ namespace Privobex.Web
 {
     public static class HttpContextFlow
     {
+        private static readonly AsyncLocal<HttpContext> flowingContext = new AsyncLocal<HttpContext>(e =>
+        {
+            if (e.CurrentValue != null)
+                HttpContext.Current = e.CurrentValue;
+        });
+
         /// <summary>Runs <paramref name="body"/> with HttpContext.Current set through all of its awaits.</summary>
         public static Task Run(HttpContext context, Func<Task> body)
         {
             if (context == null)
                 return body();
 
+            // kept in the caller's execution context, so the rest of the request (its handler) has it too
+            flowingContext.Value = context;
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new HttpContextSynchronizationContext(context));
-            var flow = ExecutionContext.IsFlowSuppressed() ? (AsyncFlowControl?)null : ExecutionContext.SuppressFlow();
             try
             {
                 return body();
             }
             finally
             {
-                flow?.Undo();
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
@@ -50,7 +58,6 @@ namespace Privobex.Web
             {
                 var previousContext = HttpContext.Current;
                 var previousSync = SynchronizationContext.Current;
-                var flow = ExecutionContext.IsFlowSuppressed() ? (AsyncFlowControl?)null : ExecutionContext.SuppressFlow();
                 HttpContext.Current = this.context;
                 SynchronizationContext.SetSynchronizationContext(this);
                 try
@@ -61,7 +68,6 @@ namespace Privobex.Web
                 {
                     SynchronizationContext.SetSynchronizationContext(previousSync);
                     HttpContext.Current = previousContext;
-                    flow?.Undo();
                 }
             }
         }

@@ -1,6 +1,7 @@
 // Part of the replacement for the outside Privobex.Web.Server library (see IntegratedServer.cs).
 using System;
 using System.IO;
+using System.Threading;
 using System.Web;
 using System.Web.Hosting;
 
@@ -30,7 +31,9 @@ namespace Privobex.Web.Server
             if (this.UseDefaultPages && path.EndsWith("/", StringComparison.Ordinal))
                 path = FindDefaultPage(path);
 
-            HttpRuntime.ProcessRequest(new ListenerWorkerRequest(connection, path));
+            // in an execution context of its own, so that what the request keeps there (HttpContextFlow,
+            // UserContext) goes with its code only, and not with what this thread does next
+            ExecutionContext.Run(ExecutionContext.Capture(), _ => HttpRuntime.ProcessRequest(new ListenerWorkerRequest(connection, path)), null);
         }
 
         private static string FindDefaultPage(string folderPath)
