@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Tests
         }
 
         /// <summary>A build of a new application whose pipeline has the stages Integration and Testing.</summary>
-        private static int CreateBuild()
+        internal static int CreateBuild()
         {
             DB.Builds_GetBuildSlimById(0); // applies the schema
             var name = "App" + Guid.NewGuid().ToString("N").Substring(0, 12);

@@ -47,6 +47,25 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void LinkMadeFromAnAddress_GetsTheContentAddedAfter()
+        {
+            var response = WebPageTestHelper.Get("/rafts");
+
+            Assert.Matches("<a href=\"/rafts/items\\?RaftId=[0-9]+\">browse</a>", response.Body);
+        }
+
+        [Fact]
+        public void HeaderRow_IsATableRow()
+        {
+            var build = DB.Builds_GetBuildSlimById(BuildModelTests.CreateBuild());
+
+            var response = WebPageTestHelper.Get("/applications/" + build.Application_Id + "/releases/resequence");
+
+            Assert.Equal(200, response.StatusCode);
+            Assert.Contains(build.Release_Number, response.Text);
+        }
+
+        [Fact]
         public void CloseModalWindowWithArgs_HandsTheArgumentsToTheOpenersScript()
         {
             int applicationId = DB.Applications_CreateApplication("Modal Test " + System.Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;

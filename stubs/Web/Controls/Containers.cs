@@ -112,15 +112,15 @@ namespace Privobex.Web.Controls
         public ControlCollection Cells => this.Controls;
     }
 
-    public class StyledTableHeaderRow : Element
+    public class StyledTableHeaderRow : StyledTableRow
     {
-        public StyledTableHeaderRow(params string[] headings) : base("tr")
+        public StyledTableHeaderRow(params string[] headings)
         {
             foreach (var h in headings)
                 this.Controls.Add(new Th(h));
         }
         /// <summary>Each item that is not already a header cell becomes one; a null item makes no cell.</summary>
-        public StyledTableHeaderRow(params object[] headings) : base("tr")
+        public StyledTableHeaderRow(params object[] headings)
         {
             foreach (var h in headings ?? new object[0])
             {
@@ -128,8 +128,6 @@ namespace Privobex.Web.Controls
                     this.Controls.Add(h is StyledTableHeaderCell || h is Th ? (ISimpleControl)h : new Th(h));
             }
         }
-
-        public ControlCollection Cells => this.Controls;
     }
 
     public class StyledTableHeaderCell : Element

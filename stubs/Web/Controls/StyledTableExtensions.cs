@@ -7,7 +7,7 @@ namespace Privobex.Web.Controls
         extension(ISimpleControl control)
         {
             /// <summary>The cells of a table row (null for any other control).</summary>
-            public ControlCollection Cells => (control as StyledTableRow)?.Cells ?? (control as StyledTableHeaderRow)?.Cells;
+            public ControlCollection Cells => (control as StyledTableRow)?.Cells;
 
             /// <summary>The width of a table cell (ignored for any other control).</summary>
             public CssUnit? Width

@@ -26,9 +26,12 @@ namespace Privobex.Web.Controls.SimpleHtml
 
     public class A : Element
     {
+        private readonly LiteralHtml textOrHref;
+
         public A() : base("a") { }
-        /// <summary>A link whose content is the given text.</summary>
-        public A(string text) : base("a", text) { }
+        /// <summary>A link whose content is the given text; or its address, when no Href is set and content
+        /// is added after it (new A(url) { "text" }, new A(url).AddText("text")).</summary>
+        public A(string textOrHref) : base("a", textOrHref) { this.textOrHref = this.Controls.FirstOrDefault() as LiteralHtml; }
         public A(string href, params object[] content) : base("a", content) { this.Href = href; }
         public A(params object[] content) : base("a", content) { }
 
@@ -36,6 +39,13 @@ namespace Privobex.Web.Controls.SimpleHtml
         public string Target { get => this.Get("target"); set => this.Attributes["target"] = value; }
 
         private string Get(string name) => this.Attributes.TryGetValue(name, out var v) ? v : null;
+
+        protected override void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            if (this.textOrHref != null && this.Href == null && this.Controls.Count > 1 && this.Controls.Remove(this.textOrHref))
+                this.Href = this.textOrHref.Text;
+            base.WriteHtml(writer);
+        }
     }
 
     public class Img : Element
