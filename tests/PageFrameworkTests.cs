@@ -66,6 +66,18 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void MissingAttribute_ReadsAsNull()
+        {
+            var build = DB.Builds_GetBuildSlimById(BuildModelTests.CreateBuild());
+
+            var page = WebPageTestHelper.Get("/applications/" + build.Application_Id + "/builds/build?buildId=" + build.Build_Id);
+            var promote = WebPageTestHelper.Get("/builds/promote?buildId=" + build.Build_Id + "&stageName=Integration");
+
+            Assert.Equal(200, page.StatusCode);
+            Assert.Equal(200, promote.StatusCode);
+        }
+
+        [Fact]
         public void CloseModalWindowWithArgs_HandsTheArgumentsToTheOpenersScript()
         {
             int applicationId = DB.Applications_CreateApplication("Modal Test " + System.Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;

@@ -91,6 +91,20 @@ namespace Privobex.Web.Controls
         }
     }
 
+    /// <summary>An element's attributes by name (in any case); a name that is not set reads as null.</summary>
+    public sealed class ElementAttributes : Dictionary<string, string>
+    {
+        public ElementAttributes() : base(StringComparer.OrdinalIgnoreCase)
+        {
+        }
+
+        public new string this[string name]
+        {
+            get => this.TryGetValue(name, out var value) ? value : null;
+            set => base[name] = value;
+        }
+    }
+
     /// <summary>Raw HTML, or text that is HTML-encoded when written.</summary>
     public sealed class LiteralHtml : ISimpleControl
     {
@@ -135,7 +149,7 @@ namespace Privobex.Web.Controls
 
         public string TagName { get; protected set; }
         public ControlCollection Controls { get; } = new ControlCollection();
-        public IDictionary<string, string> Attributes { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public ElementAttributes Attributes { get; } = new ElementAttributes();
         public List<string> Classes { get; } = new List<string>();
         public bool Visible { get; set; } = true;
         public string Style { get; set; }

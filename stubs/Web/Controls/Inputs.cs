@@ -270,7 +270,7 @@ namespace Privobex.Web.Controls
         public bool Selected { get; set; }
         public string Group { get; }
         /// <summary>Extra attributes written on the item's option element.</summary>
-        public IDictionary<string, string> Attributes { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public ElementAttributes Attributes { get; } = new ElementAttributes();
     }
 
     /// <summary>A drop-down list of items; posted back by its id.</summary>
