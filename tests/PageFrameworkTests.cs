@@ -1,4 +1,5 @@
 using System.Collections.Specialized;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -75,6 +76,17 @@ namespace Privobex.BuildMaster.Tests
 
             Assert.Equal(200, page.StatusCode);
             Assert.Equal(200, promote.StatusCode);
+        }
+
+        [Fact]
+        public void InputNotShown_KeepsItsValueAndIsNotValidated()
+        {
+            var name = "user" + System.Guid.NewGuid().ToString("N").Substring(0, 8);
+            DB.Users_CreateOrUpdateUser(name, "Old Name", null, "<groups />", false);
+
+            WebPageTestHelper.PostBack("/administration/security/built-in/create-user?username=" + name, "Save Changes", "Admin", "", "New Name");
+
+            Assert.Equal("New Name", DB.Users_GetUser(name).Users.Single().Display_Name);
         }
 
         [Fact]

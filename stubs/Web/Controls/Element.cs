@@ -334,14 +334,19 @@ namespace Privobex.Web.Controls
         }
 
         /// <summary>Every control below (and including) the given one, depth first.</summary>
-        internal static IEnumerable<ISimpleControl> Descendants(ISimpleControl control)
+        internal static IEnumerable<ISimpleControl> Descendants(ISimpleControl control) => Descendants(control, false);
+
+        /// <param name="shownOnly">Leaves out the elements that are not shown (not Visible), with all they hold.</param>
+        internal static IEnumerable<ISimpleControl> Descendants(ISimpleControl control, bool shownOnly)
         {
+            if (shownOnly && control is Element { Visible: false })
+                yield break;
             yield return control;
             if (control is Element e)
             {
                 foreach (var child in e.Controls.ToList())
                 {
-                    foreach (var d in Descendants(child))
+                    foreach (var d in Descendants(child, shownOnly))
                         yield return d;
                 }
             }

@@ -163,10 +163,12 @@ namespace Privobex.Web.PageFree
             if (this.IsPostBack)
             {
                 var form = context.Request.Form;
-                var inputs = all.OfType<IPostBackDataHandler>().ToList();
+                // inputs that are not shown post nothing: they keep their values and are not validated
+                var shown = this.MainContent.SelectMany(c => AhControls.Descendants(c, true)).ToList();
+                var inputs = shown.OfType<IPostBackDataHandler>().ToList();
                 foreach (var input in inputs)
                     input.LoadPostData(form);
-                foreach (var control in all.OfType<ISimplePostControl>().Where(c => !(c is IPostBackDataHandler)))
+                foreach (var control in shown.OfType<ISimplePostControl>().Where(c => !(c is IPostBackDataHandler)))
                     control.SetValues(form.GetValues(control.Key));
 
                 bool valid = true;
