@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.RegularExpressions;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.Security;
@@ -87,6 +88,20 @@ namespace Privobex.BuildMaster.Tests
             WebPageTestHelper.PostBack("/administration/security/built-in/create-user?username=" + name, "Save Changes", "Admin", "", "New Name");
 
             Assert.Equal("New Name", DB.Users_GetUser(name).Users.Single().Display_Name);
+        }
+
+        [Fact]
+        public void AjaxMethodLinkedTo_RunsOnGetAndRedirects()
+        {
+            var build = DB.Builds_GetBuildSlimById(BuildModelTests.CreateBuild());
+            int scriptId = DB.DatabaseChangeScripts_CreateOrUpdateChangeScript(build.Application_Id, build.Release_Number, null, "Script", "SELECT 1", true, null, null);
+            var page = WebPageTestHelper.Get("/applications/" + build.Application_Id + "/change-scripts/script?scriptId=" + scriptId);
+            var deleteUrl = System.Web.HttpUtility.HtmlDecode(Regex.Match(page.Body, "<a [^>]*href=\"([^\"]+)\"[^>]*>Delete Script</a>").Groups[1].Value);
+
+            var response = WebPageTestHelper.Get(deleteUrl);
+
+            Assert.Equal(302, response.StatusCode);
+            Assert.Null(DB.DatabaseChangeScripts_GetChangeScript(scriptId));
         }
 
         [Fact]

@@ -34,11 +34,29 @@ namespace Privobex.Web
             SynchronizationContext.SetSynchronizationContext(new HttpContextSynchronizationContext(context));
             try
             {
-                return body();
+                return EndOnRedirectAsync(context, body);
             }
             finally
             {
                 SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        /// <summary>
+        /// Response.Redirect ends the response by aborting the thread (while the request may time out); the request
+        /// ends here as it would then, but the abort does not go on to the caller as the request's error.
+        /// </summary>
+        private static async Task EndOnRedirectAsync(HttpContext context, Func<Task> body)
+        {
+            try
+            {
+                await body();
+            }
+            catch (ThreadAbortException) when (context.Response.IsRequestBeingRedirected)
+            {
+                if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
+                    Thread.ResetAbort();
+                context.ApplicationInstance?.CompleteRequest();
             }
         }
 

@@ -1,7 +1,7 @@
 // Replacement for the outside Privobex.Web library: [AjaxMethod] static methods, called by a
-// POST to their URL (DynamicHttpHandling.GetJavascriptDataUrl). Parameters are filled from the
-// form (by name, or arg0, arg1, ... in order; HttpContext gets the request); a returned value is
-// written as JSON, a Task is awaited.
+// POST (or a GET: pages link to some) to their URL (DynamicHttpHandling.GetJavascriptDataUrl). Parameters are
+// filled from the form or query (by name, or arg0, arg1, ... in order; HttpContext gets the request); a returned
+// value is written as JSON, a Task is awaited.
 using System;
 using System.Linq;
 using System.Reflection;
@@ -39,9 +39,6 @@ namespace Privobex.Web.Handlers
 
         private async Task ProcessRequestCoreAsync(HttpContext context)
         {
-            if (!string.Equals(context.Request.HttpMethod, "POST", StringComparison.OrdinalIgnoreCase))
-                throw new HttpException(405, "Method not allowed.");
-
             var parameters = this.Method.GetParameters();
             var args = new object[parameters.Length];
             int position = 0;
