@@ -2,11 +2,13 @@
 // a request's async code. Mono's System.Web keeps HttpContext.Current in the thread's (illogical) call
 // context, which an await does not carry to its continuation, and which a continuation run inside the
 // captured execution context does not see. Here the request's context is also kept in an AsyncLocal,
-// which goes with the execution context into every continuation (also after ConfigureAwait(false))
-// and sets HttpContext.Current again there; so do the other values kept there, such as the request's
-// user (UserContext). The request's code also runs with a synchronization context that sets
-// HttpContext.Current before each continuation. (Putting the context in the logical call context
-// instead would make it travel with every call into the web server's domain, which fails.)
+// which goes with the execution context into the continuations and sets HttpContext.Current again
+// where a continuation enters it; so do the other values kept there, such as the request's user
+// (UserContext), which also reach the code after ConfigureAwait(false). The request's code runs with
+// a synchronization context that posts each continuation to a thread of its own (never inline in
+// another continuation, whose context would hide HttpContext.Current again). (Putting the context in
+// the logical call context instead would make it travel with every call into the web server's
+// domain, which fails.)
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -32,31 +34,33 @@ namespace Privobex.Web
             flowingContext.Value = context;
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new HttpContextSynchronizationContext(context));
+            // Response.Redirect ends the response by aborting the thread: the request ends here as it would
+            // then, but the abort (thrown, or kept in the body's task) does not go on as the request's error
             try
             {
-                return EndOnRedirectAsync(context, body);
-            }
-            finally
-            {
-                SynchronizationContext.SetSynchronizationContext(previous);
-            }
-        }
-
-        /// <summary>
-        /// Response.Redirect ends the response by aborting the thread (while the request may time out); the request
-        /// ends here as it would then, but the abort does not go on to the caller as the request's error.
-        /// </summary>
-        private static async Task EndOnRedirectAsync(HttpContext context, Func<Task> body)
-        {
-            try
-            {
-                await body();
+                return body().ContinueWith(
+                    t =>
+                    {
+                        if (t.Exception?.InnerException is ThreadAbortException && context.Response.IsRequestBeingRedirected)
+                            context.ApplicationInstance?.CompleteRequest();
+                        else
+                            t.GetAwaiter().GetResult();
+                    },
+                    CancellationToken.None,
+                    TaskContinuationOptions.ExecuteSynchronously,
+                    TaskScheduler.Default
+                );
             }
             catch (ThreadAbortException) when (context.Response.IsRequestBeingRedirected)
             {
                 if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
                     Thread.ResetAbort();
                 context.ApplicationInstance?.CompleteRequest();
+                return Task.CompletedTask;
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
 
@@ -77,7 +81,7 @@ namespace Privobex.Web
                 var previousContext = HttpContext.Current;
                 var previousSync = SynchronizationContext.Current;
                 HttpContext.Current = this.context;
-                SynchronizationContext.SetSynchronizationContext(this);
+                SynchronizationContext.SetSynchronizationContext(new HttpContextSynchronizationContext(this.context));
                 try
                 {
                     d(state);
