@@ -105,6 +105,31 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void AjaxArgumentLeftEmpty_IsNull()
+        {
+            var page = WebPageTestHelper.Get("/administration/security/privileges/view-effective?directoryId=1");
+            var ajaxUrl = Regex.Match(page.Body, "\"ajaxUrl\":\"([^\"]+)\"").Groups[1].Value;
+
+            var response = WebPageTestHelper.Post(ajaxUrl, new[] { WebPageTestHelper.Value("directoryId", "1"), WebPageTestHelper.Value("userName", "Admin"), WebPageTestHelper.Value("applicationId", ""), WebPageTestHelper.Value("environmentId", ""), WebPageTestHelper.Value("feedId", "") });
+
+            Assert.Equal(200, response.StatusCode);
+            Assert.StartsWith("[", response.Body);
+        }
+
+        [Fact]
+        public void ArrayQueryArgument_IsBuiltAndReadAsItsItems()
+        {
+            int applicationId = DB.Applications_CreateApplication("Array Test " + System.Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
+            int fileId = DB.ConfigurationFiles_CreateConfigurationFile(applicationId, null, "web.config", "web.config", null).Value;
+            var url = (string)WebPageTestHelper.WebAssembly.GetType(WebPageTestHelper.WebAssemblyName + ".Pages.ConfigFiles.SaveConfigurationFilePage").GetMethod("BuildUrl").Invoke(null, new object[] { fileId, new[] { "Integration", "Production" } });
+
+            var page = WebPageTestHelper.Get(url);
+
+            Assert.Contains("<li>Integration ", page.Body);
+            Assert.Contains("<li>Production ", page.Body);
+        }
+
+        [Fact]
         public void CloseModalWindowWithArgs_HandsTheArgumentsToTheOpenersScript()
         {
             int applicationId = DB.Applications_CreateApplication("Modal Test " + System.Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;

@@ -88,7 +88,7 @@ namespace Privobex.Web.Handlers
 
         private static object ConvertArgument(string raw, ParameterInfo p)
         {
-            if (raw == null)
+            if (raw == null || raw.Length == 0 && p.ParameterType != typeof(string))
                 return p.HasDefaultValue ? p.DefaultValue : (p.ParameterType.IsValueType ? Activator.CreateInstance(p.ParameterType) : null);
             if (p.ParameterType == typeof(string))
                 return raw;

@@ -1,5 +1,6 @@
 // Replacement for the outside Privobex.Web library: handler properties bound from the query
-// string and the form (query first), and URLs built from a handler type's canonical URL.
+// string and the form (query first), and URLs built from a handler type's canonical URL. An array
+// is written as its items, comma-separated.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -110,6 +111,15 @@ namespace Privobex.Web.HttpArgs
             if (type == typeof(string))
                 return value;
             var t = Nullable.GetUnderlyingType(type) ?? type;
+            if (t.IsArray)
+            {
+                // the items, comma-separated (as FormatValue writes them, or as the argument given more than once reads)
+                var items = value.Split(',');
+                var array = Array.CreateInstance(t.GetElementType(), items.Length);
+                for (int i = 0; i < items.Length; i++)
+                    array.SetValue(ConvertValue(items[i], t.GetElementType()), i);
+                return array;
+            }
             if (t.IsEnum)
                 return Enum.Parse(t, value, true);
             if (t == typeof(bool))
@@ -130,6 +140,7 @@ namespace Privobex.Web.HttpArgs
                 case null: return null;
                 case bool b: return b ? "true" : "false";
                 case IFormattable f: return f.ToString(null, System.Globalization.CultureInfo.InvariantCulture);
+                case Array a: return string.Join(",", a.Cast<object>().Select(FormatValue));
                 default: return value.ToString();
             }
         }
