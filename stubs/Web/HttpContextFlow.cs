@@ -1,10 +1,14 @@
 // Replacement for the outside Privobex.Web library: keeps HttpContext.Current set after the awaits of
-// a request's async code. Mono's System.Web keeps HttpContext.Current in the thread's call context,
-// which an await does not carry to its continuation. Here the request's code runs with a
-// synchronization context that sets HttpContext.Current before each continuation, and with the
-// execution context's flow suppressed, so that the continuation is not run inside a copy of the
-// execution context that would hide it again. (Putting the context in the logical call context
-// instead would make it travel with every call into the web server's domain, which fails.)
+// a request's async code. Mono's System.Web keeps HttpContext.Current in the thread's (illogical) call
+// context, which an await does not carry to its continuation, and which a continuation run inside the
+// captured execution context does not see. Here the request's context is also kept in an AsyncLocal,
+// which goes with the execution context into the continuations and sets HttpContext.Current again
+// where a continuation enters it; so do the other values kept there, such as the request's user
+// (UserContext), which also reach the code after ConfigureAwait(false). The request's code runs with
+// a synchronization context that posts each continuation to a thread of its own (never inline in
+// another continuation, whose context would hide HttpContext.Current again). (Putting the context in
+// the logical call context instead would make it travel with every call into the web server's
+// domain, which fails.)
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -14,22 +18,48 @@ namespace Privobex.Web
 {
     public static class HttpContextFlow
     {
+        private static readonly AsyncLocal<HttpContext> flowingContext = new AsyncLocal<HttpContext>(e =>
+        {
+            if (e.CurrentValue != null)
+                HttpContext.Current = e.CurrentValue;
+        });
+
         /// <summary>Runs <paramref name="body"/> with HttpContext.Current set through all of its awaits.</summary>
         public static Task Run(HttpContext context, Func<Task> body)
         {
             if (context == null)
                 return body();
 
+            // kept in the caller's execution context, so the rest of the request (its handler) has it too
+            flowingContext.Value = context;
             var previous = SynchronizationContext.Current;
             SynchronizationContext.SetSynchronizationContext(new HttpContextSynchronizationContext(context));
-            var flow = ExecutionContext.IsFlowSuppressed() ? (AsyncFlowControl?)null : ExecutionContext.SuppressFlow();
+            // Response.Redirect ends the response by aborting the thread: the request ends here as it would
+            // then, but the abort (thrown, or kept in the body's task) does not go on as the request's error
             try
             {
-                return body();
+                return body().ContinueWith(
+                    t =>
+                    {
+                        if (t.Exception?.InnerException is ThreadAbortException && context.Response.IsRequestBeingRedirected)
+                            context.ApplicationInstance?.CompleteRequest();
+                        else
+                            t.GetAwaiter().GetResult();
+                    },
+                    CancellationToken.None,
+                    TaskContinuationOptions.ExecuteSynchronously,
+                    TaskScheduler.Default
+                );
+            }
+            catch (ThreadAbortException) when (context.Response.IsRequestBeingRedirected)
+            {
+                if ((Thread.CurrentThread.ThreadState & ThreadState.AbortRequested) != 0)
+                    Thread.ResetAbort();
+                context.ApplicationInstance?.CompleteRequest();
+                return Task.CompletedTask;
             }
             finally
             {
-                flow?.Undo();
                 SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
@@ -50,9 +80,8 @@ namespace Privobex.Web
             {
                 var previousContext = HttpContext.Current;
                 var previousSync = SynchronizationContext.Current;
-                var flow = ExecutionContext.IsFlowSuppressed() ? (AsyncFlowControl?)null : ExecutionContext.SuppressFlow();
                 HttpContext.Current = this.context;
-                SynchronizationContext.SetSynchronizationContext(this);
+                SynchronizationContext.SetSynchronizationContext(new HttpContextSynchronizationContext(this.context));
                 try
                 {
                     d(state);
@@ -61,7 +90,6 @@ namespace Privobex.Web
                 {
                     SynchronizationContext.SetSynchronizationContext(previousSync);
                     HttpContext.Current = previousContext;
-                    flow?.Undo();
                 }
             }
         }

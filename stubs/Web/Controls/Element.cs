@@ -91,6 +91,20 @@ namespace Privobex.Web.Controls
         }
     }
 
+    /// <summary>An element's attributes by name (in any case); a name that is not set reads as null.</summary>
+    public sealed class ElementAttributes : Dictionary<string, string>
+    {
+        public ElementAttributes() : base(StringComparer.OrdinalIgnoreCase)
+        {
+        }
+
+        public new string this[string name]
+        {
+            get => this.TryGetValue(name, out var value) ? value : null;
+            set => base[name] = value;
+        }
+    }
+
     /// <summary>Raw HTML, or text that is HTML-encoded when written.</summary>
     public sealed class LiteralHtml : ISimpleControl
     {
@@ -135,7 +149,7 @@ namespace Privobex.Web.Controls
 
         public string TagName { get; protected set; }
         public ControlCollection Controls { get; } = new ControlCollection();
-        public IDictionary<string, string> Attributes { get; } = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        public ElementAttributes Attributes { get; } = new ElementAttributes();
         public List<string> Classes { get; } = new List<string>();
         public bool Visible { get; set; } = true;
         public string Style { get; set; }
@@ -320,14 +334,19 @@ namespace Privobex.Web.Controls
         }
 
         /// <summary>Every control below (and including) the given one, depth first.</summary>
-        internal static IEnumerable<ISimpleControl> Descendants(ISimpleControl control)
+        internal static IEnumerable<ISimpleControl> Descendants(ISimpleControl control) => Descendants(control, false);
+
+        /// <param name="shownOnly">Leaves out the elements that are not shown (not Visible), with all they hold.</param>
+        internal static IEnumerable<ISimpleControl> Descendants(ISimpleControl control, bool shownOnly)
         {
+            if (shownOnly && control is Element { Visible: false })
+                yield break;
             yield return control;
             if (control is Element e)
             {
                 foreach (var child in e.Controls.ToList())
                 {
-                    foreach (var d in Descendants(child))
+                    foreach (var d in Descendants(child, shownOnly))
                         yield return d;
                 }
             }
