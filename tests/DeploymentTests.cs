@@ -7,6 +7,7 @@ using Npgsql;
 using Privobex.BuildMaster.ApiKeys;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
+using Privobex.BuildMaster.Infrastructure;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
 using Privobex.BuildMaster.Web.Security;
@@ -105,10 +106,10 @@ namespace Privobex.BuildMaster.Tests
         private static byte[] Bytes(string text) => PrivobexLib.UTF8Encoding.GetBytes(text);
 
         /// <summary>Promotes the build to the stage and deploys it there, as the promote page does.</summary>
-        private static async Task<int> DeployAsync(BuildModel build, string stageName, DateTime? startTime = null)
+        private static async Task<int> DeployAsync(BuildModel build, string stageName, DateTime? startTime = null, IDictionary<string, string> variables = null)
         {
             int promotionId = await build.PromoteBuildAsync(stageName, null, false);
-            return await build.DeployBuildAsync(promotionId, null, startTime);
+            return await build.DeployBuildAsync(promotionId, variables, startTime);
         }
 
         [Fact]
@@ -137,6 +138,22 @@ namespace Privobex.BuildMaster.Tests
                 Assert.Equal("S", DB.Executions_GetExecution(stageExecutionId).ExecutionStatus_Code);
                 Assert.Equal("Completed", new BuildModel(build.BuildId).BuildPromotions.Single(p => p.PipelineStage_Name == stage).PromotionStatus_Name);
             }
+        }
+
+        [Fact]
+        public async Task PromptedAndStageVariablesReachThePlanOverBuildAndConfigurationValues()
+        {
+            var stage = new PipelineStage { Name = "Integration" };
+            stage.Variables["Region"] = new VariableValueJsonModel("eu", false);
+            var build = CreateBuild("Log-Information \"Deploying $Approver $Region\";", null, stage);
+            DB.Variables_CreateOrUpdateBuildVariable(build.BuildId, "Approver", "S", Bytes("bob"), false);
+            DB.Variables_CreateOrUpdateVariable("Region", null, Bytes("us"), applicationId: build.Build.Application_Id);
+
+            int stageExecutionId = await DeployAsync(build, "Integration", null, new Dictionary<string, string> { ["Approver"] = "alice" });
+            await RunDispatcherAsync(stageExecutionId);
+
+            var target = Assert.Single(DB.Executions_GetExecutionAndRelated(stageExecutionId), e => e.ExecutionMode_Code == "B");
+            Assert.Contains("Deploying alice eu", LogLines(target.Execution_Id));
         }
 
         [Fact]

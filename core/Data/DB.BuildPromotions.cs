@@ -10,6 +10,7 @@ namespace Privobex.BuildMaster.Data
     {
         public static Builds_Slim Builds_GetBuildSlimById(int? buildId) => Context.Default.Builds_GetBuildSlimById(buildId);
         public static Task<Builds_Slim> Builds_GetBuildSlimByIdAsync(int? buildId) => Context.Default.Builds_GetBuildSlimByIdAsync(buildId);
+        public static Task<List<(string Name, string Value)>> Executions_GetExecutionVariablesAsync(int executionId) => Context.Default.Executions_GetExecutionVariablesAsync(executionId);
 
         partial class Context
         {
@@ -67,6 +68,10 @@ namespace Privobex.BuildMaster.Data
                         values = list.Select(v => v.Value).ToArray()
                     });
             }
+
+            /// <summary>The variable values given to the (pipeline stage deployment) execution.</summary>
+            public Task<List<(string Name, string Value)>> Executions_GetExecutionVariablesAsync(int executionId) => this.QueryAsync<(string Name, string Value)>(
+                "SELECT Variable_Name, Variable_Value FROM ExecutionVariables WHERE Execution_Id = @executionId", new { executionId });
         }
     }
 }

@@ -33,6 +33,13 @@ namespace Privobex.BuildMaster.Variables
         {
             this.BuildId = data.Build_Id;
         }
+        /// <summary>A variable that a pipeline or one of its stages (<paramref name="scope"/>) stores.</summary>
+        public BuildMasterVariable(string name, Infrastructure.VariableValueJsonModel data, BuildMasterVariableScope scope)
+            : this(name, data.TypeCode, data.Value == null ? null : PrivobexLib.UTF8Encoding.GetBytes(data.Value), data.Sensitive)
+        {
+            this.EvaluateVariables = data.EvaluateVariables;
+            this.explicitScope = scope;
+        }
         /// <summary>A variable that is not stored: its name, its value and the scope it comes from.</summary>
         public BuildMasterVariable(RuntimeVariableName name, RuntimeValue value, BuildMasterVariableScope scope)
         {
@@ -97,8 +104,8 @@ namespace Privobex.BuildMaster.Variables
         /// <summary>
         /// The variables that apply in <paramref name="context"/>: each stored variable whose scope
         /// ids are all either unset or the context's, the release's and the build's variables when
-        /// the context has them, and the extra variables given (template, pipeline and stage
-        /// defaults), by name, the narrower scope first.
+        /// the context has them, and the extra variables given (template defaults, pipeline and
+        /// stage variables), by name, the narrower scope first.
         /// </summary>
         public static IEnumerable<BuildMasterVariable> GetVariablesAccessibleFromScope(IBuildMasterContext context, IEnumerable<BuildMasterVariable> releaseTemplateVariables = null, IEnumerable<BuildMasterVariable> pipelineVariables = null, IEnumerable<BuildMasterVariable> pipelineStageVariables = null)
         {

@@ -13,17 +13,20 @@ namespace Privobex.BuildMaster.Variables
     /// Variable values for a script or string evaluated in a BuildMaster context: the variables
     /// given, then the built-in ones of the context ($ApplicationId, $ReleaseId, $BuildId,
     /// $ExecutionId, $EnvironmentId), then the stored variables that apply in the context (build,
-    /// release, then the configuration variables of the narrowest scope; a script running for a
-    /// server sees that server's too).
+    /// release, the pipeline stage's and the pipeline's when given, then the configuration variables of
+    /// the narrowest scope; a script running for a server sees that server's too).
     /// </summary>
     public sealed class BuildMasterVariableEvaluationContext : IServerVariableEvaluationContext
     {
         private readonly Dictionary<RuntimeVariableName, RuntimeValue> variables = new Dictionary<RuntimeVariableName, RuntimeValue>();
         private readonly ConcurrentDictionary<string, Lazy<List<BuildMasterVariable>>> stored = new ConcurrentDictionary<string, Lazy<List<BuildMasterVariable>>>(StringComparer.OrdinalIgnoreCase);
+        private readonly IEnumerable<BuildMasterVariable> pipelineVariables, pipelineStageVariables;
 
-        public BuildMasterVariableEvaluationContext(SimpleBuildMasterContext context, IEnumerable<KeyValuePair<RuntimeVariableName, RuntimeValue>> variables)
+        public BuildMasterVariableEvaluationContext(SimpleBuildMasterContext context, IEnumerable<KeyValuePair<RuntimeVariableName, RuntimeValue>> variables, IEnumerable<BuildMasterVariable> pipelineVariables = null, IEnumerable<BuildMasterVariable> pipelineStageVariables = null)
         {
             this.Context = context;
+            this.pipelineVariables = pipelineVariables;
+            this.pipelineStageVariables = pipelineStageVariables;
             if (variables != null)
             {
                 foreach (var v in variables)
@@ -58,7 +61,7 @@ namespace Privobex.BuildMaster.Variables
                     return Task.FromResult<RuntimeValue>(id.Value.ToString());
             }
 
-            var stored = this.stored.GetOrAdd(serverName ?? string.Empty, name => new Lazy<List<BuildMasterVariable>>(() => BuildMasterVariable.GetVariablesAccessibleFromScope(this.WithServer(name)).ToList()));
+            var stored = this.stored.GetOrAdd(serverName ?? string.Empty, name => new Lazy<List<BuildMasterVariable>>(() => BuildMasterVariable.GetVariablesAccessibleFromScope(this.WithServer(name), null, this.pipelineVariables, this.pipelineStageVariables).ToList()));
             return Task.FromResult(stored.Value.FirstOrDefault(v => v.Name.Equals(variableName))?.Value);
         }
 

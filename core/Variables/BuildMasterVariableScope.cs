@@ -15,6 +15,10 @@ namespace Privobex.BuildMaster.Variables
         Environment,
         ServerRole,
         Server,
+        /// <summary>A variable of the deployment's pipeline, stored in the pipeline.</summary>
+        Pipeline,
+        /// <summary>A variable of the deployment's pipeline stage, stored in the pipeline.</summary>
+        PipelineStage,
         Release,
         Build
     }

@@ -1,10 +1,13 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Execution;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Variables;
 using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
@@ -36,10 +39,14 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
         protected virtual IVariableEvaluationContext Variables => null;
 
         /// <summary>
-        /// The variables of the execution's application, environment, release and build.
+        /// The variables of the execution's application, environment, release and build, with the
+        /// values given to it first and the variables of its pipeline and stage when it has them.
         /// </summary>
-        protected static IVariableEvaluationContext GetVariables(Executions_Extended execution) => new BuildMasterVariableEvaluationContext(
-            new SimpleBuildMasterContext(execution.ApplicationGroup_Id, execution.Application_Id, null, execution.Execution_Id, execution.Environment_Id, null, null, null, execution.Release_Id, execution.Build_Id), null);
+        protected static IVariableEvaluationContext GetVariables(Executions_Extended execution, IEnumerable<(string Name, string Value)> given = null, Pipeline pipeline = null, PipelineStage stage = null) => new BuildMasterVariableEvaluationContext(
+            new SimpleBuildMasterContext(execution.ApplicationGroup_Id, execution.Application_Id, null, execution.Execution_Id, execution.Environment_Id, null, null, null, execution.Release_Id, execution.Build_Id),
+            given?.Select(v => new KeyValuePair<RuntimeVariableName, RuntimeValue>(new RuntimeVariableName(v.Name, RuntimeValueType.Scalar), v.Value ?? string.Empty)),
+            pipeline?.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.Pipeline)),
+            stage?.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.PipelineStage)));
 
         public override ActiveExecutionStatus GetStatus()
         {
