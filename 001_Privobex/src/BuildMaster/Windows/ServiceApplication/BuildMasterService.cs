@@ -204,6 +204,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                 this.manager.StopDispatchers();
                 this.manager = null;
             }
+            BuildMasterServiceMessengerServer.StopServiceMessenger();
             Logger.ClearMessengers();
             Loupe.Shutdown();
         }

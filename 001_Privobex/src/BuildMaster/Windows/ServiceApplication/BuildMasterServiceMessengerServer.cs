@@ -47,6 +47,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             // All handlers are registered before Start so no message arrives without a handler.
             messenger.Start();
         }
+        public static void StopServiceMessenger() => messenger?.Dispose();
         public static void SendMessage(ServiceMessage message)
         {
             if (message == null)
