@@ -159,7 +159,7 @@ namespace Privobex.BuildMaster.Tests
         }
 
         /// <summary>The web folder the build lays out (out/web), found above the tests' folder.</summary>
-        private static string FindWebFolder()
+        internal static string FindWebFolder()
         {
             for (var dir = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory); dir != null; dir = dir.Parent)
             {

@@ -32,7 +32,12 @@ namespace Privobex.BuildMaster.Data
         internal static NpgsqlConnection OpenConnection()
         {
             SharedConfig.Initialize();
-            var conn = new NpgsqlConnection(SharedConfig.ConnectionString);
+            // TLS only where the connection string requires it: Mono's TLS hangs or crashes the process
+            // when the web application's domain unloads (a restart) with such a connection in it.
+            var builder = new NpgsqlConnectionStringBuilder(SharedConfig.ConnectionString);
+            if (builder.SslMode == SslMode.Prefer)
+                builder.SslMode = SslMode.Disable;
+            var conn = new NpgsqlConnection(builder.ConnectionString);
             conn.Open();
             if (checkedConnectionString != SharedConfig.ConnectionString)
             {

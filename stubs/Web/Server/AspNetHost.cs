@@ -1,6 +1,7 @@
 // Part of the replacement for the outside Privobex.Web.Server library (see IntegratedServer.cs).
 using System;
 using System.IO;
+using System.Reflection;
 using System.Web;
 using System.Web.Hosting;
 
@@ -12,6 +13,7 @@ namespace Privobex.Web.Server
     /// </summary>
     internal sealed class AspNetHost : MarshalByRefObject, IRegisteredObject
     {
+        private static readonly PropertyInfo DomainUnloading = typeof(HttpRuntime).GetProperty("DomainUnloading", BindingFlags.Static | BindingFlags.NonPublic);
         private static readonly string[] DefaultPages = { "default.aspx", "Default.aspx", "index.html", "default.htm", "index.htm" };
 
         public AspNetHost()
@@ -26,6 +28,12 @@ namespace Privobex.Web.Server
 
         public void ProcessRequest(ListenerConnection connection)
         {
+            // Once the application has begun to shut down (HostingEnvironment.InitiateShutdown, a
+            // changed Web.config), Mono's HttpRuntime drops every request it is given without an
+            // answer: the server then makes the request again in a new domain.
+            if (DomainUnloading?.GetValue(null) is true)
+                throw new AppDomainUnloadedException("The application is shutting down.");
+
             var path = connection.Request.UriPath;
             if (this.UseDefaultPages && path.EndsWith("/", StringComparison.Ordinal))
                 path = FindDefaultPage(path);
