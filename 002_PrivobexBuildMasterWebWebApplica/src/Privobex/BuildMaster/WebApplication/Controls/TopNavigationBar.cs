@@ -6,6 +6,7 @@ using Privobex.Web;
 using Privobex.Web.Controls.SimpleHtml;
 using Privobex.Security;
 using Privobex.BuildMaster.Web.Security;
+using Privobex.BuildMaster.Web.WebApplication.Controls;
 
 namespace Privobex.BuildMaster.WebApplication.Controls
 {
@@ -41,6 +42,7 @@ namespace Privobex.BuildMaster.WebApplication.Controls
             if (!WebUserContext.IsAnonymous && WebUserContext.CanPerformTask(BuildMasterSecuredTask.Admin_ConfigureBuildMaster))
                 sections.Controls.Add(new Li(new A("/administration", "Administration")));
             this.Controls.Add(sections);
+            this.Controls.Add(new HeaderApplicationTab(this.ApplicationId));
         }
     }
 }
