@@ -40,11 +40,12 @@ namespace Privobex.BuildMaster.Tests
                     // has failed to start again (the messenger answers the error).
                     TrySend<object>(client, new RestartServiceMessage());
 
-                    TaskRunnerStatus[] status = null;
-                    for (var end = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < end && status?.Any(s => s.NextRunTime != null) != true; Thread.Sleep(200))
-                        status = TrySend<TaskRunnerStatus[]>(client, new GetExecuterStatusMessage());
+                    Func<TaskRunnerStatus, bool> updateCheckerScheduled = s => s.TaskRunnerName == "Update Checker" && s.NextRunTime != null;
+                    var status = new TaskRunnerStatus[0];
+                    for (var end = DateTime.UtcNow.AddSeconds(15); DateTime.UtcNow < end && !status.Any(updateCheckerScheduled); Thread.Sleep(200))
+                        status = TrySend<TaskRunnerStatus[]>(client, new GetExecuterStatusMessage()) ?? status;
 
-                    Assert.Contains(status ?? new TaskRunnerStatus[0], s => s.TaskRunnerName == "Update Checker" && s.NextRunTime != null);
+                    Assert.Contains(status, s => updateCheckerScheduled(s));
                 }
             }
             finally
