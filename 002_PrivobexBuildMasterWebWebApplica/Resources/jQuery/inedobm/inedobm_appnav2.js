@@ -10,18 +10,18 @@
             var $select = $('<select></select>').attr('id', $input.attr('id')).css('min-width', '240px');
             $input.replaceWith($select);
             if (options.selected) $select.append($('<option selected="selected"></option>').val(options.selected).html(options.placeholder));
+            else $select.append('<option></option>');
             $select.select2({
                 placeholder: options.placeholder,
                 escapeMarkup: function (m) { return m; },
                 disabled: !!options.readOnly,
-                data: options.selected ? [] : (options.favorites || []),
                 ajax: {
                     url: options.applicationDataUrl,
                     type: 'POST',
                     dataType: 'json',
                     delay: 200,
                     data: function (params) { return { searchTerm: params.term || '' }; },
-                    processResults: function (data) { return { results: data || [] }; }
+                    processResults: function (data, params) { return { results: (params.term ? [] : options.favorites || []).concat(data || []) }; }
                 }
             });
             $select.on('select2:select', function (e) {
