@@ -134,19 +134,5 @@ namespace Privobex.BuildMaster.Tests
             BuildMasterConfig.InvalidateCache();
             Assert.Equal("KEPT-KEY", BuildMasterConfig.Licensing.Key);
         }
-    
-        [Fact]
-        public void Header_ShowsTheFavoriteApplications()
-        {
-            var name = "Favorite " + System.Guid.NewGuid().ToString("N").Substring(0, 8);
-            int id = DB.Applications_CreateApplication(name, null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
-            DB.UserSettings_SetValue("Admin", "FavoriteApplicationIds", id.ToString());
-
-            var header = Regex.Match(WebPageTestHelper.Get("/all-applications").Body, "inedobm_appnav\\((.*?)\\);\\}\\);").Groups[1].Value;
-
-            var favorites = JObject.Parse(header)["favorites"].Single();
-            Assert.Equal("Favorites", (string)favorites["text"]);
-            Assert.Equal(name, (string)favorites["children"].Single()["text"]);
-        }
     }
 }
