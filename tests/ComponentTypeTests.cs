@@ -57,7 +57,7 @@ namespace Privobex.BuildMaster.Tests
             // marking the build deployed records the event; the service's runners then run the plan
             WebPageTestHelper.PostBack("/builds/release-build?BuildId=" + buildId, "Deploy Build");
             Assert.Contains(DB.Events_GetEventOccurrences(applicationId), o => o.Event_Code.Trim() == "BLDDEP");
-            await CreateRunner("EventListenerRunner").RunOnceAsync();
+            await DeploymentTests.CreateRunner("EventListenerRunner").RunOnceAsync();
             var execution = await RunExecutionsAsync(() => DB.Executions_GetExecutions().FirstOrDefault(e => e.ExecutionMode_Code == "E" && e.Application_Id == applicationId));
 
             Assert.Equal("S", execution.ExecutionStatus_Code);
@@ -203,15 +203,12 @@ namespace Privobex.BuildMaster.Tests
             return (applicationId, DB.Releases_GetReleaseSlim(applicationId, "1.0").Release_Id);
         }
 
-        private static TaskRunner CreateRunner(string name) =>
-            (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication." + name), true);
-
         /// <summary>Runs the execution dispatcher until the execution <paramref name="find"/> gives has completed.</summary>
         private static async Task<Data.Tables.Executions_Extended> RunExecutionsAsync(Func<Data.Tables.Executions_Extended> find)
         {
             for (int i = 0; i < 100; i++)
             {
-                await CreateRunner("ExecutionDispatcherRunner").RunOnceAsync();
+                await DeploymentTests.CreateRunner("ExecutionDispatcherRunner").RunOnceAsync();
                 var execution = find();
                 if (execution?.ExecutionRunState_Code == "C")
                     return execution;

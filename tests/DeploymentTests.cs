@@ -52,7 +52,10 @@ namespace Privobex.BuildMaster.Tests
             }
         }
 
-        private static TaskRunner CreateDispatcher() => (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.ExecutionDispatcherRunner"), true);
+        private static TaskRunner CreateDispatcher() => CreateRunner("ExecutionDispatcherRunner");
+
+        /// <summary>One of the service's task runners, as the service makes it.</summary>
+        internal static TaskRunner CreateRunner(string name) => (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication." + name), true);
 
         private static string[] LogLines(int executionId) => DB.Executions_GetLogEntries(executionId).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)).ToArray();
 

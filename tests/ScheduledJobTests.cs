@@ -23,7 +23,7 @@ namespace Privobex.BuildMaster.Tests
         {
             var name = "Job " + Guid.NewGuid().ToString("N").Substring(0, 8);
             int monitorId = DB.RepositoryMonitors_CreateOrUpdateRepositoryMonitor(null, name, new ScheduledJobMonitor { IntervalMinutes = 60 }.SerializeToPersistedObjectXml(), null, null, "JobScript", true);
-            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.RepositoryMonitorRunner"), true);
+            var runner = DeploymentTests.CreateRunner("RepositoryMonitorRunner");
 
             await runner.RunOnceAsync();
             var result = DB.RepositoryMonitors_GetRepositoryMonitor(monitorId).RepositoryMonitors_Extended.Single().LastCheck_Result_Text;
@@ -44,7 +44,7 @@ namespace Privobex.BuildMaster.Tests
             int applicationId = DB.Applications_CreateApplication(name, null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
             DB.Releases_CreateOrUpdateRelease(applicationId, "1.0", null);
             DB.RepositoryMonitors_CreateOrUpdateRepositoryMonitor(null, name, new ScheduledJobMonitor { IntervalMinutes = 1 }.SerializeToPersistedObjectXml(), applicationId, null, null, true);
-            var runner = (TaskRunner)Activator.CreateInstance(typeof(Program).Assembly.GetType("Privobex.BuildMaster.Windows.ServiceApplication.RepositoryMonitorRunner"), true);
+            var runner = DeploymentTests.CreateRunner("RepositoryMonitorRunner");
 
             await runner.RunOnceAsync();
             var execution = DB.Executions_GetExecutions().Single(e => e.Application_Id == applicationId);
