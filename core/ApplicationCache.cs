@@ -1,19 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Web;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
 
 namespace Privobex.BuildMaster
 {
     /// <summary>
-    /// The applications (active and inactive), read from the database once and kept until
-    /// <see cref="Invalidate"/>; looked up by id or by name (any case).
+    /// The applications (active and inactive), read from the database once a web request (outside one,
+    /// at each lookup), so that what the service or another page changed is seen by the next request;
+    /// looked up by id or by name (any case).
     /// </summary>
     public static class ApplicationCache
     {
-        private static volatile List<Applications_Extended> applications;
-
         /// <summary>The application, or null when there is none with this id (or the id is global).</summary>
         public static Applications_Extended GetApplication(ApplicationId applicationId)
         {
@@ -40,9 +40,16 @@ namespace Privobex.BuildMaster
             return Load().Where(a => throwIfMissing || a.Active_Indicator).OrderBy(a => a.Application_Name, StringComparer.OrdinalIgnoreCase).ToList();
         }
 
-        /// <summary>Forgets the applications; the next lookup reads them again.</summary>
-        public static void Invalidate() => applications = null;
+        /// <summary>Forgets the applications read in this request; the next lookup reads them again.</summary>
+        public static void Invalidate() => HttpContext.Current?.Items.Remove(typeof(ApplicationCache));
 
-        private static List<Applications_Extended> Load() => applications ??= DB.Applications_GetApplications(null, true);
+        private static List<Applications_Extended> Load()
+        {
+            var items = HttpContext.Current?.Items;
+            var applications = items?[typeof(ApplicationCache)] as List<Applications_Extended> ?? DB.Applications_GetApplications(null, true);
+            if (items != null)
+                items[typeof(ApplicationCache)] = applications;
+            return applications;
+        }
     }
 }

@@ -4,19 +4,20 @@ using System.ComponentModel;
 using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
+using System.Web;
 using Privobex.BuildMaster.Data;
 
 namespace Privobex.BuildMaster
 {
     /// <summary>
     /// The product's settings, stored in the database's Configuration table under "Section.Property"
-    /// (defaults seeded by the schema) and cached until <see cref="InvalidateCache"/>.
+    /// (defaults seeded by the schema), read once a web request (outside one, as in the service, at
+    /// each read), so that a value saved by the web application or the service is the one used next.
     /// </summary>
     public static partial class BuildMasterConfig
     {
-        private static volatile Dictionary<string, string> cache;
-
-        public static void InvalidateCache() => cache = null;
+        /// <summary>Forgets the values read in this request; the next read reads them again.</summary>
+        public static void InvalidateCache() => HttpContext.Current?.Items.Remove(typeof(BuildMasterConfig));
 
         public static IReadOnlyDictionary<string, string> GetAllValues() => GetCache();
 
@@ -30,9 +31,10 @@ namespace Privobex.BuildMaster
 
         private static Dictionary<string, string> GetCache()
         {
-            var values = cache;
-            if (values == null)
-                cache = values = DB.Configuration_GetValues().ToDictionary(v => v.Key_Name, v => v.Value_Text, StringComparer.OrdinalIgnoreCase);
+            var items = HttpContext.Current?.Items;
+            var values = items?[typeof(BuildMasterConfig)] as Dictionary<string, string> ?? DB.Configuration_GetValues().ToDictionary(v => v.Key_Name, v => v.Value_Text, StringComparer.OrdinalIgnoreCase);
+            if (items != null)
+                items[typeof(BuildMasterConfig)] = values;
             return values;
         }
 

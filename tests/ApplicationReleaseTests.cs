@@ -49,6 +49,16 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void ApplicationRenamedInItsSettings_ShowsItsNewNameAtOnce()
+        {
+            int appId = this.CreateApplication("Old Name");
+
+            WebPageTestHelper.PostBack("/applications/" + appId + "/settings", "Save Basic Settings", "Admin", "New Name " + this.suffix);
+
+            Assert.Contains("New Name " + this.suffix, WebPageTestHelper.Get("/applications/" + appId + "/overview").Body);
+        }
+
+        [Fact]
         public async Task ArtifactsDisabledForAnApplication_AreNotStored()
         {
             int appId = this.CreateApplication("No Artifacts");
