@@ -15,6 +15,7 @@ namespace Privobex.BuildMaster
     ///   &lt;ConnectionString&gt;Host=localhost;Database=buildmaster;Username=buildmaster;Password=buildmaster&lt;/ConnectionString&gt;
     ///   &lt;WebServer Enabled="true" Urls="http://localhost:8622/" /&gt;
     ///   &lt;Messenger Endpoint="tcp://127.0.0.1:4242" Key="..." /&gt;
+    ///   &lt;EncryptionKey&gt;...&lt;/EncryptionKey&gt; (the key of stored secrets; without it, the machine's key)
     /// &lt;/BuildMasterConfig&gt;
     /// </example>
     public static class SharedConfig
@@ -67,6 +68,7 @@ namespace Privobex.BuildMaster
             MessengerKey = (string)messenger?.Attribute("Key");
             Privobex.ServiceMessaging.MessengerConfig.Endpoint = MessengerEndpoint;
             Privobex.ServiceMessaging.MessengerConfig.Key = MessengerKey;
+            Privobex.Security.EncryptionKey.ConfiguredKey = (string)root.Element("EncryptionKey");
             initialized = true;
         }
     }

@@ -8,6 +8,18 @@ namespace Privobex
 {
     public static partial class AH
     {
+        /// <summary>The text as a read-only secure string (null for null).</summary>
+        public static System.Security.SecureString CreateSecureString(string s)
+        {
+            if (s == null)
+                return null;
+            var secure = new System.Security.SecureString();
+            foreach (char c in s)
+                secure.AppendChar(c);
+            secure.MakeReadOnly();
+            return secure;
+        }
+
         public static int? ParseInt(this string s) => int.TryParse(s, NumberStyles.Integer, CultureInfo.InvariantCulture, out int i) ? i : (int?)null;
 
         /// <summary>The date and time (in the current culture, else invariant), or null when <paramref name="s"/> is not one.</summary>

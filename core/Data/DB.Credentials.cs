@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Data
         partial class Context
         {
             private const string CredentialSelect =
-                "SELECT c.Credential_Id, c.Credential_Name, c.Configuration_Xml, c.Application_Id, a.Application_Name, c.Environment_Id, e.Environment_Name, c.AllowFunctionAccess_Indicator" +
+                "SELECT c.Credential_Id, c.Credential_Name, c.Configuration_Xml, c.Application_Id, a.Application_Name, c.Environment_Id, e.Environment_Name, c.AllowFunctionAccess_Indicator, c.Description_Text" +
                 " FROM Credentials c LEFT JOIN Applications a ON a.Application_Id = c.Application_Id LEFT JOIN Environments e ON e.Environment_Id = c.Environment_Id";
             private const string SecureResourceSelect =
                 "SELECT r.SecureResource_Id, r.SecureResource_Name, r.SecureResource_Description, r.Configuration_Xml, r.Credential_Name, r.Application_Id, a.Application_Name, r.Environment_Id, e.Environment_Name" +

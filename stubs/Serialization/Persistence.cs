@@ -13,7 +13,8 @@ namespace Privobex.Serialization
     /// name in an Assembly attribute, holding a Properties element. Each public read/write property
     /// of a simple type (string, number, bool, enum, date, Guid...) is an attribute of Properties;
     /// a list of simple values is a child element with one Item a value; any other object is a child
-    /// element holding that object's own persisted XML. Null values are left out.
+    /// element holding that object's own persisted XML. Null values are left out. A SecureString is an
+    /// attribute holding it encrypted (see <see cref="Privobex.Security.EncryptionKey"/>), never its clear text.
     /// Example: &lt;Ns.Type Assembly="Asm"&gt;&lt;Properties Name="x" /&gt;&lt;/Ns.Type&gt;.
     /// </summary>
     public static class Persistence
@@ -182,7 +183,7 @@ namespace Privobex.Serialization
         {
             type = Nullable.GetUnderlyingType(type) ?? type;
             return type.IsPrimitive || type.IsEnum || type == typeof(string) || type == typeof(decimal) || type == typeof(DateTime)
-                || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid);
+                || type == typeof(DateTimeOffset) || type == typeof(TimeSpan) || type == typeof(Guid) || type == typeof(System.Security.SecureString);
         }
 
         private static Type GetItemType(Type type)
@@ -201,6 +202,8 @@ namespace Privobex.Serialization
         {
             if (value is DateTime date)
                 return date.ToString("o");
+            if (value is System.Security.SecureString secret)
+                return Privobex.Security.EncryptionKey.Encrypt(secret);
             return TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value);
         }
 
@@ -209,6 +212,8 @@ namespace Privobex.Serialization
             var underlying = Nullable.GetUnderlyingType(type) ?? type;
             if (underlying == typeof(DateTime))
                 return DateTime.Parse(text, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind);
+            if (underlying == typeof(System.Security.SecureString))
+                return Privobex.Security.EncryptionKey.Decrypt(text);
             return TypeDescriptor.GetConverter(underlying).ConvertFromInvariantString(text);
         }
     }

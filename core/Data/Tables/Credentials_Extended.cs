@@ -10,5 +10,6 @@ namespace Privobex.BuildMaster.Data.Tables
         public int? Environment_Id { get; set; }
         public string Environment_Name { get; set; }
         public bool AllowFunctionAccess_Indicator { get; set; }
+        public string Description_Text { get; set; }
     }
 }

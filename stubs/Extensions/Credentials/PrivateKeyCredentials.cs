@@ -1,5 +1,6 @@
 // Replacement for the outside Privobex extensions library: credentials of a user name and a private key.
 using System.ComponentModel;
+using System.Security;
 using Privobex.Documentation;
 using Privobex.Extensibility.Credentials;
 
@@ -11,8 +12,8 @@ namespace Privobex.Extensions.Credentials
         [DisplayName("User name")]
         public string UserName { get; set; }
         [DisplayName("Private key")]
-        [PasswordPropertyText]
-        public string PrivateKey { get; set; }
+        [PasswordPropertyText(true)]
+        public SecureString PrivateKey { get; set; }
 
         public override RichDescription GetDescription() => new RichDescription(this.UserName);
     }

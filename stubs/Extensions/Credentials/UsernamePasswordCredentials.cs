@@ -1,5 +1,6 @@
 // Replacement for the outside Privobex extensions library: credentials of a user name and a password.
 using System.ComponentModel;
+using System.Security;
 using Privobex.Documentation;
 using Privobex.Extensibility.Credentials;
 
@@ -12,7 +13,7 @@ namespace Privobex.Extensions.Credentials
         public string UserName { get; set; }
         [DisplayName("Password")]
         [PasswordPropertyText(true)]
-        public string Password { get; set; }
+        public SecureString Password { get; set; }
 
         public override RichDescription GetDescription() => new RichDescription(this.UserName);
     }

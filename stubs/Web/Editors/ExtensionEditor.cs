@@ -79,7 +79,7 @@ namespace Privobex.Web.Editors
                         break;
                     case AhPasswordInput password:
                         if (!string.IsNullOrEmpty(password.PasswordValue))
-                            property.SetValue(instance, password.PasswordValue);
+                            property.SetValue(instance, property.PropertyType == typeof(System.Security.SecureString) ? AH.CreateSecureString(password.PasswordValue) : (object)password.PasswordValue);
                         break;
                     case AhTextInput text:
                         property.SetValue(instance, Parse(text.Value, property.PropertyType));
@@ -111,7 +111,7 @@ namespace Privobex.Web.Editors
         private static bool IsSimple(Type type)
         {
             var t = Nullable.GetUnderlyingType(type) ?? type;
-            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal);
+            return t.IsPrimitive || t.IsEnum || t == typeof(string) || t == typeof(decimal) || t == typeof(System.Security.SecureString);
         }
     }
 }

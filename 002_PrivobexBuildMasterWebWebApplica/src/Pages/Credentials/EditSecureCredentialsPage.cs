@@ -109,7 +109,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
             var fldDescription = new AhTextArea
             {
                 Placeholder = "how to use the credential, how it might differ from others of same type, etc.",
-                Rows = 4
+                Rows = 4,
+                Value = cred?.Description_Text
             };
 
             var chkAllowFunctionAccess = new AhCheckboxInput
@@ -188,7 +189,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
                     txtName.Value,
                     envId,
                     appId,
-                    null,
+                    fldDescription.Value,
                     Persistence.SerializeToPersistedObjectXml(c),
                     UserContext.Current.CanPerformTask(BuildMasterSecuredTask.ManageSecureValues, applicationId: appId, environmentId: envId) ? chkAllowFunctionAccess.Checked : (bool?)null,
                     this.CredentialId
