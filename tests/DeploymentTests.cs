@@ -160,6 +160,46 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public async Task DeploymentToTheFinalStageMarksTheBuildAndReleaseDeployed()
+        {
+            var build = CreateBuild("Log-Information \"Deploying\";", null, new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });
+            foreach (var (stage, status) in new[] { ("Integration", "Active"), ("Testing", "Deployed") })
+            {
+                await RunDispatcherAsync(await DeployAsync(new BuildModel(build.BuildId), stage));
+                var deployed = DB.Builds_GetBuildSlimById(build.BuildId);
+                Assert.Equal((status, status), (deployed.BuildStatus_Name, deployed.ReleaseStatus_Name));
+            }
+        }
+
+        [Fact]
+        public async Task SequentialStageDeploysItsTargetsOneAfterTheOther()
+        {
+            var stage = new PipelineStage { Name = "Integration", TargetExecutionMode = TargetExecutionMode.Sequential };
+            stage.Targets.Add(new PipelineStageTarget { EnvironmentName = "Integration", PlanName = "Deploy" });
+            var build = CreateBuild("Log-Information \"Deploying\";", null, stage);
+            int stageExecutionId = await DeployAsync(build, "Integration");
+            await RunDispatcherAsync(stageExecutionId);
+
+            var targets = DB.Executions_GetExecutionAndRelated(stageExecutionId).Where(e => e.ExecutionMode_Code == "B").Select(e => DB.Executions_GetExecution(e.Execution_Id)).OrderBy(e => e.Execution_Id).ToList();
+            Assert.Equal(2, targets.Count);
+            Assert.True(targets[1].Start_Date >= targets[0].End_Date);
+        }
+
+        [Fact]
+        public async Task PostDeploymentStepRunsAfterTheTargets()
+        {
+            var stage = new PipelineStage { Name = "Integration" };
+            stage.PostDeploymentSteps.Add(new CustomOtterScriptStep("Log-Information \"Deployed\";").ToPostDeploymentStep(false));
+            stage.PostDeploymentSteps.Add(new CustomOtterScriptStep("Log-Information \"Failed\";").ToPostDeploymentStep(true));
+            var build = CreateBuild("Log-Information \"Deploying\";", null, stage);
+            int stageExecutionId = await DeployAsync(build, "Integration");
+            await RunDispatcherAsync(stageExecutionId);
+
+            Assert.Contains("Deployed", LogLines(stageExecutionId));
+            Assert.DoesNotContain("Failed", LogLines(stageExecutionId));
+        }
+
+        [Fact]
         public async Task ScheduledDeploymentStartsAtItsTimeNotBefore()
         {
             var build = CreateBuild("Log-Information \"Deploying\";", null, new PipelineStage { Name = "Integration" });

@@ -6,14 +6,21 @@ using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Domains;
 using Privobex.BuildMaster.Data.Tables;
+using Privobex.BuildMaster.Extensibility;
 using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Variables;
 using Privobex.Diagnostics;
+using Privobex.ExecutionEngine;
+using Privobex.ExecutionEngine.Executer;
+using Privobex.ExecutionEngine.Parser;
+using Privobex.ExecutionEngine.Variables;
+using Privobex.Extensibility.Operations;
 
 namespace Privobex.BuildMaster.PlanExecuter
 {
     /// <summary>
-    /// Runs a pipeline stage deployment: one deployment execution (mode B) for each target of the
-    /// stage, queued for the dispatcher, then waits for them all to complete.
+    /// Runs a pipeline stage deployment: its pre- and post-deployment steps, and one deployment
+    /// execution (mode B) for each target of the stage, queued for the dispatcher, waited for.
     /// </summary>
     public sealed class PipelineStageExecuter
     {
@@ -59,35 +66,138 @@ namespace Privobex.BuildMaster.PlanExecuter
         }
 
         /// <summary>
-        /// Queues the target deployments and returns the worst of their statuses (S, W or E).
+        /// Runs the stage's pre-deployment steps, then (unless they failed) deploys its targets, all at
+        /// once or, in Sequential mode, each after the previous one has ended; then runs the
+        /// post-deployment steps for that outcome (those with RunOnFail when it failed, the others when
+        /// not). After a successful deployment to the pipeline's final stage it applies the pipeline's
+        /// post-deployment options, and it queues the stage's post-deployment event listeners that wait
+        /// for DEPCMP (and BLDDEP when the build was marked deployed). Returns the worst status (S, W or E).
         /// </summary>
         public async Task<string> ExecuteAsync(ILogger logger, CancellationToken cancellationToken)
         {
+            var statuses = new List<string> { await this.RunStepsAsync(this.Stage.PreDeploymentSteps, logger, cancellationToken).ConfigureAwait(false) };
             var targetExecutionIds = new List<int>();
             using (var db = new DB.Context())
             {
-                for (int i = 0; i < this.Stage.Targets.Count; i++)
+                for (int i = 0; statuses[0] != ExecutionStatus.Error && i < this.Stage.Targets.Count; i++)
                 {
                     var target = this.Stage.Targets[i];
                     var id = await db.Executions_CreatePipelineStageTargetExecutionAsync(this.Execution.Execution_Id, target.EnvironmentName, target.PlanName, i).ConfigureAwait(false);
                     logger.LogInformation($"Deployment of build {this.Execution.Build_Number} to {target.EnvironmentName ?? "(no environment)"} queued as execution {id}.");
-                    targetExecutionIds.Add(id);
+                    if (this.Stage.TargetExecutionMode == TargetExecutionMode.Sequential)
+                        statuses.Add(await WaitForAsync(id, cancellationToken).ConfigureAwait(false));
+                    else
+                        targetExecutionIds.Add(id);
                 }
             }
 
-            var statuses = new List<string>();
             foreach (var id in targetExecutionIds)
-            {
-                Executions_Extended exec;
-                while ((exec = await DB.Executions_GetExecutionAsync(id).ConfigureAwait(false)) != null && exec.ExecutionRunState_Code != ExecutionRunState.Completed)
-                    await Task.Delay(PollInterval, cancellationToken).ConfigureAwait(false);
+                statuses.Add(await WaitForAsync(id, cancellationToken).ConfigureAwait(false));
 
-                statuses.Add(exec?.ExecutionStatus_Code ?? ExecutionStatus.Error);
+            bool failed = statuses.Contains(ExecutionStatus.Error);
+            statuses.Add(await this.RunStepsAsync(this.Stage.PostDeploymentSteps.Where(s => s.RunOnFail == failed).Select(s => s.Script), logger, cancellationToken).ConfigureAwait(false));
+
+            bool deployed = !failed && this.Pipeline.TryGetNextStage(this.Stage) == null && this.ApplyPostDeploymentOptions(logger);
+            var events = deployed ? new[] { "DEPCMP", "BLDDEP" } : new[] { "DEPCMP" };
+            foreach (var listener in this.Stage.PostDeploymentEventListeners.Where(l => l.GetEventTypes().Intersect(events).Any()))
+            {
+                var id = await DB.Executions_CreateEventListenerExecutionAsync(null, null, PrivobexLib.UTF8Encoding.GetBytes(listener.GetPlanText() ?? string.Empty)).ConfigureAwait(false);
+                logger.LogInformation($"Post-deployment event listener queued as execution {id}.");
             }
 
-            return statuses.Contains(ExecutionStatus.Error) ? ExecutionStatus.Error
-                : statuses.Contains(ExecutionStatus.Warning) ? ExecutionStatus.Warning
-                : ExecutionStatus.Normal;
+            return Worst(statuses);
+        }
+
+        private static async Task<string> WaitForAsync(int executionId, CancellationToken cancellationToken)
+        {
+            Executions_Extended exec;
+            while ((exec = await DB.Executions_GetExecutionAsync(executionId).ConfigureAwait(false)) != null && exec.ExecutionRunState_Code != ExecutionRunState.Completed)
+                await Task.Delay(PollInterval, cancellationToken).ConfigureAwait(false);
+
+            return exec?.ExecutionStatus_Code ?? ExecutionStatus.Error;
+        }
+
+        private static string Worst(List<string> statuses) => statuses.Contains(ExecutionStatus.Error) ? ExecutionStatus.Error
+            : statuses.Contains(ExecutionStatus.Warning) ? ExecutionStatus.Warning
+            : ExecutionStatus.Normal;
+
+        /// <summary>
+        /// Runs the steps' OtterScript in turn in this execution, with the variables its targets see
+        /// (those given to the stage deployment, then the stage's and the pipeline's), and returns its status.
+        /// </summary>
+        private async Task<string> RunStepsAsync(IEnumerable<string> steps, ILogger logger, CancellationToken cancellationToken)
+        {
+            var text = string.Join(Environment.NewLine, steps);
+            if (string.IsNullOrWhiteSpace(text))
+                return ExecutionStatus.Normal;
+
+            var compilation = Compiler.CompileText(text);
+            if (compilation.Script == null)
+            {
+                logger.LogError($"Error processing the steps of stage \"{this.Stage.Name}\": " + string.Join(Environment.NewLine, compilation.Errors));
+                return ExecutionStatus.Error;
+            }
+
+            var e = this.Execution;
+            var given = await DB.Executions_GetExecutionVariablesAsync(e.Execution_Id).ConfigureAwait(false);
+            var variables = new BuildMasterVariableEvaluationContext(
+                new SimpleBuildMasterContext(e.ApplicationGroup_Id, e.Application_Id, null, e.Execution_Id, e.Environment_Id, null, null, null, e.Release_Id, e.Build_Id),
+                given.Select(v => new KeyValuePair<RuntimeVariableName, RuntimeValue>(new RuntimeVariableName(v.Name, RuntimeValueType.Scalar), v.Value ?? string.Empty)),
+                this.Pipeline.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.Pipeline)),
+                this.Stage.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.PipelineStage)));
+
+            var result = await new ExecuterThread(compilation.Script, logger, ResolveOperation, variables).ExecuteAsync(cancellationToken).ConfigureAwait(false);
+            return result == ExecuterStatus.Error ? ExecutionStatus.Error : result == ExecuterStatus.Warning ? ExecutionStatus.Warning : ExecutionStatus.Normal;
+        }
+
+        private static Operation ResolveOperation(QualifiedName name)
+        {
+            var type = ExtensionsManager.TryGetOperation(name.Namespace, name.Name);
+            return type == null ? null : (Operation)Activator.CreateInstance(type);
+        }
+
+        /// <summary>
+        /// The pipeline's post-deployment options, after the build was deployed to its final stage: marks
+        /// the build and its release deployed, cancels the application's earlier active releases, and
+        /// creates the release numbered after this one (its final part incremented) when there is none.
+        /// Returns whether the build was marked deployed.
+        /// </summary>
+        private bool ApplyPostDeploymentOptions(ILogger logger)
+        {
+            var options = this.Pipeline.PostDeploymentOptions;
+            using (var db = new DB.Context(true))
+            {
+                if (options.DeployRelease)
+                {
+                    db.Builds_DeployBuild(this.Execution.Build_Id.Value);
+                    logger.LogInformation($"Build {this.Execution.Build_Number} marked as deployed, with release {this.Execution.Release_Number}.");
+                }
+
+                var release = db.Releases_GetReleaseSlimById(this.Execution.Release_Id);
+                if (release != null && options.CancelReleases)
+                {
+                    foreach (var earlier in db.Releases_GetReleasesSlim(release.Application_Id, "Active").Where(r => r.Release_Sequence < release.Release_Sequence))
+                    {
+                        db.Releases_CancelRelease(release.Application_Id, earlier.Release_Number, $"Release {release.Release_Number} was deployed.");
+                        logger.LogInformation($"Release {earlier.Release_Number} cancelled.");
+                    }
+                }
+
+                var parts = release?.Release_Number.Split('.');
+                if (release != null && options.CreateRelease && long.TryParse(parts[parts.Length - 1], out var last))
+                {
+                    parts[parts.Length - 1] = (last + 1).ToString();
+                    var next = string.Join(".", parts);
+                    if (db.Releases_GetReleaseSlim(release.Application_Id, next) == null)
+                    {
+                        db.Releases_CreateOrUpdateRelease(release.Application_Id, next, release.Pipeline_Name);
+                        logger.LogInformation($"Release {next} created.");
+                    }
+                }
+
+                db.CommitTransaction();
+            }
+            return options.DeployRelease;
         }
     }
 }
