@@ -104,6 +104,18 @@ namespace Privobex.BuildMaster.Tests
             Assert.Contains("0001. 3.1/First.sql", export.Body);
         }
 
+        [Fact]
+        public void CreateDeployable_LeavesTheSystemVariables()
+        {
+            int appId = this.CreateApplication("Deployable");
+            DB.Variables_CreateOrUpdateVariable("System" + this.suffix, "S", PrivobexLib.UTF8Encoding.GetBytes("kept"));
+
+            WebPageTestHelper.PostBack("/deployables/edit?ApplicationId=" + appId, "Save Deployable", "Admin", "Web");
+
+            Assert.Equal("Web", Assert.Single(DB.Applications_GetDeployables(applicationId: appId)).Deployable_Name);
+            Assert.Contains(DB.Variables_GetVariablesForScope(), v => v.Variable_Name == "System" + this.suffix);
+        }
+
         private int CreateApplication(string name, int? groupId = null)
         {
             int id = DB.Applications_CreateApplication(name + " " + this.suffix, null, null, groupId, "Admin", null, "Admin", null, null, null, null, null).Value;

@@ -5,6 +5,9 @@ using Npgsql;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
 using Privobex.BuildMaster.Pipelines;
+using Privobex.BuildMaster.Web.Security;
+using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Consolation;
 using Xunit;
 
 namespace Privobex.BuildMaster.Tests
@@ -17,6 +20,8 @@ namespace Privobex.BuildMaster.Tests
     {
         public BuildModelTests(TestDatabase database)
         {
+            ConsoleApplication.Run(typeof(Program), new[] { "resetadminpassword" });
+            WebUserContext.InvalidateCache();
         }
 
         /// <summary>A build of a new application whose pipeline has the stages Integration and Testing.</summary>
@@ -55,6 +60,17 @@ namespace Privobex.BuildMaster.Tests
             Assert.Equal("Integration", execution.PipelineStage_Name);
             Assert.Equal("Standard", execution.Pipeline_Name);
             Assert.Equal("Integration", DB.Builds_GetBuildSlimById(build.Build.Build_Id).Latest_PipelineStage_Name);
+        }
+
+        [Fact]
+        public void EditBuildPreselectsTheBuildsPipeline()
+        {
+            int buildId = CreateBuild();
+            ApplicationCache.Invalidate();
+
+            var page = WebPageTestHelper.Get("/builds/edit?BuildId=" + buildId);
+
+            Assert.Contains("<option value=\"Standard\" selected=\"selected\">Standard</option>", page.Body);
         }
 
         [Fact]

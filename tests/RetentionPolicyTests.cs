@@ -1,9 +1,12 @@
 using System;
 using System.Linq;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Npgsql;
 using Privobex.BuildMaster.Data;
+using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
+using Privobex.Consolation;
 using Xunit;
 
 namespace Privobex.BuildMaster.Tests
@@ -16,31 +19,39 @@ namespace Privobex.BuildMaster.Tests
     {
         public RetentionPolicyTests(TestDatabase database)
         {
+            ConsoleApplication.Run(typeof(Program), new[] { "resetadminpassword" });
+            WebUserContext.InvalidateCache();
         }
 
         [Fact]
-        public async Task PolicyKeepingLastExecutionPurgesOlderOnes()
+        public async Task PolicySavedForAnyPipelineKeepingTwoDaysPurgesOlderExecutions()
         {
             DB.Builds_GetBuildSlimById(0); // applies the schema
-            int policyId;
+            var name = "Retain" + Guid.NewGuid().ToString("N").Substring(0, 12);
+            int applicationId;
             int[] executionIds;
             using (var conn = new NpgsqlConnection(SharedConfig.ConnectionString))
             using (var cmd = new NpgsqlCommand(
                 "WITH a AS (INSERT INTO Applications (Application_Name) VALUES (@name) RETURNING Application_Id),"
                 + " e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, ExecutionStatus_Code, Start_Date, Application_Id)"
-                + "  SELECT 'M', 'C', 'S', now() - make_interval(days => d), Application_Id FROM a, generate_series(1, 3) d RETURNING Execution_Id, Start_Date),"
-                + " p AS (INSERT INTO RetentionPolicies (RetentionPolicy_Name, PurgeType_Code, PurgeIn_Application_Id, Retention_Count) SELECT @name, 'L', Application_Id, 1 FROM a RETURNING RetentionPolicy_Id)"
-                + " SELECT (SELECT RetentionPolicy_Id FROM p), Execution_Id FROM e ORDER BY Start_Date DESC", conn))
+                + "  SELECT 'M', 'C', 'S', now() - make_interval(days => d), Application_Id FROM a, generate_series(1, 3) d RETURNING Execution_Id, Start_Date, Application_Id)"
+                + " SELECT Application_Id, Execution_Id FROM e ORDER BY Start_Date DESC", conn))
             {
-                cmd.Parameters.AddWithValue("name", "Retain" + Guid.NewGuid().ToString("N").Substring(0, 12));
+                cmd.Parameters.AddWithValue("name", name);
                 conn.Open();
                 using (var reader = cmd.ExecuteReader())
                 {
-                    var rows = Enumerable.Range(0, 3).Select(_ => { reader.Read(); return (policy: reader.GetInt32(0), execution: reader.GetInt32(1)); }).ToList();
-                    policyId = rows[0].policy;
+                    var rows = Enumerable.Range(0, 3).Select(_ => { reader.Read(); return (application: reader.GetInt32(0), execution: reader.GetInt32(1)); }).ToList();
+                    applicationId = rows[0].application;
                     executionIds = rows.Select(r => r.execution).ToArray();
                 }
             }
+
+            // saved as its page does, the pipeline left at "(any)"
+            var save = Regex.Match(WebPageTestHelper.Get("/administration/retention/edit").Body, "\"SavePolicyUrl\":\"([^\"]+)\"").Groups[1].Value;
+            WebPageTestHelper.Post(save, new[] { WebPageTestHelper.Value("RetentionPolicy_Name", name), WebPageTestHelper.Value("PurgeType_Code", "L"), WebPageTestHelper.Value("PurgeIn_Application_Id", applicationId.ToString()),
+                WebPageTestHelper.Value("PurgeIn_Pipeline_Name", ""), WebPageTestHelper.Value("Retention_Days_Count", "2"), WebPageTestHelper.Value("Active_Indicator", "true") });
+            int policyId = DB.RetentionPolicies_GetRetentionPolicies(Privobex.Data.YNIndicator.Yes).Single(p => p.RetentionPolicy_Name == name).RetentionPolicy_Id;
 
             var executionId = await DB.RetentionPolicies_CreateExecutionAsync(policyId);
             await DeploymentTests.RunDispatcherAsync(executionId);

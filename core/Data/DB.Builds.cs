@@ -68,7 +68,8 @@ namespace Privobex.BuildMaster.Data
 
             /// <summary>The build's pipeline stage deployments (each carrying out a promotion), newest first.</summary>
             public List<PipelineStageDeploymentExecutions_Extended> Builds_GetStageExecutions(int buildId) => this.Query<PipelineStageDeploymentExecutions_Extended>(
-                "SELECT x.*, s.PipelineStage_Name, s.Promotion_Id FROM Executions_Extended x JOIN PipelineStageDeploymentExecutions s ON s.Execution_Id = x.Execution_Id"
+                "SELECT x.*, COALESCE(b.Pipeline_Name, r.Pipeline_Name) AS Pipeline_Name, s.PipelineStage_Name, s.Promotion_Id FROM Executions_Extended x JOIN PipelineStageDeploymentExecutions s ON s.Execution_Id = x.Execution_Id"
+                + " LEFT JOIN Builds b ON b.Build_Id = x.Build_Id LEFT JOIN Releases r ON r.Release_Id = x.Release_Id"
                 + " WHERE x.Build_Id = @buildId ORDER BY x.Start_Date DESC, x.Execution_Id DESC", new { buildId });
 
             /// <summary>Deployments pending or running.</summary>

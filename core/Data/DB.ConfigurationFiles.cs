@@ -52,7 +52,7 @@ namespace Privobex.BuildMaster.Data
         {
             private const string ConfigFileSelect =
                 "SELECT f.ConfigurationFile_Id, f.Application_Id, a.Application_Name, f.Deployable_Id, d.Deployable_Name, f.ConfigurationFile_Name, f.FilePath_Text, f.Description_Text, f.Active_Indicator," +
-                " ld.DeployedOn_Date AS LatestDeployment_DeployedOn_Date, ld.Server_Name AS LatestDeployment_Server_Name" +
+                " ld.DeployedOn_Date AS LatestDeployment_DeployedOn_Date, ld.Server_Name AS LatestDeployment_Server_Name, (SELECT MAX(v.Version_Number) FROM ConfigurationFileVersions v WHERE v.ConfigurationFile_Id = f.ConfigurationFile_Id) AS LatestVersion_Version_Number" +
                 " FROM ConfigurationFiles f JOIN Applications a ON a.Application_Id = f.Application_Id LEFT JOIN Deployables d ON d.Deployable_Id = f.Deployable_Id" +
                 " LEFT JOIN LATERAL (SELECT x.DeployedOn_Date, s.Server_Name FROM ConfigurationFileDeployments x LEFT JOIN Servers s ON s.Server_Id = x.Server_Id WHERE x.ConfigurationFile_Id = f.ConfigurationFile_Id ORDER BY x.DeployedOn_Date DESC, x.ConfigurationFileDeployment_Id DESC LIMIT 1) ld ON TRUE";
             private const string ConfigFileInstanceSelect =

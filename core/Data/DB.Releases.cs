@@ -184,8 +184,8 @@ namespace Privobex.BuildMaster.Data
             {
                 if (sequenceNumber == null)
                     this.Execute(
-                        "INSERT INTO ReleaseNotes (Release_Id, ReleaseNote_Sequence, Build_Id, Notes_Text, CreatedBy_User_Name)"
-                        + " SELECT @releaseId, COALESCE(MAX(ReleaseNote_Sequence), 0) + 1, @buildId, @notesText, @userName FROM ReleaseNotes WHERE Release_Id = @releaseId",
+                        "INSERT INTO ReleaseNotes (Release_Id, ReleaseNote_Sequence, Build_Id, Notes_Text, CreatedBy_User_Name, ModifiedOn_Date, ModifiedBy_User_Name)"
+                        + " SELECT @releaseId, COALESCE(MAX(ReleaseNote_Sequence), 0) + 1, @buildId, @notesText, @userName, now(), @userName FROM ReleaseNotes WHERE Release_Id = @releaseId",
                         new { releaseId, notesText, buildId, userName = CurrentUserName });
                 else
                     this.Execute("UPDATE ReleaseNotes SET Notes_Text = @notesText, Build_Id = @buildId, ModifiedOn_Date = now(), ModifiedBy_User_Name = @userName WHERE Release_Id = @releaseId AND ReleaseNote_Sequence = @sequenceNumber", new { releaseId, notesText, buildId, sequenceNumber, userName = CurrentUserName });

@@ -90,12 +90,14 @@ namespace Privobex.BuildMaster.Rafts
             return this.ItemName;
         }
 
-        public bool Equals(RaftItemId other) => other != null
+        public bool Equals(RaftItemId other) => other is object
             && this.RaftId.Id == other.RaftId.Id
             && this.ApplicationId.Id == other.ApplicationId.Id
             && this.ItemType == other.ItemType
             && string.Equals(this.ItemName, other.ItemName, StringComparison.OrdinalIgnoreCase);
         public override bool Equals(object obj) => this.Equals(obj as RaftItemId);
+        public static bool operator ==(RaftItemId a, RaftItemId b) => a is null ? b is null : a.Equals(b);
+        public static bool operator !=(RaftItemId a, RaftItemId b) => !(a == b);
         public override int GetHashCode() => StringComparer.OrdinalIgnoreCase.GetHashCode(this.ItemName ?? "") ^ (int)this.ItemType ^ this.ApplicationId.Id;
         public override string ToString() => $"{this.RaftId.Id}:{this.ApplicationId.Id}:{(int)this.ItemType}:{this.ItemName}";
     }

@@ -29,6 +29,6 @@ namespace Privobex.BuildMaster.Extensibility.Agents
 
         /// <summary>How the server is reached, for display: the kind of agent (its display name).</summary>
         public virtual Privobex.Documentation.RichDescription GetDescription(Data.Tables.Servers server) =>
-            new Privobex.Documentation.RichDescription((System.ComponentModel.TypeDescriptor.GetAttributes(this)[typeof(System.ComponentModel.DisplayNameAttribute)] as System.ComponentModel.DisplayNameAttribute)?.DisplayName ?? this.GetType().Name);
+            new Privobex.Documentation.RichDescription((Attribute.GetCustomAttribute(this.GetType(), typeof(System.ComponentModel.DisplayNameAttribute)) as System.ComponentModel.DisplayNameAttribute)?.DisplayName ?? this.GetType().Name);
     }
 }

@@ -173,9 +173,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                     variable.CustomRenderer = txtCustomRendering.Value;
                 }
 
-                // Empty lines are dropped, so "a", blank, "b" gives two values; the split uses
-                // Environment.NewLine and depends on the posted text using the same line break.
-                variable.ListValues = variable.Type == VariableTemplateType.List ? txtListValues.Value?.Split(new[] { Environment.NewLine }, StringSplitOptions.RemoveEmptyEntries) : null;
+                // Empty lines are dropped, so "a", blank, "b" gives two values; CRLF and LF line
+                // breaks split alike.
+                variable.ListValues = variable.Type == VariableTemplateType.List ? txtListValues.Value?.Split(new[] { "\r\n", "\n" }, StringSplitOptions.RemoveEmptyEntries) : null;
                 // Dynamic list types share the restrict and multiple options with the built-in
                 // List type; every other type stores both as false.
                 if (variable.Type == VariableTemplateType.List || variable.Type is DynamicListVariableType)

@@ -250,7 +250,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Retention
                 PurgeIn_OnlyRejectedBuilds_Indicator = purgeType != "R" && parseF(form["PurgeIn_OnlyRejectedBuilds_Indicator"]),
                 PurgeOrphanedArtifacts_Indicator = purgeType != "A" ? (bool?)null : parseF(form["PurgeOrphanedArtifacts_Indicator"]),
                 PurgeIn_Environment_Id = form["PurgeIn_Environment_Id"].ParseInt(),
-                PurgeIn_Pipeline_Name = form["PurgeIn_Pipeline_Name"],
+                PurgeIn_Pipeline_Name = form["PurgeIn_Pipeline_Name"].NullIf(string.Empty),
                 Retention_Count = purgeType != "L" ? form["Retention_Count"].ParseInt() : (int?)null,
                 Retention_Size =
                     purgeType != "B" && 

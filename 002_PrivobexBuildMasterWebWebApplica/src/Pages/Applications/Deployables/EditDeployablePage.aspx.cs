@@ -37,7 +37,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
         {
             var applicationDeployables = DB.Applications_GetDeployables(applicationId: this.ApplicationId);
             var deployable = applicationDeployables.FirstOrDefault(d => d.Deployable_Id == this.DeployableId);
-            var variables = DB.Variables_GetVariablesForScope(deployableId: this.DeployableId);
+            var variables = this.DeployableId == null ? [] : DB.Variables_GetVariablesForScope(deployableId: this.DeployableId);
 
             // Guards against editing a deployable of another application through a hand-built URL;
             // the modal just closes.
