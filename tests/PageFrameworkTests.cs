@@ -8,6 +8,7 @@ using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Licensing;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.Consolation;
+using Privobex.Serialization;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Web.Server;
 using Xunit;
@@ -77,6 +78,31 @@ namespace Privobex.BuildMaster.Tests
 
             Assert.Equal(200, page.StatusCode);
             Assert.Equal(200, promote.StatusCode);
+        }
+
+        [Fact]
+        public void ValueSetBeforeItsOptions_SelectsTheOptionAddedAfter()
+        {
+            int environmentId = DB.Environments_CreateOrUpdateEnvironment("Env" + System.Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, null).Value;
+            var connection = new Privobex.Extensions.DatabaseConnections.PostgreSqlDatabaseConnection { ConnectionString = "Host=localhost" };
+            int connectionId = DB.DatabaseConnections_CreateOrUpdateConnection("Connection " + environmentId, null, connection.SerializeToPersistedObjectXml(), null, null, environmentId, false, null);
+
+            var page = WebPageTestHelper.Get("/databases/edit-provider?ProviderId=" + connectionId);
+
+            Assert.Contains("<option value=\"" + environmentId + "\" selected=\"selected\">", page.Body);
+        }
+
+        [Fact]
+        public void PostedValue_IsSeenByTheCodeThatMakesThePage()
+        {
+            var build = DB.Builds_GetBuildSlimById(BuildModelTests.CreateBuild());
+            int sourceId = DB.IssueSources_CreateOrUpdateIssueSource("Global " + build.Application_Id, null, null, "<none/>");
+            var url = "/administration/issue-sources/pull?IssueSourceId=" + sourceId;
+            var applications = Regex.Match(WebPageTestHelper.Get(url).Body, "<select name=\"(\\w+)\"").Groups[1].Value;
+
+            var response = WebPageTestHelper.Post(url, new[] { WebPageTestHelper.Value(applications, build.Application_Id.ToString()), WebPageTestHelper.Value("__postback", applications) });
+
+            Assert.Contains("value=\"" + build.Release_Number + "\">", response.Body);
         }
 
         [Fact]

@@ -288,7 +288,12 @@ namespace Privobex.Web.Controls
 
         public string SelectedValue
         {
-            get => (this.Items.FirstOrDefault(i => i.Selected) ?? this.Items.FirstOrDefault())?.Value;
+            get
+            {
+                // read while the page makes its controls, the list has the value posted for it already
+                this.Page?.LoadPostDataEarly(this);
+                return (this.Items.FirstOrDefault(i => i.Selected) ?? this.Items.FirstOrDefault())?.Value;
+            }
             set
             {
                 foreach (var i in this.Items)

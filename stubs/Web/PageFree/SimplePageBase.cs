@@ -1,7 +1,7 @@
 // Replacement for the outside Privobex.Web library: the page. A GET makes the page's controls
 // and writes the document. A postback is a POST to the page's own URL naming the clicked button
-// (form value __postback): the page makes its controls again, binds the posted values to the
-// inputs by id, validates them (Required, ServerValidate) and, when all are valid, runs the
+// (form value __postback): the page makes its controls again (a list read meanwhile has its
+// posted value already), binds the posted values to the inputs by id, validates them (Required, ServerValidate) and, when all are valid, runs the
 // button's Click/ClickAsync; then the document is written (unless the action redirected).
 using System;
 using System.Collections.Generic;
@@ -23,6 +23,7 @@ namespace Privobex.Web.PageFree
         private bool? closeModal;
         private string closeModalUrl;
         private string closeModalArgs;
+        private bool controlsMade;
 
         protected SimplePageBase()
         {
@@ -139,6 +140,7 @@ namespace Privobex.Web.PageFree
 
             await this.InitializeAsync();
             await AhControls.InitializeTreeAsync(this.MainContent);
+            this.controlsMade = true;
 
             var all = this.MainContent.SelectMany(AhControls.Descendants).ToList();
             // ids in tree order, the same on the GET and on the postback
@@ -201,6 +203,19 @@ namespace Privobex.Web.PageFree
             }
 
             this.WriteDocument(context, all);
+        }
+
+        /// <summary>
+        /// For an input whose value is read while the page makes its controls: the input gets its id
+        /// now (the same on the GET and on the postback) and, on a postback, the value posted for it.
+        /// </summary>
+        internal void LoadPostDataEarly(IPostBackDataHandler input)
+        {
+            if (this.controlsMade)
+                return;
+            var id = input.ID;
+            if (this.IsPostBack && this.Context.Request.Form[id] != null)
+                input.LoadPostData(this.Context.Request.Form);
         }
 
         private static string ControlId(object control) => (control as IMandatoryClientIdPolicyContainer)?.ID ?? (control as Element)?.ID;

@@ -97,14 +97,28 @@ namespace Privobex.Web.Controls.SimpleHtml
         /// <summary>The options (and any other content) of the list.</summary>
         public ControlCollection Items => this.Controls;
 
+        private string selectedValue;
+
+        /// <summary>The selected option's value; a value set before its option is added selects the option once it is there.</summary>
         public string SelectedValue
         {
-            get => (this.Options.FirstOrDefault(o => o.Selected) ?? this.Options.FirstOrDefault())?.Value;
+            get
+            {
+                this.SelectOptionAddedAfter();
+                return (this.Options.FirstOrDefault(o => o.Selected) ?? this.Options.FirstOrDefault())?.Value;
+            }
             set
             {
+                this.selectedValue = value;
                 foreach (var o in this.Options)
                     o.Selected = o.Value == value;
             }
+        }
+
+        private void SelectOptionAddedAfter()
+        {
+            if (this.selectedValue != null && !this.Options.Any(o => o.Selected))
+                this.SelectedValue = this.selectedValue;
         }
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
@@ -115,6 +129,7 @@ namespace Privobex.Web.Controls.SimpleHtml
 
         protected override void WriteHtml(SlimHtmlTextWriter writer)
         {
+            this.SelectOptionAddedAfter();
             if (!this.Options.Any(o => o.OptGroup != null))
             {
                 base.WriteHtml(writer);
