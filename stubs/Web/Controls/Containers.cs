@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Web;
@@ -86,11 +87,14 @@ namespace Privobex.Web.Controls
         }
     }
 
+    /// <summary>A table whose first row is its header row: an empty one (not written) until a header row is given or added.</summary>
     public class StyledTable : Element
     {
         public StyledTable(params object[] content) : base("table", content)
         {
             this.Classes.Add("styled-table");
+            if (!(this.Controls.FirstOrDefault() is StyledTableHeaderRow))
+                this.Controls.Insert(0, this.Controls.Placeholder = new StyledTableHeaderRow());
         }
 
         public ControlCollection Rows => this.Controls;
@@ -127,6 +131,12 @@ namespace Privobex.Web.Controls
                 if (h != null)
                     this.Controls.Add(h is StyledTableHeaderCell || h is Th ? (ISimpleControl)h : new Th(h));
             }
+        }
+
+        protected override void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            if (this.Controls.Count > 0)
+                base.WriteHtml(writer);
         }
     }
 

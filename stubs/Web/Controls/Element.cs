@@ -52,16 +52,30 @@ namespace Privobex.Web.Controls
     /// </summary>
     public sealed class ControlCollection : List<ISimpleControl>
     {
+        /// <summary>A control that the first control added of its type takes the place of (a table's empty header row).</summary>
+        internal ISimpleControl Placeholder { get; set; }
+
         public new void Add(ISimpleControl control)
         {
             if (control != null)
-                base.Add(control);
+                this.AddOne(control);
         }
         public void Add(params object[] content) => this.AddRange(content);
         public void AddRange(params object[] content)
         {
             foreach (var c in Flatten(content))
-                base.Add(c);
+                this.AddOne(c);
+        }
+        private void AddOne(ISimpleControl control)
+        {
+            int i = this.Placeholder != null && this.Placeholder.GetType().IsInstanceOfType(control) ? this.IndexOf(this.Placeholder) : -1;
+            if (i < 0)
+            {
+                base.Add(control);
+                return;
+            }
+            this[i] = control;
+            this.Placeholder = null;
         }
         public void AddLiteral(string html) => base.Add(new LiteralHtml(html, false));
 
