@@ -10,7 +10,8 @@ namespace Privobex.BuildMaster.Tests
 {
     /// <summary>
     /// A web application restart (HostingEnvironment.InitiateShutdown, as the proxy, availability and
-    /// settings pages call it): the integrated server answers the next requests from a new domain.
+    /// settings pages call it): the request that asks for it answers its page, and the integrated server
+    /// answers the next requests from a new domain.
     /// </summary>
     [Collection("Database")]
     public sealed class WebRestartTests : IDisposable
@@ -61,7 +62,7 @@ namespace Privobex.BuildMaster.Tests
             var domain = this.Get("domain.ashx");
             for (int i = 0; i < 2; i++)
             {
-                this.TryGet("domain.ashx?restart=1");
+                Assert.Equal(domain, this.Get("domain.ashx?restart=1"));
                 domain = this.GetFromNewDomain(domain);
             }
         }

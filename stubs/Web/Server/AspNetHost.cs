@@ -17,6 +17,17 @@ namespace Privobex.Web.Server
         private static readonly PropertyInfo DomainUnloading = typeof(HttpRuntime).GetProperty("DomainUnloading", BindingFlags.Static | BindingFlags.NonPublic);
         private static readonly string[] DefaultPages = { "default.aspx", "Default.aspx", "index.html", "default.htm", "index.htm" };
 
+        // the requests this domain has taken and not yet ended
+        private static int running;
+
+        static AspNetHost()
+        {
+            // A restart (HostingEnvironment.InitiateShutdown) unloads the domain at once, aborting
+            // what runs in it: the requests it has taken, the one that asked for the restart among
+            // them, end first (new ones go to a new domain meanwhile).
+            AppDomain.CurrentDomain.DomainUnload += (s, e) => SpinWait.SpinUntil(() => Volatile.Read(ref running) <= 0, TimeSpan.FromSeconds(30));
+        }
+
         public AspNetHost()
         {
             HostingEnvironment.RegisterObject(this);
@@ -41,7 +52,16 @@ namespace Privobex.Web.Server
 
             // in an execution context of its own, so that what the request keeps there (HttpContextFlow,
             // UserContext) goes with its code only, and not with what this thread does next
-            ExecutionContext.Run(ExecutionContext.Capture(), _ => HttpRuntime.ProcessRequest(new ListenerWorkerRequest(connection, path)), null);
+            Interlocked.Increment(ref running);
+            try
+            {
+                ExecutionContext.Run(ExecutionContext.Capture(), _ => HttpRuntime.ProcessRequest(new ListenerWorkerRequest(connection, path, () => Interlocked.Decrement(ref running))), null);
+            }
+            catch
+            {
+                Interlocked.Decrement(ref running);
+                throw;
+            }
         }
 
         private static string FindDefaultPage(string folderPath)

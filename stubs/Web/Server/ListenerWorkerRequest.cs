@@ -31,8 +31,12 @@ namespace Privobex.Web.Server
         private EndOfSendNotification endOfSendCallback;
         private object endOfSendExtraData;
 
-        public ListenerWorkerRequest(ListenerConnection connection, string uriPath)
+        private readonly Action onEnded;
+
+        /// <param name="ended">Called once, when the request has ended.</param>
+        public ListenerWorkerRequest(ListenerConnection connection, string uriPath, Action ended)
         {
+            this.onEnded = ended;
             this.connection = connection;
             this.request = connection.Request;
             this.uriPath = uriPath;
@@ -244,7 +248,14 @@ namespace Privobex.Web.Server
                 // the server side of the connection is gone already
             }
 
-            this.endOfSendCallback?.Invoke(this, this.endOfSendExtraData);
+            try
+            {
+                this.endOfSendCallback?.Invoke(this, this.endOfSendExtraData);
+            }
+            finally
+            {
+                this.onEnded();
+            }
         }
 
         public override void SetEndOfSendNotification(EndOfSendNotification callback, object extraData)
