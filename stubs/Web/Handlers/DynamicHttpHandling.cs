@@ -1,6 +1,7 @@
 // Replacement for the outside Privobex.Web library: the handler factory (registered in
 // Web.config) that asks the registered handlers in order, and the URLs of [AjaxMethod] methods:
-// /0x44/{assembly name}/{declaring type}/{method}, answered by a POST.
+// /0x44/{assembly name}/{declaring type}/{method}, answered by a POST; it serves the framework's own
+// controls' files (/privobex/web/...) itself.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -37,7 +38,7 @@ namespace Privobex.Web.Handlers
         /// <summary>The URL that calls the [AjaxMethod] method, which handles the request itself through its HttpContext.</summary>
         public static string GetProcessRequestDelegateUrl(Action<HttpContext> method) => GetJavascriptDataUrl(method);
 
-        /// <summary>The handler for a request: a delegate URL's method, else the first registered handler that answers.</summary>
+        /// <summary>The handler for a request: a delegate URL's method, a file of the framework's own controls, else the first registered handler that answers.</summary>
         public static IHttpHandler GetHandler(GetHandlerParams args)
         {
             if (args.Url.StartsWith(DelegateUrlPrefix, StringComparison.OrdinalIgnoreCase))
@@ -46,6 +47,9 @@ namespace Privobex.Web.Handlers
                 if (h != null)
                     return h;
             }
+            // the side-by-side files of the framework's own controls (GetResourcePath: /privobex/web/...), shipped in the web folder
+            if (args.Url.StartsWith("/privobex/web/", StringComparison.OrdinalIgnoreCase) && new ClientResourceHandler(typeof(DynamicHttpHandling).Assembly, (string)null).GetHttpHandler(args) is IHttpHandler file)
+                return file;
 
             Func<GetHandlerParams, IHttpHandler>[] list;
             lock (handlers)
