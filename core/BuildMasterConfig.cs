@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
+using System.Data.Common;
 using System.Linq;
 using System.Net;
 using System.Runtime.CompilerServices;
@@ -38,7 +39,16 @@ namespace Privobex.BuildMaster
 
         private static T Get<T>(string section, T defaultValue = default, [CallerMemberName] string name = null)
         {
-            var text = GetValue(section + "." + name);
+            string text;
+            try
+            {
+                text = GetValue(section + "." + name);
+            }
+            catch (DbException)
+            {
+                // the database can't be reached: the default (the service starts and reports it)
+                return defaultValue;
+            }
             if (string.IsNullOrEmpty(text))
                 return defaultValue;
 

@@ -53,6 +53,16 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void StageEditor_OpensToAHolderOfAnyOfItsTasks()
+        {
+            // the page requires EditDeploymentPipelines | ApproveDeployments | ManageApplications
+            const string url = "/pipelines/edit-stage?PipelineId=1%3A0%3A4%3ADeploy";
+            Assert.True(MayOpen("Admin", url));
+            Assert.True(MayOpen(this.CreateUser("manager", null, null, BuildMasterSecuredTask.ManageApplications), url));
+            Assert.False(MayOpen(this.CreateUser("viewer", null, null), url));
+        }
+
+        [Fact]
         public void RoleEditor_CreatesARoleWithTwoTasks()
         {
             const string url = "/administration/security/customize-tasks/edit";
@@ -90,22 +100,23 @@ namespace Privobex.BuildMaster.Tests
         private static string CheckBoxName(WebPageResponse page, string label) =>
             Regex.Match(page.Body, "<input type=\"checkbox\" name=\"([^\"]+)\"[^>]*/> " + Regex.Escape(label) + "</label>").Groups[1].Value;
 
-        /// <summary>A user of the built-in directory granted the application overview's task in one scope.</summary>
-        private string CreateUser(string name, int? groupId, int? applicationId)
+        /// <summary>A user of the built-in directory granted one task (the application overview's unless named) in one scope.</summary>
+        private string CreateUser(string name, int? groupId, int? applicationId, BuildMasterSecuredTask task = BuildMasterSecuredTask.ManageAppOptions)
         {
             name += this.suffix;
             DB.Users_CreateOrUpdateUser(name, name, null, null, false);
-            int roleId = DB.Security_CreateOrUpdateRole(null, "Role " + name, null, ((int)BuildMasterSecuredTask.ManageAppOptions).ToString());
+            int roleId = DB.Security_CreateOrUpdateRole(null, "Role " + name, null, ((int)task).ToString());
             DB.Security_AddPrivilege(null, BuildMasterConfig.Web.UserDirectoryId, name, "U", roleId, groupId, applicationId, null, "G");
             WebUserContext.InvalidateCache();
             ApplicationCache.Invalidate();
             return name;
         }
 
+        private static bool MayOpenOverview(string userName, int applicationId) => MayOpen(userName, "/applications/" + applicationId + "/overview");
+
         /// <summary>The check the HTTP module makes of the page's [SecuredTaskRequired] before it runs.</summary>
-        private static bool MayOpenOverview(string userName, int applicationId)
+        private static bool MayOpen(string userName, string url)
         {
-            var url = "/applications/" + applicationId + "/overview";
             var handler = WebPageTestHelper.GetHandler(url);
             var app = new HttpApplication();
             typeof(HttpApplication).GetField("context", BindingFlags.NonPublic | BindingFlags.Instance)

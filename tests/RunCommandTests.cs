@@ -55,6 +55,16 @@ namespace Privobex.BuildMaster.Tests
             }
         }
 
+        [Fact]
+        public void WithoutItsDatabaseTheServiceReportsItAndKeepsRunning()
+        {
+            using (var run = new RunningProgram("both", databaseReachable: false))
+            {
+                Assert.True(run.WaitForOutput("Could not connect to the BuildMaster database."), run.Output);
+                Assert.NotNull(run.WaitForHttpAnswer());
+            }
+        }
+
         private sealed class RunningProgram : IDisposable
         {
             private readonly Process process;
@@ -62,11 +72,12 @@ namespace Privobex.BuildMaster.Tests
             private readonly string configPath = Path.Combine(Path.GetTempPath(), "buildmaster-run-" + Guid.NewGuid().ToString("N") + ".config");
             private readonly int webPort = FreePort();
 
-            public RunningProgram(string mode)
+            /// <param name="databaseReachable">false: the connection string names a port that nothing listens on.</param>
+            public RunningProgram(string mode, bool databaseReachable = true)
             {
                 File.WriteAllText(this.configPath,
                     "<BuildMasterConfig>" +
-                    $"<ConnectionString>{SharedConfig.ConnectionString}</ConnectionString>" +
+                    $"<ConnectionString>{(databaseReachable ? SharedConfig.ConnectionString : "Host=localhost;Port=" + FreePort())}</ConnectionString>" +
                     $"<WebServer Enabled=\"true\" Urls=\"http://localhost:{this.webPort}/\" />" +
                     $"<Messenger Endpoint=\"tcp://127.0.0.1:{FreePort()}\" Key=\"tests\" />" +
                     "</BuildMasterConfig>");

@@ -1,10 +1,15 @@
+using System;
+using System.Linq;
+using System.Reflection;
+
 namespace Privobex.Security
 {
     /// <summary>
     /// The secured tasks that privileges grant. The code names one task under several names (those of
-    /// two versions): they share its value. Each value is one row in the Tasks table (Task_Id = the value,
-    /// Task_Name = its name of the form Area_Action that the security pages read), seeded by
-    /// core/Data/Schema/010_Security.sql.
+    /// two versions): they share its value. Each task is one bit, so that a value the code makes of several
+    /// tasks (A | B) names each of them and is granted to a user who holds any of them. Each task is one row
+    /// in the Tasks table (Task_Id = the value, Task_Name = its name of the form Area_Action that the security
+    /// pages read, marked [TaskName] here), seeded by core/Data/Schema/010_Security.sql and 012_TaskBits.sql.
     /// </summary>
     public enum BuildMasterSecuredTask
     {
@@ -13,7 +18,7 @@ namespace Privobex.Security
         AddRelease = Releases_Manage,
         AdminEdit = Releases_Manage,
         AdminIssueSources = Issues_AddAndEditIssueSources,
-        Admin_ConfigureBuildMaster = 6,
+        [TaskName] Admin_ConfigureBuildMaster = 1 << 0,
         AdministerAgents = Admin_ConfigureBuildMaster,
         AdministrateUsers = Admin_ManageSecurity,
         AdministrationEdit = Admin_ConfigureBuildMaster,
@@ -32,9 +37,9 @@ namespace Privobex.Security
         Application_ViewScripts = Applications_View,
         ApplicationsEdit = Applications_Manage,
         Applications_Builds_View = Applications_View,
-        Applications_Manage = 25,
+        [TaskName] Applications_Manage = 1 << 1,
         Applications_RunOrCancelAdHocJobs = Builds_Deploy,
-        Applications_View = 27,
+        [TaskName] Applications_View = 1 << 2,
         ApplyRelease = Builds_Deploy,
         Approve = Builds_Deploy,
         ApproveDeployments = Pipeline_Write,
@@ -47,17 +52,17 @@ namespace Privobex.Security
         BuildsBrowse = Applications_View,
         BuildsView = Applications_View,
         Builds_CancelBuilds = Builds_Manage,
-        Builds_Deploy = 40,
+        [TaskName] Builds_Deploy = 1 << 3,
         Builds_DeployBuild = Builds_Deploy,
-        Builds_Manage = 42,
+        [TaskName] Builds_Manage = 1 << 4,
         Builds_ManageBuild = Builds_Manage,
         Builds_ModifyBuildPackages = Builds_Manage,
         Builds_ModifyBuildStatus = Builds_Manage,
-        Calendars_Manage = 46,
-        ChangeScripts_Manage = 47,
+        [TaskName] Calendars_Manage = 1 << 5,
+        [TaskName] ChangeScripts_Manage = 1 << 6,
         ChangeScripts_View = Applications_View,
         ConfigurationFile_Delete = ConfigurationFile_Update,
-        ConfigurationFile_Update = 50,
+        [TaskName] ConfigurationFile_Update = 1 << 7,
         ConfigurationFile_View = Applications_View,
         ConfigurationFiles_Compare = Applications_View,
         Configure = Builds_Manage,
@@ -100,10 +105,10 @@ namespace Privobex.Security
         Executions_ViewExecutionDetails = Applications_View,
         GlobalConfig = Admin_ConfigureBuildMaster,
         ImportExportInfrastructure = Infrastructure_ManageServers,
-        Infrastructure_ManageServers = 93,
+        [TaskName] Infrastructure_ManageServers = 1 << 8,
         IssuesModify = Releases_Manage,
         IssuesView = Applications_View,
-        Issues_AddAndEditIssueSources = 96,
+        [TaskName] Issues_AddAndEditIssueSources = 1 << 9,
         Issues_AddAndModifyIssueSourcesScoped = Issues_AddAndEditIssueSources,
         Launch_Releases = Builds_Deploy,
         ManageAccounts = Admin_ManageSecurity,
@@ -184,7 +189,7 @@ namespace Privobex.Security
         Operations_Releases_ManageTemplates = ReleaseTemplates_Manage,
         PipelineAssetsModify = Scripts_Edit,
         PipelineAssetsRead = Applications_View,
-        Pipeline_Write = 177,
+        [TaskName] Pipeline_Write = 1 << 10,
         PipelinesManage = Pipeline_Write,
         PipelinesView = Applications_View,
         PlanEdit = Scripts_Edit,
@@ -194,7 +199,7 @@ namespace Privobex.Security
         PromotePackage = Builds_Deploy,
         PromoteRelease = Builds_Deploy,
         RejectBuild = Builds_Manage,
-        ReleaseTemplates_Manage = 187,
+        [TaskName] ReleaseTemplates_Manage = 1 << 11,
         ReleasesManage_Deployables = Releases_Manage,
         ReleasesManage_Edit = Releases_Manage,
         ReleasesPromote = Builds_Deploy,
@@ -205,21 +210,21 @@ namespace Privobex.Security
         Releases_CreateRelease = Releases_Manage,
         Releases_DeployRelease = Builds_Deploy,
         Releases_Deploy_Create = Builds_Deploy,
-        Releases_Manage = 198,
+        [TaskName] Releases_Manage = 1 << 12,
         Releases_ManageReleaseDeployables = Releases_Manage,
         Releases_ManageReleaseNotes = Releases_Manage,
         Releases_PurgeRelease = Releases_Manage,
         ScheduleDeployPipelineStage = Builds_Deploy,
         Scripts_Delete = Scripts_Edit,
-        Scripts_Edit = 204,
+        [TaskName] Scripts_Edit = 1 << 13,
         SecureResources_Application = Credentials_Manage,
         SecurityOperations = Admin_ManageSecurity,
         SetupServer = Admin_ConfigureBuildMaster,
         UseDeployToEnvironment = Builds_Deploy,
         VariableManagement_EditRestricted = Variables_ManageApplication,
-        Variables_ManageApplication = 210,
-        Variables_ManageInfrastructure = 211,
-        Variables_ManageSystem = 212,
+        [TaskName] Variables_ManageApplication = 1 << 14,
+        [TaskName] Variables_ManageInfrastructure = 1 << 15,
+        [TaskName] Variables_ManageSystem = 1 << 16,
         ViewAdminOverview = Admin_ConfigureBuildMaster,
         ViewApplication = Applications_View,
         ViewApplicationDeployables = Applications_View,
@@ -256,9 +261,27 @@ namespace Privobex.Security
         ViewVariables = Applications_View,
         Viewing_ReleaseTemplates = Applications_View,
         WorkflowEdit = Scripts_Edit,
-        Admin_ManageSecurity = 249,
-        Builds_DeployOverrideLock = 250,
-        Credentials_Manage = 251,
-        Infrastructure_View = 252,
+        [TaskName] Admin_ManageSecurity = 1 << 17,
+        [TaskName] Builds_DeployOverrideLock = 1 << 18,
+        [TaskName] Credentials_Manage = 1 << 19,
+        [TaskName] Infrastructure_View = 1 << 20,
+    }
+
+    /// <summary>Marks the task's own name (of the form Area_Action), the one it prints as.</summary>
+    [AttributeUsage(AttributeTargets.Field)]
+    public sealed class TaskNameAttribute : Attribute
+    {
+    }
+
+    public static class BuildMasterSecuredTasks
+    {
+        /// <summary>The names of the tasks in the value (joined by " or "), or the number when it names none.</summary>
+        public static string GetName(int taskId)
+        {
+            var names = typeof(BuildMasterSecuredTask).GetFields(BindingFlags.Public | BindingFlags.Static)
+                .Where(f => f.IsDefined(typeof(TaskNameAttribute)) && (taskId & (int)f.GetValue(null)) != 0)
+                .Select(f => f.Name).ToList();
+            return names.Count > 0 ? string.Join(" or ", names) : taskId.ToString();
+        }
     }
 }

@@ -31,7 +31,7 @@ namespace Privobex.Security
         /// </summary>
         public static ScopedTask RolledUp(BuildMasterSecuredTask task, int? applicationId) => new ScopedTask(task, applicationId);
 
-        public override string ToString() => this.Task + (this.ApplicationId != null ? " (application " + this.ApplicationId + ")" : "") + (this.EnvironmentId != null ? " (environment " + this.EnvironmentId + ")" : "");
+        public override string ToString() => BuildMasterSecuredTasks.GetName((int)this.Task) + (this.ApplicationId != null ? " (application " + this.ApplicationId + ")" : "") + (this.EnvironmentId != null ? " (environment " + this.EnvironmentId + ")" : "");
     }
 
     public static class ScopedTaskExtensions

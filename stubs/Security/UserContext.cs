@@ -82,7 +82,7 @@ namespace Privobex.Security
     public class SecuredTaskDeniedException : System.Security.SecurityException
     {
         public SecuredTaskDeniedException(string userName, int taskId)
-            : base($"User {userName} is not authorized to perform task {(Enum.IsDefined(typeof(BuildMasterSecuredTask), taskId) ? ((BuildMasterSecuredTask)taskId).ToString() : taskId.ToString())}.")
+            : base($"User {userName} is not authorized to perform task {BuildMasterSecuredTasks.GetName(taskId)}.")
         {
             this.TaskId = taskId;
             this.UserName = userName;
@@ -95,6 +95,6 @@ namespace Privobex.Security
         public int TaskId { get; }
         public string UserName { get; }
         /// <summary>The task's name (its number when it has none).</summary>
-        public string SecuredTaskName => Enum.IsDefined(typeof(BuildMasterSecuredTask), this.TaskId) ? ((BuildMasterSecuredTask)this.TaskId).ToString() : this.TaskId.ToString();
+        public string SecuredTaskName => BuildMasterSecuredTasks.GetName(this.TaskId);
     }
 }

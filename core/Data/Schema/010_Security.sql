@@ -31,8 +31,8 @@ CREATE TABLE UserGroups (
     PRIMARY KEY (User_Name, Group_Name)
 );
 
--- Secured tasks: one row a value of Privobex.Security.BuildMasterSecuredTask (Task_Id = the value, Task_Name = the
--- name of the form Area_Action that the security pages split into heading and task).
+-- Secured tasks: one row a value of Privobex.Security.BuildMasterSecuredTask (Task_Id = the value once 012_TaskBits.sql
+-- renumbers the rows below, Task_Name = the name of the form Area_Action that the security pages split into heading and task).
 CREATE TABLE Tasks (
     Task_Id INT PRIMARY KEY,
     Task_Name VARCHAR(100) NOT NULL UNIQUE,

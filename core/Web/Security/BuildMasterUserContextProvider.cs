@@ -15,7 +15,8 @@ namespace Privobex.BuildMaster.Web.Security
     /// all users); it covers a request when each of its scope values (application, environment) is empty
     /// or equal to the requested one, and its application group is empty or holds the requested group (or
     /// the requested application's group) at any depth. A task is allowed when a grant covers it and no
-    /// deny does. All are cached for a minute or until <see cref="InvalidateCache"/>. An API key that
+    /// deny does; a value of several tasks (bits) when one of them is. All are cached for a minute or until
+    /// <see cref="InvalidateCache"/>. An API key that
     /// impersonates no user runs as the system: only the key's own API flags limit it.
     /// </summary>
     internal sealed class BuildMasterUserContextProvider : IUserContextProvider
@@ -43,11 +44,15 @@ namespace Privobex.BuildMaster.Web.Security
                 return true;
 
             var applicable = this.GetCached().Privileges.Value
-                .Where(p => p.Task_Id == taskId && AppliesTo(p, user) && this.Covers(p, applicationGroupId, applicationId, environmentId))
+                .Where(p => (p.Task_Id & taskId) != 0 && AppliesTo(p, user) && this.Covers(p, applicationGroupId, applicationId, environmentId))
                 .ToList();
 
-            return applicable.Any(p => p.PrivilegeType_Code == "G") && !applicable.Any(p => p.PrivilegeType_Code == "D");
+            return Grants(applicable);
         }
+
+        /// <summary>Whether a task of the applicable privileges is granted and not denied.</summary>
+        internal static bool Grants(List<PrivilegeTasks> applicable) =>
+            applicable.Any(g => g.PrivilegeType_Code == "G" && !applicable.Any(d => d.PrivilegeType_Code == "D" && d.Task_Id == g.Task_Id));
 
         public bool CanPerformAnyTask(IUserDirectoryUser user) => this.GetCached().Privileges.Value.Any(p => p.PrivilegeType_Code == "G" && AppliesTo(p, user));
 

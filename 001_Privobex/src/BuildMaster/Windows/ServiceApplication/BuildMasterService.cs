@@ -1,5 +1,5 @@
 using System;
-using System.Data.SqlClient;
+using System.Data.Common;
 using System.Dynamic;
 using System.Linq;
 using System.Net;
@@ -30,7 +30,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
     {
         private static readonly Lazy<BuildMasterService> lazyInstance = new Lazy<BuildMasterService>(() => new BuildMasterService());
         private BuildMasterTaskRunnerManager manager;
-        private SqlException connectionException;
+        private DbException connectionException;
         private const string DefaultServiceName = "INEDOBMSVC";
 
         private BuildMasterService()
@@ -48,7 +48,7 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
         public override bool UseAppDomainIsolation => true;
 
         /// <summary>
-        /// A SqlException while reading the configured name falls back to the default name, so the
+        /// A database error while reading the configured name falls back to the default name, so the
         /// service can still be named without a database.
         /// </summary>
         public static string GetServiceName()
@@ -56,9 +56,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             // If the database is inaccessible, the default name is used.
             try
             {
-                return BuildMasterConfig.Service.Name;
+                return BuildMasterConfig.GetValue("Service.Name");
             }
-            catch (SqlException)
+            catch (DbException)
             {
                 return DefaultServiceName;
             }
@@ -124,9 +124,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
             // itself is not used.
             try
             {
-                var test = BuildMasterConfig.Web.UserDirectoryId;
+                var test = BuildMasterConfig.GetValue("Web.UserDirectoryId");
             }
-            catch (SqlException ex)
+            catch (DbException ex)
             {
                 // Unless CrashOnDbFailure is set, startup continues without a database so the
                 // messenger can still report the error.

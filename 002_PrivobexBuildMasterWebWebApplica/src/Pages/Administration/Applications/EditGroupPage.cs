@@ -83,7 +83,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                     WebUserContext.InvalidateCache();
                     this.CloseModalWindow(true);
                 }
-                catch (System.Data.SqlClient.SqlException ex)
+                catch (System.Data.Common.DbException ex)
                 {
                     // Only SQL errors are shown inline and the modal stays open; any other
                     // exception escapes the handler.

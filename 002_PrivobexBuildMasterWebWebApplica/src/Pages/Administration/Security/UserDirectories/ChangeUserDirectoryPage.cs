@@ -106,7 +106,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
                 if (taskChecker.FindPrivilege(credUser, ref task) <= 0)
                 {
                     ctlErrorBox.Visible = true;
-                    ctlErrorBox.Controls.Add(new LiteralHtml("User " + credUser.Name + " does not have permission to perform the the " + BuildMasterSecuredTask.ManagePrivileges.ToString() + " task.", true));
+                    ctlErrorBox.Controls.Add(new LiteralHtml("User " + credUser.Name + " does not have permission to perform the the " + BuildMasterSecuredTasks.GetName((int)BuildMasterSecuredTask.ManagePrivileges) + " task.", true));
                     return;
                 }
 
@@ -124,7 +124,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
             });
 
             this.MainContent.Add(InfoBox.Warning(
-                new W.P("When you change user directories, you will no longer be able to sign in using the current directory (" + curentDirectoryRow.UserDirectory_Name + "). Provide credentials for an account in the new directory that has the " + BuildMasterSecuredTask.ManagePrivileges.ToString() + " task to proceed."),
+                new W.P("When you change user directories, you will no longer be able to sign in using the current directory (" + curentDirectoryRow.UserDirectory_Name + "). Provide credentials for an account in the new directory that has the " + BuildMasterSecuredTasks.GetName((int)BuildMasterSecuredTask.ManagePrivileges) + " task to proceed."),
                 new W.P("To configure privileges for this directory, go to the ", new W.A(TasksPage.BuildUrl(this.DirectoryId), "assign privileges") { Target = "_top" }, " page.")
             ),
             new SlimFormField("User name:", txtUserName),
