@@ -5,8 +5,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
 {
     /// <summary>
     /// The sections of an application's pages (<see cref="PrimaryApplicationNavigationCategory"/>),
-    /// each a link to the section's first page under /applications/{id}; the section of the page
-    /// being shown is marked selected.
+    /// each a link to the section's first page under /applications/{id}, written as underlined tabs; the
+    /// section of the page being shown is marked selected.
     /// </summary>
     internal sealed class ApplicationDropdownNavigationBar : Div
     {
@@ -31,6 +31,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls.CoreLayout
                 Item(PrimaryApplicationNavigationCategory.ConfigurationAndDatabases, "Configuration Files", prefix + "/configuration-files", current),
                 Item(PrimaryApplicationNavigationCategory.Settings, "Settings", prefix + "/settings", current)
             );
+            links.Classes.Add("underlined-tabs");
             this.Controls.Clear();
             this.Controls.Add(links);
             base.WriteHtml(writer);
