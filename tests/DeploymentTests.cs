@@ -189,7 +189,10 @@ namespace Privobex.BuildMaster.Tests
                 return targetExecutionId != 0 && LogLines(targetExecutionId).Contains("1 1 1");
             });
 
-            WebPageTestHelper.Post("/0x44/" + WebPageTestHelper.WebAssemblyName + "/" + WebPageTestHelper.WebAssemblyName + ".Pages.Executions.ExecutionInProgressPage/CancelExecution?executionId=" + stageExecutionId, new KeyValuePair<string, string>[0]);
+            // canceled through the Cancel the execution's page offers
+            var page = WebPageTestHelper.Get("/executions/execution-in-progress?ExecutionId=" + stageExecutionId).Body;
+            Assert.Contains("\"CanCancel\":true", page);
+            WebPageTestHelper.Post(Regex.Match(page, "\"CancelUrl\":\"([^\"]+)\"").Groups[1].Value, new KeyValuePair<string, string>[0]);
             await RunDispatcherAsync(dispatcher, stageExecutionId, targetExecutionId);
 
             Assert.Equal("E", DB.Executions_GetExecution(targetExecutionId).ExecutionStatus_Code);

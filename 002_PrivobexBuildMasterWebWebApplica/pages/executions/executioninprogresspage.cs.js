@@ -1,6 +1,8 @@
 // ExecutionInProgressPage: shows the executions (their status and log) and polls args.UpdateUrl (an
 // [AjaxMethod] taking executionId, nextLogSequence and showDebug) for new log entries until every
-// execution has ended; then it goes on to args.RedirectUrl, unless an execution failed.
+// execution has ended; then it goes on to args.RedirectUrl, unless an execution failed. The related
+// executions' logs come whole on each poll, so only entries from an execution's next sequence on are
+// added. args.CancelUrl cancels the execution (offered while it runs, when args.CanCancel).
 var ExecutionInProgressPage = {
     Init: function (args) {
         function levelName(level) { return level >= 30 ? 'error' : level >= 20 ? 'warning' : level >= 10 ? 'info' : 'debug'; }
@@ -18,13 +20,15 @@ var ExecutionInProgressPage = {
             self.update = function (m) {
                 self.title(m.Title);
                 self.status(statusText(m));
-                $.each(m.LogEntries || [], function (i, l) { self.entries.push({ text: l.Text, level: levelName(l.Level), date: l.Date }); });
+                $.each(m.LogEntries || [], function (i, l) { if (l.Sequence >= self.nextLogSequence) self.entries.push({ text: l.Text, level: levelName(l.Level), date: l.Date }); });
                 if (m.NextLogSequence > self.nextLogSequence) self.nextLogSequence = m.NextLogSequence;
             };
             self.update(e);
         }
         var vm = {
             canShowDebug: !!args.CanShowDebug,
+            canCancel: !!args.CanCancel,
+            cancelUrl: args.CancelUrl,
             showDebug: ko.observable(false),
             executions: ko.observableArray($.map(args.Executions || [], function (e) { return new Execution(e); })),
             ended: ko.observable(!!args.ExecutionsEnded),

@@ -191,6 +191,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 UpdateUrl = Ajax.GetUrl((Func<int, int, bool, object>)GetProgress),
                 RedirectUrl = redirectUrl,
                 CanShowDebug = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ShowDetailedLogs, applicationId: exec.Application_Id, environmentId: exec.Environment_Id),
+                CanCancel = CanCancel(exec),
+                CancelUrl = Ajax.GetUrl(CancelExecution) + "?executionId=" + exec.Execution_Id,
                 Executions = updateData.Executions,
                 ExecutionsEnded = updateData.ExecutionsEnded,
                 ServiceError = updateData.ServiceError
@@ -404,6 +406,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
             public int InitialExecutionId { get; set; }
             public string UpdateUrl { get; set; }
             public bool CanShowDebug { get; set; }
+            public bool CanCancel { get; set; }
+            public string CancelUrl { get; set; }
         }
     }
 }
