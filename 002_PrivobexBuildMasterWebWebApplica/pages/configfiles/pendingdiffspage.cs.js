@@ -1,18 +1,17 @@
-// PendingDiffsPage: shows the differences between the text in the opener's editor for
-// args.instanceName (a text area named i_{instance name}) and args.newText, marked line by line,
-// in args.currentTextElementId.
+// PendingDiffsPage: shows the differences between args.newText (the saved version) and the text in the
+// editor for args.instanceName (a text area whose knockout data is named so) of the page that opened this
+// window (the save dialog, itself in the editor page), marked by diff_match_patch, in args.currentTextElementId.
 function BmPendingDiffsPage_Init(args) {
     var current = '';
     try {
-        var $editor = window.parent && window.parent !== window ? window.parent.$('textarea') : $();
-        $editor.each(function () { var ctx = window.parent.ko && window.parent.ko.dataFor(this); if (ctx && ctx.name === args.instanceName) current = $(this).val(); });
+        var editor = window.opener.parent;
+        editor.$('textarea').each(function () { var ctx = editor.ko && editor.ko.dataFor(this); if (ctx && ctx.name === args.instanceName) current = $(this).val(); });
     } catch (e) { }
-    var a = (args.newText || '').split('\n'), b = current.split('\n');
+    var dmp = new diff_match_patch(), diffs = dmp.diff_main(args.newText || '', current);
+    dmp.diff_cleanupSemantic(diffs);
     var $out = $('#' + args.currentTextElementId).empty();
-    var n = Math.max(a.length, b.length);
-    for (var i = 0; i < n; i++) {
-        if (a[i] === b[i]) { $out.append(document.createTextNode((a[i] || '') + '\n')); continue; }
-        if (a[i] !== undefined) $out.append($('<span class="delete"></span>').text(a[i] + '\n'));
-        if (b[i] !== undefined) $out.append($('<span class="insert"></span>').text(b[i] + '\n'));
-    }
+    $.each(diffs, function (i, d) {
+        if (d[0] === DIFF_EQUAL) $out.append(document.createTextNode(d[1]));
+        else $out.append($('<span></span>').addClass(d[0] === DIFF_DELETE ? 'delete' : 'insert').text(d[1]));
+    });
 }

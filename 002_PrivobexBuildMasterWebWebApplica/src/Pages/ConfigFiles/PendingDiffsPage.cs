@@ -58,6 +58,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
         {
             // The page script relies on the diff_match_patch library loaded with it.
             this.IncludeClientResource(new JavascriptResource(typeof(PendingDiffsPage).GetResourcePath() + ".js", WebResources.diff_match_patch_js));
+            this.IncludeClientResource(new StylesheetResource("/Resources/StyleSheets/ConfigFileDiffs.css"));
 
             var ctlDiffs = new Pre()
             {

@@ -106,6 +106,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
                         { "TargetVersion", targetSelect}
                     }
                 );
+                this.IncludeClientResource(new Privobex.Web.ClientResources.StylesheetResource("/Resources/StyleSheets/ConfigFileDiffs.css"));
                 this.MainContent.Add(
                     this.CreateBannerControl(this.Title, this.AdminView,
                         new BannerSection("Source Version:", sourceSelect),

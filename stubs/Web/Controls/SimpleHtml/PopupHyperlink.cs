@@ -1,4 +1,5 @@
-// Replacement for the outside Privobex.Web library: a link that opens its page in a new window.
+// Replacement for the outside Privobex.Web library: a link that opens its page in a new window, whose
+// script can reach this page as its opener.
 namespace Privobex.Web.Controls.SimpleHtml
 {
     public class PopupHyperlink : A
@@ -19,5 +20,12 @@ namespace Privobex.Web.Controls.SimpleHtml
 
         /// <summary>Whether the window scrolls; the page opens in a new browser tab, which always scrolls.</summary>
         public bool ScrollBars { get; set; }
+
+        protected override void WriteHtml(SlimHtmlTextWriter writer)
+        {
+            // target="_blank" alone opens the page without an opener
+            this.Attributes["rel"] = "opener";
+            base.WriteHtml(writer);
+        }
     }
 }
