@@ -1,6 +1,6 @@
 // ConfigFileList: the application's configuration files, read from args.url (an [AjaxMethod] taking
 // applicationId and includeInactive), with links to edit, deploy, and see the history and versions
-// of each; deleted files are shown on request.
+// of each; deleted files are shown on request, each with a link that restores it.
 function BmConfigFileList_Init(args) {
     var vm = {
         showDeployables: !!args.showDeployables,
