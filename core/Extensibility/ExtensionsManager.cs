@@ -117,6 +117,13 @@ namespace Privobex.BuildMaster.Extensibility
             }
         }
 
+        /// <summary>A new operation of the class <see cref="TryGetOperation"/> finds for the name, or null when none does.</summary>
+        public static Privobex.Extensibility.Operations.Operation CreateOperation(Privobex.ExecutionEngine.QualifiedName name)
+        {
+            var type = TryGetOperation(name.Namespace, name.Name);
+            return type == null ? null : (Privobex.Extensibility.Operations.Operation)Activator.CreateInstance(type);
+        }
+
         /// <summary>
         /// The operation class an installed extension provides for a script name such as
         /// Namespace::Name, or null when none does.

@@ -13,8 +13,6 @@ using Privobex.Diagnostics;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Executer;
 using Privobex.ExecutionEngine.Parser;
-using Privobex.ExecutionEngine.Variables;
-using Privobex.Extensibility.Operations;
 
 namespace Privobex.BuildMaster.PlanExecuter
 {
@@ -138,22 +136,11 @@ namespace Privobex.BuildMaster.PlanExecuter
                 return ExecutionStatus.Error;
             }
 
-            var e = this.Execution;
-            var given = await DB.Executions_GetExecutionVariablesAsync(e.Execution_Id).ConfigureAwait(false);
-            var variables = new BuildMasterVariableEvaluationContext(
-                new SimpleBuildMasterContext(e.ApplicationGroup_Id, e.Application_Id, null, e.Execution_Id, e.Environment_Id, null, null, null, e.Release_Id, e.Build_Id),
-                given.Select(v => new KeyValuePair<RuntimeVariableName, RuntimeValue>(new RuntimeVariableName(v.Name, RuntimeValueType.Scalar), v.Value ?? string.Empty)),
-                this.Pipeline.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.Pipeline)),
-                this.Stage.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.PipelineStage)));
+            var given = await DB.Executions_GetExecutionVariablesAsync(this.Execution.Execution_Id).ConfigureAwait(false);
+            var variables = BuildMasterVariableEvaluationContext.ForExecution(this.Execution, given, this.Pipeline, this.Stage);
 
-            var result = await new ExecuterThread(compilation.Script, logger, ResolveOperation, variables).ExecuteAsync(cancellationToken).ConfigureAwait(false);
+            var result = await new ExecuterThread(compilation.Script, logger, ExtensionsManager.CreateOperation, variables).ExecuteAsync(cancellationToken).ConfigureAwait(false);
             return result == ExecuterStatus.Error ? ExecutionStatus.Error : result == ExecuterStatus.Warning ? ExecutionStatus.Warning : ExecutionStatus.Normal;
-        }
-
-        private static Operation ResolveOperation(QualifiedName name)
-        {
-            var type = ExtensionsManager.TryGetOperation(name.Namespace, name.Name);
-            return type == null ? null : (Operation)Activator.CreateInstance(type);
         }
 
         /// <summary>

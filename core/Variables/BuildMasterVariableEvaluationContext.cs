@@ -3,7 +3,9 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using Privobex.BuildMaster.Data.Tables;
 using Privobex.BuildMaster.Extensibility;
+using Privobex.BuildMaster.Pipelines;
 using Privobex.ExecutionEngine;
 using Privobex.ExecutionEngine.Variables;
 
@@ -41,6 +43,16 @@ namespace Privobex.BuildMaster.Variables
                 variables?.Select(v => new KeyValuePair<RuntimeVariableName, RuntimeValue>(v.Name, v.Value)))
         {
         }
+
+        /// <summary>
+        /// The variables of the execution's application, environment, release and build, with the
+        /// values given to it first and the variables of its pipeline and stage when it has them.
+        /// </summary>
+        public static BuildMasterVariableEvaluationContext ForExecution(Executions_Extended execution, IEnumerable<(string Name, string Value)> given = null, Pipeline pipeline = null, PipelineStage stage = null) => new BuildMasterVariableEvaluationContext(
+            new SimpleBuildMasterContext(execution.ApplicationGroup_Id, execution.Application_Id, null, execution.Execution_Id, execution.Environment_Id, null, null, null, execution.Release_Id, execution.Build_Id),
+            given?.Select(v => new KeyValuePair<RuntimeVariableName, RuntimeValue>(new RuntimeVariableName(v.Name, RuntimeValueType.Scalar), v.Value ?? string.Empty)),
+            pipeline?.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.Pipeline)),
+            stage?.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.PipelineStage)));
 
         public SimpleBuildMasterContext Context { get; }
 

@@ -38,15 +38,9 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
         /// </summary>
         protected virtual IVariableEvaluationContext Variables => null;
 
-        /// <summary>
-        /// The variables of the execution's application, environment, release and build, with the
-        /// values given to it first and the variables of its pipeline and stage when it has them.
-        /// </summary>
-        protected static IVariableEvaluationContext GetVariables(Executions_Extended execution, IEnumerable<(string Name, string Value)> given = null, Pipeline pipeline = null, PipelineStage stage = null) => new BuildMasterVariableEvaluationContext(
-            new SimpleBuildMasterContext(execution.ApplicationGroup_Id, execution.Application_Id, null, execution.Execution_Id, execution.Environment_Id, null, null, null, execution.Release_Id, execution.Build_Id),
-            given?.Select(v => new KeyValuePair<RuntimeVariableName, RuntimeValue>(new RuntimeVariableName(v.Name, RuntimeValueType.Scalar), v.Value ?? string.Empty)),
-            pipeline?.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.Pipeline)),
-            stage?.Variables.Select(v => new BuildMasterVariable(v.Key, v.Value, BuildMasterVariableScope.PipelineStage)));
+        /// <summary>See <see cref="BuildMasterVariableEvaluationContext.ForExecution"/>.</summary>
+        protected static IVariableEvaluationContext GetVariables(Executions_Extended execution, IEnumerable<(string Name, string Value)> given = null, Pipeline pipeline = null, PipelineStage stage = null) =>
+            BuildMasterVariableEvaluationContext.ForExecution(execution, given, pipeline, stage);
 
         public override ActiveExecutionStatus GetStatus()
         {
@@ -56,17 +50,11 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication.Executions
 
         protected override async Task<string> RunAsync(ILogger logger, CancellationToken cancellationToken)
         {
-            this.executer = new ExecuterThread(this.script, logger, ResolveOperation, this.Variables);
+            this.executer = new ExecuterThread(this.script, logger, ExtensionsManager.CreateOperation, this.Variables);
             var result = await this.executer.ExecuteAsync(cancellationToken).ConfigureAwait(false);
             return result == ExecuterStatus.Error ? ExecutionStatus.Error
                 : result == ExecuterStatus.Warning ? ExecutionStatus.Warning
                 : ExecutionStatus.Normal;
-        }
-
-        private static Operation ResolveOperation(QualifiedName name)
-        {
-            var type = ExtensionsManager.TryGetOperation(name.Namespace, name.Name);
-            return type == null ? null : (Operation)Activator.CreateInstance(type);
         }
     }
 }
