@@ -50,6 +50,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
             }
 
             this.Title = pipeline.Name + " Pipeline";
+            this.IncludeClientResource(new Privobex.Web.ClientResources.StylesheetResource("/Resources/StyleSheets/ConfigFileDiffs.css"));
             this.MainContent.Add
             (
                 PipelineEditorPage.CreatePageBanner(this.ApplicationId, this.Title),

@@ -49,6 +49,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                 return;
             }
 
+            this.IncludeClientResource(new Privobex.Web.ClientResources.StylesheetResource("/Resources/StyleSheets/ConfigFileDiffs.css"));
             this.MainContent.Add(
                 new BuildMasterBanner(this.ApplicationId, this.Title)
                 {
