@@ -126,6 +126,19 @@ namespace Privobex.BuildMaster.Tests
             Assert.Contains(DB.Variables_GetVariablesForScope(), v => v.Variable_Name == "System" + this.suffix);
         }
 
+        [Fact]
+        public void ReleaseNotes_AddAndEditLinksShowTheirText()
+        {
+            int appId = this.CreateApplication("Notes");
+            DB.Releases_CreateOrUpdateRelease(appId, "1.0", null);
+            int releaseId = DB.Releases_GetReleaseSlim(appId, "1.0").Release_Id;
+            DB.Releases_CreateOrUpdateReleaseNote(releaseId, "A note", null, null);
+
+            var page = WebPageTestHelper.Get("/applications/" + appId + "/releases/release?ReleaseId=" + releaseId).Body;
+            Assert.Matches($"href=\"/releases/edit-note\\?ReleaseId={releaseId}\"[^>]*>add</a>", page);
+            Assert.Matches($"href=\"/releases/edit-note\\?ReleaseId={releaseId}&amp;SequenceNumber=1\"[^>]*>#1</a>", page);
+        }
+
         private int CreateApplication(string name, int? groupId = null)
         {
             int id = DB.Applications_CreateApplication(name + " " + this.suffix, null, null, groupId, "Admin", null, "Admin", null, null, null, null, null).Value;

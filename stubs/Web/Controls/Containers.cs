@@ -279,6 +279,10 @@ namespace Privobex.Web.Controls
         public ModalHyperLink(string url, string text) : base(url, (object)text)
         {
         }
+        /// <summary>A link whose content is the text; or its address, as <see cref="A(string)"/>'s.</summary>
+        public ModalHyperLink(string textOrHref) : base(textOrHref)
+        {
+        }
         /// <summary>A link with the given content (its Href set apart).</summary>
         public ModalHyperLink(params object[] content) : base(content)
         {
