@@ -1,8 +1,8 @@
 // EditConfigurationFilePage: each instance's text in a text area; Save opens the "Save changes" dialog
 // (args.getDiffUrl, with the modified instances) and, when it closes with its version notes and
 // releases, posts the texts (as i_{instance name} form values, with configFileId, notes and releases)
-// to args.saveFileUrl and reloads the page. Links
-// open the pages that add instances or templates, compare, migrate and delete; a deleted instance
+// to args.saveFileUrl and reloads the page; "Compare / review changes" opens the same dialog. Links
+// open the pages that add instances or templates, migrate and delete; a deleted instance
 // can be restored through args.restoreInstanceUrl.
 function BmInitializeEditConfigurationFilePage(args) {
     function Instance(i) {
@@ -23,11 +23,11 @@ function BmInitializeEditConfigurationFilePage(args) {
         links: [
             { text: 'Add instance', url: args.getNewInstanceUrl },
             { text: 'Add template', url: args.getNewTemplateUrl },
-            { text: 'Compare / review changes', url: args.getDiffUrl },
+            { text: 'Compare / review changes', url: args.getDiffUrl, review: true },
             { text: 'Migrate', url: args.getMigrateUrl },
             { text: 'Delete file', url: args.deleteFileUrl }
         ],
-        open: function (link) { return PrivobexWeb.openModal(link.url); },
+        open: function (link) { return link.review ? vm.save() : PrivobexWeb.openModal(link.url); },
         restore: function (instance) {
             $.ajax({ url: args.restoreInstanceUrl, type: 'POST', data: { configurationFileId: args.configurationFileId, instanceName: instance.name } })
                 .done(function () { window.location.reload(); })
