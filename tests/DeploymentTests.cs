@@ -7,6 +7,7 @@ using Npgsql;
 using Privobex.BuildMaster.ApiKeys;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.DataModels;
+using Privobex.BuildMaster.Extensibility.EventListeners;
 using Privobex.BuildMaster.Infrastructure;
 using Privobex.BuildMaster.Pipelines;
 using Privobex.BuildMaster.Rafts;
@@ -197,6 +198,35 @@ namespace Privobex.BuildMaster.Tests
 
             Assert.Contains("Deployed", LogLines(stageExecutionId));
             Assert.DoesNotContain("Failed", LogLines(stageExecutionId));
+        }
+
+        [Fact]
+        public async Task PreDeploymentStepSetsAVariableThatTheTargetsAndPostDeploymentStepsSee()
+        {
+            var stage = new PipelineStage { Name = "Integration" };
+            stage.PreDeploymentSteps.Add(new SetVariableStep("StepVar", "stepval").ToPreDeploymentStep());
+            stage.PostDeploymentSteps.Add(new CustomOtterScriptStep("Log-Information \"Post $StepVar\";").ToPostDeploymentStep(false));
+            var build = CreateBuild("Log-Information \"Target $StepVar\";", null, stage);
+            int stageExecutionId = await DeployAsync(build, "Integration");
+            await RunDispatcherAsync(stageExecutionId);
+
+            var target = Assert.Single(DB.Executions_GetExecutionAndRelated(stageExecutionId), e => e.ExecutionMode_Code == "B");
+            Assert.Contains("Target stepval", LogLines(target.Execution_Id));
+            Assert.Contains("Post stepval", LogLines(stageExecutionId));
+        }
+
+        [Fact]
+        public async Task StageEventListenerSeesTheDeploymentsApplicationAndBuild()
+        {
+            var stage = new PipelineStage { Name = "Integration" };
+            stage.PostDeploymentEventListeners.Add(new PlanEventListener { PlanText = "Log-Information \"Listener $ApplicationId $BuildId\";" });
+            var build = CreateBuild("Log-Information \"Deploying\";", null, stage);
+            int stageExecutionId = await DeployAsync(build, "Integration");
+            await RunDispatcherAsync(stageExecutionId);
+
+            int listenerExecutionId = int.Parse(Regex.Match(string.Join("\n", LogLines(stageExecutionId)), @"listener queued as execution (\d+)").Groups[1].Value);
+            await RunDispatcherAsync(listenerExecutionId);
+            Assert.Contains($"Listener {build.Build.Application_Id} {build.BuildId}", LogLines(listenerExecutionId));
         }
 
         [Fact]

@@ -11,6 +11,7 @@ namespace Privobex.BuildMaster.Data
         public static Builds_Slim Builds_GetBuildSlimById(int? buildId) => Context.Default.Builds_GetBuildSlimById(buildId);
         public static Task<Builds_Slim> Builds_GetBuildSlimByIdAsync(int? buildId) => Context.Default.Builds_GetBuildSlimByIdAsync(buildId);
         public static Task<List<(string Name, string Value)>> Executions_GetExecutionVariablesAsync(int executionId) => Context.Default.Executions_GetExecutionVariablesAsync(executionId);
+        public static Task Executions_SetExecutionVariablesAsync(int executionId, IEnumerable<KeyValuePair<string, string>> variables) => Context.Default.Executions_SetExecutionVariablesAsync(executionId, variables);
 
         partial class Context
         {
@@ -72,6 +73,16 @@ namespace Privobex.BuildMaster.Data
             /// <summary>The variable values given to the (pipeline stage deployment) execution.</summary>
             public Task<List<(string Name, string Value)>> Executions_GetExecutionVariablesAsync(int executionId) => this.QueryAsync<(string Name, string Value)>(
                 "SELECT Variable_Name, Variable_Value FROM ExecutionVariables WHERE Execution_Id = @executionId", new { executionId });
+
+            /// <summary>Gives the (pipeline stage deployment) execution these variable values, in place of any it had under their names.</summary>
+            public Task Executions_SetExecutionVariablesAsync(int executionId, IEnumerable<KeyValuePair<string, string>> variables)
+            {
+                var list = variables.ToList();
+                return this.ExecuteAsync(
+                    "INSERT INTO ExecutionVariables (Execution_Id, Variable_Name, Variable_Value) SELECT @executionId, n.Name, n.Value FROM unnest(@names::text[], @values::text[]) AS n (Name, Value)"
+                    + " ON CONFLICT (Execution_Id, Variable_Name) DO UPDATE SET Variable_Value = EXCLUDED.Variable_Value",
+                    new { executionId, names = list.Select(v => v.Key).ToArray(), values = list.Select(v => v.Value).ToArray() });
+            }
         }
     }
 }

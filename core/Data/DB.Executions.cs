@@ -18,7 +18,7 @@ namespace Privobex.BuildMaster.Data
         public static List<ScopedExecutionLogs> Executions_GetExecutionLogScopes(int executionId) => Context.Default.Executions_GetExecutionLogScopes(executionId);
         public static List<ScopedExecutionLogEntries> Executions_GetLogEntries(int executionId, int? scopeSequence = null, bool viewDebugLogs = true, int? level = null) => Context.Default.Executions_GetLogEntries(executionId, scopeSequence, viewDebugLogs, level);
         public static Task<List<ScopedExecutionLogEntries>> Executions_GetLogEntriesAsync(int executionId, int? scopeSequence = null, bool viewDebugLogs = true) => Context.Default.Executions_GetLogEntriesAsync(executionId, scopeSequence, viewDebugLogs);
-        public static Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes) => Context.Default.Executions_CreateEventListenerExecutionAsync(eventListenerId, eventOccurenceId, planTextBytes);
+        public static Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes, int? executionId = null) => Context.Default.Executions_CreateEventListenerExecutionAsync(eventListenerId, eventOccurenceId, planTextBytes, executionId);
         public static Task<bool> Executions_BeginExecutionAsync(int executionId) => Context.Default.Executions_BeginExecutionAsync(executionId);
         public static Task Executions_CompleteExecutionAsync(int executionId, string statusCode) => Context.Default.Executions_CompleteExecutionAsync(executionId, statusCode);
         public static Task Executions_PurgeSystemExecutionsAsync(int keepCount) => Context.Default.Executions_PurgeSystemExecutionsAsync(keepCount);
@@ -192,12 +192,21 @@ namespace Privobex.BuildMaster.Data
             public Task<int?> Executions_CreateManualExecutionAsync(string ManualExecutionName, string ManualExecutionData, bool? AlwaysCreatePendingExecution, int? BatchOperation_Id = null) =>
                 this.ScalarAsync<int?>(CreateManualSql, new { name = ManualExecutionName, data = ManualExecutionData, userName = CurrentUserName });
 
-            public Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes) => this.ScalarAsync<int>(
-                "WITH e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Application_Id)"
-                + " SELECT 'E', 'P', (SELECT Application_Id FROM EventOccurences WHERE EventOccurence_Id = @eventOccurenceId) RETURNING Execution_Id)"
+            /// <summary>
+            /// Creates a pending event listener execution (mode E) of the plan and returns its id. It has the
+            /// application, release and build of the execution <paramref name="executionId"/> (a stage
+            /// deployment whose own listener it is), else of the execution the occurrence names (as DEPCMP
+            /// does), else the occurrence's application.
+            /// </summary>
+            public Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes, int? executionId = null) => this.ScalarAsync<int>(
+                "WITH e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Application_Id, Release_Id, Build_Id)"
+                + " SELECT 'E', 'P', COALESCE(x.Application_Id, o.Application_Id), x.Release_Id, x.Build_Id FROM (SELECT @eventOccurenceId::int AS Occurence_Id, @executionId::int AS Execution_Id) p"
+                + " LEFT JOIN EventOccurences o ON o.EventOccurence_Id = p.Occurence_Id"
+                + " LEFT JOIN EventOccurenceDetails d ON d.EventOccurence_Id = p.Occurence_Id AND d.Detail_Name = 'Execution_Id'"
+                + " LEFT JOIN Executions x ON x.Execution_Id = COALESCE(p.Execution_Id, d.Detail_Value::int) RETURNING Execution_Id)"
                 + " INSERT INTO EventListenerExecutions (Execution_Id, EventListener_Id, EventOccurence_Id, PlanText_Bytes)"
                 + " SELECT Execution_Id, @eventListenerId, @eventOccurenceId, @planTextBytes FROM e RETURNING Execution_Id",
-                new { eventListenerId, eventOccurenceId, planTextBytes });
+                new { eventListenerId, eventOccurenceId, planTextBytes, executionId });
 
             /// <summary>
             /// Creates a pending deployment (mode B) of a pipeline stage deployment's build to one

@@ -69,7 +69,8 @@ namespace Privobex.BuildMaster.PlanExecuter
         /// post-deployment steps for that outcome (those with RunOnFail when it failed, the others when
         /// not). After a successful deployment to the pipeline's final stage it applies the pipeline's
         /// post-deployment options, and it queues the stage's post-deployment event listeners that wait
-        /// for DEPCMP (and BLDDEP when the build was marked deployed). Returns the worst status (S, W or E).
+        /// for DEPCMP (and BLDDEP when the build was marked deployed), with this deployment's application, release
+        /// and build. Returns the worst status (S, W or E).
         /// </summary>
         public async Task<string> ExecuteAsync(ILogger logger, CancellationToken cancellationToken)
         {
@@ -99,7 +100,7 @@ namespace Privobex.BuildMaster.PlanExecuter
             var events = deployed ? new[] { "DEPCMP", "BLDDEP" } : new[] { "DEPCMP" };
             foreach (var listener in this.Stage.PostDeploymentEventListeners.Where(l => l.GetEventTypes().Intersect(events).Any()))
             {
-                var id = await DB.Executions_CreateEventListenerExecutionAsync(null, null, PrivobexLib.UTF8Encoding.GetBytes(listener.GetPlanText() ?? string.Empty)).ConfigureAwait(false);
+                var id = await DB.Executions_CreateEventListenerExecutionAsync(null, null, PrivobexLib.UTF8Encoding.GetBytes(listener.GetPlanText() ?? string.Empty), this.Execution.Execution_Id).ConfigureAwait(false);
                 logger.LogInformation($"Post-deployment event listener queued as execution {id}.");
             }
 
@@ -122,6 +123,8 @@ namespace Privobex.BuildMaster.PlanExecuter
         /// <summary>
         /// Runs the steps' OtterScript in turn in this execution, with the variables its targets see
         /// (those given to the stage deployment, then the stage's and the pipeline's), and returns its status.
+        /// The values the steps set ("Set stage variable") are given to the stage deployment, so that its
+        /// targets and its later steps see them.
         /// </summary>
         private async Task<string> RunStepsAsync(IEnumerable<string> steps, ILogger logger, CancellationToken cancellationToken)
         {
@@ -139,7 +142,11 @@ namespace Privobex.BuildMaster.PlanExecuter
             var given = await DB.Executions_GetExecutionVariablesAsync(this.Execution.Execution_Id).ConfigureAwait(false);
             var variables = BuildMasterVariableEvaluationContext.ForExecution(this.Execution, given, this.Pipeline, this.Stage);
 
-            var result = await new ExecuterThread(compilation.Script, logger, ExtensionsManager.CreateOperation, variables).ExecuteAsync(cancellationToken).ConfigureAwait(false);
+            var executer = new ExecuterThread(compilation.Script, logger, ExtensionsManager.CreateOperation, variables);
+            var result = await executer.ExecuteAsync(cancellationToken).ConfigureAwait(false);
+            var set = executer.Variables.Where(v => v.Key.Type == RuntimeValueType.Scalar).Select(v => new KeyValuePair<string, string>(v.Key.Name, v.Value.AsString())).ToList();
+            if (set.Count > 0)
+                await DB.Executions_SetExecutionVariablesAsync(this.Execution.Execution_Id, set).ConfigureAwait(false);
             return result == ExecuterStatus.Error ? ExecutionStatus.Error : result == ExecuterStatus.Warning ? ExecutionStatus.Warning : ExecutionStatus.Normal;
         }
 
