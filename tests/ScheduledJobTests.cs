@@ -38,6 +38,23 @@ namespace Privobex.BuildMaster.Tests
         }
     
         [Fact]
+        public async Task JobWithA60CharacterScriptName_FailsWithItsOwnMessage_AndTheNextJobStillRuns()
+        {
+            var script = "Script" + new string('x', 54);
+            var suffix = Guid.NewGuid().ToString("N").Substring(0, 8);
+            int longId = DB.RepositoryMonitors_CreateOrUpdateRepositoryMonitor(null, "Long " + suffix, new ScheduledJobMonitor { IntervalMinutes = 60 }.SerializeToPersistedObjectXml(), null, null, script, true);
+            int nextId = DB.RepositoryMonitors_CreateOrUpdateRepositoryMonitor(null, "Next " + suffix, new ScheduledJobMonitor { IntervalMinutes = 60 }.SerializeToPersistedObjectXml(), null, null, "JobScript", true);
+
+            await DeploymentTests.CreateRunner("RepositoryMonitorRunner").RunOnceAsync();
+            string LastCheck(int id) => DB.RepositoryMonitors_GetRepositoryMonitor(id).RepositoryMonitors_Extended.Single().LastCheck_Result_Text;
+            int executionId = int.Parse(Regex.Match(LastCheck(longId) ?? "", @"\d+").Value);
+            await DeploymentTests.RunDispatcherAsync(executionId);
+
+            Assert.Contains(DB.Executions_GetLogEntries(executionId), e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text).Contains($"Could not find \"{script}\""));
+            Assert.Matches(@"Execution \d+ queued\.", LastCheck(nextId));
+        }
+
+        [Fact]
         public async Task JobWithoutScript_CreatesABuildOfItsApplication()
         {
             var name = "Job " + Guid.NewGuid().ToString("N").Substring(0, 8);

@@ -60,7 +60,7 @@ namespace Privobex.BuildMaster.Data
             /// creates a build of its application; returns its id.
             /// </summary>
             public Task<int> RepositoryMonitors_CreateExecutionAsync(int RepositoryMonitor_Id) => this.ScalarAsync<int>(
-                "WITH m AS (SELECT RepositoryMonitor_Id, left(RepositoryMonitor_Name, 50) AS RepositoryMonitor_Name, Application_Id, Plan_Name FROM RepositoryMonitors WHERE RepositoryMonitor_Id = @RepositoryMonitor_Id)," +
+                "WITH m AS (SELECT RepositoryMonitor_Id, RepositoryMonitor_Name, Application_Id, Plan_Name FROM RepositoryMonitors WHERE RepositoryMonitor_Id = @RepositoryMonitor_Id)," +
                 " e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Application_Id) SELECT 'T', 'P', Application_Id FROM m RETURNING Execution_Id)" +
                 " INSERT INTO BuildTriggerExecutions (Execution_Id, Plan_Name, RepositoryMonitor_Id, RepositoryMonitor_Name)" +
                 " SELECT e.Execution_Id, m.Plan_Name, m.RepositoryMonitor_Id, m.RepositoryMonitor_Name FROM e, m RETURNING Execution_Id",

@@ -90,7 +90,7 @@ CREATE TABLE PipelineStageTargetExecutions (
     Execution_Id INT PRIMARY KEY REFERENCES Executions (Execution_Id) ON DELETE CASCADE,
     PipelineStageDeploymentExecution_Id INT NULL REFERENCES PipelineStageDeploymentExecutions (Execution_Id) ON DELETE CASCADE,
     PipelineStage_Name VARCHAR(50) NOT NULL,
-    Plan_Name VARCHAR(50) NULL,
+    Plan_Name VARCHAR(255) NULL,
     PipelineStageTarget_Index INT NULL
 );
 
@@ -102,9 +102,9 @@ CREATE TABLE ManualExecutions (
 
 CREATE TABLE BuildTriggerExecutions (
     Execution_Id INT PRIMARY KEY REFERENCES Executions (Execution_Id) ON DELETE CASCADE,
-    Plan_Name VARCHAR(50) NULL,
+    Plan_Name VARCHAR(255) NULL,
     RepositoryMonitor_Id INT NULL,
-    RepositoryMonitor_Name VARCHAR(50) NULL,
+    RepositoryMonitor_Name VARCHAR(255) NULL,
     Webhook_Name VARCHAR(50) NULL,
     ReleaseNumberFilter_Text VARCHAR(50) NULL
 );
