@@ -232,10 +232,11 @@ namespace Privobex.BuildMaster.DataModels
         /// <summary>
         /// Promotes the build to the stage and returns the promotion's id. Unless
         /// <paramref name="force"/>, the build must be promotable there now (<see cref="CanPromote"/>:
-        /// stage order, the gate's manual approvals, deployment windows).
+        /// stage order, the gate's manual approvals, deployment windows). The promoter is
+        /// <paramref name="userName"/>, or the current user when it is null.
         /// </summary>
         /// <exception cref="InvalidOperationException">The build can't be promoted to the stage.</exception>
-        public async Task<int> PromoteBuildAsync(string stageName, string comments = null, bool force = false)
+        public async Task<int> PromoteBuildAsync(string stageName, string comments = null, bool force = false, string userName = null)
         {
             var build = this.Build ?? throw new InvalidOperationException("The build was not found.");
             var pipeline = await this.LoadPipelineAsync().ConfigureAwait(false);
@@ -251,7 +252,7 @@ namespace Privobex.BuildMaster.DataModels
             int furthestIndex = pipeline.Stages.FindIndex(s => string.Equals(s.Name, build.Furthest_PipelineStage_Name, StringComparison.OrdinalIgnoreCase));
             string furthest = index > furthestIndex ? stage.Name : pipeline.Stages[furthestIndex].Name;
 
-            int promotionId = await this.db.Builds_PromoteBuildAsync(build.Build_Id, stage.Name, comments, force, CurrentUserName, furthest).ConfigureAwait(false);
+            int promotionId = await this.db.Builds_PromoteBuildAsync(build.Build_Id, stage.Name, comments, force, userName ?? CurrentUserName, furthest).ConfigureAwait(false);
             build.Latest_PipelineStage_Name = stage.Name;
             build.Furthest_PipelineStage_Name = furthest;
             return promotionId;
@@ -260,13 +261,13 @@ namespace Privobex.BuildMaster.DataModels
         /// <summary>
         /// Creates the pending deployment of the build's promotion to its stage, to start at
         /// <paramref name="startTime"/> (now when null) with the given variable values, and returns
-        /// the execution's id.
+        /// the execution's id, created by <paramref name="userName"/> (the current user when null).
         /// </summary>
         /// <exception cref="InvalidOperationException">The build has no such promotion.</exception>
-        public async Task<int> DeployBuildAsync(int promotionId, IDictionary<string, string> variables = null, DateTime? startTime = null)
+        public async Task<int> DeployBuildAsync(int promotionId, IDictionary<string, string> variables = null, DateTime? startTime = null, string userName = null)
         {
             var build = this.Build ?? throw new InvalidOperationException("The build was not found.");
-            var executionId = await this.db.Builds_CreatePipelineStageDeploymentExecutionAsync(build.Build_Id, promotionId, startTime, CurrentUserName, variables).ConfigureAwait(false);
+            var executionId = await this.db.Builds_CreatePipelineStageDeploymentExecutionAsync(build.Build_Id, promotionId, startTime, userName ?? CurrentUserName, variables).ConfigureAwait(false);
             return executionId ?? throw new InvalidOperationException($"Build {build.Build_Number} has no promotion {promotionId}.");
         }
 

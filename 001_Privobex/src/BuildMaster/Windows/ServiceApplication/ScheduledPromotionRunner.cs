@@ -40,8 +40,8 @@ namespace Privobex.BuildMaster.Windows.ServiceApplication
                 try
                 {
                     var build = new BuildModel(scheduled.Build_Id, null);
-                    int promotionId = await build.PromoteBuildAsync(scheduled.PipelineStage_Name, scheduled.Scheduled_Reason, false);
-                    int executionId = await build.DeployBuildAsync(promotionId, ParseVariables(scheduled.Variables_Xml), null);
+                    int promotionId = await build.PromoteBuildAsync(scheduled.PipelineStage_Name, scheduled.Scheduled_Reason, false, scheduled.Scheduler_User_Name);
+                    int executionId = await build.DeployBuildAsync(promotionId, ParseVariables(scheduled.Variables_Xml), null, scheduled.Scheduler_User_Name);
                     DB.Promotions_SchedulePromotion(scheduled.Build_Id, scheduled.PipelineStage_Name, null, null, null);
                     log.LogInformation($"Promoted build {scheduled.Build_Id} to {scheduled.PipelineStage_Name} as scheduled by {scheduled.Scheduler_User_Name ?? "(unknown)"}; execution {executionId}.");
                     promoted++;
