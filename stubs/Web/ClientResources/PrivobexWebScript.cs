@@ -1,6 +1,9 @@
 // The page framework's own script (Privobex.Web), served by ClientResourceHandler at
 // /resources/PrivobexLibWeb/privobexweb.js: postbacks, modal dialogs (an iframe; closing it reloads
-// the opener, or calls openModal's onClose with the arguments the dialog closed with) and calls of [AjaxMethod] methods.
+// the opener, or calls openModal's onClose with the arguments the dialog closed with; a dialog that closes
+// without a refresh still reloads an opener that names what to show again, openModal's update) and calls
+// of [AjaxMethod] methods. A reload of the page itself first adds an element named __AhTrigger, which the
+// pages' leave-page guards take for an update of the page rather than a leave.
 namespace Privobex.Web.ClientResources
 {
     internal static class PrivobexWebScript
@@ -23,7 +26,14 @@ var PrivobexWeb = (function () {
         form.submit();
         return false;
     }
-    var modalRedirect = null, modalOnClose = null;
+    var modalRedirect = null, modalOnClose = null, modalUpdate = false;
+    function reload(url) {
+        if (url) { window.location.href = url; return; }
+        var trigger = document.createElement('input');
+        trigger.type = 'hidden'; trigger.name = '__AhTrigger';
+        document.body.appendChild(trigger);
+        window.location.reload();
+    }
     function raiseEvent(target, name, argument) {
         var form = document.getElementById('__pageForm');
         var values = { __eventTarget: target, __eventName: name, __eventArgument: argument == null ? '' : argument };
@@ -36,9 +46,10 @@ var PrivobexWeb = (function () {
         form.submit();
         return false;
     }
-    function openModal(url, width, height, redirect, onClose) {
+    function openModal(url, width, height, redirect, onClose, update) {
         modalRedirect = redirect || null;
         modalOnClose = onClose || null;
+        modalUpdate = !!update;
         var overlay = document.createElement('div');
         overlay.id = 'privobex-modal';
         overlay.setAttribute('style', 'position:fixed;left:0;top:0;right:0;bottom:0;background:rgba(0,0,0,.4);z-index:1000;');
@@ -54,9 +65,8 @@ var PrivobexWeb = (function () {
         var overlay = document.getElementById('privobex-modal');
         if (overlay) overlay.parentNode.removeChild(overlay);
         if (modalOnClose && !url) return modalOnClose(args);
-        if (refresh === false && !url) return;
-        url = url || modalRedirect;
-        if (url) window.location.href = url; else window.location.reload();
+        if (refresh === false && !url && !modalUpdate) return;
+        reload(url || modalRedirect);
     }
     function closeModal(url, refresh, args) {
         if (window.parent && window.parent !== window && window.parent.PrivobexWeb) window.parent.PrivobexWeb.modalClosed(url, refresh, args);
@@ -68,7 +78,7 @@ var PrivobexWeb = (function () {
         var msg = link.getAttribute('data-confirm');
         if (msg && !window.confirm(msg)) return false;
         var args = JSON.parse(link.getAttribute('data-action-args') || '{}');
-        post(link.getAttribute('data-action-url'), args, function () { var r = link.getAttribute('data-redirect'); if (r) window.location.href = r; else window.location.reload(); });
+        post(link.getAttribute('data-action-url'), args, function () { reload(link.getAttribute('data-redirect')); });
         return false;
     }
     function ajaxRender() {

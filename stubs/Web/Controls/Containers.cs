@@ -269,7 +269,10 @@ namespace Privobex.Web.Controls
     }
 
 
-    /// <summary>A link that opens its URL in a modal dialog (an iframe); closing it reloads this page.</summary>
+    /// <summary>
+    /// A link that opens its URL in a modal dialog (an iframe); closing it reloads this page, also when the
+    /// dialog closes without a refresh while the link names what to show again (RefreshOnClose, UpdateOnClose).
+    /// </summary>
     public class ModalHyperLink : A
     {
         public ModalHyperLink() : base()
@@ -304,7 +307,7 @@ namespace Privobex.Web.Controls
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
-            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, " + this.ModalWidth + ", " + this.ModalHeight + ");";
+            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, " + this.ModalWidth + ", " + this.ModalHeight + ", null, null, " + (this.RefreshOnClose || this.UpdateOnClose != null ? "true" : "false") + ");";
             base.WriteAttributes(writer);
         }
     }

@@ -318,10 +318,10 @@ namespace Privobex.Web.Controls
             }
         }
 
-        /// <summary>Makes the link open its URL in a modal dialog (closing it reloads the page); returns the link.</summary>
+        /// <summary>Makes the link open its URL in a modal dialog (closing it reloads the page, also after a dialog that closes without a refresh when <paramref name="updateOnClose"/> is given); returns the link.</summary>
         public static T ToModalLink<T>(this T link, object updateOnClose = null) where T : Privobex.Web.Controls.SimpleHtml.A
         {
-            link.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href);";
+            link.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, 0, 0, null, null, " + (updateOnClose != null ? "true" : "false") + ");";
             return link;
         }
 

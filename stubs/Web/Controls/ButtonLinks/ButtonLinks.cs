@@ -67,7 +67,7 @@ namespace Privobex.Web.Controls.ButtonLinks
         }
     }
 
-    /// <summary>Opens a URL in a modal dialog; closing it reloads this page.</summary>
+    /// <summary>Opens a URL in a modal dialog; closing it reloads this page (as a <see cref="ModalHyperLink"/>'s does).</summary>
     public class OpenModalButtonLink : ButtonLink
     {
         public OpenModalButtonLink()
@@ -78,7 +78,6 @@ namespace Privobex.Web.Controls.ButtonLinks
         }
 
         public bool RefreshOnClose { get; set; }
-        /// <summary>The content to bring up to date when the dialog closes (the page is reloaded).</summary>
         /// <summary>What to show again after the action or dialog (a control or a PartialRenderDirective); the page is reloaded.</summary>
         public object UpdateOnClose { get; set; }
         /// <summary>Size of the dialog in pixels; 0 leaves the default size.</summary>
@@ -89,8 +88,9 @@ namespace Privobex.Web.Controls.ButtonLinks
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
-            var redirect = this.RedirectToOnClose == null ? "" : ", '" + HttpUtility.JavaScriptStringEncode(this.RedirectToOnClose) + "'";
-            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, " + this.ModalWidth + ", " + this.ModalHeight + redirect + ");";
+            var redirect = this.RedirectToOnClose == null ? "null" : "'" + HttpUtility.JavaScriptStringEncode(this.RedirectToOnClose) + "'";
+            var update = this.RefreshOnClose || this.UpdateOnClose != null ? "true" : "false";
+            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, " + this.ModalWidth + ", " + this.ModalHeight + ", " + redirect + ", null, " + update + ");";
             base.WriteAttributes(writer);
         }
     }
