@@ -39,7 +39,7 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
-        public async Task EventListener_PlanRunsWhenItsEventIsRecorded()
+        public async Task EventListener_PlanRunsWhenItsEventIsRecordedWithTheBuildItNames()
         {
             var (applicationId, releaseId) = CreateApplication("Events");
             int buildId = new DB.Context().Builds_CreateBuild(applicationId, releaseId, "1", null);
@@ -49,7 +49,7 @@ namespace Privobex.BuildMaster.Tests
             var page = WebPageTestHelper.Get(listenerUrl);
             var form = page.Inputs.ToList();
             form[3] = WebPageTestHelper.Value(form[3].Key, "BLDDEP");
-            form[4] = WebPageTestHelper.Value(form[4].Key, "Log-Information \"hello\";");
+            form[4] = WebPageTestHelper.Value(form[4].Key, "Log-Information \"hello $ApplicationId $ReleaseId $BuildId\";");
             form.Add(WebPageTestHelper.Value(Regex.Match(page.Body, "type=\"checkbox\" name=\"(\\w+)\"").Groups[1].Value, "true"));
             form.Add(WebPageTestHelper.Value("__postback", page.GetButtonId("Save Event Listener")));
             WebPageTestHelper.Post(listenerUrl, form);
@@ -61,7 +61,7 @@ namespace Privobex.BuildMaster.Tests
             var execution = await RunExecutionsAsync(() => DB.Executions_GetExecutions().FirstOrDefault(e => e.ExecutionMode_Code == "E" && e.Application_Id == applicationId));
 
             Assert.Equal("S", execution.ExecutionStatus_Code);
-            Assert.Contains("hello", DB.Executions_GetLogEntries(execution.Execution_Id).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)));
+            Assert.Contains($"hello {applicationId} {releaseId} {buildId}", DB.Executions_GetLogEntries(execution.Execution_Id).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)));
         }
 
         [Fact]

@@ -196,14 +196,20 @@ namespace Privobex.BuildMaster.Data
             /// Creates a pending event listener execution (mode E) of the plan and returns its id. It has the
             /// application, release and build of the execution <paramref name="executionId"/> (a stage
             /// deployment whose own listener it is), else of the execution the occurrence names (as DEPCMP
-            /// does), else the occurrence's application.
+            /// does), else the occurrence's application with the release and build its details name by
+            /// number (as BLDDEP's do).
             /// </summary>
             public Task<int> Executions_CreateEventListenerExecutionAsync(int? eventListenerId, int? eventOccurenceId, byte[] planTextBytes, int? executionId = null) => this.ScalarAsync<int>(
                 "WITH e AS (INSERT INTO Executions (ExecutionMode_Code, ExecutionRunState_Code, Application_Id, Release_Id, Build_Id)"
-                + " SELECT 'E', 'P', COALESCE(x.Application_Id, o.Application_Id), x.Release_Id, x.Build_Id FROM (SELECT @eventOccurenceId::int AS Occurence_Id, @executionId::int AS Execution_Id) p"
+                + " SELECT 'E', 'P', COALESCE(x.Application_Id, o.Application_Id), COALESCE(x.Release_Id, r.Release_Id), COALESCE(x.Build_Id, b.Build_Id)"
+                + " FROM (SELECT @eventOccurenceId::int AS Occurence_Id, @executionId::int AS Execution_Id) p"
                 + " LEFT JOIN EventOccurences o ON o.EventOccurence_Id = p.Occurence_Id"
                 + " LEFT JOIN EventOccurenceDetails d ON d.EventOccurence_Id = p.Occurence_Id AND d.Detail_Name = 'Execution_Id'"
-                + " LEFT JOIN Executions x ON x.Execution_Id = COALESCE(p.Execution_Id, d.Detail_Value::int) RETURNING Execution_Id)"
+                + " LEFT JOIN Executions x ON x.Execution_Id = COALESCE(p.Execution_Id, d.Detail_Value::int)"
+                + " LEFT JOIN EventOccurenceDetails rn ON rn.EventOccurence_Id = p.Occurence_Id AND rn.Detail_Name = 'Release_Number'"
+                + " LEFT JOIN EventOccurenceDetails bn ON bn.EventOccurence_Id = p.Occurence_Id AND bn.Detail_Name = 'Build_Number'"
+                + " LEFT JOIN Releases r ON r.Application_Id = o.Application_Id AND r.Release_Number = rn.Detail_Value"
+                + " LEFT JOIN Builds b ON b.Release_Id = r.Release_Id AND b.Build_Number = bn.Detail_Value RETURNING Execution_Id)"
                 + " INSERT INTO EventListenerExecutions (Execution_Id, EventListener_Id, EventOccurence_Id, PlanText_Bytes)"
                 + " SELECT Execution_Id, @eventListenerId, @eventOccurenceId, @planTextBytes FROM e RETURNING Execution_Id",
                 new { eventListenerId, eventOccurenceId, planTextBytes, executionId });
