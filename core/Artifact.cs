@@ -15,7 +15,7 @@ namespace Privobex.BuildMaster
     /// </summary>
     public sealed class Artifact
     {
-        private Artifact(BuildArtifacts_Extended row)
+        public Artifact(BuildArtifacts_Extended row)
         {
             this.BuildId = row.Build_Id;
             this.Name = row.Artifact_Name;

@@ -1,4 +1,5 @@
 using System;
+using System.IO;
 using System.Linq;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -63,5 +64,58 @@ namespace Privobex.BuildMaster.Tests
             var lines = DB.Executions_GetLogEntries(executionId).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text));
             Assert.Contains("Purged 2 execution(s) with their logs.", lines);
         }
+
+        [Fact]
+        public async Task ArtifactsPolicyKeepingOnePurgesTheOlderArtifactsWithTheirFilesAndTheOrphanedFiles()
+        {
+            DB.Builds_GetBuildSlimById(0); // applies the schema
+            BuildMasterConfig.Artifacts.BasePath = Path.Combine(Path.GetTempPath(), "artifacts" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                var buildIds = new int[3];
+                int policyId = 0;
+                using (var conn = new NpgsqlConnection(SharedConfig.ConnectionString))
+                using (var cmd = new NpgsqlCommand(
+                    "WITH a AS (INSERT INTO Applications (Application_Name) VALUES (@name) RETURNING Application_Id),"
+                    + " r AS (INSERT INTO Releases (Application_Id, Release_Number) SELECT Application_Id, '1.0' FROM a RETURNING Release_Id),"
+                    + " b AS (INSERT INTO Builds (Release_Id, Build_Number) SELECT Release_Id, n::text FROM r, generate_series(1, 3) n RETURNING Build_Id, Build_Number),"
+                    + " t AS (INSERT INTO BuildArtifacts (Build_Id, Artifact_Name, CreatedOn_Date) SELECT Build_Id, 'app', now() - make_interval(days => 4 - Build_Number::int) FROM b),"
+                    + " p AS (INSERT INTO RetentionPolicies (RetentionPolicy_Name, PurgeType_Code, PurgeIn_Application_Id, Retention_Count, PurgeOrphanedArtifacts_Indicator) SELECT @name, 'A', Application_Id, 1, TRUE FROM a RETURNING RetentionPolicy_Id)"
+                    + " SELECT Build_Id, (SELECT RetentionPolicy_Id FROM p) FROM b ORDER BY Build_Number", conn))
+                {
+                    cmd.Parameters.AddWithValue("name", "Retain" + Guid.NewGuid().ToString("N").Substring(0, 12));
+                    conn.Open();
+                    using (var reader = cmd.ExecuteReader())
+                        for (int i = 0; reader.Read(); i++)
+                            (buildIds[i], policyId) = (reader.GetInt32(0), reader.GetInt32(1));
+                }
+                string ArtifactFile(int buildId, string name) => Path.Combine(BuildMasterConfig.Artifacts.BasePath, buildId.ToString(), name + ".zip");
+                // each build's artifact, and the file of a build that is gone
+                var files = buildIds.Select(id => ArtifactFile(id, "app")).Concat(new[] { ArtifactFile(buildIds[2] + 1000000, "app") }).ToArray();
+                foreach (var file in files)
+                {
+                    Directory.CreateDirectory(Path.GetDirectoryName(file));
+                    File.WriteAllText(file, file);
+                }
+
+                var simulationId = (await DB.Executions_CreateRetentionPolicyExecutionAsync(policyId, true, false)).Value;
+                await DeploymentTests.RunDispatcherAsync(simulationId);
+                Assert.Contains("Would purge 2 artifact(s).", Lines(simulationId));
+                Assert.All(files, f => Assert.True(File.Exists(f)));
+
+                var executionId = await DB.RetentionPolicies_CreateExecutionAsync(policyId);
+                await DeploymentTests.RunDispatcherAsync(executionId);
+                Assert.Contains("Purged 2 artifact(s).", Lines(executionId));
+                Assert.Contains("Purged 1 orphaned artifact file(s).", Lines(executionId));
+                Assert.Equal(new[] { true, true, false }, buildIds.Select(id => new DB.Context().Artifacts_GetBuildArtifacts(id).Single().Purged_Indicator));
+                Assert.Equal(new[] { files[2] }, files.Where(File.Exists));
+            }
+            finally
+            {
+                BuildMasterConfig.Artifacts.BasePath = null;
+            }
+        }
+
+        private static string[] Lines(int executionId) => DB.Executions_GetLogEntries(executionId).Select(e => PrivobexLib.UTF8Encoding.GetString(e.LogEntry_Text)).ToArray();
     }
 }

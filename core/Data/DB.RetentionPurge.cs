@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data.Tables;
 
@@ -86,6 +87,22 @@ namespace Privobex.BuildMaster.Data
                 " s AS (DELETE FROM ScheduledPromotions WHERE Build_Id IN (SELECT Build_Id FROM Builds WHERE Release_Id IN (SELECT Release_Id FROM p)))" +
                 " DELETE FROM Releases WHERE Release_Id IN (SELECT Release_Id FROM p)",
                 PurgeArgs(policy));
+
+            /// <summary>
+            /// The build artifacts not purged yet that match the policy's filters (as builds do), newest
+            /// first; which of them the policy keeps depends on their files' sizes.
+            /// </summary>
+            public Task<List<BuildArtifacts_Extended>> RetentionPurge_GetArtifactsAsync(RetentionPolicies_Extended policy) => this.QueryAsync<BuildArtifacts_Extended>(
+                ArtifactsSql +
+                " WHERE NOT t.Purged_Indicator" + PurgeInFilters +
+                " AND (NOT @PurgeIn_OnlyRejectedBuilds_Indicator OR b.BuildStatus_Code = 'R')" +
+                " AND (@PurgeIn_Pipeline_Name IS NULL OR COALESCE(b.Pipeline_Name, r.Pipeline_Name) = @PurgeIn_Pipeline_Name)" +
+                " ORDER BY t.CreatedOn_Date DESC, t.Artifact_Id DESC",
+                PurgeArgs(policy));
+
+            /// <summary>Marks the build's artifact of that name purged (its file is deleted apart).</summary>
+            public Task RetentionPurge_MarkArtifactPurgedAsync(int buildId, string artifactName) => this.ExecuteAsync(
+                "UPDATE BuildArtifacts SET Purged_Indicator = TRUE WHERE Build_Id = @buildId AND Artifact_Name = @artifactName", new { buildId, artifactName });
         }
     }
 }
