@@ -33,7 +33,7 @@ namespace Privobex.Web.Controls
         public Func<string, ValidationResults> ServerValidate { get; set; }
         /// <summary>When true, ServerValidate also runs for an empty value (otherwise only Required checks it).</summary>
         public bool ServerValidateIfNullOrEmpty { get; set; }
-        /// <summary>The message shown when ServerValidate refuses the value without giving one.</summary>
+        /// <summary>The message shown when ServerValidate refuses the value without giving one, or a text input's value doesn't match its Pattern.</summary>
         public string ValueValidationMessage { get; set; }
         public string Placeholder { get; set; }
         public bool ReadOnly { get; set; }
@@ -58,7 +58,7 @@ namespace Privobex.Web.Controls
             else if (this is AhTextInput t && !string.IsNullOrEmpty(t.Value) && AhTextInput.CheckType(t.Type, t.Value) is string error)
                 result = new ValidationResults(false, error);
             else if (this is AhTextInput p && p.Pattern != null && !string.IsNullOrEmpty(p.Value) && !System.Text.RegularExpressions.Regex.IsMatch(p.Value, "^(?:" + p.Pattern + ")$"))
-                result = new ValidationResults(false, "The value is not in the required form.");
+                result = new ValidationResults(false, p.ValueValidationMessage ?? "The value is not in the required form.");
 
             this.ValidationMessage = result.IsValid ? null : (result.Message ?? this.ValueValidationMessage ?? "The value is not valid.");
             return result;
