@@ -293,6 +293,22 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public async Task FailedStageHoldsTheBuildBackUntilItsPromotionIsOverridden()
+        {
+            var build = CreateBuild("Do-Something-Unknown;", null, new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });
+            await RunDispatcherAsync(await DeployAsync(build, "Integration"));
+            var failed = Assert.Single(new BuildModel(build.BuildId).BuildPromotions);
+            Assert.Equal("Failed", failed.PromotionStatus_Name);
+
+            Assert.Contains("stage Integration is Failed", WebPageTestHelper.Get("/builds/promote?BuildId=" + build.BuildId + "&StageName=Testing").Body);
+            await Assert.ThrowsAsync<InvalidOperationException>(() => DeployAsync(new BuildModel(build.BuildId), "Testing"));
+
+            WebPageTestHelper.PostBack("/builds/promote/override?PromotionId=" + failed.Promotion_Id, "Override Deployment as Completed");
+            await DeployAsync(new BuildModel(build.BuildId), "Testing");
+            Assert.Equal("Testing", DB.Builds_GetBuildSlimById(build.BuildId).Latest_PipelineStage_Name);
+        }
+
+        [Fact]
         public async Task RetentionSimulationRunFromItsPageDeletesNothing()
         {
             DB.Builds_GetBuildSlimById(0); // applies the schema
