@@ -221,7 +221,7 @@ namespace Privobex.BuildMaster.DataModels
                     reason = $"Pipeline {this.Pipeline.Name} has no stage named {stageName}.";
                 else if (index > 0 && !string.Equals(this.Build.Latest_PipelineStage_Name, this.Pipeline.Stages[index - 1].Name, StringComparison.OrdinalIgnoreCase))
                     reason = $"Build {this.Build.Build_Number} must be in stage {this.Pipeline.Stages[index - 1].Name} before it can be promoted to {this.Pipeline.Stages[index].Name}.";
-                else if (index > 0 && this.db.Builds_GetBuildPromotions(this.Build.Build_Id).LastOrDefault(p => string.Equals(p.PipelineStage_Name, this.Pipeline.Stages[index - 1].Name, StringComparison.OrdinalIgnoreCase)) is var previous
+                else if (index > 0 && this.BuildPromotions.LastOrDefault(p => string.Equals(p.PipelineStage_Name, this.Pipeline.Stages[index - 1].Name, StringComparison.OrdinalIgnoreCase)) is var previous
                     && previous?.PromotionStatus_Name != "Completed")
                     reason = $"Build {this.Build.Build_Number}'s deployment to stage {this.Pipeline.Stages[index - 1].Name} is {previous?.PromotionStatus_Name ?? "missing"}; it must be completed (or its status overridden) before the build can be promoted to {this.Pipeline.Stages[index].Name}.";
                 else if (this.GetManualApprovalStatus(this.Pipeline.Stages[index]).Any(a => !a.IsMet))
