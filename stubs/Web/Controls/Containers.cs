@@ -307,9 +307,17 @@ namespace Privobex.Web.Controls
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
-            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, " + this.ModalWidth + ", " + this.ModalHeight + ", null, null, " + (this.RefreshOnClose || this.UpdateOnClose != null ? "true" : "false") + ");";
+            this.Attributes["onclick"] = OpenModalScript(this.ModalWidth, this.ModalHeight, null, this.RefreshOnClose || this.UpdateOnClose != null);
             base.WriteAttributes(writer);
         }
+
+        /// <summary>
+        /// The onclick script that opens the link's address in the dialog (0 for the default size), going to
+        /// <paramref name="redirectToOnClose"/> when it closes, and reloading this page then when <paramref name="update"/>,
+        /// even when the dialog closes without a refresh.
+        /// </summary>
+        internal static string OpenModalScript(int width, int height, string redirectToOnClose, bool update) =>
+            "return PrivobexWeb.openModal(this.href, " + width + ", " + height + ", " + (redirectToOnClose == null ? "null" : "'" + HttpUtility.JavaScriptStringEncode(redirectToOnClose) + "'") + ", null, " + (update ? "true" : "false") + ");";
     }
 
     /// <summary>

@@ -321,7 +321,7 @@ namespace Privobex.Web.Controls
         /// <summary>Makes the link open its URL in a modal dialog (closing it reloads the page, also after a dialog that closes without a refresh when <paramref name="updateOnClose"/> is given); returns the link.</summary>
         public static T ToModalLink<T>(this T link, object updateOnClose = null) where T : Privobex.Web.Controls.SimpleHtml.A
         {
-            link.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, 0, 0, null, null, " + (updateOnClose != null ? "true" : "false") + ");";
+            link.Attributes["onclick"] = ModalHyperLink.OpenModalScript(0, 0, null, updateOnClose != null);
             return link;
         }
 

@@ -1,7 +1,6 @@
 // Replacement for the outside Privobex.Web library: button links. A postback button posts the
 // page's form to the page's own URL naming itself; the page then binds the inputs, validates
 // them and runs the button's Click/ClickAsync.
-using System.Web;
 using System;
 using System.Threading.Tasks;
 using Privobex.Web.Controls.SimpleHtml;
@@ -88,9 +87,7 @@ namespace Privobex.Web.Controls.ButtonLinks
 
         protected override void WriteAttributes(SlimHtmlTextWriter writer)
         {
-            var redirect = this.RedirectToOnClose == null ? "null" : "'" + HttpUtility.JavaScriptStringEncode(this.RedirectToOnClose) + "'";
-            var update = this.RefreshOnClose || this.UpdateOnClose != null ? "true" : "false";
-            this.Attributes["onclick"] = "return PrivobexWeb.openModal(this.href, " + this.ModalWidth + ", " + this.ModalHeight + ", " + redirect + ", null, " + update + ");";
+            this.Attributes["onclick"] = ModalHyperLink.OpenModalScript(this.ModalWidth, this.ModalHeight, this.RedirectToOnClose, this.RefreshOnClose || this.UpdateOnClose != null);
             base.WriteAttributes(writer);
         }
     }
