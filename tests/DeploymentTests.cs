@@ -293,6 +293,33 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void ApprovalGivenAndDeletedOnTheBuildPageShowsAtOnce()
+        {
+            var integration = new PipelineStage { Name = "Integration" };
+            integration.Gate.UserApprovals.Add(new UserApproval { Name = "Admin" });
+            var build = CreateBuild("Log-Information \"Deploying\";", null, integration);
+            var url = "/applications/" + build.Build.Application_Id + "/builds/build?BuildId=" + build.BuildId;
+            // the checklist's script raises its event as the approve icon or an approval's delete mark does
+            WebPageResponse Raise(string name, string argument)
+            {
+                var page = WebPageTestHelper.Get(url);
+                var list = Regex.Match(page.Body, "<div id=\"([^\"]+)\" class=\"manual-approval-checklist\"").Groups[1].Value;
+                var form = page.Inputs.Select(i => i.Key == list + "$value" ? WebPageTestHelper.Value(i.Key, "0") : i).ToList();
+                form.AddRange(new[] { WebPageTestHelper.Value("__postback", ""), WebPageTestHelper.Value("__eventTarget", list), WebPageTestHelper.Value("__eventName", name), WebPageTestHelper.Value("__eventArgument", argument) });
+                var posted = WebPageTestHelper.Post(url, form);
+                Assert.Equal(url, posted.RedirectLocation);
+                return WebPageTestHelper.Get(posted.RedirectLocation);
+            }
+
+            var approved = Raise("add", "looks good");
+            Assert.Contains("1/1 manual approvals received", approved.Text);
+            Assert.Contains("looks good", approved.Text);
+            var deleted = Raise("delete", Regex.Match(approved.Body, "class=\"delete\" data-id=\"(\\d+)\"").Groups[1].Value);
+            Assert.Contains("0/1 manual approvals received", deleted.Text);
+            Assert.DoesNotContain("looks good", deleted.Text);
+        }
+
+        [Fact]
         public async Task FailedStageHoldsTheBuildBackUntilItsPromotionIsOverridden()
         {
             var build = CreateBuild("Do-Something-Unknown;", null, new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });

@@ -2,14 +2,16 @@
 // (args.getDiffUrl, with the modified instances) and, when it closes with its version notes and
 // releases, posts the texts (as i_{instance name} form values, with configFileId, notes and releases)
 // to args.saveFileUrl and reloads the page; "Compare / review changes" opens the same dialog. Links
-// open the pages that add instances or templates, migrate and delete; a deleted instance
-// can be restored through args.restoreInstanceUrl.
+// open the pages that add instances or templates, migrate and delete; each active instance's links open
+// its edit and delete dialogs (i.updateUrl, i.deleteUrl), and a deleted instance can be restored through
+// args.restoreInstanceUrl.
 function BmInitializeEditConfigurationFilePage(args) {
     function Instance(i) {
         this.name = i.name;
         this.text = ko.observable(i.text || '');
         this.original = i.text || '';
         this.active = i.active;
+        this.environment = i.environment;
         this.template = !!i.template;
         this.deleteUrl = i.deleteUrl;
         this.updateUrl = i.updateUrl;
@@ -28,6 +30,8 @@ function BmInitializeEditConfigurationFilePage(args) {
             { text: 'Delete file', url: args.deleteFileUrl }
         ],
         open: function (link) { return link.review ? vm.save() : PrivobexWeb.openModal(link.url); },
+        edit: function (instance) { return PrivobexWeb.openModal(instance.updateUrl); },
+        remove: function (instance) { return PrivobexWeb.openModal(instance.deleteUrl); },
         restore: function (instance) {
             $.ajax({ url: args.restoreInstanceUrl, type: 'POST', data: { configurationFileId: args.configurationFileId, instanceName: instance.name } })
                 .done(function () { window.location.reload(); })

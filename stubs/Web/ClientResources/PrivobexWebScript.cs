@@ -2,8 +2,8 @@
 // /resources/PrivobexLibWeb/privobexweb.js: postbacks, modal dialogs (an iframe; closing it reloads
 // the opener, or calls openModal's onClose with the arguments the dialog closed with; a dialog that closes
 // without a refresh still reloads an opener that names what to show again, openModal's update) and calls
-// of [AjaxMethod] methods. A reload of the page itself first adds an element named __AhTrigger, which the
-// pages' leave-page guards take for an update of the page rather than a leave.
+// of [AjaxMethod] methods. A reload or postback of the page itself first adds an element named __AhTrigger,
+// which the pages' leave-page guards take for an update of the page rather than a leave.
 namespace Privobex.Web.ClientResources
 {
     internal static class PrivobexWebScript
@@ -20,18 +20,22 @@ var PrivobexWeb = (function () {
         for (var k in values) if (values.hasOwnProperty(k) && values[k] != null) parts.push(encodeURIComponent(k) + '=' + encodeURIComponent(values[k]));
         xhr.send(parts.join('&'));
     }
+    function markUpdate(parent) {
+        var trigger = document.createElement('input');
+        trigger.type = 'hidden'; trigger.name = '__AhTrigger';
+        parent.appendChild(trigger);
+    }
     function postBack(id) {
         var form = document.getElementById('__pageForm');
         document.getElementById('__postback').value = id;
+        markUpdate(form);
         form.submit();
         return false;
     }
     var modalRedirect = null, modalOnClose = null, modalUpdate = false;
     function reload(url) {
         if (url) { window.location.href = url; return; }
-        var trigger = document.createElement('input');
-        trigger.type = 'hidden'; trigger.name = '__AhTrigger';
-        document.body.appendChild(trigger);
+        markUpdate(document.body);
         window.location.reload();
     }
     function raiseEvent(target, name, argument) {
@@ -43,6 +47,7 @@ var PrivobexWeb = (function () {
             form.appendChild(input);
         }
         document.getElementById('__postback').value = '';
+        markUpdate(form);
         form.submit();
         return false;
     }

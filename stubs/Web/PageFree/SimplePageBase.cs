@@ -188,6 +188,9 @@ namespace Privobex.Web.PageFree
                     var processor = all.OfType<ISimpleEventProcesser>().FirstOrDefault(c => ControlId(c) == eventTarget)
                         ?? throw new HttpException(400, "There is no control " + eventTarget + " to handle the event.");
                     await processor.ProcessEventAsync(form["__eventName"], form["__eventArgument"]);
+                    // the controls were made before the event: the page is asked for again, to show the state after it
+                    context.Response.Redirect(context.Request.RawUrl, false);
+                    return;
                 }
 
                 var changedList = all.OfType<SelectList>().FirstOrDefault(l => l.AutoPostBack && l.ID == form["__postback"]);

@@ -156,7 +156,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             // The cast throws if Active_Indicator is null.
             var active = (bool)instance.Active_Indicator;
             var template = instance.Template_Instance_Name;
-            return new { name, text, updateUrl, deleteUrl, contentTypeCode, active, template };
+            var environment = instance.Environment_Name;
+            return new { name, text, updateUrl, deleteUrl, contentTypeCode, active, template, environment };
         }
 
         /// <summary>
