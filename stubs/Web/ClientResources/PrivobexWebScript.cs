@@ -20,22 +20,22 @@ var PrivobexWeb = (function () {
         for (var k in values) if (values.hasOwnProperty(k) && values[k] != null) parts.push(encodeURIComponent(k) + '=' + encodeURIComponent(values[k]));
         xhr.send(parts.join('&'));
     }
-    function markUpdate(parent) {
+    function markUpdate() {
         var trigger = document.createElement('input');
         trigger.type = 'hidden'; trigger.name = '__AhTrigger';
-        parent.appendChild(trigger);
+        document.body.appendChild(trigger);
     }
     function postBack(id) {
         var form = document.getElementById('__pageForm');
         document.getElementById('__postback').value = id;
-        markUpdate(form);
+        markUpdate();
         form.submit();
         return false;
     }
     var modalRedirect = null, modalOnClose = null, modalUpdate = false;
     function reload(url) {
         if (url) { window.location.href = url; return; }
-        markUpdate(document.body);
+        markUpdate();
         window.location.reload();
     }
     function raiseEvent(target, name, argument) {
@@ -47,7 +47,7 @@ var PrivobexWeb = (function () {
             form.appendChild(input);
         }
         document.getElementById('__postback').value = '';
-        markUpdate(form);
+        markUpdate();
         form.submit();
         return false;
     }
