@@ -65,6 +65,17 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void EventListenerList_EditLinkOpensTheListenersDialog()
+        {
+            var listener = new PlanEventListener { EventCode = "BLDDEP", PlanText = "Log-Information \"edited\";" };
+            int id = DB.EventListeners_CreateOrUpdateEventListener("Run Plan", Persistence.SerializeToPersistedObjectXml(listener), "Admin", true, "BLDDEP", string.Empty, string.Empty, string.Empty, "|||");
+
+            var link = Regex.Match(WebPageTestHelper.Get("/event/listeners").Body, "<a [^>]*EventListenerId=" + id + "\"[^>]*>").Value;
+
+            Assert.Contains("PrivobexWeb.openModal(this.href", link);
+        }
+
+        [Fact]
         public async Task EmailEventListener_PlanSendsThroughSmtp_AndLogsTheUnreachableServer()
         {
             var listener = new EmailEventListener { EventCode = "BLDDEP", EmailAddresses = new[] { "ops@example.com" } };

@@ -8,8 +8,8 @@ using Xunit;
 namespace Privobex.BuildMaster.Tests
 {
     /// <summary>
-    /// Favourite applications (the user preferences page) are listed first by the application picker
-    /// in the header of every page.
+    /// The user preferences page: favourite applications are listed first by the application picker
+    /// in the header of every page; dates are shown in the chosen time zone.
     /// </summary>
     [Collection("Database")]
     public sealed class FavoriteApplicationsTests
@@ -31,6 +31,24 @@ namespace Privobex.BuildMaster.Tests
 
             // The header's application picker gets the favourites as its first group.
             Assert.Contains("\"favorites\":[{\"id\":\"f\",\"text\":\"Favorites\",\"children\":[{\"id\":\"" + id + "\",\"text\":\"" + name + "\"", home.Body);
+        }
+
+        [Fact]
+        public void TimeZoneSavedInThePreferencesIsTheOneAReleasesDateShowsIn()
+        {
+            int applicationId = DB.Applications_CreateApplication("Time Zone " + Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
+            DB.Releases_CreateOrUpdateRelease(applicationId, "1.0", null);
+            var release = DB.Releases_GetReleaseSlim(applicationId, "1.0");
+            var created = DateTime.SpecifyKind(release.CreatedOn_Date, DateTimeKind.Utc);
+            var url = "/applications/" + applicationId + "/releases/release?ReleaseId=" + release.Release_Id;
+            var zone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tokyo");
+
+            WebPageTestHelper.PostBack("/users/preferences", "Save", "Admin", string.Empty, zone.DisplayName);
+            Assert.Contains("<td>" + TimeZoneInfo.ConvertTimeFromUtc(created, zone).ToString("g") + " by SYSTEM</td>", WebPageTestHelper.Get(url).Body);
+
+            // cleared, the server's zone
+            WebPageTestHelper.PostBack("/users/preferences", "Save", "Admin", string.Empty, string.Empty);
+            Assert.Contains("<td>" + created.ToLocalTime().ToString("g") + " by SYSTEM</td>", WebPageTestHelper.Get(url).Body);
         }
     }
 }

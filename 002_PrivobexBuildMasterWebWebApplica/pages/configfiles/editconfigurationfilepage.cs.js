@@ -2,9 +2,10 @@
 // (args.getDiffUrl, with the modified instances) and, when it closes with its version notes and
 // releases, posts the texts (as i_{instance name} form values, with configFileId, notes and releases)
 // to args.saveFileUrl and reloads the page; "Compare / review changes" opens the same dialog. Links
-// open the pages that add instances or templates, migrate and delete; each active instance's links open
-// its edit and delete dialogs (i.updateUrl, i.deleteUrl), and a deleted instance can be restored through
-// args.restoreInstanceUrl.
+// open the pages that add instances or templates, migrate and delete; a file deactivated or purged in the
+// delete dialog leaves the editor for the application's configuration files (args.configurationFilesUrl).
+// Each active instance's links open its edit and delete dialogs (i.updateUrl, i.deleteUrl), and a deleted
+// instance can be restored through args.restoreInstanceUrl.
 function BmInitializeEditConfigurationFilePage(args) {
     function Instance(i) {
         this.name = i.name;
@@ -27,9 +28,12 @@ function BmInitializeEditConfigurationFilePage(args) {
             { text: 'Add template', url: args.getNewTemplateUrl },
             { text: 'Compare / review changes', url: args.getDiffUrl, review: true },
             { text: 'Migrate', url: args.getMigrateUrl },
-            { text: 'Delete file', url: args.deleteFileUrl }
+            { text: 'Delete file', url: args.deleteFileUrl, closedUrl: args.configurationFilesUrl }
         ],
-        open: function (link) { return link.review ? vm.save() : PrivobexWeb.openModal(link.url); },
+        open: function (link) {
+            if (link.review) return vm.save();
+            return PrivobexWeb.openModal(link.url, 0, 0, null, link.closedUrl && function (result) { if (result) window.location.href = link.closedUrl; });
+        },
         edit: function (instance) { return PrivobexWeb.openModal(instance.updateUrl); },
         remove: function (instance) { return PrivobexWeb.openModal(instance.deleteUrl); },
         restore: function (instance) {

@@ -88,6 +88,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                     getDiffUrl = SaveConfigurationFilePage.BuildUrl(this.ConfigurationFileId),
                     saveFileUrl = DynamicHttpHandling.GetProcessRequestDelegateUrl(SaveConfigFile),
                     deleteFileUrl = DeleteConfigurationFilePage.BuildUrl(this.ConfigurationFileId),
+                    configurationFilesUrl = ConfigurationFileOverviewPage.BuildUrl(configFile.Application_Id),
                     restoreInstanceUrl = DynamicHttpHandling.GetProcessRequestDelegateUrl(RestoreConfigFileInstance),
                     darkMode = UserConfig.DarkMode
                 }

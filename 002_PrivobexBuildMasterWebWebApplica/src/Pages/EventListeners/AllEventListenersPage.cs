@@ -7,6 +7,7 @@ using System.Security;
 using System.Threading.Tasks;
 using Privobex.BuildMaster.Data;
 using Privobex.BuildMaster.Data.Tables;
+using Privobex.BuildMaster.Web.Controls;
 using Privobex.BuildMaster.Extensibility.EventListeners;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Controls;

@@ -1,6 +1,9 @@
 using System;
 using System.Globalization;
+using System.Web;
 using Privobex.BuildMaster.Licensing;
+using Privobex.BuildMaster.Users;
+using Privobex.BuildMaster.Web.Security;
 
 namespace Privobex.BuildMaster.Web
 {
@@ -56,9 +59,11 @@ namespace Privobex.BuildMaster.Web
     /// <summary>Formatting helpers of the web pages.</summary>
     internal static class WUtil
     {
+        private const string TimeZoneItemKey = "Privobex.BuildMaster.Web.WUtil.TimeZone";
+
         /// <summary>
-        /// The UTC date <paramref name="utcDate"/> in the server's local time, as <paramref name="format"/>
-        /// says; null gives null.
+        /// The UTC date <paramref name="utcDate"/> in the signed-in user's time zone (the server's when the user
+        /// has chosen none, and outside a signed-in request), as <paramref name="format"/> says; null gives null.
         /// </summary>
         public static string FormatUtcDateTime(this DateTime utcDate, DateTimeFormat format = DateTimeFormat.Default) => FormatUtcDateTime((DateTime?)utcDate, format);
 
@@ -67,7 +72,9 @@ namespace Privobex.BuildMaster.Web
             if (utcDate == null)
                 return null;
 
-            var local = DateTime.SpecifyKind(utcDate.Value, DateTimeKind.Utc).ToLocalTime();
+            var zone = GetUserTimeZone();
+            var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utcDate.Value, DateTimeKind.Utc), zone);
+            var today = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, zone).Date;
             switch (format)
             {
                 case DateTimeFormat.Detailed:
@@ -86,16 +93,16 @@ namespace Privobex.BuildMaster.Web
                     return local.ToString("t", CultureInfo.CurrentCulture);
                 case DateTimeFormat.Relative:
                 case DateTimeFormat.RelativeTimeShort:
-                    return FormatRelative(System.DateTime.Now - local, local, format == DateTimeFormat.RelativeTimeShort);
+                    return FormatRelative(DateTime.UtcNow - DateTime.SpecifyKind(utcDate.Value, DateTimeKind.Utc), local, format == DateTimeFormat.RelativeTimeShort);
                 case DateTimeFormat.Full:
                 case DateTimeFormat.LocalTimeFull:
                     return local.ToString("F", CultureInfo.CurrentCulture);
                 case DateTimeFormat.DateTimeShortNoSeconds:
                     return local.ToString("g", CultureInfo.CurrentCulture);
                 case DateTimeFormat.Friendly:
-                    if (local.Date == DateTime.Today)
+                    if (local.Date == today)
                         return "today at " + local.ToString("t", CultureInfo.CurrentCulture);
-                    if (local.Date == DateTime.Today.AddDays(-1))
+                    if (local.Date == today.AddDays(-1))
                         return "yesterday at " + local.ToString("t", CultureInfo.CurrentCulture);
                     return local.ToString("MMM d, yyyy", CultureInfo.CurrentCulture);
                 case DateTimeFormat.ShortMonthAndDayOfWeekWithYear:
@@ -121,6 +128,20 @@ namespace Privobex.BuildMaster.Web
                     return false;
             }
             return url.Length == 1 || url[1] != '/';
+        }
+
+        /// <summary>The signed-in user's chosen time zone, read once a request; else the server's.</summary>
+        private static TimeZoneInfo GetUserTimeZone()
+        {
+            if (WebUserContext.IsAnonymous)
+                return TimeZoneInfo.Local;
+            var items = HttpContext.Current?.Items;
+            if (items?[TimeZoneItemKey] is TimeZoneInfo zone)
+                return zone;
+            zone = UserConfig.TimeZone ?? TimeZoneInfo.Local;
+            if (items != null)
+                items[TimeZoneItemKey] = zone;
+            return zone;
         }
 
         private static string FormatRelative(TimeSpan ago, System.DateTime local, bool brief)
