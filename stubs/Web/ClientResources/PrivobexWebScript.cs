@@ -2,8 +2,9 @@
 // /resources/PrivobexLibWeb/privobexweb.js: postbacks, modal dialogs (an iframe; closing it reloads
 // the opener, or calls openModal's onClose with the arguments the dialog closed with; a dialog that closes
 // without a refresh still reloads an opener that names what to show again, openModal's update) and calls
-// of [AjaxMethod] methods. A reload, postback or navigation of the page itself (after its dialog or action) first adds an element named __AhTrigger,
-// which the pages' leave-page guards take for an update of the page rather than a leave.
+// of [AjaxMethod] methods. A reload or postback of the page itself, or its navigation after its dialog or
+// action, first adds an element named __AhTrigger, which the pages' leave-page guards take for an update
+// of the page rather than a leave.
 namespace Privobex.Web.ClientResources
 {
     internal static class PrivobexWebScript

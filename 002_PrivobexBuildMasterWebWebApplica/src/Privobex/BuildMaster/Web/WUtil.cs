@@ -73,7 +73,8 @@ namespace Privobex.BuildMaster.Web
                 return null;
 
             var zone = GetUserTimeZone();
-            var local = TimeZoneInfo.ConvertTimeFromUtc(DateTime.SpecifyKind(utcDate.Value, DateTimeKind.Utc), zone);
+            var utc = DateTime.SpecifyKind(utcDate.Value, DateTimeKind.Utc);
+            var local = TimeZoneInfo.ConvertTimeFromUtc(utc, zone);
             var today = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, zone).Date;
             switch (format)
             {
@@ -93,7 +94,7 @@ namespace Privobex.BuildMaster.Web
                     return local.ToString("t", CultureInfo.CurrentCulture);
                 case DateTimeFormat.Relative:
                 case DateTimeFormat.RelativeTimeShort:
-                    return FormatRelative(DateTime.UtcNow - DateTime.SpecifyKind(utcDate.Value, DateTimeKind.Utc), local, format == DateTimeFormat.RelativeTimeShort);
+                    return FormatRelative(DateTime.UtcNow - utc, local, format == DateTimeFormat.RelativeTimeShort);
                 case DateTimeFormat.Full:
                 case DateTimeFormat.LocalTimeFull:
                     return local.ToString("F", CultureInfo.CurrentCulture);
@@ -108,7 +109,7 @@ namespace Privobex.BuildMaster.Web
                 case DateTimeFormat.ShortMonthAndDayOfWeekWithYear:
                     return local.ToString("ddd, MMM d, yyyy", CultureInfo.CurrentCulture);
                 case DateTimeFormat.ClientConvertibleLongDateTime:
-                    return DateTime.SpecifyKind(utcDate.Value, DateTimeKind.Utc).ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
+                    return utc.ToString("yyyy-MM-dd'T'HH:mm:ss'Z'", CultureInfo.InvariantCulture);
                 default:
                     return local.ToString("g", CultureInfo.CurrentCulture);
             }
