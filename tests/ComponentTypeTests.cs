@@ -206,7 +206,8 @@ namespace Privobex.BuildMaster.Tests
             }
         }
 
-        private static (int applicationId, int releaseId) CreateApplication(string prefix)
+        /// <summary>A new application with a release 1.0.</summary>
+        internal static (int applicationId, int releaseId) CreateApplication(string prefix)
         {
             int applicationId = DB.Applications_CreateApplication(prefix + " " + Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
             DB.Releases_CreateOrUpdateRelease(applicationId, "1.0", null);

@@ -36,11 +36,9 @@ namespace Privobex.BuildMaster.Tests
         [Fact]
         public void TimeZoneSavedInThePreferencesIsTheOneAReleasesDateShowsIn()
         {
-            int applicationId = DB.Applications_CreateApplication("Time Zone " + Guid.NewGuid().ToString("N").Substring(0, 8), null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
-            DB.Releases_CreateOrUpdateRelease(applicationId, "1.0", null);
-            var release = DB.Releases_GetReleaseSlim(applicationId, "1.0");
-            var created = DateTime.SpecifyKind(release.CreatedOn_Date, DateTimeKind.Utc);
-            var url = "/applications/" + applicationId + "/releases/release?ReleaseId=" + release.Release_Id;
+            var (applicationId, releaseId) = ComponentTypeTests.CreateApplication("Time Zone");
+            var created = DateTime.SpecifyKind(DB.Releases_GetReleaseSlim(applicationId, "1.0").CreatedOn_Date, DateTimeKind.Utc);
+            var url = "/applications/" + applicationId + "/releases/release?ReleaseId=" + releaseId;
             var zone = TimeZoneInfo.FindSystemTimeZoneById("Asia/Tokyo");
 
             WebPageTestHelper.PostBack("/users/preferences", "Save", "Admin", string.Empty, zone.DisplayName);

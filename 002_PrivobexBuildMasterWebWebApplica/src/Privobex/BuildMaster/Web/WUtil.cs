@@ -75,7 +75,6 @@ namespace Privobex.BuildMaster.Web
             var zone = GetUserTimeZone();
             var utc = DateTime.SpecifyKind(utcDate.Value, DateTimeKind.Utc);
             var local = TimeZoneInfo.ConvertTimeFromUtc(utc, zone);
-            var today = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, zone).Date;
             switch (format)
             {
                 case DateTimeFormat.Detailed:
@@ -101,6 +100,7 @@ namespace Privobex.BuildMaster.Web
                 case DateTimeFormat.DateTimeShortNoSeconds:
                     return local.ToString("g", CultureInfo.CurrentCulture);
                 case DateTimeFormat.Friendly:
+                    var today = TimeZoneInfo.ConvertTimeFromUtc(DateTime.UtcNow, zone).Date;
                     if (local.Date == today)
                         return "today at " + local.ToString("t", CultureInfo.CurrentCulture);
                     if (local.Date == today.AddDays(-1))
