@@ -206,6 +206,30 @@ namespace Privobex.BuildMaster.Tests
             }
         }
 
+        [Fact]
+        public void Extensions_HealthListsAPackageThatCantBeLoaded()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "extensions-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            using (var zip = ZipFile.Open(Path.Combine(folder, "Broken.upack"), ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry("readme.txt").Open()))
+                writer.Write("no manifest and no assembly");
+
+            try
+            {
+                ExtensionsManager.SetEnvironmentConfiguration(folder, Path.Combine(folder, "cache"), null);
+
+                Assert.False(ExtensionsManager.GetExtensions().Single(e => e.Name == "Broken").LoadResult.Loaded);
+                var health = WebPageTestHelper.Get("/health", null);
+                Assert.Equal(200, health.StatusCode);
+                Assert.Contains("\"Broken\": \"0.0\"", health.Body);
+            }
+            finally
+            {
+                ExtensionsManager.SetEnvironmentConfiguration(null, null, null);
+            }
+        }
+
         /// <summary>A new application with a release 1.0.</summary>
         internal static (int applicationId, int releaseId) CreateApplication(string prefix)
         {

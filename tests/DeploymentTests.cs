@@ -320,6 +320,17 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void BuildPageOfAPipelineWithNoStagesShowsTheBuild()
+        {
+            var build = CreateBuild("", null);
+
+            var page = WebPageTestHelper.Get("/applications/" + build.Build.Application_Id + "/builds/build?BuildId=" + build.BuildId);
+
+            Assert.Equal(200, page.StatusCode);
+            Assert.Contains("Build 1", page.Text);
+        }
+
+        [Fact]
         public async Task FailedStageHoldsTheBuildBackUntilItsPromotionIsOverridden()
         {
             var build = CreateBuild("Do-Something-Unknown;", null, new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });

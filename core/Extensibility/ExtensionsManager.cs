@@ -113,7 +113,7 @@ namespace Privobex.BuildMaster.Extensibility
             }
             catch (Exception ex)
             {
-                return new PrivobexExtension(name, path, null, new ExtensionLoadResult(false, version, new[] { ex }), description);
+                return new PrivobexExtension(name, path, null, new ExtensionLoadResult(false, version ?? new Version(0, 0), new[] { ex }), description);
             }
         }
 

@@ -776,16 +776,16 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
 
                 var createdItem = this.CreateBuildCreatedItem();
                 // FirstOrDefault on an anonymous type yields null for a pipeline with no stages,
-                // so the next line would throw.
+                // which leaves the created item without a separator.
                 var first = stageInfos.FirstOrDefault();
-                if (first.promotion == null)
+                if (first != null && first.promotion == null)
                 {
                     if (first.canPromote)
                         createdItem.SeparatorImageSrc = "/Resources/Images/pipelines/green-play-button.svg";
                     else
                         createdItem.SeparatorImageSrc = "/Resources/Images/pipelines/red-no-entry.svg";
                 }
-                else
+                else if (first != null)
                 {
                     createdItem.SeparatorImageSrc = "/Resources/Images/pipelines/check.svg";
                 }
