@@ -23,8 +23,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                 this.SelectedTags.AddRange(selectedServers.Select(s => s.Server_Name));
             this.Placeholder = "Select servers...";
 
-            // Throws if two servers share a name; a selected tag not in this map makes
-            // SelectedServerIdsCsv throw.
+            // Throws if two servers share a name; a selected tag not in this map is
+            // left out of SelectedServerIdsCsv.
             serverNameToIdMap = servers.ToDictionary(s => s.Server_Name, s => s.Server_Id);
         }
 
@@ -32,6 +32,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
         /// Ids follow the order of the selected tags, for example "4,9"; no selection gives an
         /// empty string.
         /// </summary>
-        public string SelectedServerIdsCsv => string.Join(",", this.SelectedTags.Select(tag => this.serverNameToIdMap[tag].ToString()));
+        public string SelectedServerIdsCsv => string.Join(",", this.SelectedTags.Where(tag => this.serverNameToIdMap.ContainsKey(tag)).Select(tag => this.serverNameToIdMap[tag].ToString()));
     }
 }
