@@ -41,7 +41,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
                 // A build appears under the stage it last reached; newest first, so the first
                 // build drives the stage status.
                 var builds = model.ActiveBuilds.Where(b => b.Latest_PipelineStage_Name == stage.Name).OrderByDescending(b => b.CreatedOn_Date).ToList();
-                var item = new Timeline4Item(new LiteralHtml(stage.Name));
+                var item = new Timeline4Item(new LiteralHtml(stage.Name, true));
 
                 foreach (var build in builds)
                     item.Add(new BuildInfoBlock(build));
