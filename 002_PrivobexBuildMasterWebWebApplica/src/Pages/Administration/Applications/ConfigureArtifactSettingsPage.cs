@@ -135,6 +135,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Applicati
                         text: "Save Changes",
                         action: () =>
                         {
+                            if (!this.IsValid)
+                                return;
+
                             // Unchecking the box stores Disabled whatever storage is selected; any
                             // value other than the asset directory option, including an unexpected
                             // one, falls back to File.
