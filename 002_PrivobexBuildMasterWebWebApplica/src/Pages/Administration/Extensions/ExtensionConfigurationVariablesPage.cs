@@ -167,6 +167,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
                 var ag = DB.ApplicationGroups_GetApplicationGroup(v.ApplicationGroup_Id);
                 yield return new ModalHyperLink(Applications.EditGroupPage.BuildUrl(ag.ApplicationGroup_Id), "Group: " + ag.ApplicationGroup_Name);
             }
+            if (v.Application_Id != null)
+            {
+                global = false;
+                yield return new Span("Application: " + ApplicationCache.GetApplication(v.Application_Id.Value)?.Application_Name);
+            }
             if (v.Deployable_Id != null)
             {
                 global = false;
