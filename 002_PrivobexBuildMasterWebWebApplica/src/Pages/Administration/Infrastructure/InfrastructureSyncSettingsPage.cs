@@ -64,7 +64,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Infrastru
                 BuildMasterConfig.InfrastructureSync.DryRun = chkDryRun.Checked;
                 // The selected value is normalized through CredentialName so the stored name is
                 // always the full qualified form.
-                BuildMasterConfig.InfrastructureSync.SecureResourceName = CredentialName.TryParse(ddlResources.SelectedValue).FullName;
+                BuildMasterConfig.InfrastructureSync.SecureResourceName = CredentialName.TryParse(ddlResources.SelectedValue)?.FullName;
                 // The running service caches its configuration: it reads the new settings again.
                 BuildMasterServiceMessenger.ReapplyConfiguration();
 
