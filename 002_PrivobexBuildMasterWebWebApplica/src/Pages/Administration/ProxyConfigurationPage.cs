@@ -143,9 +143,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
                     else
                     {
                         BuildMasterConfig.Proxy.Host = txtHost.Value ?? "";
-                        // Calls .Value on the parsed port, so a blank or non-numeric port throws
-                        // InvalidOperationException and nothing after this line runs.
-                        BuildMasterConfig.Proxy.Port = AH.ParseInt(txtPort.Value).Value;
+                        // A blank or non-numeric port keeps the previously stored port.
+                        BuildMasterConfig.Proxy.Port = AH.ParseInt(txtPort.Value) ?? BuildMasterConfig.Proxy.Port;
                         BuildMasterConfig.Proxy.UseDefault = false;
                         BuildMasterConfig.Proxy.Enabled = true;
                         BuildMasterConfig.Proxy.BypassOnLocal = chkBypassLocal.Checked;
@@ -166,7 +165,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration
                             ? new WebProxy
                             {
                                 BypassProxyOnLocal = BuildMasterConfig.Proxy.BypassOnLocal,
-                                BypassList = BuildMasterConfig.Proxy.BypassUrls ?? new string[0],
+                                BypassList = (BuildMasterConfig.Proxy.BypassUrls ?? new string[0]).Where(u => !string.IsNullOrEmpty(u)).ToArray(),
                                 Address = new UriBuilder("http", BuildMasterConfig.Proxy.Host, BuildMasterConfig.Proxy.Port).Uri,
                                 Credentials = new NetworkCredential(BuildMasterConfig.Proxy.UserName, BuildMasterConfig.Proxy.Password),
                             }
