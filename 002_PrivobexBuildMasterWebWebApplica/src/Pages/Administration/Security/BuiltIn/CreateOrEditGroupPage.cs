@@ -69,6 +69,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
                 string.IsNullOrEmpty(this.GroupName) ? "Create Group" : "Save Changes",
                 () =>
                 {
+                    if (!this.IsValid)
+                        return;
+
                     // Members go to the database as one unformatted XML list, e.g.
                     // <users><username>a</username></users>; an empty selection sends <users />.
                     var usersXml = new XElement("users", txtUsers.SelectedTags.Select(u => new XElement("username", u))).ToString(SaveOptions.DisableFormatting);
