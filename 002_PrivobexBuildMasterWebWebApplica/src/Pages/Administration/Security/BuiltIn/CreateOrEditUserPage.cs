@@ -90,6 +90,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Security.
                 user == null ? "Create User" : "Save Changes",
                 () =>
                 {
+                    if (!this.IsValid)
+                        return;
+
                     using (var context = new DB.Context())
                     {
                         // Creating groups and saving the user share one transaction, so the user
