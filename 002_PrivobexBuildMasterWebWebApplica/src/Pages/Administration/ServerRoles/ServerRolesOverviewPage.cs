@@ -96,7 +96,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
                 // Both queries are materialized with ToList before the join so the join runs in
                 // memory.
                 var roles = from r in db.ServerRoles_SearchServerRoles(this.EnvironmentId).ToList()
-                            join re in db.ServerRoles_GetServerRolesEnvironments(this.EnvironmentId).ToList() on r.ServerRole_Id equals re.ServerRole_Id into envs
+                            join re in db.ServerRoles_GetServerRolesEnvironments(null).ToList() on r.ServerRole_Id equals re.ServerRole_Id into envs
                             let envIdSet = envs.Select(e => e.Environment_Id).ToHashSet()
                             // Only show server roles tied exclusively to environments the user has
                             // permission to see.  This prevents users from (for instance) seeing
