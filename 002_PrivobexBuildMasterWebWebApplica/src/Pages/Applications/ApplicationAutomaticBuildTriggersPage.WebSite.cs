@@ -86,7 +86,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
             // This check must come before the executer call. A missing monitor passes null scope
             // ids, so the check falls back to the unscoped task.
             WebUserContext.ValidatePrivileges(
-                BuildMasterSecuredTask.SecureResources_Application,
+                BuildMasterSecuredTask.ManageAutomaticTriggers,
                 monitor?.ApplicationGroup_Id,
                 monitor?.Application_Id
             );
