@@ -234,15 +234,18 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Prom
             // promotions are checked against the environments that were actually run.
             if(this.promotion.PromotionStatus_Name == "Executing" || this.promotion.PromotionStatus_Name == "AwaitingExecution")
             {
-                // The null-conditional covers only the build model; the stage lookup result is
-                // used without a null check in the loop below.
+                // The null-conditional covers only the build model; a stage that no longer exists
+                // in the pipeline contributes no environments.
                 var stage = this.buildModel?.Pipeline.TryGetStage(this.promotion.PipelineStage_Name);
-                foreach (var envName in stage.Targets.Where(t => !string.IsNullOrWhiteSpace(t.EnvironmentName)).Select(t => t.EnvironmentName))
+                if (stage != null)
                 {
-                    // Stage targets name environments, but the privilege check needs ids, so names
-                    // are resolved case-insensitively and unknown names are skipped.
-                    if (this.environments.TryGetValue(envName, out var envId))
-                        environmentIds.Add(envId);
+                    foreach (var envName in stage.Targets.Where(t => !string.IsNullOrWhiteSpace(t.EnvironmentName)).Select(t => t.EnvironmentName))
+                    {
+                        // Stage targets name environments, but the privilege check needs ids, so
+                        // names are resolved case-insensitively and unknown names are skipped.
+                        if (this.environments.TryGetValue(envName, out var envId))
+                            environmentIds.Add(envId);
+                    }
                 }
             }
 
