@@ -120,7 +120,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                     req.IfModifiedSince = modSinceDate;
                 }
 
-                var resp = await req.GetResponseAsync();
+                System.Net.WebResponse resp;
+                try
+                {
+                    resp = await req.GetResponseAsync();
+                }
+                catch (System.Net.WebException ex) when ((ex.Response as System.Net.HttpWebResponse)?.StatusCode == System.Net.HttpStatusCode.NotModified)
+                {
+                    resp = ex.Response;
+                }
                 using (var htResp = (System.Net.HttpWebResponse)resp)
                 {
                     context.Response.ContentType = htResp.ContentType;
