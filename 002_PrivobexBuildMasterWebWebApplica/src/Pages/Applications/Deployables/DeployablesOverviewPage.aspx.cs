@@ -50,7 +50,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
                 (
                     new StyledTableRow
                     (
-                        new ModalHyperLink(EditDeployablePage.BuildUrl(deployable.Application_Id, deployable.Deployable_Id), deployable.Deployable_Name) { UpdateOnClose = table, Visible = canManage },
+                        canManage ? (object)new ModalHyperLink(EditDeployablePage.BuildUrl(deployable.Application_Id, deployable.Deployable_Id), deployable.Deployable_Name) { UpdateOnClose = table } : deployable.Deployable_Name,
                         new StyledTableCell
                         (
                             new Span("Dependencies: " + deployable.Dependencies_Count) { Visible = deployable.Dependencies_Count > 0 },
