@@ -127,6 +127,19 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void EditDeployable_SavedUnchanged_KeepsAVariableWhoseValueHoldsAnEqualsSign()
+        {
+            int appId = this.CreateApplication("Deployable");
+            int deployableId = DB.Applications_CreateOrUpdateDeployable(appId, "Web", null);
+            DB.Variables_CreateOrUpdateVariable("Connection", "S", PrivobexLib.UTF8Encoding.GetBytes("Host=db;Port=5432"), deployableId: deployableId);
+
+            WebPageTestHelper.PostBack($"/deployables/edit?ApplicationId={appId}&DeployableId={deployableId}", "Save Deployable");
+
+            var variable = Assert.Single(DB.Variables_GetVariablesForScope(deployableId: deployableId));
+            Assert.Equal("Host=db;Port=5432", PrivobexLib.UTF8Encoding.GetString(variable.Variable_Value));
+        }
+
+        [Fact]
         public void ReleaseNotes_AddAndEditLinksShowTheirText()
         {
             int appId = this.CreateApplication("Notes");

@@ -41,7 +41,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
 
             // Guards against editing a deployable of another application through a hand-built URL;
             // the modal just closes.
-            if (deployable != null && deployable.Application_Id != this.ApplicationId)
+            if ((this.DeployableId != null && deployable == null) || (deployable != null && deployable.Application_Id != this.ApplicationId))
             {
                 this.CloseModalWindow();
                 return;
@@ -100,9 +100,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Deployables
                     // removes it.
                     foreach (var line in txtVariables.Value.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
                     {
-                        var parts = line.Split('=');
-                        // Lines without exactly one '=' are silently skipped, so a value
-                        // containing '=' is dropped, e.g. "a=b=c" yields three parts.
+                        var parts = line.Split(new[] { '=' }, 2);
+                        // Lines without an '=' are silently skipped; only the first '=' separates
+                        // name from value, e.g. "a=b=c" sets "a" to "b=c".
                         if (parts.Length == 2)
                         {
                             // A leading '$' is removed so "$name=1" and "name=1" refer to the same
