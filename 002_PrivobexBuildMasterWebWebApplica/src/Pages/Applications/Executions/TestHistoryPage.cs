@@ -128,7 +128,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
         {
             // A missing Count defaults to 25 rows, and so does a value that AH.ParseInt does not
             // parse. Only the exact string "all" removes the limit.
-            var tests = DB.BuildTestResults_GetTestHistory(testName, groupName, applicationId, statusCode, count == "all" ? (int?)null : (AH.ParseInt(count) ?? 25));
+            var tests = DB.BuildTestResults_GetTestHistory(testName, groupName, applicationId, statusCode, count == "all" ? (int?)null : (AH.ParseInt(count) ?? 25))
+                .Where(t => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewDeploymentHistory, applicationId: t.Application_Id))
+                .ToList();
 
             var table = new StyledTable(
                 new StyledTableHeaderRow("Application", "Test Group", "Date", "Result")
