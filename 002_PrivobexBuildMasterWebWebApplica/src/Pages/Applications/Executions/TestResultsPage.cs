@@ -87,11 +87,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Executions
                 ),
                 new StyledTableRow(
                     new B("Tests Started"),
-                    WUtil.FormatUtcDateTime(results.Min(t => t.TestStarted_Date), DateTimeFormat.Default)
+                    results.Any() ? WUtil.FormatUtcDateTime(results.Min(t => t.TestStarted_Date), DateTimeFormat.Default) : "N/A"
                 ),
                 new StyledTableRow(
                     new B("Tests Completed"),
-                    WUtil.FormatUtcDateTime(results.Max(t => t.TestEnded_Date), DateTimeFormat.Default)
+                    results.Any() ? WUtil.FormatUtcDateTime(results.Max(t => t.TestEnded_Date), DateTimeFormat.Default) : "N/A"
                 )
             );
 
