@@ -86,6 +86,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                     ApplicationCache.GetApplications().Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewApplication, applicationId: a.Application_Id))
                         .Select(a => new Option(a.Application_Name, a.Application_Id.ToString()))
                 );
+
+                // An application chosen through the query string must also be viewable.
+                if (!this.ApplicationId.IsGlobal)
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewApplication, applicationId: this.ApplicationId);
             }
             else
             {
