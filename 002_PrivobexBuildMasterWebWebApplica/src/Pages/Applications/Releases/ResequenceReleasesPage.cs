@@ -281,7 +281,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                         w.Write(
                             "$('#{0}').inedobm_sortableex('{1}',{{{2}}});",
                             this.ID,
-                            this.ResolveUrl(DynamicHttpHandling.GetProcessRequestDelegateUrl(this.MakeSortableDelegate)) + this.Context.Request.Url.Query,
+                            HttpUtility.JavaScriptStringEncode(this.ResolveUrl(DynamicHttpHandling.GetProcessRequestDelegateUrl(this.MakeSortableDelegate)) + this.Context.Request.Url.Query),
                             options
                         );
                     }
