@@ -87,6 +87,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
                                     // package sources, so the execution is keyed to the id of a
                                     // source found in that list.
                                     var package = SDK.GetPackageSources().FirstOrDefault(s => s.ResourceInfo.Id == ddlPackageSource.PackageSourceId);
+                                    if (package == null)
+                                        return;
                                     var exec = new ImportApplicationExecution()
                                     {
                                         PackageSourceId = package.ResourceInfo.Id,
