@@ -690,8 +690,11 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages
             {
                 // Opens its own Context because this runs as a separate request after the page's
                 // Context has been disposed.
-                var control = await BuildMasterOverviewPage.CreateActiveReleasesContents(new Context());
-                control.WriteHtml(new SlimHtmlTextWriter(context.Response.Output));
+                using (var db = new Context())
+                {
+                    var control = await BuildMasterOverviewPage.CreateActiveReleasesContents(db);
+                    control.WriteHtml(new SlimHtmlTextWriter(context.Response.Output));
+                }
             }
             catch (Exception ex)
             {
