@@ -79,13 +79,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                 }
 
                 ReleaseModel selectedRelease = null;
-                // With no release given, the first active release is preselected; an unknown
-                // release number redirects to the same page without one.
+                // With no release given, the first active release is preselected, unless releases
+                // are optional and the picker shows "no release"; an unknown release number
+                // redirects to the same page without one.
                 if (app.ActiveReleases.Count > 0)
                 {
                     if (string.IsNullOrEmpty(this.ReleaseNumber))
                     {
-                        selectedRelease = new ReleaseModel(app.ActiveReleases.First(), db);
+                        if (appConfiguration.ReleaseUsage != Applications.ReleaseUsageSettings.ReleasesOptional)
+                            selectedRelease = new ReleaseModel(app.ActiveReleases.First(), db);
                     }
                     else
                     {
