@@ -58,7 +58,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                     this.ApplicationId,
                     releaseNumber: this.ReleaseNumber,
                     buildStatus: this.Status,
-                    maxCount: AH.ParseInt(this.Count) ?? 25
+                    maxCount: this.Count == "all" ? (int?)null : AH.ParseInt(this.Count) ?? 25
                 ),
                 globalPage
             );
@@ -76,10 +76,14 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                         .Select(a => new Option(a.Application_Name, a.Application_Id.ToString()))
                         .ToArray()
                 );
+
+                // An application chosen through the query string must also be viewable.
+                if (!this.ApplicationId.IsGlobal)
+                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewBuilds, null, this.ApplicationId, null, null);
             }
 
             // The numeric options use their own text as the value; "all" is a value AH.ParseInt
-            // cannot read, so it reaches the same 25-row default.
+            // cannot read, so it is matched by name and lifts the row limit.
             var countList = new Select(
                 new int[] { 25, 50, 100, 250, 500 }.Select(n => new Option(n.ToString())),
                 new Option("all", "all")
