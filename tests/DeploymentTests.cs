@@ -331,6 +331,27 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void BuildVariableSetFromTheTemplate_KeepsTheTemplatesSensitivity()
+        {
+            var build = CreateBuild("", null);
+            var template = new Applications.ReleaseTemplate { Name = "Secret", Pipeline = "Standard" };
+            template.TemplateVariables.Add(new Applications.TemplateVariable { Name = "Token", Usage = Applications.TemplateVariableUsage.Build, Sensitive = true });
+            RaftItems.WriteItem(new RaftItemId(RaftId.DefaultRaftId, build.Build.Application_Id.Value, RaftItemType.ReleaseTemplate, "Secret"), template.ToJson());
+            using (var conn = new NpgsqlConnection(SharedConfig.ConnectionString))
+            using (var cmd = new NpgsqlCommand("UPDATE Releases SET ReleaseTemplate_Name = 'Secret' WHERE Release_Id = @releaseId", conn))
+            {
+                cmd.Parameters.AddWithValue("releaseId", build.Build.Release_Id.Value);
+                conn.Open();
+                cmd.ExecuteNonQuery();
+            }
+
+            WebPageTestHelper.PostBack("/builds/variables/edit-by-template?BuildId=" + build.BuildId, "Save Variables", "Admin", "abc123");
+
+            var token = Assert.Single(DB.Variables_GetBuildVariables(build.BuildId));
+            Assert.Equal(("Token", true), (token.Variable_Name, (bool)token.Sensitive_Indicator));
+        }
+
+        [Fact]
         public async Task FailedStageHoldsTheBuildBackUntilItsPromotionIsOverridden()
         {
             var build = CreateBuild("Do-Something-Unknown;", null, new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });

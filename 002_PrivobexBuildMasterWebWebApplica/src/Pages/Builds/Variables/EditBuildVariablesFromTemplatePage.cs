@@ -49,6 +49,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables
             var ctlVariablePrompts = new VariablePrompts(requestedVariables, new VariableTemplateContext(model.Build.Application_Id ?? 0, model.Build.Release_Id ?? 0));
             var btnSave = new PostBackButtonLink("Save Variables", () =>
             {
+                WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.EditBuild, null, model.Build.Application_Id, null, null);
                 using (var context = new DB.Context())
                 {
                     context.BeginTransaction();
@@ -56,7 +57,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds.Variables
                     foreach (var variableName in ctlVariablePrompts.GetVariableValues())
                     {
                         var parsedVariable = Privobex.BuildMaster.Util.Variables.ExtractVariableData(variableName.Key, variableName.Value);
-                        var releaseVariable = model.ReleaseTemplate.GetReleaseVariables().FirstOrDefault(r => r.Name.Equals(parsedVariable.Name.Name, StringComparison.OrdinalIgnoreCase));
+                        var releaseVariable = model.ReleaseTemplate.GetBuildVariables().FirstOrDefault(r => r.Name.Equals(parsedVariable.Name.Name, StringComparison.OrdinalIgnoreCase));
                         context.Variables_CreateOrUpdateBuildVariable(this.BuildId, parsedVariable.Name.Name, parsedVariable.VariableTypeCode, parsedVariable.Value, releaseVariable?.Sensitive ?? false, false);
                     }
 
