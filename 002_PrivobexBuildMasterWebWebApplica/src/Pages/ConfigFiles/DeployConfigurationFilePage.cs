@@ -111,7 +111,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
             };
             var txtFileName = new AhTextInput()
             {
-                Placeholder = configFile.FilePath_Text
+                Placeholder = configFile.FilePath_Text,
+                IsIdRequired = true
             };
             var ctlPreview = new Pre { ID = "ctlPreview" };
 
@@ -179,8 +180,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                 new ActionButtonContainer(btnDeploy, btnCancel)
             );
 
-            // The script needs the server-assigned element IDs; txtDeployPath is forced to have
-            // one, while txtFileName is not, so its selector may be "#" with an empty ID.
+            // The script needs the server-assigned element IDs; txtDeployPath and txtFileName are
+            // both forced to have one.
             this.HeadContent.Add(
                 new RenderJQueryDocReadyDelegator(w =>
                 {
