@@ -121,7 +121,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                 new SlimFormField("Version notes:", txtVersionNotes),
                 new SlimFormField("Apply to releases:", from l in lstReleases select l.Checkbox)
                 {
-                    Visible = releases.Count() > 1
+                    Visible = releases.Count() > 0
                 },
                 new ActionButtonContainer(
                     btnSave,
