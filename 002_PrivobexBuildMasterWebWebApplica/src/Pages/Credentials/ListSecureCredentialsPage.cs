@@ -170,7 +170,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
                     ddlType
                 }
             };
-            if (appIdFilter.IsGlobal)
+            if (this.ApplicationId.IsGlobal)
                 filter.Add("ApplicationIdFilter", appSelector);
 
             this.HeadContent.Add(filter);
@@ -212,6 +212,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Credentials
         [AjaxMethod]
         private static void DeleteSecureCredential(int id)
         {
+            var cred = DB.Credentials_GetCredential(id);
+            if (cred == null)
+                return;
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageCredentialsOnInfrastructure, applicationId: cred.Application_Id, environmentId: cred.Environment_Id);
             DB.Credentials_DeleteCredential(id);
         }
     }
