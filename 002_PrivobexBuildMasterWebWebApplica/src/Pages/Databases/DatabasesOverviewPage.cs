@@ -202,7 +202,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Databases
                     // An empty description is stored as null, which the overview shows as
                     // "(none)". Server and environment are parsed with int.Parse, so an empty
                     // selection throws.
-                    DB.DatabaseConnections_CreateOrUpdateConnection(txtName.Value.Trim(), AH.NullIf(txtDescription.Value.Trim(), string.Empty), Persistence.SerializeToPersistedObjectXml(connection), int.Parse(ddlServer.SelectedValue), this.ApplicationId, int.Parse(ddlEnvironment.SelectedValue), chkEnvironmentRestriction.Checked, this.connection.Value?.DatabaseConnection_Id);
+                    DB.DatabaseConnections_CreateOrUpdateConnection(txtName.Value.Trim(), AH.NullIf(txtDescription.Value.Trim(), string.Empty), Persistence.SerializeToPersistedObjectXml(connection), int.Parse(ddlServer.SelectedValue), this.connection.Value != null ? this.connection.Value.Application_Id : (int?)this.ApplicationId, int.Parse(ddlEnvironment.SelectedValue), chkEnvironmentRestriction.Checked, this.connection.Value?.DatabaseConnection_Id);
 
                     this.CloseModalWindow();
                 }
