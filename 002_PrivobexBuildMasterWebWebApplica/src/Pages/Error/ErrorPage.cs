@@ -31,18 +31,20 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Error
         protected override void CreateChildControls()
         {
             var error = this.GetErrorInfo();
+            var statusCode = (int?)error?.StatusCode ?? 500;
+            var title = error?.Title ?? "Unexpected Error";
 
             this.Context.Response.TrySkipIisCustomErrors = true;
-            this.Context.Response.StatusCode = (int)error.StatusCode;
+            this.Context.Response.StatusCode = statusCode;
 
-            this.Title = error.Title;
+            this.Title = title;
 
             this.MainContent.Add(
                 new Banner("Unexpected Error"),
                 new ContentContainer(
                     new Div(
-                        new Div(new H2($"({(int)error.StatusCode}) {error.Title}")),
-                        new Div(error.Exception?.Message ?? "-"),
+                        new Div(new H2($"({statusCode}) {title}")),
+                        new Div(error?.Exception?.Message ?? "-"),
                         new Div(
                             new P(
                                 "For more information, visit the ",
