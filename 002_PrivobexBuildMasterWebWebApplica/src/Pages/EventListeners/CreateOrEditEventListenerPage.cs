@@ -73,6 +73,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.EventListeners
 
             if (this.EventListenerType != null)
             {
+                if (!typeof(EventListenerBase).IsAssignableFrom(this.EventListenerType))
+                    throw new SecurityException("Invalid event listener type.");
+
                 listener = (EventListenerBase)Activator.CreateInstance(this.EventListenerType);
             }
             else
