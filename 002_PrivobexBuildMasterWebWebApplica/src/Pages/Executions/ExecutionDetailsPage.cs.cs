@@ -181,10 +181,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
 
             if (this.ExecutionInfo.RunStateCode == "P")
             {
-                // Duration makes the check symmetric, so a pending run whose start date has just
-                // passed, by more than a second, is also treated as scheduled.
+                // A pending run whose start date is more than a second in the future is treated
+                // as scheduled.
                 var diff = this.ExecutionInfo.StartDate.Subtract(DateTime.UtcNow);
-                if (diff.Duration() > TimeSpan.FromSeconds(1))
+                if (diff > TimeSpan.FromSeconds(1))
                 {
                     contentContainer.Controls.Add(
                         InfoBox.Info(
@@ -279,7 +279,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
             // The same one-second test as the scheduled-run check above; both must agree or the
             // label and the early return would disagree.
             var pendingSoon = (this.ExecutionInfo.RunStateCode == "P"
-                    && this.ExecutionInfo.StartDate.Subtract(DateTime.UtcNow).Duration() > TimeSpan.FromSeconds(1));
+                    && this.ExecutionInfo.StartDate.Subtract(DateTime.UtcNow) > TimeSpan.FromSeconds(1));
 
             executionDetails.Rows.Add(
                 new StyledTableRow(
@@ -425,7 +425,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
             if ((rootScope.Scope_Name?.Length ?? 0) == 0 && logEntries.Count == 0)
             {
                 // top-level scope has no message and no log-entries; so use the only child scope, if there is only one and it's name is null or empty
-                var firstChildScope = logScopes.SingleOrDefault(s => s.Parent_Scope_Sequence == rootScope.Scope_Sequence);
+                var childScopes = logScopes.Where(s => s.Parent_Scope_Sequence == rootScope.Scope_Sequence).Take(2).ToList();
+                var firstChildScope = childScopes.Count == 1 ? childScopes[0] : null;
                 if (firstChildScope != null && (firstChildScope.Scope_Name?.Length ?? 0) == 0)
                 {
                     // The old root is removed and the child's parent is cleared so the child
@@ -463,7 +464,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                         var parentScope = logScopes.First(s => s.Scope_Sequence == currentId);
                         // Full entries are loaded for each intermediate ancestor, but not for the
                         // top-level scope, whose entries are already present.
-                        if (parentScope.Parent_Scope_Sequence != null)
+                        if (parentScope.Parent_Scope_Sequence != null && !forcedExpandedScopes.Contains(currentId.Value))
                             logEntries.AddRange(db.Executions_GetLogEntries(this.ExecutionId, scopeSequence: currentId, viewDebugLogs: this.ExecutionInfo.CanViewDebugLogs));
                         forcedExpandedScopes.Add(currentId.Value);
                         currentId = parentScope.Parent_Scope_Sequence;
