@@ -212,6 +212,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
         [WriteExceptionsAsText]
         private static async Task<object> GetProgress(int executionId, int nextLogSequence, bool showDebug)
         {
+            if (showDebug)
+            {
+                var exec = DB.Executions_GetExecutionAndRelated(executionId).FirstOrDefault(e => e.Execution_Id == executionId);
+                showDebug = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ShowDetailedLogs, applicationId: exec?.Application_Id, environmentId: exec?.Environment_Id);
+            }
+
             return await GetUpdateData(executionId, nextLogSequence, showDebug, true);
         }
         /// <summary>
