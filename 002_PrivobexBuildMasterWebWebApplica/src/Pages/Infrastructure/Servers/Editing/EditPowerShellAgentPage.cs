@@ -87,7 +87,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Infrastructure.Servers.E
                 ServerName = this.txtServerName.Value.Trim(),
                 WSManUrl = AH.NullIf(txtWsManUrl.Value.Trim(), string.Empty),
                 TempPath = txtTempPath.Value.Trim(),
-                CredentialName = AH.NullIf(ddlCredentials.SelectedValue, string.Empty)
+                CredentialName = credentialItems.FirstOrDefault(c => c.Id.ToString() == ddlCredentials.SelectedValue)?.Name
             };
 
             this.MainContent.Add(
