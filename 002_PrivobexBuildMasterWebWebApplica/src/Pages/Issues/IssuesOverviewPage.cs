@@ -217,6 +217,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
         [ForceManualTaskValidation]
         private static async Task QuickRefreshAsync(int applicationId)
         {
+            var user = UserContext.Current;
+            if (!user.CanPerformTask(BuildMasterSecuredTask.ViewIssues, applicationId: applicationId))
+                throw new SecuredTaskDeniedException(BuildMasterSecuredTask.ViewIssues, user.UserInfo.Name);
             BuildMasterServiceMessenger.RunIssuePullExecuter(null, applicationId);
             await Task.Delay(1000); // hack as the UI does not actually receive new data from the network call, page just refreshes.
         }
