@@ -89,7 +89,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Issues
                     new StyledTableRow("Created", WUtil.FormatFriendlyUserActionTime(issue.CreatedBy_User_Name, issue.CreatedOn_Date)),
                     new StyledTableRow("Issue Tracker ID", new A(issue.IssueTracker_IssueId_Text ?? "") { Target = "_blank", Href = issue.IssueTracker_IssueUrl_Text }) { Visible = issue.IssueTracker_IssueId_Text != null },
                     new StyledTableRow(new StyledTableCell(new B("Description")) { ColumnSpan = 2, Visible = issue.Description_Text != null }),
-                    new StyledTableRow(new StyledTableCell(new LiteralHtml(issue.Description_Text ?? "")) { ColumnSpan = 2, Visible = issue.Description_Text != null }),
+                    new StyledTableRow(new StyledTableCell(new LiteralHtml(issue.Description_Text ?? "", issue.IssueTracker_IssueId_Text == null)) { ColumnSpan = 2, Visible = issue.Description_Text != null }),
                     new StyledTableRow(new StyledTableCell(new B("Operations")) { ColumnSpan = 2 })
                     {
                         Visible = issue.BuildMasterIssue_Indicator && (canView || canModify)
