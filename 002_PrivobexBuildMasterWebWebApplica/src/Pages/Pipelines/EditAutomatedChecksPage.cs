@@ -77,15 +77,16 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                     var currentStage = this.WorkingPipeline.Stages.TryGetStage(this.StageName);
                     var gate = currentStage.Gate;
 
-                    // Statuses are saved whatever option is chosen, so text left in the hidden box
-                    // under options 0 or 1 still gives a non-empty list and the page later shows
-                    // option 2.
+                    // Statuses are saved only when option 2 is chosen, so text left in the hidden box
+                    // under options 0 or 1 is not kept.
                     gate.AutomatedChecks = new AutomatedChecks
                     {
                         Issues = new BuildMaster.Pipelines.Issues
                         {
                             Closed = ddlIssues.SelectedValue == "1",
-                            Statuses = txtIssueStatuses.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                            Statuses = ddlIssues.SelectedValue == "2"
+                                ? txtIssueStatuses.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries)
+                                : new string[0]
                         },
                         Tests = (UnitTestRequirements)Enum.Parse(typeof(UnitTestRequirements), ddlTests.SelectedValue),
                         Variables = txtVariables.Value
