@@ -128,7 +128,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                             }
                         );
                     }
-                    else if (this.Group || ddlType.SelectedValue == "group")
+                    else if (ddlType.SelectedValue == "group")
                     {
                         replacer(
                             stage2.Gate.GroupApprovals,
@@ -152,12 +152,17 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                         );
                     }
 
-                    // Shared by all three branches so editing replaces at Index, keeping order,
-                    // while creating appends.
+                    // Shared by all three branches so editing within the same list replaces at Index,
+                    // keeping order, editing into the other list moves the entry, while creating appends.
                     void replacer<T>(IList<T> list, T newItem)
                     {
-                        if (this.Index != null) list[this.Index.Value] = newItem;
-                        else list.Add(newItem);
+                        var original = this.Group ? (IList)stage2.Gate.GroupApprovals : (IList)stage2.Gate.UserApprovals;
+                        if (this.Index != null && ReferenceEquals(list, original)) list[this.Index.Value] = newItem;
+                        else
+                        {
+                            if (this.Index != null) original.RemoveAt(this.Index.Value);
+                            list.Add(newItem);
+                        }
                     }
 
                     this.SaveWorkingPipelineAndClose();
