@@ -55,11 +55,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Pipelines
                 Click = () =>
                 {
                     var targetStage = this.WorkingPipeline.Stages.TryGetStage(this.StageName);
-                    targetStage.Gate.UserApprovals.Add(new UserApproval
+                    var newApproval = new UserApproval
                     {
                         Name = txtPrincipal.SelectedPrincipal,
                         Description = CoalesceString(txtDescription.Value, $"Build must be approved by {txtPrincipal.SelectedPrincipal} before it is promoted.")
-                    });
+                    };
+                    if (this.Index != null)
+                        targetStage.Gate.UserApprovals[this.Index.Value] = newApproval;
+                    else
+                        targetStage.Gate.UserApprovals.Add(newApproval);
 
                     this.SaveWorkingPipelineAndClose();
                 }
