@@ -71,7 +71,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Rafts
                 {
                     tbl.Rows.Add(
                         new StyledTableRow(
-                            new A(EditRaftItemPage.BuildUrl(RaftItemId.FromRaftItem(item, this.RaftId, (BuildMaster.ApplicationId)this.ApplicationId)), item.ItemName),
+                            new A(EditRaftItemPage.BuildUrl(RaftItemId.FromRaftItem(item, this.RaftId, (BuildMaster.ApplicationId)this.ApplicationId.GetValueOrDefault())), item.ItemName),
                             item.ItemType,
                             new A(ListRaftItemVersionsPage.BuildUrl(RaftItemId.FromRaftItem(item, this.RaftId, (BuildMaster.ApplicationId)this.ApplicationId.GetValueOrDefault()), true), item.ItemVersion),
                             Math.Ceiling((item.ItemSize ?? 0) / 1024.0) + "k",
