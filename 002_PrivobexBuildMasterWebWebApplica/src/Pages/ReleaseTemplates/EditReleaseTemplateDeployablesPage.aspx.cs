@@ -66,9 +66,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                     this.WorkingTemplate.Deployables.Clear();
                     if (this.WorkingTemplate.DefaultDeployableOption == DefaultDeployableOption.Specific)
                     {
-                        // Splitting on '\n' alone leaves a trailing '\r' on Windows line endings,
-                        // which the Trim calls below remove.
-                        foreach (var line in txtSpecificVersions.Value.Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries))
+                        // Splitting on both '\r' and '\n' handles Windows line endings and drops
+                        // blank lines.
+                        foreach (var line in txtSpecificVersions.Value.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
                         {
                             var pair = line.Split('=');
                             // A line with more than one "=" is skipped silently; "A=1" keeps
