@@ -129,7 +129,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
                         return new StyledTableRow(
                                 new StyledTableCell(
                                         new Span("🖉 ") { Visible = hasDraft, Title = "Draft in Progress" },
-                                        new A(ReleaseTemplateOverviewPage.BuildUrl(this.ApplicationId, t.Data.RaftItemId), t.Data.GetScopedName(appIdInContext)).ToSecuredLink(BuildMasterSecuredTask.Managing_ReleaseTemplates, appIdInContext)
+                                        new A(ReleaseTemplateOverviewPage.BuildUrl(this.ApplicationId, t.Data.RaftItemId), t.Data.GetScopedName(appIdInContext)).ToSecuredLink(BuildMasterSecuredTask.Managing_ReleaseTemplates, this.ApplicationId)
                                 ),
                                 GetPipelineBlock(t.ReleaseTemplate, appIdInContext),
                                 lastModifiedBlock,
