@@ -383,7 +383,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
         }
         private PartialRenderDirective UpdateAll()
         {
-            return Update(this.divDeployables, this.divTemplateDetails, this.divVariables);
+            return Update(this.divDeployables, this.divTemplateDetails, this.divRestrictions, this.divVariables);
         }
         /// <summary>
         /// The sequence is the row index from the last render. RemoveAt throws if the list has
