@@ -144,7 +144,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Releases
 
                 // Only app-relative return URLs starting with "/" are followed; anything else goes
                 // to the new release's overview.
-                if (this.ReturnUrl?.StartsWith("/") ?? false)
+                if (WUtil.IsLocalUrl(this.ReturnUrl))
                 {
                     this.RedirectAndCompleteRequest(this.ReturnUrl);
                     return;
