@@ -114,10 +114,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Scripts
         }
         void IPrivilegesValidator.ValidatePrivileges()
         {
-            // Either edit right is enough to open the page for any item type, so a user holding
-            // only Plans_Edit can still create a script.
+            // Scripts require Scripts_Edit; for modules and plans either edit right is enough
+            // to open the page.
             if (!WebUserContext.CanPerformTask(BuildMasterSecuredTask.Scripts_Edit, applicationId: this.ApplicationId)
-                && !WebUserContext.CanPerformTask(BuildMasterSecuredTask.Plans_Edit, applicationId: this.ApplicationId))
+                && (this.ItemType == RaftItemType.Script || !WebUserContext.CanPerformTask(BuildMasterSecuredTask.Plans_Edit, applicationId: this.ApplicationId)))
             {
                 // The denial always names Scripts_Edit, even though Plans_Edit would also have
                 // been accepted.
