@@ -205,15 +205,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Variables
         {
             var v = this.variable.Value;
 
-            // Each id is taken from the stored variable when it has one, and falls back to the
-            // query string per field. A loaded variable's scope therefore cannot be overridden by
-            // the URL.
-            var environmentId = v?.Environment_Id ?? this.EnvironmentId;
-            var roleId = v?.ServerRole_Id ?? this.ServerRoleId;
-            var serverId = v?.Server_Id ?? this.ServerId;
-            var groupId = v?.ApplicationGroup_Id ?? this.ApplicationGroupId;
-            var appId = v?.Application_Id ?? this.ApplicationId;
-            var depId = v?.Deployable_Id ?? this.DeployableId;
+            // Each id is taken from the stored variable when one was loaded, and from the
+            // query string only when no row exists. A loaded variable's scope therefore cannot be
+            // overridden by the URL.
+            var environmentId = v != null ? v.Environment_Id : this.EnvironmentId;
+            var roleId = v != null ? v.ServerRole_Id : this.ServerRoleId;
+            var serverId = v != null ? v.Server_Id : this.ServerId;
+            var groupId = v != null ? v.ApplicationGroup_Id : this.ApplicationGroupId;
+            var appId = v != null ? v.Application_Id : this.ApplicationId;
+            var depId = v != null ? v.Deployable_Id : this.DeployableId;
 
             Util.Variables.ValidateManagePermissions(
                 new SimpleBuildMasterContext(
