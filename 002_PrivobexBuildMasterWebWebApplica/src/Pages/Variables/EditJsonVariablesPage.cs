@@ -112,12 +112,12 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Variables
 
                                 foreach (var updated in differences.Updated)
                                 {
-                                    // Updated variables keep the scope and type stored on their
-                                    // existing record, and the record's id is passed so that row
-                                    // is updated in place.
+                                    // Updated variables keep the scope stored on their existing
+                                    // record and take their type from the edited JSON, and the
+                                    // record's id is passed so that row is updated in place.
                                     context.Variables_CreateOrUpdateVariable(
                                         updated.Key.Variable_Name,
-                                        updated.Key.ValueType_Code,
+                                        updated.Value.TypeCode,
                                         PrivobexLib.UTF8Encoding.GetBytes(updated.Value.Value),
                                         updated.Key.Environment_Id,
                                         updated.Key.ServerRole_Id,
