@@ -304,6 +304,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.SimpleHandlers.Api.Variables
 
         private async System.Threading.Tasks.Task ProcessScopedSingleAsync(string httpMethod, Stream input, LoggedResponseStream output)
         {
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ManageGlobalVariables_Read);
             if ((httpMethod == "POST") || (httpMethod == "PUT"))
             {
                 ScopedVariableJsonModel variable;
