@@ -60,7 +60,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
 
             // Pairs each release number with its checkbox so the Save handler can map checked
             // boxes back to numbers.
-            var lstReleases = new List<(string RelNumner, AhCheckboxInput Checkbox)>();
+            var lstReleases = new List<(string ReleaseNumber, AhCheckboxInput Checkbox)>();
             var releases = DB.Releases_GetReleasesSlim(configFile.Application_Id, "Active", null, null);
             // Newest releases are listed first.
             foreach (var release in releases.OrderByDescending(r => r.Release_Sequence))
@@ -76,7 +76,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                 // and release on 4; a release on 3 starts unchecked.
                 lstReleases.Add(
                     (
-                        RelNumner: release.Release_Number,
+                        ReleaseNumber: release.Release_Number,
                         Checkbox: new AhCheckboxInput(release.Release_Name)
                         {
                             Checked = latestVersionInstanceRelease == maxVersion
@@ -92,7 +92,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ConfigFiles
                  {
                      var lstSelected = from r in lstReleases
                                        where r.Checkbox.Checked
-                                       select r.RelNumner;
+                                       select r.ReleaseNumber;
 
                      // The chosen releases go back to the opener as one comma-separated string,
                      // e.g. "2.1,2.0"; nothing is saved on this page.
