@@ -107,9 +107,6 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
                 }
             }
 
-            // Kept as a separate piece that is joined into the info text below.
-            var offers = "offers";
-
             this.MainContent.Add(
                 new Banner(
                     new BannerSection(
@@ -123,7 +120,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.Extension
                         new P(
                             "The ",
                             this.ExtensionName,
-                            " extension " + offers + " configuration through variables. Editing the values on this page will simply ",
+                            " extension offers configuration through variables. Editing the values on this page will simply ",
                             "create or update ",
                             new A(SystemVariablesOverviewPage.BuildUrl(), "configuration variables"),
                             "."
