@@ -7,7 +7,7 @@ using Xunit;
 
 namespace Privobex.BuildMaster.Tests
 {
-    /// <summary>Change scripts (J37): the deployment tool's download and the release's change script package.</summary>
+    /// <summary>Change scripts: the deployment tool's download and the release's change script package.</summary>
     [Collection("Database")]
     public sealed class ChangeScriptTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Privobex.BuildMaster.Tests
 {
-    /// <summary>Configuration files (J33, J35): creating one, and deploying a version of its instances.</summary>
+    /// <summary>Configuration files: creating one, and deploying a version of its instances.</summary>
     [Collection("Database")]
     public sealed class ConfigurationFileTests
     {

@@ -9,7 +9,7 @@ using Xunit;
 
 namespace Privobex.BuildMaster.Tests
 {
-    /// <summary>Infrastructure (J42, J45, J48): the editors of an environment's servers and a role's servers; secure credentials.</summary>
+    /// <summary>Infrastructure: the editors of an environment's servers and a role's servers; secure credentials.</summary>
     [Collection("Database")]
     public sealed class InfrastructureTests
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace Privobex.BuildMaster.Tests
 {
-    /// <summary>Scheduled jobs (J51): the repository monitor runner runs them on their schedule.</summary>
+    /// <summary>Scheduled jobs: the repository monitor runner runs them on their schedule.</summary>
     [Collection("Database")]
     public sealed class ScheduledJobTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Privobex.BuildMaster.Tests
 {
-    /// <summary>Scripts, plans and modules (J30): the list and the pages it links to.</summary>
+    /// <summary>Scripts, plans and modules: the list and the pages it links to.</summary>
     [Collection("Database")]
     public sealed class ScriptTests
     {
