@@ -86,17 +86,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Releases
                     ApplicationCache.GetApplications().Where(a => WebUserContext.CanPerformTask(BuildMasterSecuredTask.ViewApplication, applicationId: a.Application_Id))
                         .Select(a => new Option(a.Application_Name, a.Application_Id.ToString()))
                 );
+            }
 
-                // An application chosen through the query string must also be viewable.
-                if (!this.ApplicationId.IsGlobal)
-                    WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewApplication, applicationId: this.ApplicationId);
-            }
-            else
-            {
-                // In application mode, viewing requires ViewApplication on that application. This
-                // stands in for the empty ValidatePrivileges.
+            // Viewing requires ViewApplication on the application listed, the page's own or one
+            // chosen through the query string in global mode. This stands in for the empty
+            // ValidatePrivileges.
+            if (!this.ApplicationId.IsGlobal)
                 WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewApplication, applicationId: this.ApplicationId);
-            }
 
             var countSelect = new Select(
                 new[] { 25, 50, 100, 250 }.Select(n => new Option(n.ToString())),
