@@ -190,7 +190,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                 InitialExecutionId = this.ExecutionId,
                 UpdateUrl = Ajax.GetUrl((Func<int, int, bool, object>)GetProgress),
                 RedirectUrl = redirectUrl,
-                CanShowDebug = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ShowDetailedLogs, applicationId: exec.Application_Id, environmentId: exec.Environment_Id),
+                CanShowDebug = CanShowDebug(exec),
                 CanCancel = CanCancel(exec),
                 CancelUrl = Ajax.GetUrl(CancelExecution) + "?executionId=" + exec.Execution_Id,
                 Executions = updateData.Executions,
@@ -213,10 +213,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
         private static async Task<object> GetProgress(int executionId, int nextLogSequence, bool showDebug)
         {
             if (showDebug)
-            {
-                var exec = DB.Executions_GetExecutionAndRelated(executionId).FirstOrDefault(e => e.Execution_Id == executionId);
-                showDebug = WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ShowDetailedLogs, applicationId: exec?.Application_Id, environmentId: exec?.Environment_Id);
-            }
+                showDebug = CanShowDebug(DB.Executions_GetExecutionAndRelated(executionId).FirstOrDefault(e => e.Execution_Id == executionId));
 
             return await GetUpdateData(executionId, nextLogSequence, showDebug, true);
         }
@@ -260,6 +257,8 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Executions
                     context.Response.Redirect(BuildUrl(executionId));
             }
         }
+
+        private static bool CanShowDebug(Executions_Related exec) => WebUserContext.CanPerformTask(BuildMasterSecuredTask.Executions_ShowDetailedLogs, applicationId: exec?.Application_Id, environmentId: exec?.Environment_Id);
 
         private static bool CanCancel(Executions_Related exec)
         {
