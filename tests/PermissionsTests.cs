@@ -42,14 +42,49 @@ namespace Privobex.BuildMaster.Tests
             int groupId = DB.ApplicationGroups_CreateOrUpdateApplicationGroup(null, "Group " + this.suffix, null, null);
             int inGroup = DB.Applications_CreateApplication("In Group " + this.suffix, null, null, groupId, "Admin", null, "Admin", null, null, null, null, null).Value;
             int other = DB.Applications_CreateApplication("Other " + this.suffix, null, null, null, "Admin", null, "Admin", null, null, null, null, null).Value;
-            string bob = this.CreateUser("bob", groupId: null, applicationId: other);
-            string alice = this.CreateUser("alice", groupId, applicationId: null);
+            string bob = CreateUser("bob", groupId: null, applicationId: other);
+            string alice = CreateUser("alice", groupId, applicationId: null);
 
             Assert.True(MayOpenOverview(bob, other));
             Assert.False(MayOpenOverview(bob, inGroup));
             Assert.True(MayOpenOverview(alice, inGroup));
             Assert.False(MayOpenOverview(alice, other));
             Assert.Equal(200, WebPageTestHelper.Get("/applications/" + other + "/overview", bob).StatusCode);
+
+            // the release page's issue list answers the application's viewers alone
+            DB.Releases_CreateOrUpdateRelease(inGroup, "1.0", null);
+            Assert.Throws<SecuredTaskDeniedException>(() => WebPageTestHelper.Get(WebPageTestHelper.Ajax("Controls.IssueSummary2", "ProcessRequestAsync") + "?ApplicationId=" + inGroup + "&ReleaseNumber=1.0", bob));
+
+            // an inactive application's overview links its advanced settings for those who may change them
+            DB.Applications_DeactivateApplication(other);
+            ApplicationCache.Invalidate();
+            Assert.DoesNotContain("Advanced Settings", WebPageTestHelper.Get("/applications/" + other + "/overview", bob).Text);
+            Assert.Contains("Advanced Settings", WebPageTestHelper.Get("/applications/" + other + "/overview").Text);
+        }
+
+        [Fact]
+        public void Changes_AskForTheTaskThatMakesThem()
+        {
+            int buildId = BuildModelTests.CreateBuild();
+            int appId = DB.Builds_GetBuildSlimById(buildId).Application_Id.Value;
+            string viewer = CreateUser("viewer", null, appId);
+
+            // the server roles' delete dialog asks for the task that their editor asks for
+            const string deleteRole = "/administration/server-roles/delete?ServerRoleId=1";
+            Assert.False(MayOpen(CreateUser("variables", null, null, BuildMasterSecuredTask.ManageAdvancedGlobalVariables), deleteRole));
+            Assert.True(MayOpen(CreateUser("infrastructure", null, null, BuildMasterSecuredTask.ManageInfrastructure), deleteRole));
+
+            // the error pages restart the web application for an administrator
+            foreach (var page in new[] { "UserNotFoundErrorPage", "UserDirectoryErrorPage" })
+            {
+                Assert.False(MayOpen(viewer, WebPageTestHelper.Ajax("Pages.Error." + page, "RestartWeb")));
+                Assert.True(MayOpen("Admin", WebPageTestHelper.Ajax("Pages.Error." + page, "RestartWeb")));
+            }
+
+            // the default release template and an attached container are written by the application's managers
+            Assert.Throws<SecuredTaskDeniedException>(() => WebPageTestHelper.Post(WebPageTestHelper.Ajax("Pages.ReleaseTemplates.ListReleaseTemplatesPage", "CreateDefaultTemplate"), new[] { WebPageTestHelper.Value("appId", appId.ToString()) }, viewer));
+            Assert.Contains("To attach a container", WebPageTestHelper.Get("/builds/add-container?BuildId=" + buildId).Text);
+            Assert.DoesNotContain("To attach a container", WebPageTestHelper.Get("/builds/add-container?BuildId=" + buildId, viewer).Text);
         }
 
         [Fact]
@@ -58,8 +93,8 @@ namespace Privobex.BuildMaster.Tests
             // the page requires EditDeploymentPipelines | ApproveDeployments | ManageApplications
             const string url = "/pipelines/edit-stage?PipelineId=1%3A0%3A4%3ADeploy";
             Assert.True(MayOpen("Admin", url));
-            Assert.True(MayOpen(this.CreateUser("manager", null, null, BuildMasterSecuredTask.ManageApplications), url));
-            Assert.False(MayOpen(this.CreateUser("viewer", null, null), url));
+            Assert.True(MayOpen(CreateUser("manager", null, null, BuildMasterSecuredTask.ManageApplications), url));
+            Assert.False(MayOpen(CreateUser("viewer", null, null), url));
         }
 
         [Fact]
@@ -85,7 +120,7 @@ namespace Privobex.BuildMaster.Tests
         {
             var name = "Listed " + this.suffix;
             DB.Applications_CreateApplication(name, null, null, null, "Admin", null, "Admin", null, null, null, null, null);
-            string nobody = this.CreateUser("nobody", null, -1);
+            string nobody = CreateUser("nobody", null, -1);
             DB.ApiKeys_CreateOrUpdateApiKey("system" + this.suffix, null, Persistence.SerializeToPersistedObjectXml(new ApiKey { AllowApplicationManagementApi = true }));
             DB.ApiKeys_CreateOrUpdateApiKey("nobody" + this.suffix, null, Persistence.SerializeToPersistedObjectXml(new ApiKey { AllowApplicationManagementApi = true, ImpersonateUser = nobody }));
 
@@ -101,12 +136,12 @@ namespace Privobex.BuildMaster.Tests
             Regex.Match(page.Body, "<input type=\"checkbox\" name=\"([^\"]+)\"[^>]*/> " + Regex.Escape(label) + "</label>").Groups[1].Value;
 
         /// <summary>A user of the built-in directory granted one task (the application overview's unless named) in one scope.</summary>
-        private string CreateUser(string name, int? groupId, int? applicationId, BuildMasterSecuredTask task = BuildMasterSecuredTask.ManageAppOptions)
+        internal static string CreateUser(string name, int? groupId, int? applicationId, BuildMasterSecuredTask task = BuildMasterSecuredTask.ViewApplication, int? environmentId = null)
         {
-            name += this.suffix;
+            name += Guid.NewGuid().ToString("N").Substring(0, 8);
             DB.Users_CreateOrUpdateUser(name, name, null, null, false);
             int roleId = DB.Security_CreateOrUpdateRole(null, "Role " + name, null, ((int)task).ToString());
-            DB.Security_AddPrivilege(null, BuildMasterConfig.Web.UserDirectoryId, name, "U", roleId, groupId, applicationId, null, "G");
+            DB.Security_AddPrivilege(null, BuildMasterConfig.Web.UserDirectoryId, name, "U", roleId, groupId, applicationId, environmentId, "G");
             WebUserContext.InvalidateCache();
             ApplicationCache.Invalidate();
             return name;

@@ -70,13 +70,17 @@ namespace Privobex.BuildMaster.Tests
             return Post(url, form, userName);
         }
 
-        /// <summary>The handler BuildMasterPageFreeHandler picks for a GET of the URL; null when none.</summary>
+        /// <summary>The URL of an [AjaxMethod] method of a web application type (named below the assembly's namespace).</summary>
+        public static string Ajax(string type, string method) => DynamicHttpHandling.DelegateUrlPrefix + WebAssemblyName + "/" + WebAssemblyName + "." + type + "/" + method;
+
+        /// <summary>The handler BuildMasterPageFreeHandler (or, for an [AjaxMethod] URL, the handler factory) picks for a GET of the URL; null when none.</summary>
         public static IHttpHandler GetHandler(string url)
         {
             var context = CreateContext("GET", url, null, out _);
             try
             {
-                return pageFree.Value.GetHttpHandler(new GetHandlerParams(context));
+                var args = new GetHandlerParams(context);
+                return url.StartsWith(DynamicHttpHandling.DelegateUrlPrefix, StringComparison.OrdinalIgnoreCase) ? DynamicHttpHandling.GetHandler(args) : pageFree.Value.GetHttpHandler(args);
             }
             finally
             {

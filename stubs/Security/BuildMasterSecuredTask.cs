@@ -114,7 +114,7 @@ namespace Privobex.Security
         ManageAccounts = Admin_ManageSecurity,
         ManageAdvanced = Pipeline_Write,
         ManageAdvancedGlobalVariables = Variables_ManageSystem,
-        ManageAppOptions = Applications_View,
+        ManageAppOptions = Applications_Manage,
         ManageApplication = Applications_Manage,
         ManageApplicationAdvanced = Applications_Manage,
         ManageApplicationDeployables = Applications_Manage,

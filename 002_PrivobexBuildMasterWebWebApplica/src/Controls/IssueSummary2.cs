@@ -68,6 +68,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Controls
         private static async System.Threading.Tasks.Task ProcessRequestAsync(HttpContext context)
         {
             int applicationId = int.Parse(context.Request.QueryString["ApplicationId"]);
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.ViewIssues, applicationId: applicationId);
             var releaseNumber = context.Request.QueryString["ReleaseNumber"];
 
             using (var writer = new SlimHtmlTextWriter(context.Response.Output))

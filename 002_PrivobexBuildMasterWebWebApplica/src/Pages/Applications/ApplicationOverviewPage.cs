@@ -20,7 +20,7 @@ using Privobex.Web.PageFree;
 namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
 {
     [CanonicalUrl("/overview")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageAppOptions)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ViewApplication)]
     [ApplicationNavigationCategory(Controls.CoreLayout.PrimaryApplicationNavigationCategory.Overview)]
     internal sealed class ApplicationOverviewPage : BuildMasterSimplePage, IApplicationHandler
     {

@@ -5,6 +5,7 @@ using System.Web.Security;
 using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Web.WebApplication.Security;
 using Privobex.Licensing;
+using Privobex.Security;
 using Privobex.Web;
 using Privobex.Web.Controls;
 using Privobex.Web.Controls.ButtonLinks;
@@ -57,6 +58,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Error
         }
 
         [AjaxMethod]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
         private static void RestartWeb(HttpContext c)
         {
             HostingEnvironment.InitiateShutdown();

@@ -168,9 +168,10 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.ReleaseTemplates
             );
         }
 
-        [AjaxMethod]
+        [AjaxMethod, ForceManualTaskValidation]
         private static async Task CreateDefaultTemplate(int appId)
         {
+            WebUserContext.ValidatePrivileges(BuildMasterSecuredTask.Managing_ReleaseTemplates, applicationId: appId);
             // The configured default name wins; an empty or missing one falls back to "Default".
             var name = AH.CoalesceString(ApplicationConfiguration.TryCreate(appId)?.DefaultReleaseTemplateName, "Default");
             // The first pipeline of the application is taken; with none, the template names

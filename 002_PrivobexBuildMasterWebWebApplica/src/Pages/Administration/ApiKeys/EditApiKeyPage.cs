@@ -22,7 +22,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ApiKeys
     [ModalPage]
     [CanonicalUrl("/administration/api-keys/edit")]
     [PageTitle("Create API Key")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.AdministerAgents)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.GlobalConfig)]
     internal sealed class EditApiKeyPage : BuildMasterSimplePage
     {
         /// <summary>

@@ -12,7 +12,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Administration.ServerRol
 {
     [ModalPage(MinimumWidth = 500)]
     [CanonicalUrl("/administration/server-roles/delete")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ManageAdvancedGlobalVariables)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ManageInfrastructure)]
     internal sealed class DeleteServerRolePage : ServerRolePageBase
     {
         public static string BuildUrl(int serverRoleId)

@@ -20,7 +20,7 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Settings
     /// application's serialized configuration.
     /// </summary>
     [CanonicalUrl("/settings/descriptions")]
-    [SecuredTaskRequired(BuildMasterSecuredTask.ApplicationAdmin_View)]
+    [SecuredTaskRequired(BuildMasterSecuredTask.ManageApplication)]
     [PageTitle("Edit Page Descriptions")]
     [ModalPage(Height = 480)]
     internal sealed class EditPageDescriptionsPage : BuildMasterSimplePage, IApplicationHandler 

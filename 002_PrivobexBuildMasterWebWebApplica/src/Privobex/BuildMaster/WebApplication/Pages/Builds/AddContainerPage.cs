@@ -32,7 +32,7 @@ namespace Privobex.BuildMaster.WebApplication.Pages.Builds
         protected override void CreateChildControls()
         {
             var build = new BuildModel(this.BuildId, null);
-            if (!UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Applications_Builds_View, null, build.Build.Application_Id))
+            if (!UserContext.Current.CanPerformTask(BuildMasterSecuredTask.Builds_ModifyBuildPackages, null, build.Build.Application_Id))
             {
                 this.CloseModalWindow();
                 return;

@@ -162,13 +162,13 @@ namespace Privobex.BuildMaster.WebApplication.Pages.Administration.ErrorLogs
         }
 
         [AjaxMethod]
-        [SecuredTaskRequired(BuildMasterSecuredTask.Administration_Logs_View)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
         private static void DeleteLogMessage(int id)
         {
             DB.LogMessages_DeleteMessages(id);
         }
         [AjaxMethod]
-        [SecuredTaskRequired(BuildMasterSecuredTask.Administration_Logs_View)]
+        [SecuredTaskRequired(BuildMasterSecuredTask.Admin_ConfigureBuildMaster)]
         private static void DeleteAllMessages()
         {
             DB.LogMessages_DeleteMessages(null);
