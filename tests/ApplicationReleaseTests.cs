@@ -49,6 +49,24 @@ namespace Privobex.BuildMaster.Tests
         }
 
         [Fact]
+        public void CreateNewApplication_FetchesNoIconFromOutsideTheTemplatesSource()
+        {
+            var port = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            port.Start();
+            var iconUrl = "http://localhost:" + ((System.Net.IPEndPoint)port.LocalEndpoint).Port + "/icon.png";
+            port.Stop();
+            using (var server = new System.Net.HttpListener { Prefixes = { iconUrl.Replace("icon.png", "") } })
+            {
+                server.Start();
+                var served = server.GetContextAsync().ContinueWith(t => { t.Result.Response.OutputStream.Write(new byte[] { 1, 2, 3 }, 0, 3); t.Result.Response.Close(); });
+
+                var icon = WebPageTestHelper.Get(WebPageTestHelper.Ajax("Pages.Applications.CreateNewApplicationPage", "DownloadPackageIcon") + "?iconUrl=" + System.Web.HttpUtility.UrlEncode(iconUrl));
+
+                Assert.Equal((404, false), (icon.StatusCode, served.IsCompleted));
+            }
+        }
+
+        [Fact]
         public void ApplicationRenamedInItsSettings_ShowsItsNewNameAtOnce()
         {
             int appId = this.CreateApplication("Old Name");

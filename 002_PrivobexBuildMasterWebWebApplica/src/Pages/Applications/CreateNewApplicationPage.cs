@@ -113,6 +113,13 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications
             try
             {
                 var url = context.Request.QueryString["iconUrl"];
+                // Only icons on the server of the Templates package source are fetched.
+                var feedUrl = (await ProGetClient.TryCreateTemplatesSourceAsync())?.PackageSourceData.FeedUrl;
+                if (feedUrl == null || !string.Equals(new Uri(url).GetLeftPart(UriPartial.Authority), new Uri(feedUrl).GetLeftPart(UriPartial.Authority), StringComparison.OrdinalIgnoreCase))
+                {
+                    context.Response.StatusCode = 404;
+                    return;
+                }
                 var req = System.Net.WebRequest.CreateHttp(url);
                 var modSinceHeader = context.Request.Headers["If-Modified-Since"];
                 if (DateTime.TryParse(modSinceHeader, out var modSinceDate))
