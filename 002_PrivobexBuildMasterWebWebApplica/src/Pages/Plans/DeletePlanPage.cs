@@ -39,13 +39,15 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Plans
 
         protected override void CreateChildControls()
         {
-            // The modal is closed with a parent refresh before the delete is awaited, so the
-            // parent may reload while the item still exists.
-            var btn = new PostBackButtonLink("Delete Plan", action: async () =>
+            var btn = new PostBackButtonLink
             {
-                this.CloseModalWindow(refreshParent: true);
-                await RaftItems.DeleteItemAsync(this.PlanId);
-            });
+                InnerText = "Delete Plan",
+                ClickAsync = async () =>
+                {
+                    await RaftItems.DeleteItemAsync(this.PlanId);
+                    this.CloseModalWindow(refreshParent: true);
+                }
+            };
 
             this.MainContent.Add(
                 InfoBox.Warning(
