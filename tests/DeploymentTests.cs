@@ -15,6 +15,7 @@ using Privobex.BuildMaster.Web.Security;
 using Privobex.BuildMaster.Windows.ServiceApplication;
 using Privobex.Consolation;
 using Privobex.Extensibility.RaftRepositories;
+using Privobex.Security;
 using Privobex.Serialization;
 using Xunit;
 
@@ -328,6 +329,31 @@ namespace Privobex.BuildMaster.Tests
 
             Assert.Equal(200, page.StatusCode);
             Assert.Contains("Build 1", page.Text);
+        }
+
+        [Fact]
+        public void BuildPageOfAPipelineWithoutStageOrder_OffersEveryStage()
+        {
+            var build = CreateBuild("", null, new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });
+            var pipelineId = Assert.Single(RaftItems.GetItems(build.Build.Application_Id.Value, RaftItemType.Pipeline)).RaftItemId;
+            RaftItems.WriteItem(pipelineId, new Pipeline { Name = "Standard", EnforceStageSequence = false, Stages = { new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" } } }.ToJson());
+
+            var page = WebPageTestHelper.Get("/applications/" + build.Build.Application_Id + "/builds/build?BuildId=" + build.BuildId);
+
+            Assert.Equal(2, Regex.Matches(page.Body, ">deploy</a>").Count);
+        }
+
+        [Fact]
+        public async Task PromotionDetailsOpenToADeployerOfItsStagesEnvironment()
+        {
+            var build = CreateBuild("Log-Information \"Deploying\";", null, new PipelineStage { Name = "Integration" }, new PipelineStage { Name = "Testing" });
+            foreach (var stage in new[] { "Integration", "Testing" })
+                await RunDispatcherAsync(await DeployAsync(new BuildModel(build.BuildId), stage));
+            int testing = DB.Environments_GetEnvironments().Single(e => e.Environment_Name == "Testing").Environment_Id;
+            string deployer = PermissionsTests.CreateUser("deployer", null, build.Build.Application_Id, BuildMasterSecuredTask.DeployRelease, testing);
+            var promotion = new BuildModel(build.BuildId).BuildPromotions.Single(p => p.PipelineStage_Name == "Testing");
+
+            Assert.Equal(200, WebPageTestHelper.Get("/builds/promotion?PromotionId=" + promotion.Promotion_Id, deployer).StatusCode);
         }
 
         [Fact]

@@ -202,8 +202,8 @@ namespace Privobex.BuildMaster.DataModels
         /// <summary>
         /// Whether the build may be promoted to the stage now: it is active, the stage is its
         /// pipeline's first or the one after the stage the build is in (whose latest promotion is
-        /// completed, or overridden to completed), the stage's manual approvals are met and now is
-        /// within its deployment windows; else why not.
+        /// completed, or overridden to completed) when the pipeline enforces its stage order, the
+        /// stage's manual approvals are met and now is within its deployment windows; else why not.
         /// </summary>
         public bool CanPromote(string stageName, out string reason)
         {
@@ -219,9 +219,9 @@ namespace Privobex.BuildMaster.DataModels
                 int index = this.Pipeline.Stages.FindIndex(s => string.Equals(s.Name, stageName, StringComparison.OrdinalIgnoreCase));
                 if (index < 0)
                     reason = $"Pipeline {this.Pipeline.Name} has no stage named {stageName}.";
-                else if (index > 0 && !string.Equals(this.Build.Latest_PipelineStage_Name, this.Pipeline.Stages[index - 1].Name, StringComparison.OrdinalIgnoreCase))
+                else if (this.Pipeline.EnforceStageSequence && index > 0 && !string.Equals(this.Build.Latest_PipelineStage_Name, this.Pipeline.Stages[index - 1].Name, StringComparison.OrdinalIgnoreCase))
                     reason = $"Build {this.Build.Build_Number} must be in stage {this.Pipeline.Stages[index - 1].Name} before it can be promoted to {this.Pipeline.Stages[index].Name}.";
-                else if (index > 0 && this.BuildPromotions.LastOrDefault(p => string.Equals(p.PipelineStage_Name, this.Pipeline.Stages[index - 1].Name, StringComparison.OrdinalIgnoreCase)) is var previous
+                else if (this.Pipeline.EnforceStageSequence && index > 0 && this.BuildPromotions.LastOrDefault(p => string.Equals(p.PipelineStage_Name, this.Pipeline.Stages[index - 1].Name, StringComparison.OrdinalIgnoreCase)) is var previous
                     && previous?.PromotionStatus_Name != "Completed")
                     reason = $"Build {this.Build.Build_Number}'s deployment to stage {this.Pipeline.Stages[index - 1].Name} is {previous?.PromotionStatus_Name ?? "missing"}; it must be completed (or its status overridden) before the build can be promoted to {this.Pipeline.Stages[index].Name}.";
                 else if (this.GetManualApprovalStatus(this.Pipeline.Stages[index]).Any(a => !a.IsMet))

@@ -740,19 +740,17 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Builds
                         string cannotPromoteReason = null;
                         string cannotPromoteNextReason = null;
 
-                        // A stage can be deployed only if it has no promotion yet, the pipeline
-                        // enforces sequence, it is first or the previous stage completed, and the
+                        // A stage can be deployed only if it has no promotion yet, it is first or the
+                        // previous stage completed (when the pipeline enforces sequence), and the
                         // model allows it. Short-circuiting leaves cannotPromoteReason null when
                         // an earlier condition fails.
                         bool canPromote = sp.promotion == null
-                            && this.pipeline.EnforceStageSequence
-                            && (i == 0 || sp.prevPromotion?.PromotionStatus_Name == "Completed")
+                            && (!this.pipeline.EnforceStageSequence || i == 0 || sp.prevPromotion?.PromotionStatus_Name == "Completed")
                             && this.model.CanPromote(sp.stage.Name, out cannotPromoteReason);
 
                         // Same rule for the following stage; null when this is the last stage.
                         bool canPromoteNext = sp.nextPromotion == null
-                            && this.pipeline.EnforceStageSequence
-                            && sp.promotion?.PromotionStatus_Name == "Completed"
+                            && (!this.pipeline.EnforceStageSequence || sp.promotion?.PromotionStatus_Name == "Completed")
                             && sp.nextStage?.Name != null
                             && this.model.CanPromote(sp.nextStage.Name, out cannotPromoteNextReason);
 

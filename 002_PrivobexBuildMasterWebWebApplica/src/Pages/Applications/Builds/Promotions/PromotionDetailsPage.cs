@@ -249,10 +249,9 @@ namespace Privobex.BuildMaster.Web.WebApplication.Pages.Applications.Builds.Prom
                 }
             }
 
-            // Every environment that any target execution of this build touched is checked, not
-            // just those of this stage, and duplicates are kept, so one id may be validated more
-            // than once.
-            environmentIds.AddRange(this.buildModel.TargetExecutions.Where(e => e.Environment_Id != null).Select(e => e.Environment_Id.Value));
+            // Every environment that a target execution of this stage touched is checked, and
+            // duplicates are kept, so one id may be validated more than once.
+            environmentIds.AddRange(this.buildModel.TargetExecutions.Where(e => e.Environment_Id != null && string.Equals(e.PipelineStage_Name, this.promotion.PipelineStage_Name, StringComparison.OrdinalIgnoreCase)).Select(e => e.Environment_Id.Value));
 
             foreach (var envId in environmentIds)
             {
