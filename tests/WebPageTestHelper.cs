@@ -79,8 +79,7 @@ namespace Privobex.BuildMaster.Tests
             var context = CreateContext("GET", url, null, out _);
             try
             {
-                var args = new GetHandlerParams(context);
-                return url.StartsWith(DynamicHttpHandling.DelegateUrlPrefix, StringComparison.OrdinalIgnoreCase) ? DynamicHttpHandling.GetHandler(args) : pageFree.Value.GetHttpHandler(args);
+                return FindHandler(url, context);
             }
             finally
             {
@@ -95,11 +94,7 @@ namespace Privobex.BuildMaster.Tests
             {
                 SignIn(context, userName);
 
-                // [AjaxMethod] calls are answered by the handler factory; every other URL by the pages
-                var args = new GetHandlerParams(context);
-                var handler = url.StartsWith(DynamicHttpHandling.DelegateUrlPrefix, StringComparison.OrdinalIgnoreCase)
-                    ? DynamicHttpHandling.GetHandler(args)
-                    : pageFree.Value.GetHttpHandler(args);
+                var handler = FindHandler(url, context);
                 if (handler == null)
                     return new WebPageResponse(null, 404, null, string.Empty, context);
 
@@ -129,6 +124,15 @@ namespace Privobex.BuildMaster.Tests
             {
                 EndContext();
             }
+        }
+
+        /// <summary>[AjaxMethod] calls are answered by the handler factory; every other URL by the pages.</summary>
+        private static IHttpHandler FindHandler(string url, HttpContext context)
+        {
+            var args = new GetHandlerParams(context);
+            return url.StartsWith(DynamicHttpHandling.DelegateUrlPrefix, StringComparison.OrdinalIgnoreCase)
+                ? DynamicHttpHandling.GetHandler(args)
+                : pageFree.Value.GetHttpHandler(args);
         }
 
         private static HttpContext CreateContext(string method, string url, IEnumerable<KeyValuePair<string, string>> form, out TestWorkerRequest worker)
